@@ -1,0 +1,3 @@
+namespace dalsaNo.Services.Interfaces;
+
+public sealed record CameraDeviceInfo(int Index, string Name);

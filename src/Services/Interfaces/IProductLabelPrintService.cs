@@ -1,0 +1,28 @@
+using System.Windows.Media.Imaging;
+using dalsaNo.Models;
+
+namespace dalsaNo.Services.Interfaces;
+
+/// <summary>
+/// Product label layout, preview and printing.
+/// </summary>
+public interface IProductLabelPrintService
+{
+    /// <summary>
+    /// FromSettings and ApplyToSettings convert label options to and from the settings row.
+    /// </summary>
+    ProductLabelOptions FromSettings(SalonSettings settings);
+    void ApplyToSettings(SalonSettings settings, ProductLabelOptions options);
+
+    /// <summary>Sample label for Settings preview and test print.</summary>
+    ProductLabelRequest Sample(SalonSettings settings);
+
+    ProductLabelRequest FromProduct(Product product, SalonSettings settings);
+    /// <summary>
+    /// Renders an on-screen preview with the same request and options that Print uses.
+    /// </summary>
+    BitmapSource RenderPreview(ProductLabelRequest request, ProductLabelOptions options);
+
+    /// <returns>Empty on success, otherwise a short error for the UI.</returns>
+    string Print(ProductLabelRequest request, ProductLabelOptions options, int? copies = null);
+}
