@@ -36,7 +36,7 @@ public static class CloudPayrollPeriodModes
         Normalize(value) switch
         {
             Biweekly => WeekCalendar.CurrentPayPeriod(weekStartsOn, today: null),
-            Monthly  => WeekCalendar.CurrentMonth(today: null),
+            Monthly  => WeekCalendar.CurrentMonth(date: null),
             _        => WeekCalendar.CurrentWeekThroughToday(weekStartsOn, today: null)
         };
 }

@@ -16,7 +16,7 @@ public class ProductCategory
     public int? ParentId { get; set; }
 
     public string Name { get; set; } = string.Empty;
-    public string Slug { get; set; }
+    public string? Slug { get; set; }
     public string? Description { get; set; }
     public bool IsActive { get; set; } = true;
     public string SyncId { get; set; } = Guid.NewGuid().ToString("N");

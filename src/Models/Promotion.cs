@@ -4,8 +4,8 @@ public class Promotion
 {
     public int Id { get; set; }
     public string Name { get; set; } = string.Empty;
-    public string Code { get; set; }
-    public string Description { get; set; }
+    public string? Code { get; set; }
+    public string? Description { get; set; }
     public PromotionKind Kind { get; set; }
     public decimal DiscountPercent { get; set; }
     public decimal BonusAmount { get; set; }
@@ -22,9 +22,9 @@ public class Promotion
     public decimal GetQty { get; set; } = 1m;
 
     // Scope — empty in every field = the whole store.
-    public string ScopeBrand { get; set; }
+    public string? ScopeBrand { get; set; }
     public int? ScopeCategoryId { get; set; }
-    public string ScopeCategoryName { get; set; }
+    public string? ScopeCategoryName { get; set; }
 
     public string SyncId { get; set; } = Guid.NewGuid().ToString("N");
     public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;

@@ -5,7 +5,7 @@ public class PurchaseOrder
     public int Id { get; set; }
     public string OrderNumber { get; set; } = string.Empty;
     public string VendorName { get; set; } = string.Empty;
-    public string Notes { get; set; }
+    public string? Notes { get; set; }
     public PurchaseOrderStatus Status { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.Now;
     public DateTime? ReceivedAt { get; set; }

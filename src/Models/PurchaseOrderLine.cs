@@ -6,7 +6,7 @@ public class PurchaseOrderLine
     public int PurchaseOrderId { get; set; }
     public int ProductId { get; set; }
     public string ProductName { get; set; } = string.Empty;
-    public string Sku { get; set; }
+    public string? Sku { get; set; }
     public decimal OrderedQty { get; set; }
     public decimal ReceivedQty { get; set; }
     public decimal UnitCost { get; set; }

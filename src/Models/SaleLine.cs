@@ -6,16 +6,16 @@ public class SaleLine
     public int SaleOrderId { get; set; }
     public int ProductId { get; set; }
     public string ProductName { get; set; } = string.Empty;
-    public string Sku { get; set; }
-    public string Brand { get; set; }
-    public string ProductType { get; set; }
+    public string? Sku { get; set; }
+    public string? Brand { get; set; }
+    public string? ProductType { get; set; }
     public decimal Quantity { get; set; } = 1m;
     public decimal UnitPrice { get; set; }
     public decimal UnitCost { get; set; }
     public decimal LineDiscount { get; set; }
     public decimal LineTotal { get; set; }
     public string SyncId { get; set; } = Guid.NewGuid().ToString("N");
-    public string ProductSyncId { get; set; }
+    public string? ProductSyncId { get; set; }
 
     public SaleOrder SaleOrder { get; set; }
     public Product Product { get; set; }

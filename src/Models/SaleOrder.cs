@@ -27,14 +27,14 @@ public class SaleOrder
     public PaymentMethod PaymentMethod { get; set; }
     public bool IsWholesale { get; set; }
     public bool TaxExempt { get; set; }
-    public string TaxExemptNumber { get; set; }
-    public string PromotionCode { get; set; }
-    public string Notes { get; set; }
+    public string? TaxExemptNumber { get; set; }
+    public string? PromotionCode { get; set; }
+    public string? Notes { get; set; }
     /// <summary>
     /// Null while the sale is not yet paid.
     /// </summary>
     public DateTime? PaidAt { get; set; }
-    public string OriginStationId { get; set; }
+    public string? OriginStationId { get; set; }
 
     public Customer Customer { get; set; }
     public Employee Employee { get; set; }

@@ -9,8 +9,8 @@ public class SalePayment
     public int SaleOrderId { get; set; }
     public PaymentMethod Method { get; set; }
     public decimal Amount { get; set; }
-    public string GiftCardCode { get; set; }
-    public string Note { get; set; }
+    public string? GiftCardCode { get; set; }
+    public string? Note { get; set; }
     public string SyncId { get; set; } = Guid.NewGuid().ToString("N");
 
     public SaleOrder SaleOrder { get; set; }

@@ -7,8 +7,8 @@ public class SalonSettings
     /// The default name is what prints until the store sets its own.
     /// </summary>
     public string SalonName { get; set; } = "brameTia POS";
-    public string Address { get; set; }
-    public string Phone { get; set; }
+    public string? Address { get; set; }
+    public string? Phone { get; set; }
     public decimal TaxRatePercent { get; set; }
     public bool ChargeTax { get; set; } = true;
     public string Currency { get; set; } = "USD";
@@ -20,7 +20,7 @@ public class SalonSettings
     /// <summary>
     /// Multi-line default; each \n is a separate receipt line.
     /// </summary>
-    public string ReceiptPolicyText { get; set; } =
+    public string? ReceiptPolicyText { get; set; } =
         "RETURNS & EXCHANGES\n" +
         "Bring this receipt within 14 days.\n" +
         "Unused items in original packaging may be returned for store credit or exchanged. Pay any price difference on exchange.\n" +
@@ -60,7 +60,7 @@ public class SalonSettings
     public int AutoShiftCloseGraceMinutes { get; set; } = 15;
     public bool AutoShiftCloseAllowOverride { get; set; } = true;
     public bool ShiftAbandonFollowUpEnabled { get; set; } = true;
-    public string BusinessHoursJson { get; set; }
+    public string? BusinessHoursJson { get; set; }
     public bool AllowClockInOnClosedDay { get; set; } = true;
     public bool TimeClockKioskEnabled { get; set; }
     public bool LateTechClientAlertEnabled { get; set; }

@@ -10,6 +10,7 @@ using dalsaNo.Helpers;
 using dalsaNo.Models;
 using dalsaNo.Repositories.Interfaces;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace dalsaNo.Repositories;
 

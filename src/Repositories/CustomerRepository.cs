@@ -120,7 +120,7 @@ public class CustomerRepository : Repository<Customer>, ICustomerRepository
                 if (row.CreditLimit > match.CreditLimit) match.CreditLimit = row.CreditLimit;
                 // An imported non-Standard tier upgrades a Standard customer, but never replaces a
                 // tier that is already non-Standard.
-                if (row.Tier != CustomerTier.Standard && match.Tier == CustomerTier.Standard)
+                if (row.Tier != CustomerTier.Regular && match.Tier == CustomerTier.Regular)
                 {
                     match.Tier = row.Tier;
                 }
@@ -216,7 +216,7 @@ public class CustomerRepository : Repository<Customer>, ICustomerRepository
             var orders = await sets
                 .Include(o => o.Lines)
                 .Where(o => o.CustomerId != null &&
-                            o.Status != OrderStatus.Void &&
+                            o.Status != OrderStatus.Voided &&
                             o.Status != OrderStatus.Refunded)
                 .OrderByDescending(o => o.CreatedAt)
                 .Take(50_000)

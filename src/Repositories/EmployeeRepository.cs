@@ -188,9 +188,9 @@ public class EmployeeRepository : Repository<Employee>, IEmployeeRepository
             if (emp == null) return;
 
             // Nếu là tài khoản Admin/Manager cuối cùng -> bắt buộc phải giữ lại để không mất quyền quản trị
-            if (emp.Role == EmployeeRole.Admin || emp.Role == EmployeeRole.Manager)
+            if (emp.Role == EmployeeRole.Owner || emp.Role == EmployeeRole.Manager)
             {
-                int adminCount = await Context.Employees.CountAsync(e => (e.Role == EmployeeRole.Admin || e.Role == EmployeeRole.Manager) && e.IsActive);
+                int adminCount = await Context.Employees.CountAsync(e => (e.Role == EmployeeRole.Owner || e.Role == EmployeeRole.Manager) && e.IsActive);
                 // Inactive admins are not counted, and the check only applies while this person is
                 // still active. Retiring an already inactive admin always goes through.
                 if (adminCount <= 1 && emp.IsActive)
@@ -199,34 +199,11 @@ public class EmployeeRepository : Repository<Employee>, IEmployeeRepository
                 }
             }
 
-            // Xóa mềm: không xoá dòng Employee để lịch sử đơn hàng vẫn đủ cho báo cáo.
-            // Dọn trạng thái ca, chiến dịch review, rồi đánh Terminated + khoá đăng nhập.
+            // The staff row is removed with its day statuses; tickets, adjustments and audit rows
+            // keep their history with no employee attached (their keys are set to null).
             await Context.EmployeeDailyStatuses
                 .Where(s => s.EmployeeId == emp.Id)
                 .ExecuteDeleteAsync();
-            await Context.ReviewCampaigns.Where(c => c.EmployeeId == emp.Id).ExecuteDeleteAsync();
-            // Overwriting the hash with a value built from the Id and the current ticks means the
-            // old passcode never matches this row again. It also keeps the value distinct from
-            // other removed staff.
-            await Context.Employees.Where(e => e.Id == emp.Id).ExecuteUpdateAsync(s => s
-                .SetProperty(e => e.EmploymentStatus, EmploymentStatus.Terminated)
-                .SetProperty(e => e.IsActive, false)
-                .SetProperty(e => e.IsLoggedIn, false)
-                .SetProperty(e => e.PasscodeHash, e => $"REMOVED_{e.Id}_{DateTime.UtcNow.Ticks}"));
-            // Đồng bộ nhãn nhân viên ở tất cả đơn cũ bằng SQL thuần.
-            await Context.Database.ExecuteSqlInterpolatedAsync(
-                $"""
-                UPDATE "OrderLines"
-                   SET "GeneratingEmployeeName" = (
-                       SELECT "FullName" FROM "Employees" WHERE "Id" = "GeneratingEmployeeId")
-                 WHERE "GeneratingEmployeeId" = {employeeId}
-                """);
-            await Context.Database.ExecuteSqlInterpolatedAsync(
-                $"""
-                UPDATE "OrderLines"
-                   SET "TechnicianName" = (
-                       SELECT "FullName" FROM "Employees" WHERE "Id" = "TechnicianId")
-                 WHERE "TechnicianId" = {employeeId}
-                """);
+            await Context.Employees.Where(e => e.Id == emp.Id).ExecuteDeleteAsync();
         });
 }

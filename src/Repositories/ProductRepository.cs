@@ -224,10 +224,10 @@ public class ProductRepository : Repository<Product>, IProductRepository
     /// One call for "Need restock": the first page of rows plus the true total
     /// count. Ordered by stock on hand, lowest first.
     /// </summary>
-    public Task<(IReadOnlyList<Product> Items, int TotalCount)> ReadLowStockStripAsync(int take = 8)
+    public Task<(IReadOnlyList<Product> Items, int Total)> ReadLowStockStripAsync(int take = 8)
         => RunAsync(() => ReadLowStockCoreAsync(take));
 
-    public Task<(decimal ShelfValue, int MissingCost)> ReadShelfValueAsync()
+    public Task<(decimal Value, int Missing)> ReadShelfValueAsync()
         => RunAsync<(decimal ShelfValue, int MissingCost)>(async () =>
         {
             // The connection is opened for the raw command; the value sums cost times quantity of

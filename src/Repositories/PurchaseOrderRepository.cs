@@ -212,7 +212,7 @@ public class PurchaseOrderRepository : Repository<PurchaseOrder>, IPurchaseOrder
 
             // Partially received ⇒ stays open on the follow-up list; otherwise signed off.
             bool stillOpen = order.Lines.Any(l => l.OpenQty > 0.0001M);
-            order.Status = stillOpen ? PurchaseOrderStatus.Open : PurchaseOrderStatus.Received;
+            order.Status = stillOpen ? PurchaseOrderStatus.Partial : PurchaseOrderStatus.Received;
 
             if (!stillOpen)
                 order.ReceivedAt = DateTime.Now;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using dalsaNo.Data;
 using dalsaNo.Models;
-using dalsaNo.Models.Auth;
 using dalsaNo.Repositories.Interfaces;
 
 namespace dalsaNo.Repositories

@@ -65,7 +65,7 @@ public class AuditService : IAuditService
         var set = actions?.Where(a => !string.IsNullOrWhiteSpace(a)).Distinct(StringComparer.Ordinal).ToList()
                   ?? new List<string>();
         if (set.Count == 0)
-            return GetRecentAsync(null, take);
+            return GetRecentAsync((string?)null, take);
 
         return _gate.RunAsync<IReadOnlyList<AuditLog>>(async () =>
         {

@@ -125,7 +125,7 @@ public sealed class CustomerTransferService : ICustomerTransferService
     {
         var package = await PosSqlServerTransfer.ReadCustomerPackageAsync(login).ConfigureAwait(false);
         var result = await _customers.UpsertImportedAsync(package.Customers).ConfigureAwait(false);
-        var added = await _customers.ImportHistoryAsync(package.History, package.Customers).ConfigureAwait(false);
+        var added = await _customers.ImportHistoryAsync(package.Sales, package.Customers).ConfigureAwait(false);
         return $"Imported {result.Added:N0} new, updated {result.Updated:N0}, and added {added:N0} sales. Notes, credit, and debit are kept when SQL Server has them.";
     }
 

@@ -9,5 +9,5 @@ namespace dalsaNo.Services;
 public interface IReceiptSmsService
 {
     /// <returns>(sent, reason) - reason surfaces on the Test button; checkout ignores it.</returns>
-    Task<(bool Sent, string Reason)> TrySendAsync(SaleOrder order, Customer? customer, CancellationToken cancellationToken = default);
+    Task<(bool Sent, string Note)> TrySendAsync(SaleOrder order, Customer? customer, CancellationToken cancellationToken = default);
 }

@@ -10,7 +10,7 @@ public interface ISaleReturnService
     /// <param name="exchange">Replace the sold lines with new picks — store credit only, and only from the desk.</param>
     /// <param name="lines">Exact-return flow: null = restore the whole ticket, otherwise only these sold lines.</param>
     /// <param name="cashierReason">Written in front of the generated reason ("Wrong color").</param>
-    Task<(bool ok, string message, decimal amount)> ReturnAsync(
+    Task<(bool Ok, string Message, decimal CreditIssued)> ReturnAsync(
         SaleOrder order,
         bool addStoreCredit,
         bool exchange = false,

@@ -26,7 +26,7 @@ public sealed class ReceiptSmsService : IReceiptSmsService
         _session = session;
     }
 
-    public async Task<(bool Sent, string Message)> TrySendAsync(
+    public async Task<(bool Sent, string Note)> TrySendAsync(
         SaleOrder order,
         Customer? customer,
         CancellationToken cancellationToken = default)

@@ -8,7 +8,7 @@ namespace dalsaNo.Services;
 
 /// <summary>
 /// Returns and exchanges restock like an adjustment, putting the units back
-/// (<see cref="Models.InventoryReason.StockReturned"/> / <see cref="Models.InventoryReason.StockExchanged"/>).
+/// (<see cref="Models.InventoryReason.Return"/> / <see cref="Models.InventoryReason.Exchange"/>).
 /// </summary>
 public sealed class SaleReturnService : ISaleReturnService
 {
@@ -73,7 +73,7 @@ public sealed class SaleReturnService : ISaleReturnService
         var originalTax = sale.TaxTotal;
         var originalLineSum = keep.Sum(l => l.LineTotal);
 
-        var stockReason = exchange ? InventoryReason.StockExchanged : InventoryReason.StockReturned;
+        var stockReason = exchange ? InventoryReason.Exchange : InventoryReason.Return;
         var moveLabel = exchange ? "Exchange" : "Return";
         var stockVerb = exchange ? "StockExchanged" : "StockReturned";
         var why = ReturnReasons.Normalize(cashierReason);

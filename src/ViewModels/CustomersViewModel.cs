@@ -1017,7 +1017,7 @@ public partial class CustomersViewModel : Base.ViewModelBase, Base.IDeskRefresh
 
         var (ok, message, _) = await _returns.ReturnAsync(
             _selectedTicket,
-            addCustomerCredit: addCredit);
+            addStoreCredit: addCredit);
         StatusMessage = message;
         _toast.Show(message);
         // After a failed return the ticket stays open with the service's message.

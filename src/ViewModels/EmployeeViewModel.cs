@@ -884,7 +884,7 @@ public partial class EmployeeViewModel : ViewModelBase, IDeskRefresh
             var enroll = await _face.EnrollAsync(employeeId, path);
             StatusMessage = enroll.Success
                 ? _loc.T("EmployeeAvatarSaved", name)
-                : "Photo saved. " + enroll.Status;
+                : "Photo saved. " + enroll.Message;
         }
         else
         {
@@ -1083,7 +1083,7 @@ public partial class EmployeeViewModel : ViewModelBase, IDeskRefresh
 
         // ConfigureAwait(true) keeps the code after the await on the UI thread, where
         // StatusMessage is set.
-        var ok = await _cloud.SetStaffMobileAccessAsync(employee.Phone, employee.FullName, blocked: true)
+        var ok = await _cloud.SetStaffMobileAccessAsync(employee.Phone, employee.FullName, revoke: true)
             .ConfigureAwait(true);
         StatusMessage = ok
             ? _loc.T("EmployeePhoneAppRevoked", employee.FullName)
@@ -1109,7 +1109,7 @@ public partial class EmployeeViewModel : ViewModelBase, IDeskRefresh
             return;
         }
 
-        var ok = await _cloud.SetStaffMobileAccessAsync(employee.Phone, employee.FullName, blocked: false)
+        var ok = await _cloud.SetStaffMobileAccessAsync(employee.Phone, employee.FullName, revoke: false)
             .ConfigureAwait(true);
         StatusMessage = ok
             ? _loc.T("EmployeePhoneAppAllowed", employee.FullName)

@@ -435,7 +435,7 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
             "Cancel").ConfigureAwait(true);
         // Rechecked after the dialog because another catalog job may have started while it was
         // open; in that case nothing is begun and false is returned.
-        if (choice == KioskConfirmResult.Cancel || IsCatalogBusy)
+        if (choice == KioskConfirmResult.Dismissed || IsCatalogBusy)
         {
             return false;
         }
@@ -450,7 +450,7 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
                 "Continue",
                 "Download again",
                 "Cancel").ConfigureAwait(true);
-            if (resumeChoice == KioskConfirmResult.Cancel)
+            if (resumeChoice == KioskConfirmResult.Dismissed)
             {
                 return false;
             }

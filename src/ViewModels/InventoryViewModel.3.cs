@@ -5,8 +5,6 @@ using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.Input;
 using dalsaNo.Models;
 using dalsaNo.Services;
-using dalsaNo.Services.Barcodes;
-using dalsaNo.Services.Imaging;
 using dalsaNo.Services.Interfaces;
 using dalsaNo.Services.Printing;
 using dalsaNo.Services.StationSync;

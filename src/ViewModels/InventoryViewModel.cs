@@ -157,12 +157,6 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
     [ObservableProperty]
     private string _stationRoleHint = string.Empty;
 
-    [ObservableProperty]
-    private string _catalogBusyMessage = string.Empty;
-
-    [ObservableProperty]
-    private string _catalogBusyCountText = string.Empty;
-
     public InventoryViewModel(
         IProductRepository products,
         ICategoryRepository categories,

@@ -198,7 +198,7 @@ public partial class PromotionsViewModel : ViewModelBase, IDeskRefresh
         AutoCount = _all.Count(p => p.AutoApply && p.IsActive);
         var categories = await _categories.GetActiveAsync();
         ScopeCategories = new(categories.OrderBy(c => c.Name));
-        var brandRows = await _products.ListBrandsAsync(includeInactive: true);
+        var brandRows = await _products.ListBrandsAsync(activeOnly: false);
         // Brands are matched case-insensitively, so "Acme" and "ACME" show once; the "all" and
         // "unbranded" pseudo-rows and blank names are dropped because they cannot be a brand
         // scope.

@@ -285,7 +285,7 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
                 && h.Order.PaidAt.GetValueOrDefault(h.Order.CreatedAt).Date <= ToDate.Date)
             .ToList();
         var lifetimeQty = soldHits.Sum(h => h.Lines.Sum(l => l.Quantity));
-        var lifetimeAmount = soldHits.Sum(h => h.Lines.Sum(l => l.Total));
+        var lifetimeAmount = soldHits.Sum(h => h.Lines.Sum(l => l.LineTotal));
         ProductAuditLifetime = $"{lifetimeQty:0.##} sold all-time  ·  {lifetimeAmount:C}";
 
         var saleEvents = _orders
@@ -301,14 +301,14 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
                 var lines = g.SelectMany(e => e.Lines).ToList();
                 return new ProductStaffSoldRow
                 {
-                    StaffName = g.First().Order.Employee?.DisplayName ?? "Unassigned",
-                    Tickets = g.Count(),
-                    Quantity = lines.Sum(l => l.Quantity),
-                    Amount = lines.Sum(l => l.Total),
+                    Name = g.First().Order.Employee?.FullName ?? "Unassigned",
+                    QtyText = $"{lines.Sum(l => l.Quantity):0.##} sold · {g.Count()} ticket{(g.Count() == 1 ? "" : "s")}",
+                    AmountText = lines.Sum(l => l.LineTotal).ToString("C"),
+                    Amount = lines.Sum(l => l.LineTotal),
                 };
             })
             .OrderByDescending(r => r.Amount)
-            .ThenBy(r => r.StaffName);
+            .ThenBy(r => r.Name);
         ProductStaffRows = new ObservableCollection<ProductStaffSoldRow>(staffLines);
 
         IReadOnlyList<InventoryAdjustment> adjustments = Array.Empty<InventoryAdjustment>();
@@ -331,7 +331,7 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
         var trail = hits
             .Select(ProductAuditTrailRow.FromSale)
             .Concat(adjustments.Select(ProductAuditTrailRow.FromAdjustment))
-            .OrderByDescending(a => a.Date)
+            .OrderByDescending(a => a.SortAt)
             .ToList();
         ProductAuditTrail = new ObservableCollection<ProductAuditTrailRow>(trail);
     }

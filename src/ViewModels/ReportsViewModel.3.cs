@@ -5,7 +5,6 @@ using dalsaNo.Repositories.Interfaces;
 using dalsaNo.Services;
 using dalsaNo.Services.Payroll;
 using dalsaNo.ViewModels.Base;
-using dalsaNo.ViewModels.Messages;
 using Microsoft.Win32;
 using System.Collections.ObjectModel;
 using System.Text;

@@ -7,7 +7,6 @@ using dalsaNo.Helpers;
 using dalsaNo.Models;
 using dalsaNo.Services;
 using dalsaNo.Services.Payroll;
-using dalsaNo.Services.Reporting;
 using dalsaNo.ViewModels.Base;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
@@ -195,15 +194,15 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
             case "Week":
             {
                 var w = WeekCalendar.CurrentWeekThroughToday(_weekStartsOn, today);
-                FromDate = w.Start;
-                ToDate = w.End;
+                FromDate = w.From;
+                ToDate = w.To;
                 break;
             }
             case "Month":
             {
                 var m = WeekCalendar.CurrentMonth(today);
-                FromDate = m.Start;
-                ToDate = m.End;
+                FromDate = m.From;
+                ToDate = m.To;
                 break;
             }
             // Custom keeps whatever dates the user picked.

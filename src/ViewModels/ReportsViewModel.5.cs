@@ -17,11 +17,11 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
     private List<SoldGroup> SoldGroups()
     {
         return _orders
-            .SelectMany(order => OrderLines(order))
-            .Where(IsCountedLine)
+            .SelectMany(order => order.Lines.Select(line => (Order: order, Line: line)))
+            .Where(x => x.Line.Quantity != 0m)
             .GroupBy(x => SoldGroupKey(x.Item2), StringComparer.OrdinalIgnoreCase)
             .Select(ToSoldGroup)
-            .Where(HasSales)
+            .Where(g => g.Qty > 0m)
             .ToList();
     }
 

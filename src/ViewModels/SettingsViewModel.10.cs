@@ -10,7 +10,6 @@ using dalsaNo.ViewModels.Base;
 using dalsaNo.Models;
 using dalsaNo.Services;
 using dalsaNo.Services.Storefront;
-using dalsaNo.Utilities;
 namespace dalsaNo.ViewModels
 {
     public partial class SettingsViewModel : ViewModelBase, IDeskRefresh

@@ -21,7 +21,7 @@ public interface ICatalogProductRepository
         CancellationToken cancellationToken = default);
 
     /// <returns>(Imported, Skipped)</returns>
-    Task<(int Imported, int Skipped)> UpsertAsync(IReadOnlyList<CatalogProduct> rows);
+    Task<(int updated, int added)> UpsertAsync(IReadOnlyList<CatalogProduct> rows);
 
     Task<CatalogProduct?> GetByIdAsync(int id);
 

@@ -32,7 +32,7 @@ public interface ICustomerRepository : IRepository<Customer>
     Task<IReadOnlyList<CustomerHistorySale>> ListHistoryAsync();
 
     /// <summary>Backup restore upsert.</summary>
-    Task<(int Imported, int Updated, int Skipped)> UpsertImportedAsync(IReadOnlyList<Customer> rows);
+    Task<(int Added, int Updated, int Skipped)> UpsertImportedAsync(IReadOnlyList<Customer> rows);
 
     /// <summary>Restores sale history for imported customers.</summary>
     Task<int> ImportHistoryAsync(IReadOnlyList<CustomerHistorySale> sales, IReadOnlyList<Customer> importedCustomers);

@@ -45,10 +45,10 @@ public interface IProductRepository : IRepository<Product>
     Task<int> CountLowStockAsync();
 
     /// <summary>Low-stock strip plus low-stock count.</summary>
-    Task<(IReadOnlyList<Product> Strip, int LowCount)> ReadLowStockStripAsync(int take = 8);
+    Task<(IReadOnlyList<Product> Items, int Total)> ReadLowStockStripAsync(int take = 8);
 
     /// <summary>Shelf total value and count.</summary>
-    Task<(decimal Value, int Count)> ReadShelfValueAsync();
+    Task<(decimal Value, int Missing)> ReadShelfValueAsync();
 
     /// <summary>Id of the open line item.</summary>
     Task<int> OpenItemIdAsync();

@@ -1037,7 +1037,7 @@ internal static class PosAdoCatalogTransfer
                 Id = 0,
                 FullName = fullName,
                 Phone = Str(reader, cols, "phone", "mobile", "cellphone"),
-                Role = Enum.TryParse<EmployeeRole>(Str(reader, cols, "role"), true, out var r) ? r : EmployeeRole.Cashier,
+                Role = Enum.TryParse<EmployeeRole>(Str(reader, cols, "role"), true, out var r) ? r : EmployeeRole.Receptionist,
                 IsActive = Bool(reader, cols, true, "isactive", "active"),
                 SyncId = Str(reader, cols, "syncid", "guid") ?? $"sqle-{(sourceId > 0 ? sourceId.ToString(CultureInfo.InvariantCulture) : Guid.NewGuid().ToString("N"))}",
             });
@@ -1129,7 +1129,7 @@ internal static class PosAdoCatalogTransfer
                 Id = 0,
                 Name = name,
                 Code = Str(reader, cols, "code", "coupon"),
-                Kind = Enum.TryParse<PromotionKind>(Str(reader, cols, "kind", "type"), true, out var k) ? k : PromotionKind.Coupon,
+                Kind = Enum.TryParse<PromotionKind>(Str(reader, cols, "kind", "type"), true, out var k) ? k : PromotionKind.PercentOff,
                 DiscountPercent = Dec(reader, cols, "discountpercent", "percent", "discount"),
                 IsActive = Bool(reader, cols, true, "isactive", "active"),
                 SyncId = Str(reader, cols, "syncid") ?? $"sqlp-{(sourceId > 0 ? sourceId.ToString(CultureInfo.InvariantCulture) : Guid.NewGuid().ToString("N"))}",

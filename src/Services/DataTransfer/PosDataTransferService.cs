@@ -1038,7 +1038,7 @@ public sealed class PosDataTransferService : IPosDataTransferService
                 Id = IntCell(row, "Id"),
                 FullName = Cell(row, "FullName") ?? "Staff",
                 Phone = Cell(row, "Phone"),
-                Role = Enum.TryParse<EmployeeRole>(Cell(row, "Role"), true, out var role) ? role : EmployeeRole.Cashier,
+                Role = Enum.TryParse<EmployeeRole>(Cell(row, "Role"), true, out var role) ? role : EmployeeRole.Receptionist,
                 IsActive = BoolCell(row, "IsActive", true),
                 SyncId = Cell(row, "SyncId") ?? Guid.NewGuid().ToString("N")
             });
@@ -1122,7 +1122,7 @@ public sealed class PosDataTransferService : IPosDataTransferService
                 Id = IntCell(row, "Id"),
                 Name = Cell(row, "Name") ?? "Promo",
                 Code = Cell(row, "Code"),
-                Kind = Enum.TryParse<PromotionKind>(Cell(row, "Kind"), true, out var kind) ? kind : PromotionKind.Percent,
+                Kind = Enum.TryParse<PromotionKind>(Cell(row, "Kind"), true, out var kind) ? kind : PromotionKind.PercentOff,
                 DiscountPercent = DecCell(row, "DiscountPercent"),
                 IsActive = BoolCell(row, "IsActive", true),
                 SyncId = Cell(row, "SyncId") ?? Guid.NewGuid().ToString("N")

@@ -8,6 +8,6 @@ public interface ITimeClockService
     /// <summary>
     /// msg explains why ok is false.
     /// </summary>
-    Task<(bool ok, string msg)> ClockInAsync(int employeeId);
+    Task<(bool Ok, string Message)> ClockInAsync(int employeeId);
     Task ClockOutAsync(int employeeId);
 }

@@ -6,12 +6,6 @@ namespace dalsaNo.Services.Payroll;
 
 /// <summary>Phiếu In Lương — giờ chấm công (clock) + bán hàng theo kỳ, tính thẳng từ POS offline.
 ///  Giờ ca đang mở được cắt tại giờ đóng cửa; OT tách theo tuần.</summary>
-public interface IPayrollLaborExportService
-{
-    Task<SalonPayrollExportPayload> ExportAsync(DateTime periodStart, DateTime periodEnd);
-    Task<LaborPrintBoard> BuildPrintBoardAsync(DateTime periodStart, DateTime periodEnd, string? storeName = null);
-}
-
 public sealed class PayrollLaborExportService : IPayrollLaborExportService
 {
     private readonly IEmployeeRepository _employees;

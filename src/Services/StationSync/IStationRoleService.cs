@@ -26,6 +26,6 @@ public interface IStationRoleService
     Task<bool> KeepAsMainAfterLinkAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Owner turns this PC into helper or main.</summary>
-    Task<(bool ok, string message, StationRoleRules.Decision decision)> MakeThisMainAsync(
+    Task<(bool Ok, string Message, StationRoleRules.Decision Role)> MakeThisMainAsync(
         CancellationToken cancellationToken = default);
 }

@@ -8,7 +8,7 @@ public sealed class StationCampaignDto
 {
     public string SyncId { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
-    public string Channel { get; set; } = nameof(dalsaNo.Models.CampaignChannel.SMS);
+    public string Channel { get; set; } = dalsaNo.Helpers.CampaignChannels.Sms;
     public string AudienceKey { get; set; } = "optin";
     public string? Audience { get; set; }
     public string? Message { get; set; }

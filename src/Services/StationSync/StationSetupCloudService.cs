@@ -245,7 +245,7 @@ public sealed class StationSetupCloudService : IStationSetupCloudService
         });
 
         var ready = await _gate.RunBackgroundAsync(
-            () => StationSnapshotMapper.ApplyAsync(_db, snapshot, scaled, overwriteSharedSettings: true),
+            () => StationSnapshotMapper.ApplyAsync(_db, snapshot, scaled, takeNewerShelf: true),
             cancellationToken).ConfigureAwait(false);
         // The apply returns false while a sign-in holds the database, so the copy is reported as
         // paused, not failed.

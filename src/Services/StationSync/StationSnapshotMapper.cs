@@ -802,7 +802,7 @@ namespace dalsaNo.Services.StationSync
                 ordersByNumber[dto.OrderNumber] = order;
                 // Completed tickets count toward the buyer's visits and spend. Customers created
                 // by this copy are skipped, since their totals already include these tickets.
-                if (dto.Status == (int)OrderStatus.Completed && !string.IsNullOrWhiteSpace(dto.CustomerSyncId) && !movedCustomers.Contains(dto.CustomerSyncId)
+                if (dto.Status == (int)OrderStatus.Paid && !string.IsNullOrWhiteSpace(dto.CustomerSyncId) && !movedCustomers.Contains(dto.CustomerSyncId)
                     && existingCustomers.TryGetValue(dto.CustomerSyncId, out var buyer))
                 {
                     buyer.VisitCount += 1;

@@ -16,16 +16,16 @@ public interface IStorefrontSyncService
     /// Failures come back as a false flag plus error text rather than an exception, so callers must
     /// check the flag.
     /// </summary>
-    Task<(bool ok, string error)> PublishNowAsync(CancellationToken cancellationToken = default);
+    Task<(bool Ok, string Message)> PublishNowAsync(CancellationToken cancellationToken = default);
     Task<IReadOnlyList<StorefrontPickupOrder>> GetOpenPickupOrdersAsync(CancellationToken cancellationToken = default);
-    Task<(bool ok, string message)> MarkPickupReadyAsync(string orderNumber, CancellationToken cancellationToken = default);
-    Task<(bool ok, string message)> MarkOnlinePaidAsync(string orderNumber, CancellationToken cancellationToken = default);
-    Task<(bool ok, string message)> HoldOnlineOrderAsync(string orderNumber, int minutes, CancellationToken cancellationToken = default);
-    Task<(bool ok, string message)> CancelOnlineOrderAsync(string orderNumber, CancellationToken cancellationToken = default);
+    Task<(bool Ok, string Message)> MarkPickupReadyAsync(string orderNumber, CancellationToken cancellationToken = default);
+    Task<(bool Ok, string Message)> MarkOnlinePaidAsync(string orderNumber, CancellationToken cancellationToken = default);
+    Task<(bool Ok, string Message)> HoldOnlineOrderAsync(string orderNumber, int minutes, CancellationToken cancellationToken = default);
+    Task<(bool Ok, string Message)> CancelOnlineOrderAsync(string orderNumber, CancellationToken cancellationToken = default);
     /// <summary>
     /// Reports progress as text through the supplied reporter while waiting on the card reader.
     /// </summary>
-    Task<(bool ok, string message)> CollectOnlineCardAsync(
+    Task<(bool Ok, string Message)> CollectOnlineCardAsync(
         string orderNumber,
         decimal amount,
         string readerId,

@@ -34,7 +34,7 @@ public sealed class WorkspaceSubscriptionAccess
 
     public bool AllowsMutation => Mode == FeatureAccessMode.Full;
 
-    public bool AllowsView => Mode != FeatureAccessMode.Blocked;
+    public bool AllowsView => Mode != FeatureAccessMode.Denied;
 
     public bool IsReadOnly => Mode == FeatureAccessMode.ReadOnly;
 

@@ -1,0 +1,7 @@
+using dalsaNo.Models;
+
+namespace dalsaNo.Repositories.Interfaces;
+
+public interface ICampaignRepository : IRepository<Campaign>
+{
+}
