@@ -30,67 +30,66 @@ public sealed class CustomerBackupClient : ICustomerBackupClient
 
     public async Task<(bool ok, string message)> RequestOtpAsync(string storeId, string storeName, string purpose, CancellationToken cancellationToken = default)
     {
-        var (ok, body) = await SendAsync(HttpMethod.Post, "api/pos-backup/request-otp", null,
+        var (ok, body, _) = await SendAsync(HttpMethod.Post, "api/pos-backup/request-otp", null,
             new { storeId, storeName, purpose }, cancellationToken).ConfigureAwait(false);
         return (ok, Message(body, ok ? "Code sent to the owner phone." : "Could not send the owner code."));
     }
 
     public async Task<(bool ok, string message, string ticket)> VerifyOtpAsync(string storeId, string storeName, string purpose, string otp, CancellationToken cancellationToken = default)
     {
-        var (ok, body) = await SendAsync(HttpMethod.Post, "api/pos-backup/verify-otp", null,
+        var (ok, body, _) = await SendAsync(HttpMethod.Post, "api/pos-backup/verify-otp", null,
             new { storeId, storeName, purpose, otp }, cancellationToken).ConfigureAwait(false);
-        var ticket = Field(body, "ticket") ?? Field(body, "token") ?? string.Empty;
+        var ticket = Field(body, "ticket") ?? Field(body, "token") ?? Field(body, "verificationToken") ?? string.Empty;
         return (ok && ticket.Length > 0, Message(body, ok ? "Code accepted." : "That code did not match."), ticket);
     }
 
     public async Task<(bool ok, string message)> UploadAsync(string storeId, string storeName, string ticket, string filePath, CancellationToken cancellationToken = default)
     {
-        var bytes = await File.ReadAllBytesAsync(filePath, cancellationToken).ConfigureAwait(false);
-        var (ok, body) = await SendAsync(HttpMethod.Post, "api/pos-backup/upload", ticket, new
+        using var form = new MultipartFormDataContent
         {
-            storeId,
-            storeName,
-            fileName = Path.GetFileName(filePath),
-            contentBase64 = Convert.ToBase64String(bytes),
-        }, cancellationToken).ConfigureAwait(false);
+            { new StringContent(storeId), "storeId" },
+            { new StringContent(storeName), "storeName" },
+            { new ByteArrayContent(await File.ReadAllBytesAsync(filePath, cancellationToken).ConfigureAwait(false)), "file", Path.GetFileName(filePath) },
+        };
+        var (ok, body, _) = await SendAsync(HttpMethod.Post, "api/pos-backup/upload", ticket, form, cancellationToken).ConfigureAwait(false);
         return (ok, Message(body, ok ? "Customers saved in the cloud." : "The cloud did not take the customer file."));
     }
 
+    /// <summary>The stored file comes back as it was uploaded and is written to a temp file.</summary>
     public async Task<(bool ok, string message, string filePath)> DownloadAsync(string storeId, string storeName, string ticket, CancellationToken cancellationToken = default)
     {
         var path = "api/pos-backup/latest?storeId=" + Uri.EscapeDataString(storeId)
                    + "&storeName=" + Uri.EscapeDataString(storeName);
-        var (ok, body) = await SendAsync(HttpMethod.Get, path, ticket, null, cancellationToken).ConfigureAwait(false);
-        var content = ok ? Field(body, "contentBase64") : null;
-        if (string.IsNullOrWhiteSpace(content))
+        var (ok, body, bytes) = await SendAsync(HttpMethod.Get, path, ticket, null, cancellationToken).ConfigureAwait(false);
+        if (!ok || bytes.Length == 0)
             return (false, Message(body, "No customer backup found for this store."), string.Empty);
 
-        var name = Path.GetFileName(Field(body, "fileName") ?? string.Empty);
-        var ext = Path.GetExtension(name);
-        var file = Path.Combine(Path.GetTempPath(),
-            "customers-restore-" + Guid.NewGuid().ToString("N") + (string.IsNullOrEmpty(ext) ? ".json" : ext));
-        await File.WriteAllBytesAsync(file, Convert.FromBase64String(content), cancellationToken).ConfigureAwait(false);
+        // The importer picks JSON or CSV by extension; the export for the cloud is JSON.
+        var file = Path.Combine(Path.GetTempPath(), "customers-restore-" + Guid.NewGuid().ToString("N") + ".json");
+        await File.WriteAllBytesAsync(file, bytes, cancellationToken).ConfigureAwait(false);
         return (true, "Customer backup downloaded.", file);
     }
 
-    private async Task<(bool Ok, string Body)> SendAsync(HttpMethod method, string relativePath, string? ticket, object? payload, CancellationToken cancellationToken)
+    private Task<(bool Ok, string Body, byte[] Bytes)> SendAsync(HttpMethod method, string relativePath, string? ticket, object? payload, CancellationToken cancellationToken) =>
+        SendAsync(method, relativePath, ticket,
+            payload is null ? null : new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json"),
+            cancellationToken);
+
+    private async Task<(bool Ok, string Body, byte[] Bytes)> SendAsync(HttpMethod method, string relativePath, string? ticket, HttpContent? content, CancellationToken cancellationToken)
     {
         try
         {
-            using var request = new HttpRequestMessage(method, relativePath);
-            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            using var request = new HttpRequestMessage(method, relativePath) { Content = content };
             request.Headers.TryAddWithoutValidation("X-Product-Type", CloudRegistrationApiClient.ProductType);
             if (!string.IsNullOrWhiteSpace(ticket))
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", ticket.Trim());
-            if (payload is not null)
-                request.Content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
             using var response = await _http.SendAsync(request, cancellationToken).ConfigureAwait(false);
-            var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-            return (response.IsSuccessStatusCode, body);
+            var bytes = await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
+            return (response.IsSuccessStatusCode, Encoding.UTF8.GetString(bytes), bytes);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            return (false, string.Empty);
+            return (false, string.Empty, []);
         }
     }
 

@@ -235,30 +235,30 @@ namespace dalsaNo.Services
             return output;
         }
 
-        private static float[] Preprocess(Bitmap source)
+        internal static float[] Preprocess(Bitmap source, int size = Size)
         {
             // Stretches to 320x320 without keeping the aspect ratio; Compose maps the mask back
             // with separate x and y scales, so this must stay a plain stretch.
-            using var square = new Bitmap(Size, Size, PixelFormat.Format24bppRgb);
+            using var square = new Bitmap(size, size, PixelFormat.Format24bppRgb);
             using (var graphics = Graphics.FromImage(square))
             {
                 graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                graphics.DrawImage(source, new Rectangle(0, 0, Size, Size));
+                graphics.DrawImage(source, new Rectangle(0, 0, size, size));
             }
-            var data = square.LockBits(new Rectangle(0, 0, Size, Size), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            var data = square.LockBits(new Rectangle(0, 0, size, size), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
             try
             {
-                var buffer = new byte[Math.Abs(data.Stride) * Size];
+                var buffer = new byte[Math.Abs(data.Stride) * size];
                 Marshal.Copy(data.Scan0, buffer, 0, buffer.Length);
-                const int plane = Size * Size;
+                int plane = size * size;
                 var tensor = new float[3 * plane];
-                for (int y = 0; y < Size; y++)
-                    for (int x = 0; x < Size; x++)
+                for (int y = 0; y < size; y++)
+                    for (int x = 0; x < size; x++)
                     {
                         // Bitmap bytes are B, G, R, so byte o+2 fills the red plane; the tensor is
                         // planar NCHW.
                         int o = y * data.Stride + x * 3;
-                        int p = y * Size + x;
+                        int p = y * size + x;
                         tensor[p] = (buffer[o + 2] / 255f - Mean[0]) / Std[0];
                         tensor[plane + p] = (buffer[o + 1] / 255f - Mean[1]) / Std[1];
                         tensor[plane * 2 + p] = (buffer[o] / 255f - Mean[2]) / Std[2];

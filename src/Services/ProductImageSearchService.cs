@@ -247,7 +247,7 @@ public sealed class ProductImageSearchService : IProductImageSearchService
     /// Gallery warm: one shared in-flight build, cached fingerprint files under
     /// %LocalAppData%, only uncached products require image decode.
     /// </summary>
-    private Task<List<(Product, float[], string)>> EnsureGalleryAsync(
+    private Task<List<(Product Product, float[] Vec, string ImagePath)>> EnsureGalleryAsync(
         CancellationToken cancellationToken,
         bool allowStale)
     {

@@ -39,7 +39,7 @@ public sealed class StripeTerminalClient
         {
             Amount = cents,
             Currency = "usd",
-            PaymentMethodTypes = new List<string> { "card_present" },
+            AllowedPaymentMethodTypes = new List<string> { "card_present" },
             CaptureMethod = "automatic",
             Description = string.IsNullOrWhiteSpace(storeName) ? "Register sale" : storeName.Trim() + " sale",
         }, cancellationToken: cancellationToken);

@@ -321,7 +321,7 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
             IsProductsLoading = true;
             try
             {
-                var rows = await _products.SearchAsync(query, activeOnly: !ShowInactive, limit: 40, sort: ProductBrowseSort.Name, listSearchRelevanceOrder: true);
+                var rows = await _products.SearchAsync(query, activeOnly: !ShowInactive, take: 40, sort: ProductBrowseSort.Name, matchNameWithCode: true);
                 // The search cannot be cancelled mid-flight, so a newer scan that started
                 // meanwhile would be overwritten here by stale rows without this check.
                 if (token.IsCancellationRequested)
@@ -512,11 +512,11 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
                     categoryId: categoryId,
                     activeOnly: !ShowInactive,
                     lowStockOnly: IsLowStockFilter,
-                    limit: 40,
+                    take: 40,
                     sort: ProductBrowseSort.Name,
                     brand: brand,
                     unbrandedOnly: unbranded,
-                    listSearchRelevanceOrder: true);
+                    matchNameWithCode: true);
                 Items = [.. rows];
                 try
                 {

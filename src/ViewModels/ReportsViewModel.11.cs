@@ -5,6 +5,7 @@ using dalsaNo.ViewModels.Base;
 using Product = dalsaNo.Models.Product;
 using SaleLine = dalsaNo.Models.SaleLine;
 using SaleOrder = dalsaNo.Models.SaleOrder;
+using InventoryAdjustment = dalsaNo.Models.InventoryAdjustment;
 
 namespace dalsaNo.ViewModels;
 
@@ -71,6 +72,42 @@ public sealed class ProductAuditTrailRow
     /// Sales show the order number; stock adjustments show their kind text.
     /// </summary>
     public string Title => IsSale ? OrderNumber : KindText;
+
+    /// <summary>A ticket that holds the audited product, with its matching lines.</summary>
+    public static ProductAuditTrailRow FromSale((SaleOrder Order, IReadOnlyList<SaleLine> Lines) hit)
+    {
+        var (order, lines) = hit;
+        var (badge, pill) = ReportsViewModel.SaleMarker(order.Status, lines.Any(l => l.IsManual));
+        var when = order.PaidAt ?? order.CreatedAt;
+        return new ProductAuditTrailRow
+        {
+            TicketId = order.Id,
+            ProductId = lines.Select(l => l.ProductId).FirstOrDefault(id => id > 0),
+            Order = order,
+            IsSale = true,
+            KindText = badge,
+            Marker = pill,
+            SortAt = when,
+            WhenText = when.ToString("MMM d, yyyy  h:mm tt"),
+            EmployeeName = order.Employee?.FullName ?? "Unassigned",
+            OrderNumber = order.OrderNumber,
+            ItemText = lines.First().ReceiptName(false),
+            QtyText = $"{lines.Sum(l => l.Quantity):0.##} sold",
+            AmountText = lines.Sum(l => l.LineTotal).ToString("C"),
+        };
+    }
+
+    /// <summary>A stock change of the audited product.</summary>
+    public static ProductAuditTrailRow FromAdjustment(InventoryAdjustment adjustment) => new()
+    {
+        ProductId = adjustment.ProductId,
+        KindText = "Stock " + adjustment.Reason.ToString().ToLowerInvariant(),
+        SortAt = adjustment.CreatedAt,
+        WhenText = adjustment.CreatedAt.ToString("MMM d, yyyy  h:mm tt"),
+        EmployeeName = adjustment.Employee?.FullName ?? string.Empty,
+        ItemText = adjustment.Note ?? string.Empty,
+        QtyText = $"{adjustment.QuantityDelta:+0.##;-0.##;0} → {adjustment.QuantityAfter:0.##}",
+    };
 }
 public sealed record EmployeeReportRow
 {

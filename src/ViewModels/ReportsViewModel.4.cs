@@ -414,11 +414,11 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
     /// Void and return status take precedence over the manual flag. Only a plain sale gets an empty
     /// pill.
     /// </summary>
-    private static (string Badge, string Pill) SaleMarker(OrderStatus status, bool manual) =>
+    internal static (string Badge, string Pill) SaleMarker(OrderStatus status, bool manual) =>
         status switch
         {
             OrderStatus.Voided => ("Void", "Void"),
-            OrderStatus.Returned or OrderStatus.PartiallyReturned => ("Return", "Return"),
+            OrderStatus.Refunded or OrderStatus.PartialRefund => ("Return", "Return"),
             _ when manual => ("Manual", "Manual"),
             _ => ("Sold", string.Empty)
         };

@@ -25,37 +25,25 @@ public partial class ReportsViewModel : Base.ViewModelBase, Base.IDeskRefresh
         {
             // Names differing only in case are merged into one row, and the first name seen in
             // each group becomes the row label.
-            rows = _orders.SelectMany(o => o.Lines).GroupBy(l => l.Name, StringComparer.OrdinalIgnoreCase)
-                .Select(g => new ProfitReportRow
-                {
-                    Name = g.Key,
-                    Quantity = g.Sum(l => l.Quantity),
-                    Sales = g.Sum(l => l.LineTotal),
-                    Cost = g.Sum(LineCost)
-                })
+            rows = _orders.SelectMany(o => o.Lines).GroupBy(l => l.ProductName, StringComparer.OrdinalIgnoreCase)
+                .Select(ToProductProfitRow)
                 .OrderByDescending(r => r.Profit)
                 .Take(20).ToList();
         }
         else if (PnlView == "Loss")
         {
             rows = _orders.SelectMany(o => o.Lines)
-                .Select(l => new { L = l, Cost = LineCost(l) })
-                .Where(x => x.L.LineTotal < x.Cost)
-                .GroupBy(x => x.L.Name, StringComparer.OrdinalIgnoreCase)
-                .Select(g => new ProfitReportRow
-                {
-                    Name = g.Key,
-                    Quantity = g.Sum(x => x.L.Quantity),
-                    Sales = g.Sum(x => x.L.LineTotal),
-                    Cost = g.Sum(x => x.Cost)
-                })
+                .Select(LineMargin)
+                .Where(x => x.Profit < 0)
+                .GroupBy(x => x.Line.ProductName, x => x.Line, StringComparer.OrdinalIgnoreCase)
+                .Select(ToProductProfitRow)
                 .OrderBy(r => r.Profit)
                 .Take(20).ToList();
         }
         else if (PnlView == "Missing")
         {
             rows = _missingReport.OrderByDescending(p => p.Cost).Take(20)
-                .Select(p => new ProfitReportRow { Name = p.Name, Quantity = 0, Sales = 0, Cost = p.Cost })
+                .Select(p => new ProfitReportRow { Name = p.Name, Detail = $"{p.Quantity:0.##} in stock · no cost", Sales = 0, Cost = p.Cost })
                 .ToList();
         }
         else
@@ -66,17 +54,7 @@ public partial class ReportsViewModel : Base.ViewModelBase, Base.IDeskRefresh
             {
                 // Hours 8 through 20 (Range(8, 13) yields 13 values); orders stamped before 8:00
                 // or from 21:00 on are left out of both the table and the chart.
-                rows = Enumerable.Range(8, 13).Select(h =>
-                {
-                    var lines = _orders.Where(o => o.CreatedAt.Hour == h).SelectMany(o => o.Lines);
-                    return new ProfitReportRow
-                    {
-                        Name = $"{h}:00",
-                        Quantity = lines.Sum(l => l.Quantity),
-                        Sales = lines.Sum(l => l.LineTotal),
-                        Cost = lines.Sum(LineCost)
-                    };
-                }).Where(r => r.Sales > 0).ToList();
+                rows = Enumerable.Range(8, 13).Select(ToHourProfitRow).Where(r => r.Sales > 0).ToList();
             }
             else
             {
@@ -86,17 +64,7 @@ public partial class ReportsViewModel : Base.ViewModelBase, Base.IDeskRefresh
                 for (var d = FromDate.Date; d <= ToDate.Date; d = d.AddDays(1))
                     days.Add(d);
 
-                rows = days.Select(d =>
-                {
-                    var dayOrders = _orders.Where(o => o.CreatedAt.Date == d);
-                    var lines = dayOrders.SelectMany(o => o.Lines);
-                    return new ProfitReportRow
-                    { 
-                        Name = d.ToString("ddd, MMM d"), 
-                        Quantity = lines.Sum(l => l.Quantity),
-                        Sales = lines.Sum(l => l.LineTotal), 
-                        Cost = lines.Sum(LineCost) };
-                }).ToList();
+                rows = days.Select(ProfitDay).ToList();
             }
         }
 

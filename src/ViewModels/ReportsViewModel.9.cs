@@ -76,7 +76,7 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
         return new ProfitReportRow
         {
             Name = name,
-            Detail = $"{qty:0.##} sold · cost {cost:C} · {Pct(profit, sales)} margin",
+            Detail = $"{qty:0.##} sold · cost {cost:C} · {Pct(profit, sales)}% margin",
             Sales = sales,
             Cost = cost,
             Profit = profit,

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Input;
 using dalsaNo.Helpers;
 using dalsaNo.Models;
 using dalsaNo.Services.Subscription;
@@ -9,6 +10,7 @@ namespace dalsaNo.ViewModels
 {
     public partial class SellViewModel : ViewModelBase
     {
+        [RelayCommand]
         private async Task ChargeWebPickupOrderAsync()
         {
             if (!RequireCashier("Sign in to charge this order."))

@@ -43,7 +43,7 @@ public partial class SellViewModel : ViewModelBase
             // typed text sorts by name.
             var list = await _products.SearchAsync(query, categoryId,
                 true, false, 24,
-                query.Length == 0 ? ProductBrowseSort.PopularActivity : ProductBrowseSort.NameAsc,
+                query.Length == 0 ? ProductBrowseSort.Popular : ProductBrowseSort.Name,
                 null,
                 false,
                 true,

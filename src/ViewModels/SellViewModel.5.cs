@@ -185,7 +185,7 @@ public partial class SellViewModel : ViewModelBase
         }
 
         (bool ok, string message, decimal refunded) = await _returns.ReturnAsync(
-            order, promoteCreditToCustomer: false, exchange: true, picks, CurrentReturnReason());
+            order, addStoreCredit: false, exchange: true, picks, CurrentReturnReason());
         if (!ok)
         {
             StatusMessage = message;

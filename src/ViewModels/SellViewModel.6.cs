@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using dalsaNo.Models;
 using dalsaNo.Services;
 using dalsaNo.Data;
-using dalsaNo.Data.Repositories;
 using dalsaNo.Helpers;
 using dalsaNo.ViewModels.Base;
 
@@ -168,7 +167,7 @@ public partial class SellViewModel
     {
         try
         {
-            AppSettings settings = await _settings.GetAsync();
+            SalonSettings settings = await _settings.GetAsync();
             string here = (settings.CloudSalonId ?? string.Empty).Trim();
             // The handoff store id must match this till's configured store id, ignoring case. A
             // store id that is missing in settings compares as empty.
@@ -181,7 +180,7 @@ public partial class SellViewModel
             SupplyHandoffTicket ticket = await _supplyHandoff.LoadAsync(here, orderId);
 
             // The current basket is replaced outright; the handoff ticket does not merge with it.
-            ResetBasket(updateStatus: false);
+            ResetBasket(keepHeld: false);
             foreach (SupplyHandoffLine item in ticket.Lines)
             {
                 string code = item.Sku ?? string.Empty;
@@ -294,7 +293,7 @@ public partial class SellViewModel
         SaleOrder? ticket = await _sales.GetByNumberAsync(payload);
         // Held (paused) orders are excluded, so scanning a paused sale's number does not open the
         // exchange lookup.
-        if (ticket is not null && ticket.Status != OrderStatus.Held)
+        if (ticket is not null && ticket.Status != OrderStatus.Open)
         {
             ReturnLookupText = payload;
             await OpenReturnLookupAsync();
@@ -476,7 +475,7 @@ public partial class SellViewModel
     }
 
     /// <summary>Show the big on-screen lookup banner (Add manual / not found).</summary>
-    private void ShowLookup(string kind, string message, bool spinning, bool announce)
+    private void ShowLookup(string kind, string message, bool spinning, bool announce = false)
     {
         RunOnUi(() =>
         {

@@ -106,7 +106,7 @@ public partial class SellViewModel
             return false;
         }
 
-        await ApplyOfferAsync(promo, announce: true);
+        await ApplyOfferAsync(promo, manual: true);
         return true;
     }
 
@@ -128,7 +128,7 @@ public partial class SellViewModel
     {
         if (promo is null)
             return;
-        await ApplyOfferAsync(promo, announce: true);
+        await ApplyOfferAsync(promo, manual: true);
         FinishDiscountApply();
     }
 

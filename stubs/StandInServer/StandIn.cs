@@ -927,8 +927,12 @@ public static class StandIn
             if (currency.Length == 0)
                 return StripeError(400, "Missing required param: currency.", "parameter_missing", "currency");
             var id = StandInState.NewId("pi_");
-            var types = form.Keys.Where(k => k.StartsWith("payment_method_types[", StringComparison.Ordinal))
-                .Select(k => (JsonNode)JsonValue.Create(form[k].ToString())!).ToArray();
+            // Older Stripe.net sends payment_method_types[n]; the current one allowed_payment_method_types[n].
+            var types = form.Keys.Where(k => k.StartsWith("payment_method_types[", StringComparison.Ordinal)
+                                             || k.StartsWith("allowed_payment_method_types[", StringComparison.Ordinal))
+                .Select(k => form[k].ToString()).Distinct().ToList();
+            if (types.Count == 0)
+                types.Add("card");
             var metadata = new JsonObject();
             foreach (var k in form.Keys.Where(k => k.StartsWith("metadata[", StringComparison.Ordinal) && k.EndsWith(']')))
                 metadata[k["metadata[".Length..^1]] = form[k].ToString();
@@ -943,7 +947,8 @@ public static class StandIn
                 ["currency"] = currency,
                 ["status"] = "requires_payment_method",
                 ["capture_method"] = captureMethod.Length > 0 ? captureMethod : "automatic",
-                ["payment_method_types"] = new JsonArray(types.Length > 0 ? types : [JsonValue.Create("card")!]),
+                ["payment_method_types"] = new JsonArray(types.Select(t => (JsonNode)JsonValue.Create(t)!).ToArray()),
+                ["allowed_payment_method_types"] = new JsonArray(types.Select(t => (JsonNode)JsonValue.Create(t)!).ToArray()),
                 ["payment_method"] = null,
                 ["latest_charge"] = null,
                 ["description"] = form["description"].ToString() is { Length: > 0 } d ? d : null,

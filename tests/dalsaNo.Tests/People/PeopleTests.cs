@@ -1,0 +1,118 @@
+using dalsaNo.Helpers;
+using dalsaNo.Models;
+using dalsaNo.Repositories;
+using dalsaNo.Services;
+using Xunit;
+
+namespace dalsaNo.Tests.People;
+
+public class PeopleTests
+{
+    [Fact]
+    public async Task EmployeeSave_RefusesPinInUse_AndStoresNewPinHashed()
+    {
+        using var db = new TestDb();
+        var employees = new EmployeeRepository(db.Context, db.Gate);
+        var staff = await employees.GetAllAsync();
+
+        // The seeded owner signs in with 1000, so the form refuses it; the suggestion is free.
+        Assert.True(PasscodeHelper.IsTaken("1000", staff));
+        var pin = PasscodeHelper.SuggestUnused(staff);
+        Assert.False(PasscodeHelper.IsTaken(pin, staff));
+
+        await employees.AddAsync(new Employee { FullName = "Ann Lee", PasscodeHash = PasscodeHelper.Hash(pin), IsActive = true });
+
+        var saved = await employees.GetByPasscodeHashAsync(PasscodeHelper.Hash(pin));
+        Assert.Equal("Ann Lee", saved!.FullName);
+        Assert.NotEqual(pin, saved.PasscodeHash);
+        // Editing Ann may keep her own PIN, but nobody else may take it.
+        var now = await employees.GetAllAsync();
+        Assert.False(PasscodeHelper.IsTaken(pin, now, saved.Id));
+        Assert.True(PasscodeHelper.IsTaken(pin, now));
+    }
+
+    [Fact]
+    public async Task WalletTopUpAndTake_WriteLedgerRowsAndBalance()
+    {
+        using var db = new TestDb();
+        var customers = new CustomerRepository(db.Context, db.Gate);
+        var c = await customers.AddAsync(new Customer { FullName = "Mia Park", Phone = "5550100100" });
+
+        await customers.AdjustWalletAsync(c.Id, CustomerLedgerKind.Credit, 20m, "Add credit");
+        await customers.AdjustWalletAsync(c.Id, CustomerLedgerKind.Credit, -5m, "Take credit");
+
+        Assert.Equal(15m, (await customers.GetByIdAsync(c.Id))!.StoreCredit);
+        var ledger = await customers.GetLedgerAsync(c.Id);
+        Assert.Equal(2, ledger.Count);
+        Assert.Equal(15m, ledger.Sum(l => l.Amount));
+    }
+
+    [Fact]
+    public async Task RedeemPoints_MovesWholeDollarsToCredit_AndKeepsTheRemainder()
+    {
+        using var db = new TestDb();
+        var customers = new CustomerRepository(db.Context, db.Gate);
+        var c = await customers.AddAsync(new Customer { FullName = "Leo Diaz", LoyaltyPoints = 250m });
+
+        // As CustomersViewModel.RedeemPointsAsync: money from the balance, points back from the money.
+        var money = LoyaltyRules.ToMoney(c.LoyaltyPoints);
+        var points = LoyaltyRules.ToPoints(money);
+        await customers.AdjustWalletAsync(c.Id, CustomerLedgerKind.Points, -points, "Redeemed to store credit");
+        await customers.AdjustWalletAsync(c.Id, CustomerLedgerKind.Credit, money, "From loyalty points");
+
+        var after = await customers.GetByIdAsync(c.Id);
+        Assert.Equal(2m, after!.StoreCredit);
+        Assert.Equal(50m, after.LoyaltyPoints);
+        Assert.Equal(0m, LoyaltyRules.ToMoney(after.LoyaltyPoints));
+    }
+
+    [Fact]
+    public async Task PercentOffPromotion_SavedAndReadBack_AppliesToCart()
+    {
+        using var db = new TestDb();
+        var promos = new PromotionRepository(db.Context, db.Gate);
+        var saved = await promos.AddAsync(new Promotion
+        {
+            Name = "Spring", Code = "SPRING", Kind = PromotionKind.PercentOff, DiscountPercent = 10m,
+            MinSubtotal = 30m, MaxDiscount = 5m, ScopeBrand = "Acme",
+        });
+
+        var promo = await promos.GetByIdAsync(saved.Id);
+        PromoLine[] cart = [new(2m, 15m, "Acme"), new(1m, 10m, "Other")];
+        // Only the Acme lines count: 10% of 30.00.
+        Assert.Equal(3.00m, PromotionOffer.Compute(promo!, 40m, cart));
+        // Under the minimum the offer does not fire; over the cap it stops at the cap.
+        Assert.Equal(0m, PromotionOffer.Compute(promo!, 20m, [new(1m, 20m, "Acme")]));
+        Assert.Equal(5m, PromotionOffer.Compute(promo!, 90m, [new(3m, 30m, "Acme")]));
+    }
+
+    [Fact]
+    public async Task CustomersExportedToCsv_ImportBackIntoAnotherRegister()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"customers-{Guid.NewGuid():N}.csv");
+        try
+        {
+            using (var source = new TestDb())
+            {
+                var customers = new CustomerRepository(source.Context, source.Gate);
+                await customers.AddAsync(new Customer { FullName = "Ava, Stone", Phone = "5550100200", StoreCredit = 12.5m, Tier = CustomerTier.Vip });
+                await customers.AddAsync(new Customer { FullName = "Ben \"B\" Cole", Email = "ben@example.com", LoyaltyPoints = 40m });
+                await new CustomerTransferService(customers).ExportFileAsync(file);
+            }
+
+            using var target = new TestDb();
+            var repo = new CustomerRepository(target.Context, target.Gate);
+            await new CustomerTransferService(repo).ImportFileAsync(file);
+
+            var all = await repo.ListAllAsync();
+            var ava = Assert.Single(all, c => c.FullName == "Ava, Stone");
+            Assert.Equal(12.5m, ava.StoreCredit);
+            Assert.Equal(CustomerTier.Vip, ava.Tier);
+            Assert.Equal(40m, Assert.Single(all, c => c.FullName == "Ben \"B\" Cole").LoyaltyPoints);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+}
