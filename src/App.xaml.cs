@@ -45,6 +45,7 @@ public partial class App : Application
             return;
         }
 
+        DispatcherUnhandledException += (_, args) => CrashReportService.Write(args.Exception);
         Directory.CreateDirectory(PosPaths.Root);
         _services = AppServices.Build(AppServices.ReadSettings(SalonCheckinApiOptionsStore.AppSettingsPath));
         await SeedData.EnsureSeededAsync(_services.GetRequiredService<SalonDbContext>());
@@ -175,6 +176,9 @@ public static class AppServices
         services.AddSingleton<ICatalogSyncService>(sp => sp.GetRequiredService<StoreCloudSyncService>());
         services.AddSingleton<ShelfPhotoAttemptStore>();
         services.AddSingleton<StorefrontPickupAlerts>();
+        services.AddSingleton(_ => StripeTerminalOptions.FromAppSettings());
+        services.AddSingleton<StripeTerminalClient>();
+        services.AddSingleton<SupplyStationHandoffService>();
 
         // Cloud account, subscription and onboarding (each API client gets its own HttpClient: each sets BaseAddress)
         services.AddSingleton(sp => new SubscriptionApiClient(new HttpClient(), sp.GetRequiredService<SalonCheckinApiOptions>()));
@@ -194,10 +198,10 @@ public static class AppServices
         // services.AddSingleton<ISyncService, ...>();
         // services.AddSingleton<IStationLanSyncService, ...>();
         // services.AddSingleton<IPcPowerService, PcPowerService>();
-        // services.AddSingleton<ICloudPayrollSyncService, ...>();
-        // services.AddSingleton<IRegisterBackupService, ...>();
+        services.AddSingleton<ICloudPayrollSyncService, CloudPayrollSyncService>();
+        services.AddSingleton<IRegisterBackupService, RegisterBackupService>();
         // services.AddSingleton<IProductCatalogIoService, ...>();
-        // services.AddSingleton<IReportPrintService, ...>();
+        services.AddSingleton<IReportPrintService, ReportPrintService>();
 
         // View models of the shell
         services.AddSingleton<MainViewModel>();

@@ -87,7 +87,7 @@ public class AuthService : IAuthService
     }
 
     /// <summary>Passcode-only sign-in (photo board). Succeeds automatically when exactly one active employee matches.</summary>
-    public async Task<(bool Success, string Message, IReadOnlyList<Employee>? Matches)> LoginByPasscodeAsync(string passcode)
+    public async Task<(bool Ok, string Message, IReadOnlyList<Employee>? Matches)> LoginByPasscodeAsync(string passcode)
     {
         if (string.IsNullOrWhiteSpace(passcode) || passcode.Length < 4)
             return (false, "Enter at least 4 digits.", null);
@@ -116,7 +116,7 @@ public class AuthService : IAuthService
         return true;
     }
 
-    public async Task<(bool Success, string Message)> LoginWithQrAsync(string qrPayload)
+    public async Task<(bool, string)> LoginWithQrAsync(string qrPayload)
     {
         var (employee, error) = await ResolveEmployeeFromStaffQrAsync(qrPayload);
         if (employee == null)
@@ -126,7 +126,7 @@ public class AuthService : IAuthService
         return (true, $"Signed in — {employee.FullName}");
     }
 
-    public async Task<(bool Success, string Message)> LoginWithFaceAsync(int employeeId)
+    public async Task<(bool, string)> LoginWithFaceAsync(int employeeId)
     {
         var employee = await _employees.GetByIdAsync(employeeId);
         if (employee == null || !employee.IsActive)
@@ -165,9 +165,11 @@ public class AuthService : IAuthService
             return;
         }
 
-        var sell = _services.GetRequiredService<SellViewModel>();
-        sell.EnterScanLane(CurrentEmployee!, "Scan barcodes or tap a product.");
-        _navigation.NavigateTo(sell);
+        // Owners and managers land on their home tiles; other staff on the cashier home, which opens on the sale.
+        if (IsOwnerOrManager)
+            _navigation.NavigateTo<OwnerHomeViewModel>();
+        else
+            _navigation.NavigateTo<CashierHomeViewModel>();
     }
 
     public void OpenDashboard()
@@ -268,7 +270,7 @@ public class AuthService : IAuthService
     public Task<StaffArrivalResult> ArriveWithFaceAsync(int employeeId, StaffLoginIntent intent = StaffLoginIntent.Auto) =>
         ArriveVerifiedAsync(employeeId, "Face", intent);
 
-    public async Task<(bool Success, string Message)> ClockOutForPayrollAsync(int employeeId)
+    public async Task<(bool Ok, string Message)> ClockOutForPayrollAsync(int employeeId)
     {
         var (success, message) = await _punches.ClockOutAsync(employeeId);
         if (success && CurrentEmployee?.Id == employeeId)

@@ -144,7 +144,7 @@ public sealed class SampleCatalogClient : ISampleCatalogClient
     /// Key prefers barcode, then SKU, then name, lowercased and prefixed so kinds never collide:
     /// barcode " 0123 " gives "b:0123", no barcode but SKU "AB-1" gives "s:ab-1".
     /// </summary>
-    private static string MatchKey(string barcode, string sku, string name)
+    internal static string MatchKey(string barcode, string sku, string name)
     {
         if (!string.IsNullOrWhiteSpace(barcode))
             return "b:" + barcode.Trim().ToLowerInvariant();

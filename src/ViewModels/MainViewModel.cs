@@ -161,6 +161,8 @@ public partial class MainViewModel : ViewModelBase
         _stations = stations;
         _shelfPhotos = shelfPhotos;
         _stations.Changed += (_, _) => AnnounceReadyStations();
+        // The kiosk cover and the staff intent picker follow the presence service.
+        _presence.Changed += (_, _) => System.Windows.Application.Current?.Dispatcher.BeginInvoke(SyncKioskPresence);
         _navigation.Navigated += (_, _) =>
         {
             CurrentView = _navigation.CurrentView;
@@ -929,6 +931,14 @@ public partial class MainViewModel : ViewModelBase
 
         IsPhotoToastVisible = false;
         IsPhotoToastSpinning = false;
+    }
+
+    private void SyncKioskPresence()
+    {
+        IsIdleAttract = _presence.IsIdleAttract;
+        IsStaffIntentPicker = _presence.IsStaffIntentPicker;
+        MotionStatus = _presence.MotionStatus;
+        RefreshChrome();
     }
 
     partial void OnIsIdleAttractChanged(bool value)

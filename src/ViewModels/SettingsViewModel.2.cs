@@ -5,6 +5,7 @@ using dalsaNo.Helpers;
 using dalsaNo.Services;
 using dalsaNo.Models;
 using dalsaNo.Services.Onboarding;
+using dalsaNo.Services.PcPower;
 using dalsaNo.Services.Payroll;
 using dalsaNo.Services.Subscription;
 using dalsaNo.ViewModels.Base;

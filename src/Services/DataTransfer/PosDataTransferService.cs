@@ -1150,7 +1150,7 @@ public sealed class PosDataTransferService : IPosDataTransferService
         return Array.Empty<Dictionary<string, string>>();
     }
 
-    private static List<Dictionary<string, string>> ParseCsvTable(string text)
+    internal static List<Dictionary<string, string>> ParseCsvTable(string text)
     {
         var lines = new List<List<string>>();
         // Lines are split before quotes are handled, so a quoted field that contains a newline is

@@ -23,6 +23,6 @@ public interface IProductLabelPrintService
     /// </summary>
     BitmapSource RenderPreview(ProductLabelRequest request, ProductLabelOptions options);
 
-    /// <returns>Empty on success, otherwise a short error for the UI.</returns>
+    /// <returns>A short line for the UI: what was printed, or why nothing was.</returns>
     string Print(ProductLabelRequest request, ProductLabelOptions options, int? copies = null);
 }

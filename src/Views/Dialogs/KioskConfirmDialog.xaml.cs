@@ -45,7 +45,7 @@ public partial class KioskConfirmDialog
         CancelButton.Margin = new Thickness(0);
     }
 
-    public void ConfigureAcknowledge(string title, string message, string okText)
+    public void ConfigureAcknowledge(string title, string message, string okText = "OK")
     {
         TitleText.Text = title ?? string.Empty;
         MessageText.Text = message ?? string.Empty;

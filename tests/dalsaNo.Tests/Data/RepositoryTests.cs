@@ -40,11 +40,14 @@ public class RepositoryTests
             Assert.Equal(20m, read.Payments.Sum(p => p.Amount));
         }
 
-        // Sales history outlives the shelf: the delete is refused while a line points at it,
-        // and ClearShelfAsync repoints the line to the open item first.
+        // Sales history outlives the shelf: the database refuses the delete while a line points
+        // at the product, and ClearShelfAsync repoints the line to the open item first.
+        using (var other = db.Open())
+        {
+            var stale = await other.Products.FirstAsync(p => p.Id == product.Id);
+            await Assert.ThrowsAsync<DbUpdateException>(() => new ProductRepository(other, new()).DeleteAsync(stale));
+        }
         var products = new ProductRepository(db.Context, db.Gate);
-        await Assert.ThrowsAnyAsync<DbUpdateException>(() => products.DeleteAsync(product));
-        db.Context.ChangeTracker.Clear();
         await products.ClearShelfAsync();
         Assert.Equal(1, await db.Context.SaleLines.CountAsync(l => l.SaleOrderId == order.Id));
         Assert.False(await db.Context.Products.AnyAsync(p => p.Id == product.Id));
@@ -60,7 +63,7 @@ public class RepositoryTests
 
         Assert.Equal(polish.Id, Assert.Single(await products.SearchAsync("ruby")).Id);
         Assert.Equal(polish.Id, (await products.GetByBarcodeAsync("012345678905"))!.Id);
-        Assert.Contains(await products.GetLowStockAsync(), p => p.Id == polish.Id);
+        Assert.Contains(await products.GetLowStockAsync(), p => p.Name == "Ruby Polish");
         Assert.DoesNotContain(await products.GetLowStockAsync(), p => p.Name == "Acetone 16oz");
 
         var sales = new SaleRepository(db.Context, db.Gate);

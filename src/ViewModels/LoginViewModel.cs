@@ -1,0 +1,140 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using dalsaNo.Models;
+using dalsaNo.Services.Interfaces;
+using dalsaNo.ViewModels.Base;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace dalsaNo.ViewModels;
+
+/// <summary>
+/// The sign-in screen: a passcode signs staff in (and clocks them in); LoginIntent, set by the
+/// shell, says what opens afterwards (clock in, scan a ticket, manual sale, the dashboard).
+/// </summary>
+public partial class LoginViewModel : ViewModelBase
+{
+    private readonly IAuthService _auth;
+    private readonly IServiceProvider _services;
+
+    [ObservableProperty] private StaffLoginIntent _loginIntent = StaffLoginIntent.Auto;
+    [ObservableProperty] private string _passcode = string.Empty;
+    [ObservableProperty] private string _intentTitle = "Enter your passcode";
+
+    /// <summary>People who share the typed passcode; tapping one signs them in.</summary>
+    public ObservableCollection<Employee> Matches { get; } = new();
+
+    public bool HasMatches => Matches.Count > 0;
+
+    public LoginViewModel(IAuthService auth, IServiceProvider services)
+    {
+        _auth = auth;
+        _services = services;
+    }
+
+    [RelayCommand]
+    private void AddDigit(string? digit)
+    {
+        if (digit is { Length: 1 } && char.IsDigit(digit[0]) && Passcode.Length < 12) Passcode += digit;
+    }
+
+    [RelayCommand]
+    private void Backspace()
+    {
+        if (Passcode.Length > 0) Passcode = Passcode[..^1];
+    }
+
+    [RelayCommand]
+    private void ClearPasscode() => Passcode = string.Empty;
+
+    [RelayCommand]
+    private async Task SignInAsync()
+    {
+        if (IsBusy) return;
+        IsBusy = true;
+        try
+        {
+            Finish(await _auth.ArriveByPasscodeAsync(Passcode, LoginIntent));
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    [RelayCommand]
+    private async Task PickMatchAsync(Employee? employee)
+    {
+        if (employee is null || IsBusy) return;
+        IsBusy = true;
+        try
+        {
+            Finish(await _auth.ArriveAsync(employee.Id, Passcode, LoginIntent));
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    /// <summary>Clock out from the login screen: the passcode says who; nobody is signed in.</summary>
+    [RelayCommand]
+    private async Task ClockOutAsync()
+    {
+        var who = await _auth.ResolveByPasscodeAsync(Passcode);
+        if (!who.Ok || who.Employee is null)
+        {
+            StatusMessage = who.Message;
+            return;
+        }
+
+        var (_, message) = await _auth.ClockOutForPayrollAsync(who.Employee.Id);
+        StatusMessage = message;
+        Passcode = string.Empty;
+    }
+
+    /// <summary>The page is going away: nothing typed stays behind.</summary>
+    public void Leave()
+    {
+        Passcode = string.Empty;
+        Matches.Clear();
+        OnPropertyChanged(nameof(HasMatches));
+        LoginIntent = StaffLoginIntent.Auto;
+        StatusMessage = string.Empty;
+    }
+
+    private void Finish(StaffArrivalResult result)
+    {
+        StatusMessage = result.Message;
+        Matches.Clear();
+        if (!result.Ok)
+        {
+            foreach (var employee in result.Ambiguous ?? Array.Empty<Employee>()) Matches.Add(employee);
+            OnPropertyChanged(nameof(HasMatches));
+            if (!HasMatches) Passcode = string.Empty;
+            return;
+        }
+
+        OnPropertyChanged(nameof(HasMatches));
+        Passcode = string.Empty;
+        // The sale intents sign in without leaving this screen; the shell opens the sale.
+        if (result.OpenTicketScan)
+        {
+            var main = _services.GetRequiredService<MainViewModel>();
+            if (LoginIntent == StaffLoginIntent.ManualSale) main.OpenManualSaleCommand.Execute(null);
+            else main.ChooseScanTicketCommand.Execute(null);
+        }
+    }
+
+    partial void OnLoginIntentChanged(StaffLoginIntent value)
+    {
+        IntentTitle = value switch
+        {
+            StaffLoginIntent.ClockIn => "Clock in: enter your passcode",
+            StaffLoginIntent.ScanTicket => "Scan a ticket: enter your passcode",
+            StaffLoginIntent.ManualSale => "Manual sale: enter your passcode",
+            StaffLoginIntent.Dashboard => "Dashboard: enter your passcode",
+            _ => "Enter your passcode"
+        };
+    }
+}
