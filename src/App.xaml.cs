@@ -183,7 +183,7 @@ public static class AppServices
         // Cloud account, subscription and onboarding (each API client gets its own HttpClient: each sets BaseAddress)
         services.AddSingleton(sp => new SubscriptionApiClient(new HttpClient(), sp.GetRequiredService<SalonCheckinApiOptions>()));
         services.AddSingleton(sp => new CloudRegistrationApiClient(new HttpClient(), sp.GetRequiredService<SalonCheckinApiOptions>()));
-        services.AddSingleton(_ => new SmsStoreWalletClient());
+        services.AddSingleton(sp => new SmsStoreWalletClient(null, sp.GetRequiredService<SalonCheckinApiOptions>().SmsWalletBaseUrl));
         services.AddSingleton<SubscriptionStateStore>();
         services.AddSingleton(sp => new WorkspaceSubscriptionAccess(sp.GetRequiredService<SubscriptionStateStore>()));
         services.AddSingleton<SalonSubscriptionCoordinator>();
@@ -194,13 +194,15 @@ public static class AppServices
         services.AddSingleton<SampleDataService>();
 
         // Pending (other areas / core: register once the class exists)
-        // services.AddSingleton<CatalogWorkSession>();
+        services.AddSingleton<CatalogWorkSession>();
         // services.AddSingleton<ISyncService, ...>();
         // services.AddSingleton<IStationLanSyncService, ...>();
         // services.AddSingleton<IPcPowerService, PcPowerService>();
         services.AddSingleton<ICloudPayrollSyncService, CloudPayrollSyncService>();
         services.AddSingleton<IRegisterBackupService, RegisterBackupService>();
-        // services.AddSingleton<IProductCatalogIoService, ...>();
+        services.AddSingleton<IProductCatalogIoService, ProductCatalogIoService>();
+        services.AddSingleton<IProductLabelPrintService, ProductLabelPrintService>();
+        services.AddSingleton<IManufacturerCatalogClient, ManufacturerCatalogClient>();
         services.AddSingleton<IReportPrintService, ReportPrintService>();
 
         // View models of the shell

@@ -17,6 +17,12 @@ public sealed class SalonCheckinApiOptions
 
     /// <summary>HTTP timeout for clock calls.</summary>
     public int RequestTimeoutSeconds { get; set; } = 15;
+
+    /// <summary>SMS wallet site origin (balance, send, credit purchase); blank uses SmsStoreWalletClient.DefaultWebsiteBaseUrl.</summary>
+    public string SmsWalletBaseUrl { get; set; } = "";
+
+    /// <summary>PhotoRoom background-removal endpoint; blank uses PhotoRoom's own.</summary>
+    public string PhotoRoomSegmentUrl { get; set; } = "";
 }
 
 /// <summary>Reads/saves Salon ID in appsettings.json.</summary>

@@ -2,6 +2,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
+using dalsaNo.Configuration;
 using dalsaNo.Repositories.Interfaces;
 using dalsaNo.Services.Interfaces;
 
@@ -17,10 +18,12 @@ public sealed class PhotoRoomService : IPhotoRoomService
 
     private readonly ISalonSettingsRepository _settings;
     private readonly HttpClient _http;
+    private readonly string _segmentUrl;
 
-    public PhotoRoomService(ISalonSettingsRepository settings)
+    public PhotoRoomService(ISalonSettingsRepository settings, SalonCheckinApiOptions? options = null)
     {
         _settings = settings;
+        _segmentUrl = string.IsNullOrWhiteSpace(options?.PhotoRoomSegmentUrl) ? SegmentUrl : options.PhotoRoomSegmentUrl.Trim();
         // One client per service instance; 45 seconds allows for the upload plus the segmentation
         // of a full-size photo.
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(45) };
@@ -62,7 +65,7 @@ public sealed class PhotoRoomService : IPhotoRoomService
             content.Add(new StringContent("medium"), "size");
             content.Add(new StringContent("true"), "crop");
 
-            using var request = new HttpRequestMessage(HttpMethod.Post, SegmentUrl);
+            using var request = new HttpRequestMessage(HttpMethod.Post, _segmentUrl);
             request.Headers.TryAddWithoutValidation("x-api-key", apiKey);
             // Accepting JSON too lets the service explain an error in a body that TryJsonMessage
             // can read.

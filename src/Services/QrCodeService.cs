@@ -50,7 +50,7 @@ public sealed class QrCodeService : IQrCodeService
 
     public string CreateLoginPayload(int employeeId, string token) => $"{LoginPrefix}{employeeId}:{token}";
 
-    public (int? employeeId, string token)? ParseLoginPayload(string payload)
+    public (int? EmployeeId, string Token)? ParseLoginPayload(string payload)
     {
         var text = (payload ?? string.Empty).Trim();
         if (!text.StartsWith(LoginPrefix, StringComparison.OrdinalIgnoreCase)) return null;

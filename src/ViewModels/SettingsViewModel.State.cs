@@ -1,5 +1,6 @@
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
+using dalsaNo.Models;
 using dalsaNo.Services.DataTransfer;
 using dalsaNo.ViewModels.Base;
 

@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using dalsaNo.Configuration;
+using dalsaNo.Helpers;
 using dalsaNo.Models;
 using dalsaNo.Repositories.Interfaces;
 using dalsaNo.Services;
@@ -443,7 +444,7 @@ public partial class SetupGuideViewModel : ViewModelBase
             "This store",
             "Cancel",
             default);
-        if (choice == KioskConfirmResult.Cancel)
+        if (choice == KioskConfirmResult.Dismissed)
             return;
 
         // The dialog's second button is "This store", which comes back as No. Yes is the public
@@ -467,7 +468,7 @@ public partial class SetupGuideViewModel : ViewModelBase
                 "Download again",
                 "Cancel",
                 default);
-            if (resumeChoice == KioskConfirmResult.Cancel)
+            if (resumeChoice == KioskConfirmResult.Dismissed)
                 return;
             // "Download again" returns No, so resume stays false and a fresh download replaces the
             // saved file.

@@ -24,7 +24,7 @@ public interface IQrCodeService
     string CreateGiftCardPayload(string code);
     string CreateCheckInPayload(string qrCode);
     string CreateLoginPayload(int employeeId, string token);
-    (int? employeeId, string token)? ParseLoginPayload(string payload);
+    (int? EmployeeId, string Token)? ParseLoginPayload(string payload);
     string CreatePhoneNamePayload(string phone, string name);
     /// <summary>
     /// Returns false when the payload is not a phone and name pair. The out values are then not

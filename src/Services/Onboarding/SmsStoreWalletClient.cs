@@ -27,7 +27,7 @@ public sealed class SmsStoreWalletClient
     public SmsStoreWalletClient(HttpClient? http = null, string? websiteBaseUrl = null)
     {
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        _baseUrl = (websiteBaseUrl ?? DefaultWebsiteBaseUrl).TrimEnd('/');
+        _baseUrl = (string.IsNullOrWhiteSpace(websiteBaseUrl) ? DefaultWebsiteBaseUrl : websiteBaseUrl.Trim()).TrimEnd('/');
     }
 
     public string PurchaseUrl => _baseUrl + DefaultPurchasePath;

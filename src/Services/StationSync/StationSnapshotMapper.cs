@@ -931,20 +931,17 @@ namespace dalsaNo.Services.StationSync
         }
 
         /// <summary>
-        /// Take the employee off this station's roster. Time punches and
-        /// schedules that reference the row are detached from it first.
+        /// Take the employee off this station's roster. The day punches of the
+        /// row are removed with it; tickets keep their history with no employee.
         /// </summary>
         private static async Task RemoveEmployeeRowAsync(SalonDbContext db, int employeeId)
         {
             var punchesReferenced = await db.Database.ExecuteSqlRawAsync(
-                "UPDATE \"TimePunches\" SET \"EmployeeId\" = NULL WHERE \"EmployeeId\" = {0}",
+                "DELETE FROM \"EmployeeDailyStatuses\" WHERE \"EmployeeId\" = {0}",
                 employeeId).ConfigureAwait(false);
-            var scheduleReferenced = await db.Database.ExecuteSqlRawAsync(
-                "UPDATE \"ShiftSchedules\" SET \"EmployeeId\" = NULL WHERE \"EmployeeId\" = {0}",
-                employeeId).ConfigureAwait(false);
-            // The raw updates bypass the change tracker. Tracked rows are cleared so no stale copy
-            // writes the old EmployeeId back.
-            if (punchesReferenced > 0 || scheduleReferenced > 0)
+            // The raw delete bypasses the change tracker. Tracked rows are cleared so no stale copy
+            // is written back.
+            if (punchesReferenced > 0)
                 db.ChangeTracker.Clear();
 
             // Any tracked instance of this employee is detached, so the fresh load below is the

@@ -1,0 +1,131 @@
+using System.Net.Http.Json;
+using dalsaNo.Configuration;
+using dalsaNo.Helpers;
+using dalsaNo.Repositories;
+using dalsaNo.Repositories.Interfaces;
+using dalsaNo.Services;
+using dalsaNo.Services.Interfaces;
+using dalsaNo.Services.Onboarding;
+using dalsaNo.Services.StationSync;
+using dalsaNo.Services.Storefront;
+using dalsaNo.Services.Subscription;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using StandInServer;
+using Xunit;
+
+namespace dalsaNo.Tests.Cloud;
+
+/// <summary>The Cloud tests switch the process's local-app-data folder per register, so they run alone.</summary>
+[CollectionDefinition("Cloud", DisableParallelization = true)]
+public sealed class CloudCollection;
+
+/// <summary>
+/// One register pointed at the stand-in server: its own seeded database and its own local app data folder
+/// (XDG_DATA_HOME, which LocalApplicationData and PosPaths.Root follow on Linux), so the session token,
+/// device identity and sync cursor it writes never touch a real install. Services are registered as
+/// App.xaml.cs registers them.
+/// </summary>
+public sealed class Register : IDisposable
+{
+    private static readonly string? OriginalDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly ServiceProvider _services;
+
+    public string Home { get; } = Path.Combine(Path.GetTempPath(), $"dalsano-home-{Guid.NewGuid():N}");
+    public TestDb Db { get; } = new();
+    public SalonCheckinApiOptions Api { get; }
+
+    public Register(string baseUrl)
+    {
+        Directory.CreateDirectory(Home);
+        Use();
+        // Nothing is written unless the app's per-user folder really moved into the temp home.
+        Assert.StartsWith(Home, PosPaths.Root);
+        Api = new SalonCheckinApiOptions { BaseUrl = baseUrl, SmsWalletBaseUrl = baseUrl };
+
+        var s = new ServiceCollection();
+        s.AddSingleton(Api);
+        s.AddSingleton(Db.Context);
+        s.AddSingleton(Db.Gate);
+        s.AddSingleton<ISalonSettingsRepository, SalonSettingsRepository>();
+        s.AddSingleton<IProductRepository, ProductRepository>();
+        s.AddSingleton<ICatalogProductRepository, CatalogProductRepository>();
+        s.AddSingleton<ICategoryRepository, CategoryRepository>();
+        s.AddSingleton<IPromotionRepository, PromotionRepository>();
+        s.AddSingleton<IAuditService, AuditService>();
+        s.AddSingleton<IKioskConfirmService, AnswerYes>();
+        s.AddSingleton<IReceiptSmsService, ReceiptSmsService>();
+        s.AddSingleton<ISampleCatalogClient, SampleCatalogClient>();
+        s.AddSingleton<IProductCatalogIoService, ProductCatalogIoService>();
+        s.AddSingleton<IStationLanSyncService, StationLanSyncService>();
+        s.AddSingleton<IStationSetupCloudService, StationSetupCloudService>();
+        s.AddSingleton<IStorefrontSyncService, StorefrontSyncService>();
+        s.AddSingleton<StoreCloudSyncService>();
+        s.AddSingleton<ShelfPhotoAttemptStore>();
+        s.AddSingleton<CatalogWorkSession>();
+        s.AddSingleton(sp => new SubscriptionApiClient(new HttpClient(), sp.GetRequiredService<SalonCheckinApiOptions>()));
+        s.AddSingleton(sp => new CloudRegistrationApiClient(new HttpClient(), sp.GetRequiredService<SalonCheckinApiOptions>()));
+        s.AddSingleton(sp => new SmsStoreWalletClient(null, sp.GetRequiredService<SalonCheckinApiOptions>().SmsWalletBaseUrl));
+        s.AddSingleton<SubscriptionStateStore>();
+        s.AddSingleton(sp => new WorkspaceSubscriptionAccess(sp.GetRequiredService<SubscriptionStateStore>()));
+        s.AddSingleton<CloudSessionStore>();
+        s.AddSingleton<DeviceIdentityService>();
+        _services = s.BuildServiceProvider();
+    }
+
+    /// <summary>Makes this register's folder the local app data folder; call before each of its steps.</summary>
+    public void Use() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
+
+    public T Get<T>() where T : notnull
+    {
+        Use();
+        return _services.GetRequiredService<T>();
+    }
+
+    /// <summary>Signs in as the owner (as the services' own token fallback does) and keeps the token.</summary>
+    public async Task SignInAsync(string storeId, string username = "owner", string passcode = "4321")
+    {
+        var login = await Get<CloudRegistrationApiClient>().LoginAsync(storeId, username, passcode);
+        Get<CloudSessionStore>().SaveAuthToken(CloudRegistrationApiClient.ReadJsonString(login!, "token")!);
+        var settings = await Get<ISalonSettingsRepository>().GetAsync();
+        settings.CloudSalonId = storeId;
+        await Get<ISalonSettingsRepository>().UpdateAsync(settings);
+    }
+
+    public void Dispose()
+    {
+        _services.Dispose();
+        Db.Dispose();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", OriginalDataHome);
+        try { Directory.Delete(Home, true); } catch (IOException) { }
+    }
+
+    /// <summary>The cashier taps Yes on every kiosk question.</summary>
+    private sealed class AnswerYes : IKioskConfirmService
+    {
+        public Task<bool> ConfirmAsync(string title, string message, string yesText, string noText, CancellationToken cancellationToken = default) => Task.FromResult(true);
+        public Task<KioskConfirmResult> ChooseAsync(string title, string message, string yesText, string noText, string cancelText, CancellationToken cancellationToken = default) => Task.FromResult(KioskConfirmResult.Yes);
+        public Task AcknowledgeAsync(string title, string message, string okText = "OK", CancellationToken cancellationToken = default) => Task.CompletedTask;
+    }
+}
+
+/// <summary>The stand-in server on a free loopback port, shared by the Cloud tests (each uses its own store).</summary>
+public sealed class StandInFixture : IAsyncLifetime
+{
+    public WebApplication App { get; private set; } = null!;
+    public string Url => App.BaseUrl();
+    public HttpClient Http { get; } = new();
+
+    public async Task InitializeAsync() => App = await StandIn.StartAsync("http://127.0.0.1:0");
+
+    /// <summary>Seeds a store owner (owner / 4321) without the SMS steps.</summary>
+    public async Task SeedStoreAsync(string storeId, string phone = "5550100100") =>
+        (await Http.PostAsJsonAsync(Url + "/stand-in/stores", new { storeId, username = "owner", passcode = "4321", phone })).EnsureSuccessStatusCode();
+
+    public async Task DisposeAsync()
+    {
+        Http.Dispose();
+        await App.StopAsync();
+        await App.DisposeAsync();
+    }
+}
