@@ -156,6 +156,7 @@ public static class AppServices
         services.AddSingleton<IGiftCardService, GiftCardService>();
         services.AddSingleton<ICustomerTransferService, CustomerTransferService>();
         services.AddSingleton<ICustomerBackupClient, CustomerBackupClient>();
+        services.AddSingleton<IFaceRecognitionService, FaceRecognitionService>();
         services.AddSingleton<IManagerOverrideService, ManagerOverrideService>();
         services.AddSingleton<IPhotoRoomService, PhotoRoomService>();
         services.AddSingleton<IProductAiCopyService, ProductAiCopyService>();
@@ -195,9 +196,9 @@ public static class AppServices
 
         // Pending (other areas / core: register once the class exists)
         services.AddSingleton<CatalogWorkSession>();
-        // services.AddSingleton<ISyncService, ...>();
-        // services.AddSingleton<IStationLanSyncService, ...>();
-        // services.AddSingleton<IPcPowerService, PcPowerService>();
+        services.AddSingleton<ISyncService, StationSyncService>();
+        services.AddSingleton<IStationLanSyncService, StationLanSyncService>();
+        services.AddSingleton<IPcPowerService, Services.PcPower.PcPowerService>();
         services.AddSingleton<ICloudPayrollSyncService, CloudPayrollSyncService>();
         services.AddSingleton<IRegisterBackupService, RegisterBackupService>();
         services.AddSingleton<IProductCatalogIoService, ProductCatalogIoService>();

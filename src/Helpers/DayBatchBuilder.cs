@@ -55,10 +55,11 @@ public static class DayBatchBuilder
         return sb.ToString();
     }
 
-    /// <summary>A CSV cell: invariant numbers; text with a comma, quote or newline is quoted.</summary>
+    /// <summary>A CSV cell: invariant numbers (no trailing zeros); text with a comma, quote or newline is quoted.</summary>
     public static string CsvCell(object? value)
     {
-        var text = Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
+        var text = value is decimal d ? d.ToString("0.##", CultureInfo.InvariantCulture)
+            : Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
         return text.Contains(',') || text.Contains('"') || text.Contains('\n')
             ? "\"" + text.Replace("\"", "\"\"") + "\""
             : text;

@@ -670,7 +670,7 @@ public partial class CustomersViewModel : Base.ViewModelBase, Base.IDeskRefresh
     {
         if (!Services.Subscription.SubscriptionUiGate.EnsureMutation("Customers")) return false;
         var role = _auth.CurrentEmployee?.Role;
-        if (role is Models.EmployeeRole.Owner or Models.EmployeeRole.Admin) return true;
+        if (role is Models.EmployeeRole.Owner) return true;
         StatusMessage = action + " stays with the owner.";
         _toast.Show(StatusMessage);
         return false;
@@ -988,7 +988,7 @@ public partial class CustomersViewModel : Base.ViewModelBase, Base.IDeskRefresh
             return;
 
         // Tickets already returned or voided cannot be returned again.
-        if (_selectedTicket.Status is OrderStatus.Return or OrderStatus.Void)
+        if (_selectedTicket.Status is OrderStatus.Refunded or OrderStatus.Voided)
         {
             StatusMessage = $"{_selectedTicket.OrderNumber} is already {_selectedTicket.Status}.";
             _toast.Show(StatusMessage);

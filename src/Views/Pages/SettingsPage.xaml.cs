@@ -29,7 +29,7 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
             field.IsReadOnly = SetupKeyboardPreference.IsEnabled;
             if (SetupKeyboardPreference.IsEnabled)
             {
-                TimeKeyboard.ShowFor(field, false);
+                TimeKeyboard.ShowFor(field);
             }
             else
             {

@@ -1,0 +1,178 @@
+using System.Net;
+using System.Net.Sockets;
+using dalsaNo.Configuration;
+using dalsaNo.Models;
+using dalsaNo.Repositories;
+using dalsaNo.Services;
+using dalsaNo.Services.DataTransfer;
+using dalsaNo.Services.Onboarding;
+using dalsaNo.Services.PcPower;
+using dalsaNo.Services.StationSync;
+using dalsaNo.Services.Subscription;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+
+namespace dalsaNo.Tests.Settings;
+
+public class SettingsTests
+{
+    private static PosDataTransferService Transfer(TestDb db) =>
+        new(db.Context, db.Gate, new CloudRegistrationApiClient(new HttpClient(), new SalonCheckinApiOptions()), new AuditService(db.Context, db.Gate));
+
+    private static async Task SeedSaleAsync(TestDb db)
+    {
+        var product = new Product { Name = "Gel Top Coat", Sku = "GTC-1", Price = 9.99m, Quantity = 5, IsActive = true };
+        var customer = new Customer { FullName = "Ana Ruiz", Phone = "5550102020" };
+        db.Context.AddRange(product, customer);
+        await db.Context.SaveChangesAsync();
+        var sale = new SaleOrder { OrderNumber = "T-0001", CustomerId = customer.Id, Status = OrderStatus.Paid, Subtotal = 9.99m, Total = 9.99m, PaidAt = DateTime.Now };
+        sale.Lines.Add(new SaleLine { ProductId = product.Id, ProductName = product.Name, Sku = product.Sku, Quantity = 1, UnitPrice = 9.99m, LineTotal = 9.99m });
+        db.Context.SaleOrders.Add(sale);
+        await db.Context.SaveChangesAsync();
+    }
+
+    [Fact]
+    public async Task SavedSettings_ReadBackFromTheDatabase_AndDrivePowerOptions()
+    {
+        using var db = new TestDb();
+        var repo = new SalonSettingsRepository(db.Context, db.Gate);
+        var s = await repo.GetAsync();
+        s.SalonName = "Lily Nail Supply";
+        s.TaxRatePercent = 8.25m;
+        s.ScheduledShutdownEnabled = true;
+        s.ScheduledShutdownTime = "22:15";
+        s.PowerOffMode = "Shutdown";
+        s.BusinessHoursJson = "[{\"Day\":0,\"DayType\":\"CLOSED\",\"Open\":\"09:00\",\"Close\":\"19:00\"}]";
+        await repo.UpdateAsync(s);
+
+        using var fresh = db.Open();
+        var back = await fresh.SalonSettings.AsNoTracking().SingleAsync();
+        Assert.Equal("Lily Nail Supply", back.SalonName);
+        Assert.Equal(8.25m, back.TaxRatePercent);
+        var power = PcPowerService.FromSettings(back);
+        Assert.True(power.ScheduledShutdownEnabled);
+        Assert.Equal(new TimeSpan(22, 15, 0), power.ShutdownTime);
+        Assert.False(power.IsSleep);
+        Assert.DoesNotContain(DayOfWeek.Sunday, power.ActiveDays!);
+    }
+
+    [Fact]
+    public async Task ExportedRegister_ImportsIntoAnEmptyOne()
+    {
+        using var source = new TestDb();
+        await SeedSaleAsync(source);
+        var path = Path.Combine(Path.GetTempPath(), $"dalsano-{Guid.NewGuid():N}.dalsanobak");
+        try
+        {
+            Assert.True((await Transfer(source).ExportAsync(PosDataFormats.Package, path)).Ok);
+
+            using var target = new TestDb();
+            var result = await Transfer(target).ImportAsync(path, replace: true);
+            Assert.True(result.Ok, result.Message);
+            Assert.True(await target.Context.Products.AnyAsync(p => p.Sku == "GTC-1"));
+            Assert.True(await target.Context.Customers.AnyAsync(c => c.FullName == "Ana Ruiz"));
+            Assert.True(await target.Context.SaleOrders.AnyAsync(o => o.OrderNumber == "T-0001"));
+            Assert.Equal(await source.Context.Products.CountAsync(), await target.Context.Products.CountAsync());
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task MySqlTransfer_PullsBackIntoAnEmptyRegister()
+    {
+        // Runs against the MariaDB server .ci/run starts; skipped without one.
+        var cs = Environment.GetEnvironmentVariable("DALSANO_MYSQL");
+        if (string.IsNullOrWhiteSpace(cs))
+            return;
+        var b = new MySqlConnector.MySqlConnectionStringBuilder(cs);
+        var login = new PosSqlLogin
+        {
+            Engine = PosTransferTargets.MySql, Server = b.Server, Port = (int)b.Port, Database = b.Database,
+            Username = b.UserID, Password = b.Password
+        };
+        using var source = new TestDb();
+        await SeedSaleAsync(source);
+        var sent = await Transfer(source).TransferToSqlServerAsync(login);
+        Assert.True(sent.Ok, sent.Message);
+
+        using var target = new TestDb();
+        var pulled = await Transfer(target).PullFromSqlServerAsync(login, replace: true);
+        Assert.True(pulled.Ok, pulled.Message);
+        Assert.True(await target.Context.Products.AnyAsync(p => p.Sku == "GTC-1"));
+        Assert.True(await target.Context.Customers.AnyAsync(c => c.FullName == "Ana Ruiz"));
+    }
+
+    [Fact]
+    public async Task LanSync_OnLoopback_CopiesAProductToTheOtherRegister()
+    {
+        using var main = new TestDb();
+        using var station = new TestDb();
+        main.Context.Products.Add(new Product { Name = "LAN Cuticle Oil", Sku = "LAN-1", Price = 4.50m, Quantity = 3, IsActive = true });
+        await main.Context.SaveChangesAsync();
+
+        int port = FreePort();
+        using var server = new StationLanSyncService(main.Context, main.Gate, new SalonSettingsRepository(main.Context, main.Gate),
+            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
+        using var client = new StationLanSyncService(station.Context, station.Gate, new SalonSettingsRepository(station.Context, station.Gate),
+            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), FreePort());
+        server.Start();
+        Assert.True(server.IsListening);
+
+        Assert.True(await client.SyncWithAsync("127.0.0.1", port));
+        Assert.True(await station.Context.Products.AnyAsync(p => p.Sku == "LAN-1" && p.Name == "LAN Cuticle Oil"));
+        Assert.Single(client.Peers);
+    }
+
+    [Fact]
+    public async Task LanSync_RefusesAnotherStoresRegister()
+    {
+        using var main = new TestDb();
+        using var station = new TestDb();
+        var settings = await main.Context.SalonSettings.SingleAsync();
+        settings.CloudSalonId = "store-a";
+        var other = await station.Context.SalonSettings.SingleAsync();
+        other.CloudSalonId = "store-b";
+        await main.Context.SaveChangesAsync();
+        await station.Context.SaveChangesAsync();
+        main.Context.Products.Add(new Product { Name = "Not shared", Sku = "NS-1", Price = 1m, IsActive = true });
+        await main.Context.SaveChangesAsync();
+
+        int port = FreePort();
+        using var server = new StationLanSyncService(main.Context, main.Gate, new SalonSettingsRepository(main.Context, main.Gate),
+            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
+        using var client = new StationLanSyncService(station.Context, station.Gate, new SalonSettingsRepository(station.Context, station.Gate),
+            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), FreePort());
+        server.Start();
+
+        Assert.False(await client.SyncWithAsync("127.0.0.1", port));
+        Assert.False(await station.Context.Products.AnyAsync(p => p.Sku == "NS-1"));
+    }
+
+    [Fact]
+    public async Task SetupWithSampleData_SeedsProducts()
+    {
+        using var db = new TestDb();
+        var repo = new SalonSettingsRepository(db.Context, db.Gate);
+        var role = new StationRoleService(new DeviceIdentityService(), new CloudSessionStore(), repo,
+            new CloudRegistrationApiClient(new HttpClient(), new SalonCheckinApiOptions()));
+        var sample = new SampleDataService(db.Context, new AuditService(db.Context, db.Gate), db.Gate, role);
+        int before = await db.Context.Products.CountAsync();
+
+        await sample.InstallAsync();
+
+        Assert.True(await sample.HasSampleDataAsync());
+        Assert.True(await db.Context.Products.CountAsync() > before);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
