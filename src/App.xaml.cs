@@ -60,6 +60,8 @@ public partial class App : Application
         MainWindow = window;
         window.Show();
         await _services.GetRequiredService<MainViewModel>().StartAsync();
+        // The customer display opens on its screen when Settings has it on.
+        await _services.GetRequiredService<ICustomerDisplayService>().ApplySettingsAsync();
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -194,7 +196,7 @@ public static class AppServices
         services.AddSingleton<DeviceIdentityService>();
         services.AddSingleton<SampleDataService>();
 
-        // Pending (other areas / core: register once the class exists)
+        // Classes of the other areas and the core
         services.AddSingleton<CatalogWorkSession>();
         services.AddSingleton<ISyncService, StationSyncService>();
         services.AddSingleton<IStationLanSyncService, StationLanSyncService>();

@@ -210,7 +210,8 @@ public class AuthService : IAuthService
         var pinCheck = await ResolveByPasscodeAsync(passcode);
         if (!pinCheck.Ok || pinCheck.Employee == null || pinCheck.Employee.Id != employeeId)
         {
-            if (pinCheck.Ambiguous is { Count: > 0 })
+            // A shared passcode is settled by the person picked: only someone outside the matches is asked again.
+            if (pinCheck.Ambiguous is { Count: > 0 } && pinCheck.Ambiguous.All(e => e.Id != employeeId))
                 return StaffArrivalResult.Fail(pinCheck.Message, pinCheck.Ambiguous);
 
             var direct = await _employees.GetByIdAsync(employeeId);

@@ -1,8 +1,6 @@
-using dalsaNo.Helpers;
-
 namespace dalsaNo.Services;
 
-/// <summary>Writes a crash report to the logs folder, naming the store it happened in.</summary>
+/// <summary>Unhandled errors go to the crash log, naming the store they happened in.</summary>
 public static class CrashReportService
 {
     private static string _storeId = string.Empty;
@@ -14,19 +12,5 @@ public static class CrashReportService
         _storeName = salonName?.Trim() ?? string.Empty;
     }
 
-    public static void Write(Exception error)
-    {
-        try
-        {
-            Directory.CreateDirectory(PosPaths.Logs);
-            File.WriteAllText(Path.Combine(PosPaths.Logs, $"crash-{DateTime.Now:yyyyMMdd-HHmmss}.txt"),
-                $"{DateTime.Now:O}\nStore: {_storeName} ({_storeId})\n{error}");
-        }
-        catch (IOException)
-        {
-        }
-        catch (UnauthorizedAccessException)
-        {
-        }
-    }
+    public static void Write(Exception error) => CrashLogService.Write(error, $"Unhandled ({_storeName} {_storeId})");
 }

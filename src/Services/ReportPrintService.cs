@@ -1,3 +1,4 @@
+using dalsaNo.Helpers;
 using dalsaNo.Models;
 using dalsaNo.Services.Interfaces;
 using PdfDocument = System.Drawing.Printing.PrintDocument;
@@ -13,8 +14,11 @@ public sealed class ReportPrintService : IReportPrintService
         try
         {
             using var pd = new PdfDocument();
-            // No name: the Windows default printer the new document already points at.
-            var printer = string.IsNullOrWhiteSpace(printerName) ? pd.PrinterSettings.PrinterName : printerName.Trim();
+            // No name: the receipt printer saved in Settings, else the Windows default the new
+            // document already points at.
+            var printer = string.IsNullOrWhiteSpace(printerName)
+                ? SavedPrinters.Receipt(settings) ?? pd.PrinterSettings.PrinterName
+                : printerName.Trim();
             var error = WindowsPrinterJob.Bind(pd, printer);
             if (error != null)
                 return error;

@@ -26,6 +26,9 @@ public partial class LoginViewModel : ViewModelBase
 
     public bool HasMatches => Matches.Count > 0;
 
+    /// <summary>What the screen shows of the passcode: one dot per digit.</summary>
+    public string PasscodeDots => new('•', Passcode.Length);
+
     public LoginViewModel(IAuthService auth, IServiceProvider services)
     {
         _auth = auth;
@@ -125,6 +128,8 @@ public partial class LoginViewModel : ViewModelBase
             else main.ChooseScanTicketCommand.Execute(null);
         }
     }
+
+    partial void OnPasscodeChanged(string value) => OnPropertyChanged(nameof(PasscodeDots));
 
     partial void OnLoginIntentChanged(StaffLoginIntent value)
     {

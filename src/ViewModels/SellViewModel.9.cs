@@ -125,7 +125,7 @@ public partial class SellViewModel : ViewModelBase
         }
     }
 
-    partial void OnAppliedPromoNameChanged(string? value)
+    partial void OnAppliedPromoNameChanged(string value)
     {
         OnPropertyChanged(nameof(DiscountLabel));
         OnPropertyChanged(nameof(DiscountDrawerHint));
@@ -270,7 +270,7 @@ public partial class SellViewModel : ViewModelBase
         OnPropertyChanged(nameof(ShowBarcodeGuide));
     }
 
-    partial void OnCashierNameChanged(string? value) =>
+    partial void OnCashierNameChanged(string value) =>
         OnPropertyChanged(nameof(ScanLaneTitle));
 
     partial void OnIsSkuSearchChanged(bool value)

@@ -1283,9 +1283,10 @@ public sealed class PosDataTransferService : IPosDataTransferService
         return bool.TryParse(value, out var b) ? b : value == "1" || value == "yes" || value == "Y";
     }
 
-    private static async Task CopyLiveDatabaseAsync(string destDb, CancellationToken cancellationToken)
+    private async Task CopyLiveDatabaseAsync(string destDb, CancellationToken cancellationToken)
     {
-        var source = PosPaths.Database;
+        // The register this service works on (PosPaths.Database in the app).
+        var source = _db.Database.GetDbConnection().DataSource;
         if (!File.Exists(source))
         {
             throw new InvalidOperationException("Register database was not found.");

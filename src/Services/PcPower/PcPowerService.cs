@@ -61,7 +61,8 @@ public sealed class PcPowerService : IPcPowerService, IDisposable
 
     public void Start()
     {
-        Reload();
+        // Read off the UI thread: Reload waits for the settings row.
+        _ = Task.Run(Reload);
         _timer ??= new Timer(_ => Tick(), null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
     }
 

@@ -33,7 +33,6 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
     private readonly ISalonSettingsRepository _settings;
     private readonly DeviceIdentityService _devices;
     private readonly WorkspaceSubscriptionAccess _access;
-    private readonly StationSeatMemory _seats = new();
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(60) };
     private readonly object _lock = new();
     private readonly Dictionary<string, PeerState> _peers = new(StringComparer.OrdinalIgnoreCase);
@@ -65,6 +64,7 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
     {
         public required StationPeerInfo Info { get; init; }
         public required string Host { get; set; }
+        public string StoreId { get; set; } = string.Empty;
         public int Port { get; set; }
         public DateTime SeenUtc { get; set; }
     }
@@ -87,14 +87,16 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
     public string ThisDeviceId => string.IsNullOrWhiteSpace(_devices.Peek().DeviceId) ? _fallbackDeviceId : _devices.Peek().DeviceId;
     public int DevicesAllowed => Math.Max(1, _access.Profile.DevicesAllowed);
 
-    /// <summary>This register plus every other register this store has seen.</summary>
+    /// <summary>This register plus the other registers of this store heard in the last half minute.</summary>
     public int DevicesUsed
     {
         get
         {
-            _seats.UseStore(_storeId);
+            if (string.IsNullOrWhiteSpace(_storeId))
+                return 1;
             lock (_lock)
-                return 1 + Math.Max(_seats.Count - 1, _peers.Count);
+                return 1 + _peers.Values.Count(p => DateTime.UtcNow - p.SeenUtc < PeerLifetime
+                    && string.Equals(p.StoreId, _storeId, StringComparison.OrdinalIgnoreCase));
         }
     }
 
@@ -177,6 +179,12 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
 
     public async Task SyncNowAsync(CancellationToken cancellationToken = default)
     {
+        if (!(await _settings.GetAsync().ConfigureAwait(false)).StationLanSyncEnabled)
+        {
+            StatusText = "Sync with the other registers is off in Settings.";
+            Changed?.Invoke(this, EventArgs.Empty);
+            return;
+        }
         List<PeerState> peers;
         lock (_lock)
             peers = _peers.Values.Where(p => DateTime.UtcNow - p.SeenUtc < PeerLifetime).ToList();
@@ -314,13 +322,13 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
             if (!_peers.TryGetValue(key, out var peer))
                 _peers[key] = peer = new PeerState { Info = new StationPeerInfo { DeviceId = hello.DeviceId }, Host = host };
             peer.Host = host;
+            peer.StoreId = hello.StoreId?.Trim() ?? string.Empty;
             peer.Port = hello.Port;
             peer.SeenUtc = DateTime.UtcNow;
             peer.Info.Name = string.IsNullOrWhiteSpace(hello.Name) ? host : hello.Name;
             peer.Info.Ready = hello.Ready;
             peer.Info.ProductCount = hello.ProductCount;
         }
-        _seats.Remember(_storeId, hello.DeviceId);
         Changed?.Invoke(this, EventArgs.Empty);
     }
 

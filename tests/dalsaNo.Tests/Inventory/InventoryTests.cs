@@ -145,7 +145,7 @@ public sealed class InventoryTests : IDisposable
     }
 
     [Fact]
-    public async Task CatalogImport_ReadsTheFile_AgainAddsNothing_ThenSeedsTheEmptyShelfWithShopNames()
+    public async Task CatalogImport_StopsOnStop_ReadsTheFile_AgainAddsNothing_ThenSeedsTheEmptyShelfWithShopNames()
     {
         var path = Path.Combine(Path.GetTempPath(), $"catalog-{Guid.NewGuid():N}.csv");
         var store = path + ".store.csv";
@@ -159,6 +159,15 @@ public sealed class InventoryTests : IDisposable
         try
         {
             var io = Get<IProductCatalogIoService>();
+            // Stop on the busy bar: nothing is written, and the next load starts afresh.
+            var work = Get<CatalogWorkSession>();
+            work.Begin();
+            Assert.True(work.RequestStop());
+            Assert.True((await io.ImportFromFileAsync(path)).Stopped);
+            Assert.Equal(0, await io.CacheCountAsync());
+            work.End();
+            work.Begin();
+
             var first = await io.ImportFromFileAsync(path);
             Assert.Equal((2, 2, 1), (first.Total, first.Cached, first.Skipped));
             Assert.Empty(first.Errors);

@@ -85,6 +85,39 @@ public class ReportsTests
     }
 
     [Fact]
+    public async Task Product_audit_lists_who_sold_it_and_each_ticket()
+    {
+        using var db = new TestDb();
+        var day = await ReportDay.SeedAsync(db);
+        var vm = NewReports(db);
+        await vm.RefreshCommand.ExecuteAsync(null);
+
+        await vm.OpenProductAuditCommand.ExecuteAsync(vm.ProductRows.Single(r => r.ProductId == day.Polish.Id));
+
+        Assert.True(vm.IsProductAuditOpen);
+        Assert.Equal(new[] { ("Ann", 30m), ("Bob", 10m) }, vm.ProductStaffRows.Select(r => (r.Name, r.Amount)));
+        Assert.Equal(new[] { "T-1", "T-2", "T-4" }, vm.ProductAuditTrail.Where(t => t.IsSale).Select(t => t.OrderNumber).Order());
+    }
+
+    [Fact]
+    public async Task A_day_close_cancelled_at_the_count_saves_nothing()
+    {
+        using var db = new TestDb();
+        var settings = new SalonSettingsRepository(db.Context, db.Gate);
+        var typed = new Queue<decimal?>(new decimal?[] { 100m, 0m, 0m, null });
+        var pad = Fake.Of<IKioskPadService>(("PromptAmountAsync", _ => Task.FromResult(typed.Dequeue())));
+        var close = new DayCloseService(new SaleRepository(db.Context, db.Gate), settings, new ReportPrintService(),
+            Fake.Of<ICloudPayrollSyncService>(), Fake.Of<IRegisterBackupService>(), Fake.Of<IAuthService>(("get_CanCloseDay", _ => true)),
+            pad, new DrawerCloseRepository(db.Context, db.Gate));
+
+        var (ok, _) = await close.CloseTodayAsync();
+
+        Assert.False(ok);
+        using var check = db.Open();
+        Assert.Empty(check.Set<DrawerClose>());
+    }
+
+    [Fact]
     public async Task Labor_board_takes_off_the_break_and_splits_overtime_by_week()
     {
         using var db = new TestDb();

@@ -32,10 +32,11 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task SavedSettings_ReadBackFromTheDatabase_AndDrivePowerOptions()
+    public async Task SettingsSave_AsSaveAsyncDoes_ReadsBackFromTheDatabase_AndAppliesThePowerSchedule()
     {
         using var db = new TestDb();
         var repo = new SalonSettingsRepository(db.Context, db.Gate);
+        // SaveAsync: read the row, apply the form onto it, persist, then apply the PC power schedule.
         var s = await repo.GetAsync();
         s.SalonName = "Lily Nail Supply";
         s.TaxRatePercent = 8.25m;
@@ -44,16 +45,18 @@ public class SettingsTests
         s.PowerOffMode = "Shutdown";
         s.BusinessHoursJson = "[{\"Day\":0,\"DayType\":\"CLOSED\",\"Open\":\"09:00\",\"Close\":\"19:00\"}]";
         await repo.UpdateAsync(s);
+        var note = new PcPowerService(repo).Apply(PcPowerService.FromSettings(s));
 
         using var fresh = db.Open();
         var back = await fresh.SalonSettings.AsNoTracking().SingleAsync();
-        Assert.Equal("Lily Nail Supply", back.SalonName);
-        Assert.Equal(8.25m, back.TaxRatePercent);
+        Assert.Equal(("Lily Nail Supply", 8.25m), (back.SalonName, back.TaxRatePercent));
         var power = PcPowerService.FromSettings(back);
         Assert.True(power.ScheduledShutdownEnabled);
         Assert.Equal(new TimeSpan(22, 15, 0), power.ShutdownTime);
         Assert.False(power.IsSleep);
         Assert.DoesNotContain(DayOfWeek.Sunday, power.ActiveDays!);
+        if (!OperatingSystem.IsWindows())
+            Assert.Contains("only Windows", note);
     }
 
     [Fact]
@@ -64,7 +67,8 @@ public class SettingsTests
         var path = Path.Combine(Path.GetTempPath(), $"dalsano-{Guid.NewGuid():N}.dalsanobak");
         try
         {
-            Assert.True((await Transfer(source).ExportAsync(PosDataFormats.Package, path)).Ok);
+            var exported = await Transfer(source).ExportAsync(PosDataFormats.Package, path);
+            Assert.True(exported.Ok, exported.Message);
 
             using var target = new TestDb();
             var result = await Transfer(target).ImportAsync(path, replace: true);
