@@ -1,7 +1,8 @@
 // Stand-in for the outside servers the POS talks to: the cloud account/licensing API
-// (activation and sign-in codes, login, devices, station setup, POS backup), subscription status,
-// store sync, storefront, SMS wallet, sample catalog, AI copy, Stripe's payment-intent and
-// Terminal reader API, the PhotoRoom segment API and the update manifest. No real service is
+// (activation and sign-in codes, login, devices, station setup, POS and customer backup),
+// subscription status, store sync, payroll push, storefront, supply station, SMS wallet, sample
+// catalog, catalog books, AI copy, Stripe's payment-intent and Terminal reader API, the PhotoRoom
+// segment API and the update manifest. No real service is
 // reproduced: each route answers only what the app's own clients send and read, with state kept in
 // memory while the process runs. Routes under /stand-in/ exist only for tests (see README.md).
 using System.Globalization;
@@ -56,6 +57,7 @@ public static class StandIn
         MapAccount(app);
         MapStoreData(app);
         MapStorefront(app);
+        MapSupplyStation(app);
         MapServices(app);
         MapStripe(app);
         MapTestRoutes(app);
@@ -347,6 +349,52 @@ public static class StandIn
                     : Error(404, "The main register has not saved this store yet.");
         });
 
+        // --- customer backup (CustomerBackupClient): a code to the owner phone opens the customer file
+        app.MapPost("/api/pos-backup/request-otp", async (HttpContext ctx, StandInState s) =>
+        {
+            var b = await ReadObject(ctx.Request);
+            var storeId = Str(b, "storeId", "salonId") ?? "";
+            var purpose = Str(b, "purpose");
+            if (purpose is not ("export" or "import"))
+                return Error(400, "purpose must be export or import.");
+            lock (s.Gate)
+            {
+                if (!s.Owners.TryGetValue(storeId, out var owner) || StandInState.Digits(owner.Phone).Length == 0)
+                    return Error(404, "No owner phone is on file for this store ID.");
+                if (TooManyCodes(s, "backup-" + purpose, owner.Phone))
+                    return Error(429, "Too many codes. Wait a minute and try again.");
+                s.NewOtp("backup-" + purpose, owner.StoreId, owner.Phone);
+                return Ok(new JsonObject
+                {
+                    ["ok"] = true,
+                    ["message"] = $"Code sent to the owner phone ending {Tail(owner.Phone)}.",
+                    ["expiresInSeconds"] = (int)s.OtpLifetime.TotalSeconds,
+                });
+            }
+        });
+
+        app.MapPost("/api/pos-backup/verify-otp", async (HttpContext ctx, StandInState s) =>
+        {
+            var b = await ReadObject(ctx.Request);
+            var storeId = Str(b, "storeId", "salonId") ?? "";
+            var purpose = "backup-" + Str(b, "purpose");
+            lock (s.Gate)
+            {
+                var otp = s.Otps.LastOrDefault(o => o.Purpose == purpose && !o.Used
+                    && string.Equals(o.StoreId, storeId, StringComparison.OrdinalIgnoreCase));
+                if (!s.CheckOtp(otp, Str(b, "otp", "code")))
+                    return Error(400, "That code did not match. Request a new owner code.");
+                // The ticket is a token of kind backup-export / backup-import: upload and latest
+                // then use the store's customer file, not its register backup.
+                return Ok(new JsonObject
+                {
+                    ["ok"] = true,
+                    ["ticket"] = s.IssueToken(otp!.StoreId, "", purpose),
+                    ["message"] = "Code accepted.",
+                });
+            }
+        });
+
         async Task<IResult> UploadBackup(HttpContext ctx, StandInState s)
         {
             if (Who(ctx, s) is not { } who)
@@ -366,7 +414,7 @@ public static class StandIn
             await file.CopyToAsync(buffer);
             var blob = new StoredBlob(buffer.ToArray(), "application/octet-stream", file.FileName, DateTime.UtcNow);
             lock (s.Gate)
-                s.Backups[storeId] = blob;
+                (who.Kind.StartsWith("backup-", StringComparison.Ordinal) ? s.CustomerBackups : s.Backups)[storeId] = blob;
             return Ok(new JsonObject
             {
                 ["ok"] = true,
@@ -389,7 +437,7 @@ public static class StandIn
             if (!SameStore(who, storeId))
                 return OtherStore();
             lock (s.Gate)
-                return s.Backups.TryGetValue(storeId, out var blob)
+                return (who.Kind.StartsWith("backup-", StringComparison.Ordinal) ? s.CustomerBackups : s.Backups).TryGetValue(storeId, out var blob)
                     ? Results.File(blob.Bytes, "application/octet-stream", blob.FileName)
                     : Error(404, "No backup for this store yet.");
         });
@@ -437,7 +485,7 @@ public static class StandIn
     }
 
     // ============================================================================================
-    // Store sync between registers (StoreCloudSyncService) and the payroll blob
+    // Store sync between registers (StoreCloudSyncService) and the payroll push (CloudPayrollSyncService)
     // ============================================================================================
 
     private static void MapStoreData(WebApplication app)
@@ -481,8 +529,8 @@ public static class StandIn
             }
         });
 
-        // ICloudPayrollSyncService has no implementation or route in src yet; this provisional route
-        // stores whatever is posted/put and hands it back.
+        // CloudPayrollSyncService PUTs the labor package (JSON) here; the last one is kept per store
+        // and a GET hands it back.
         async Task<IResult> PutPayroll(HttpContext ctx, StandInState s, string storeId)
         {
             if (Who(ctx, s) is not { } who)
@@ -491,6 +539,8 @@ public static class StandIn
                 return OtherStore();
             using var buffer = new MemoryStream();
             await ctx.Request.Body.CopyToAsync(buffer);
+            try { JsonDocument.Parse(buffer.ToArray()).Dispose(); }
+            catch (JsonException) { return Error(400, "The labor package must be JSON."); }
             var blob = new StoredBlob(buffer.ToArray(), ctx.Request.ContentType ?? "application/octet-stream", "payroll", DateTime.UtcNow);
             lock (s.Gate)
                 s.PayrollBlobs[storeId] = blob;
@@ -738,7 +788,70 @@ public static class StandIn
     };
 
     // ============================================================================================
-    // SMS wallet, sample catalog, AI copy, PhotoRoom, update manifest
+    // Supply station (SupplyStationHandoffService): a phone ticket handed to a till by its code
+    // SUPPLY:{storeId}:{orderId}:{orderNumber}
+    // ============================================================================================
+
+    private static void MapSupplyStation(WebApplication app)
+    {
+        app.MapGet("/api/supply-station/{storeId}/orders/{orderId:int}", (HttpContext ctx, StandInState s, string storeId, int orderId) =>
+        {
+            if (Who(ctx, s) is not { } who)
+                return Unauthorized();
+            if (!SameStore(who, storeId))
+                return OtherStore();
+            lock (s.Gate)
+            {
+                var order = s.SupplyOrders.GetValueOrDefault(storeId)?.Find(o => o.OrderId == orderId);
+                if (order is null)
+                    return Error(404, "No phone ticket with that number.");
+                return order.Status == "Completed"
+                    ? Error(409, $"Phone ticket {order.OrderNumber} is already paid.")
+                    : Ok(SupplyJson(order));
+            }
+        });
+
+        app.MapPost("/api/supply-station/{storeId}/orders/{orderId:int}/complete",
+            async (HttpContext ctx, StandInState s, string storeId, int orderId) =>
+        {
+            if (Who(ctx, s) is not { } who)
+                return Unauthorized();
+            if (!SameStore(who, storeId))
+                return OtherStore();
+            var b = await ReadObject(ctx.Request);
+            lock (s.Gate)
+            {
+                var order = s.SupplyOrders.GetValueOrDefault(storeId)?.Find(o => o.OrderId == orderId);
+                if (order is null)
+                    return Error(404, "No phone ticket with that number.");
+                if (order.Status == "Completed")
+                    return Error(409, $"Phone ticket {order.OrderNumber} is already paid.");
+                order.Status = "Completed";
+                order.CompletedUtc = DateTime.UtcNow;
+                order.PaidTotal = Dec(b, "total");
+                order.Payment = Str(b, "payment");
+                s.Log($"supply station {storeId}: ticket {order.OrderNumber} paid at the till ({order.PaidTotal:0.00}, {order.Payment})");
+                return Ok(new JsonObject { ["ok"] = true, ["order"] = SupplyJson(order) });
+            }
+        });
+    }
+
+    private static JsonObject SupplyJson(SupplyOrder o) => new()
+    {
+        ["orderId"] = o.OrderId,
+        ["orderNumber"] = o.OrderNumber,
+        ["customerName"] = o.CustomerName,
+        ["discount"] = o.Discount,
+        ["status"] = o.Status,
+        ["createdUtc"] = o.CreatedUtc,
+        ["completedUtc"] = o.CompletedUtc,
+        ["paidTotal"] = o.PaidTotal,
+        ["payment"] = o.Payment,
+        ["lines"] = new JsonArray(o.Lines.Select(l => l.DeepClone()).ToArray()),
+    };
+
+    // ============================================================================================
+    // SMS wallet, sample catalog, catalog books, AI copy, PhotoRoom, update manifest
     // ============================================================================================
 
     private static readonly Lazy<List<JsonObject>> Catalog = new(() =>
@@ -822,6 +935,55 @@ public static class StandIn
                 ["count"] = Math.Min(take, hits.Count),
                 ["total"] = hits.Count,
             });
+        });
+
+        // Manufacturer catalog books (ManufacturerCatalogClient): one CSV per store and one public
+        // CSV, each replaced by the next multipart publish (file field "file").
+        async Task<IResult> PublishBook(HttpContext ctx, StandInState s, string? storeId)
+        {
+            if (Who(ctx, s) is not { } who)
+                return Unauthorized();
+            if (storeId is not null && !SameStore(who, storeId))
+                return OtherStore();
+            if (!ctx.Request.HasFormContentType)
+                return Error(400, "Send the catalog as multipart/form-data.");
+            var file = (await ctx.Request.ReadFormAsync()).Files.GetFile("file");
+            if (file is null)
+                return Error(400, "The form has no file part.");
+            using var buffer = new MemoryStream();
+            await file.CopyToAsync(buffer);
+            var blob = new StoredBlob(buffer.ToArray(), "text/csv", file.FileName, DateTime.UtcNow);
+            lock (s.Gate)
+            {
+                if (storeId is null)
+                    s.PublicCatalogBook = blob;
+                else
+                    s.CatalogBooks[storeId] = blob;
+            }
+            s.Log($"catalog book {storeId ?? "public"} published ({blob.Bytes.Length} bytes)");
+            return Ok(new JsonObject { ["ok"] = true, ["storeId"] = storeId, ["bytes"] = blob.Bytes.Length, ["savedUtc"] = blob.SavedUtc });
+        }
+        app.MapPost("/api/catalog/books/public", (HttpContext ctx, StandInState s) => PublishBook(ctx, s, null));
+        app.MapPost("/api/catalog/books/{storeId}", (HttpContext ctx, StandInState s, string storeId) => PublishBook(ctx, s, storeId));
+
+        app.MapGet("/api/catalog/books/public", (StandInState s) =>
+        {
+            lock (s.Gate)
+                return s.PublicCatalogBook is { } blob
+                    ? Results.File(blob.Bytes, blob.ContentType, blob.FileName)
+                    : Error(404, "No public catalog is published yet.");
+        });
+
+        app.MapGet("/api/catalog/books/{storeId}", (HttpContext ctx, StandInState s, string storeId) =>
+        {
+            if (Who(ctx, s) is not { } who)
+                return Unauthorized();
+            if (!SameStore(who, storeId))
+                return OtherStore();
+            lock (s.Gate)
+                return s.CatalogBooks.TryGetValue(storeId, out var blob)
+                    ? Results.File(blob.Bytes, blob.ContentType, blob.FileName)
+                    : Error(404, "No catalog is published for this store yet.");
         });
 
         app.MapPost("/api/ai/chat", async (HttpContext ctx) =>
@@ -1248,6 +1410,43 @@ public static class StandIn
                 front.Orders.Add(order);
                 s.Log($"storefront {storeId}: order {order.OrderNumber} placed ({order.Total:0.00})");
                 return Results.Json(OrderJson(order), statusCode: 201);
+            }
+        });
+
+        // Rings up a ticket on the supply-station phone. Lines need a name and unitPrice (sku and
+        // quantity optional); the answer carries the receipt code a till scans.
+        app.MapPost("/stand-in/supply-station/{storeId}/orders", async (HttpContext ctx, StandInState s, string storeId) =>
+        {
+            var b = await ReadObject(ctx.Request);
+            var lines = new List<JsonObject>();
+            foreach (var line in (b["lines"] as JsonArray)?.OfType<JsonObject>() ?? [])
+            {
+                var name = Str(line, "name");
+                var price = Dec(line, "unitPrice");
+                var quantity = Dec(line, "quantity") ?? 1m;
+                if (name is null || price is null or < 0 || quantity <= 0)
+                    return Error(400, "Each line needs a name, a unitPrice and a positive quantity.");
+                lines.Add(new JsonObject { ["sku"] = Str(line, "sku"), ["name"] = name, ["unitPrice"] = price, ["quantity"] = quantity });
+            }
+            if (lines.Count == 0)
+                return Error(400, "A ticket needs at least one line.");
+            lock (s.Gate)
+            {
+                var orders = GetOrAdd(s.SupplyOrders, storeId);
+                var order = new SupplyOrder
+                {
+                    OrderId = orders.Count + 1,
+                    OrderNumber = $"P{1001 + orders.Count}",
+                    CustomerName = Str(b, "customerName"),
+                    Discount = Dec(b, "discount") ?? 0m,
+                    Lines = lines,
+                    CreatedUtc = DateTime.UtcNow,
+                };
+                orders.Add(order);
+                var answer = SupplyJson(order);
+                answer["code"] = $"SUPPLY:{storeId}:{order.OrderId}:{order.OrderNumber}";
+                s.Log($"supply station {storeId}: ticket {order.OrderNumber} rung up, code {answer["code"]}");
+                return Results.Json(answer, statusCode: 201);
             }
         });
 

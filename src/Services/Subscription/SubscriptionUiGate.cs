@@ -12,9 +12,13 @@ public static class SubscriptionUiGate
 {
     /// <summary>
     /// Outside a running WPF application, or before the app sets its access, the shared Bootstrap
-    /// instance is used.
+    /// instance is used. WPF runs only on Windows; elsewhere no WPF type is loaded to find that out.
     /// </summary>
     private static WorkspaceSubscriptionAccess Access =>
+        OperatingSystem.IsWindows() ? DesktopAccess() : WorkspaceSubscriptionAccess.Bootstrap;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static WorkspaceSubscriptionAccess DesktopAccess() =>
         Application.Current is not null
             ? App.WorkspaceSubscription ?? WorkspaceSubscriptionAccess.Bootstrap
             : WorkspaceSubscriptionAccess.Bootstrap;
@@ -49,7 +53,7 @@ public static class SubscriptionUiGate
             return false;
         }
 
-        var lanClient = App.StationLan;
+        var lanClient = OperatingSystem.IsWindows() ? DesktopStationLan() : null;
         // A register over the station limit gets an upgrade offer rather than a plain denial.
         if (lanClient is not null && !lanClient.CanOperate)
         {
@@ -61,6 +65,9 @@ public static class SubscriptionUiGate
 
         return true;
     }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static IStationLanSyncService? DesktopStationLan() => App.StationLan;
 
     public static bool EnsureMarketingPromotions(string dialogTitle)
     {

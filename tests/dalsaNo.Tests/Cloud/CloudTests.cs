@@ -1,4 +1,6 @@
 using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json.Nodes;
 using dalsaNo.Models;
 using dalsaNo.Repositories.Interfaces;
 using dalsaNo.Services;
@@ -7,6 +9,7 @@ using dalsaNo.Services.Onboarding;
 using dalsaNo.Services.StationSync;
 using dalsaNo.Services.Storefront;
 using dalsaNo.Services.Subscription;
+using dalsaNo.ViewModels;
 using StandInServer;
 using Xunit;
 
@@ -179,5 +182,98 @@ public sealed class CloudTests : IClassFixture<StandInFixture>
         joined.Get<DeviceIdentityService>().MarkJoinedStation(store);
         Assert.True(await joined.Get<IStationSetupCloudService>().TryApplyAsync(store));
         Assert.Equal("Nail Supply Co", (await joined.Get<ISalonSettingsRepository>().GetAsync()).SalonName);
+    }
+
+    [Fact]
+    public async Task CustomerBackup_SavedWithTheOwnerCode_IsRestoredOnAnotherRegister()
+    {
+        const string store = "backup-1", name = "Nail Supply Co";
+        await _server.SeedStoreAsync(store);
+        using var a = new Register(_server.Url);
+        await a.Get<ICustomerRepository>().AddAsync(new Customer { FullName = "Mia Park", Phone = "5550100100", LoyaltyPoints = 40 });
+
+        // As CustomersViewModel.TransferCloudAsync: export on this register…
+        var file = Path.Combine(a.Home, "customers.json");
+        await a.Get<ICustomerTransferService>().ExportFileAsync(file);
+        var backup = a.Get<ICustomerBackupClient>();
+        Assert.True((await backup.RequestOtpAsync(store, name, "export")).ok);
+        var (_, _, ticket) = await backup.VerifyOtpAsync(store, name, "export", LastOtp(store));
+        Assert.True((await backup.UploadAsync(store, name, ticket, file)).ok);
+
+        // …and import on a new one with a fresh owner code.
+        using var b = new Register(_server.Url);
+        var restore = b.Get<ICustomerBackupClient>();
+        Assert.True((await restore.RequestOtpAsync(store, name, "import")).ok);
+        var (verified, message, importTicket) = await restore.VerifyOtpAsync(store, name, "import", LastOtp(store));
+        Assert.True(verified, message);
+        var (ok, _, back) = await restore.DownloadAsync(store, name, importTicket);
+        Assert.True(ok);
+        await b.Get<ICustomerTransferService>().ImportFileAsync(back);
+        Assert.Equal(40m, (await b.Get<ICustomerRepository>().GetAllAsync()).Single(c => c.FullName == "Mia Park").LoyaltyPoints);
+    }
+
+    [Fact]
+    public async Task SupplyHandoff_TheReceiptCodeLoadsThePhoneTicket_AndPayCompletesIt()
+    {
+        const string store = "supply-1";
+        await _server.SeedStoreAsync(store);
+        using var reg = new Register(_server.Url);
+        await reg.SignInAsync(store);
+        var rung = await (await _server.Http.PostAsJsonAsync($"{_server.Url}/stand-in/supply-station/{store}/orders",
+            new { customerName = "Mia Park", discount = 1m, lines = new[] { new { sku = "GEL-RED", name = "Gel Red", unitPrice = 9.5m, quantity = 2 } } }))
+            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>();
+
+        // As SellViewModel: the scanned code loads the ticket, Pay completes it on the cloud.
+        Assert.True(SupplyStationHandoffService.TryParse(rung!["code"]!.GetValue<string>(), out var storeId, out var orderId, out _));
+        var handoff = reg.Get<SupplyStationHandoffService>();
+        var ticket = await handoff.LoadAsync(storeId, orderId);
+        var line = Assert.Single(ticket.Lines);
+        Assert.Equal(("Mia Park", 1m, "GEL-RED", 9.5m, 2m), (ticket.CustomerName, ticket.Discount, line.Sku, line.UnitPrice, line.Quantity));
+        await handoff.CompleteAsync(storeId, orderId, 18m, "Cash", ticket.Lines);
+
+        var state = _server.App.State();
+        lock (state.Gate)
+            Assert.Equal(("Completed", 18m), (state.SupplyOrders[store].Single().Status, state.SupplyOrders[store].Single().PaidTotal));
+    }
+
+    [Fact]
+    public async Task PayrollPush_PutsTheLaborPackageOnTheCloud()
+    {
+        const string store = "payroll-1";
+        await _server.SeedStoreAsync(store);
+        using var reg = new Register(_server.Url);
+        await reg.SignInAsync(store);
+
+        // As day close / Settings "Push now".
+        var (ok, message) = await reg.Get<ICloudPayrollSyncService>().PushNowAsync();
+        Assert.True(ok, message);
+        Assert.StartsWith("OK", (await reg.Get<ISalonSettingsRepository>().GetAsync()).CloudPayrollLastPushStatus);
+        var state = _server.App.State();
+        lock (state.Gate)
+            Assert.Contains("\"technicians\"", Encoding.UTF8.GetString(state.PayrollBlobs[store].Bytes));
+    }
+
+    [Fact]
+    public async Task CampaignSend_TextsEachOptedInCustomerOnce()
+    {
+        const string store = "blast-1";
+        await _server.SeedStoreAsync(store);
+        using var reg = new Register(_server.Url);
+        await reg.SignInAsync(store);
+        var customers = reg.Get<ICustomerRepository>();
+        await customers.AddAsync(new Customer { FullName = "Mia Park", Phone = "5550100101" });
+        await customers.AddAsync(new Customer { FullName = "Ann Lee", Phone = "5550100102" });
+        await customers.AddAsync(new Customer { FullName = "Bo Tran", Phone = "5550100103", MarketingOptIn = false });
+        await reg.Get<ICampaignRepository>().AddAsync(new Campaign { Name = "Spring", Message = "10% off this week." });
+
+        // As the Marketing screen: open it, then Send on the campaign.
+        var marketing = reg.Get<MarketingViewModel>();
+        await marketing.RefreshCommand.ExecuteAsync(null);
+        await marketing.SendCommand.ExecuteAsync(marketing.CampaignsList.Single());
+
+        var state = _server.App.State();
+        lock (state.Gate)
+            Assert.Equal(["+15550100101", "+15550100102"], state.SentMessages.Where(m => m.StoreId == store).Select(m => m.To).Order());
+        Assert.Equal(2, (await reg.Get<ICampaignRepository>().GetAllAsync()).Single().SentCount);
     }
 }

@@ -6,9 +6,11 @@ using dalsaNo.Repositories.Interfaces;
 using dalsaNo.Services;
 using dalsaNo.Services.Interfaces;
 using dalsaNo.Services.Onboarding;
+using dalsaNo.Services.Payroll;
 using dalsaNo.Services.StationSync;
 using dalsaNo.Services.Storefront;
 using dalsaNo.Services.Subscription;
+using dalsaNo.ViewModels;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using StandInServer;
@@ -28,7 +30,9 @@ public sealed class CloudCollection;
 /// </summary>
 public sealed class Register : IDisposable
 {
-    private static readonly string? OriginalDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    // Read when the register is made, before Use(): a static field would be filled lazily on its first
+    // read in Dispose, after Use() had already pointed it at this register's (then deleted) folder.
+    private readonly string? _originalDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private readonly ServiceProvider _services;
 
     public string Home { get; } = Path.Combine(Path.GetTempPath(), $"dalsano-home-{Guid.NewGuid():N}");
@@ -52,9 +56,21 @@ public sealed class Register : IDisposable
         s.AddSingleton<ICatalogProductRepository, CatalogProductRepository>();
         s.AddSingleton<ICategoryRepository, CategoryRepository>();
         s.AddSingleton<IPromotionRepository, PromotionRepository>();
+        s.AddSingleton<ICustomerRepository, CustomerRepository>();
+        s.AddSingleton<ICampaignRepository, CampaignRepository>();
+        s.AddSingleton<IEmployeeRepository, EmployeeRepository>();
+        s.AddSingleton<ISaleRepository, SaleRepository>();
         s.AddSingleton<IAuditService, AuditService>();
         s.AddSingleton<IKioskConfirmService, AnswerYes>();
         s.AddSingleton<IReceiptSmsService, ReceiptSmsService>();
+        s.AddSingleton<IAppToastService, AppToastService>();
+        s.AddSingleton<ICustomerTransferService, CustomerTransferService>();
+        s.AddSingleton<ICustomerBackupClient, CustomerBackupClient>();
+        s.AddSingleton<SupplyStationHandoffService>();
+        s.AddSingleton<IPayrollLaborExportService, PayrollLaborExportService>();
+        s.AddSingleton<ICloudPayrollSyncService, CloudPayrollSyncService>();
+        s.AddSingleton<BillingPortalLauncher>();
+        s.AddSingleton<MarketingViewModel>();
         s.AddSingleton<ISampleCatalogClient, SampleCatalogClient>();
         s.AddSingleton<IProductCatalogIoService, ProductCatalogIoService>();
         s.AddSingleton<IStationLanSyncService, StationLanSyncService>();
@@ -96,7 +112,7 @@ public sealed class Register : IDisposable
     {
         _services.Dispose();
         Db.Dispose();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", OriginalDataHome);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _originalDataHome);
         try { Directory.Delete(Home, true); } catch (IOException) { }
     }
 
