@@ -282,6 +282,11 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
             // Each keystroke cancels the last pending pass; only a pause of 220 ms actually
             // searches.
             await Task.Delay(220, token);
+            // An open editor keeps its product: the list behind it is not reloaded (as in RefreshIfStaleAsync).
+            if (IsEditing)
+            {
+                return;
+            }
             await ReloadShelfAsync();
         }
         catch (OperationCanceledException)
@@ -296,10 +301,21 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
         {
             // Scans wait a shorter 180 ms, since scanner input arrives in one burst.
             await Task.Delay(180, token);
+            // A scan that opened the editor keeps its product; clearing Selected here would make Save add a copy.
+            if (IsEditing)
+            {
+                return;
+            }
             var query = (ScanCode ?? string.Empty).Trim();
             // A query that trims to nothing for the shelf counts as empty, same as a blank box.
             if (query.Length == 0 || ShelfQuery.ForShelf(query).Length == 0)
             {
+                // In the scan drawer the product the last scan found stays picked for +6 / +12 or Apply count.
+                if (IsScanPanelOpen && Selected != null)
+                {
+                    return;
+                }
+
                 // In scan-ready mode an empty scan clears the list instead of reloading the shelf,
                 // so no aisle shows behind the scanner.
                 if (IsScanReady)
@@ -329,8 +345,10 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
                     return;
                 }
 
+                var scannedId = Selected?.Id;
                 Items = [.. rows];
-                Selected = null;
+                // A product the scan drawer is acting on stays picked when it is in the list.
+                Selected = IsScanPanelOpen ? rows.FirstOrDefault(r => r.Id == scannedId) : null;
                 OnPropertyChanged(nameof(HasProducts));
                 OnPropertyChanged(nameof(EmptyProductsTitle));
                 OnPropertyChanged(nameof(EmptyProductsHint));

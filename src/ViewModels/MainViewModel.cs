@@ -219,6 +219,7 @@ public partial class MainViewModel : ViewModelBase
         // the notice is chosen.
         RefreshChrome();
         ApplySubscriptionBanner();
+        _ = SyncSubscriptionAsync();
 
         // First run goes straight to cloud registration and returns, so the joined-station check,
         // setup guide and login are skipped on this launch.
@@ -641,6 +642,19 @@ public partial class MainViewModel : ViewModelBase
     private async Task SyncNowAsync()
     {
         await _sync.SyncNowAsync();
+        await SyncSubscriptionAsync();
+    }
+
+    /// <summary>
+    /// The cloud read of the store's plan (paid access lapses 7 days after the last one); the
+    /// banner follows it. A register with no store account (or the placeholder id) has nothing to read.
+    /// </summary>
+    private async Task SyncSubscriptionAsync()
+    {
+        var storeId = (await _settings.GetAsync()).CloudSalonId;
+        if (!FirstRunOnboardingStore.HasOwnedSalonId(storeId) || App.SubscriptionCoordinator is not { } plans) return;
+        await plans.SyncAsync(storeId);
+        ApplySubscriptionBanner();
     }
 
     [RelayCommand]

@@ -19,6 +19,13 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
     {
         _deskStamp = DateTime.UtcNow;
         CloseTickets();
+        // After a change of user, a tab the new person may not see (P&L, Audit) falls back to theirs,
+        // and the role-gated buttons are raised again.
+        if ((IsProfitTab && !ShowProfitTab) || (IsAuditTab && !ShowAuditTab) || (IsLaborTab && !ShowLaborNav))
+            ReportTab = ShowMyPay ? "Labor" : "Employees";
+        foreach (var name in new[] { nameof(ShowProfitTab), nameof(ShowAuditTab), nameof(ShowLaborNav), nameof(LaborNavTitle),
+                     nameof(LaborNavCaption), nameof(LaborHint), nameof(ShowDayBatch), nameof(ShowLaborTools), nameof(ShowLaborEdit) })
+            OnPropertyChanged(name);
         if (Period != "Custom")
         {
             ApplyPeriodDates();

@@ -42,6 +42,8 @@ namespace dalsaNo.ViewModels
             // cancelled charge never loses the current basket.
             ResetBasket(false);
             var missing = new List<string>();
+            // Unmatched lines are saved under the shared open-item product (a sale line needs a real product row).
+            var open = await EnsureOpenItemAsync();
 
             foreach (var line in plan)
             {
@@ -69,6 +71,8 @@ namespace dalsaNo.ViewModels
                         ? product!
                         : new Product
                         {
+                            Id = open.Id,
+                            CloudId = "__OPEN_ITEM__",
                             Name = line.Name,
                             Sku = string.IsNullOrWhiteSpace(line.Sku) ? "OPEN" : line.Sku,
                             Price = line.UnitPrice,

@@ -395,7 +395,7 @@ public partial class SellViewModel
         }
         NotifyHeld();
         StatusMessage = "Held " + order.OrderNumber + ". Stock stays on the shelf until pay.";
-        ResetBasket();
+        ResetBasket(false);
         await LoadHeldAsync();
     }
 
@@ -501,7 +501,7 @@ public partial class SellViewModel
 
         var parkedId = order.Id;
         var parkedNumber = order.OrderNumber;
-        ResetBasket();
+        ResetBasket(false);
         await LoadHeldAsync();
         // The held list may not include the order yet, so a minimal record is built from the saved
         // id, number and total.
@@ -678,7 +678,7 @@ public partial class SellViewModel
                 }
             }
 
-            ResetBasket();
+            ResetBasket(false);
             StatusMessage = "Sale voided.";
             await LoadHeldAsync();
             voided = true;

@@ -181,6 +181,7 @@ public partial class SellViewModel
 
             // The current basket is replaced outright; the handoff ticket does not merge with it.
             ResetBasket(keepHeld: false);
+            Product open = await EnsureOpenItemAsync();
             foreach (SupplyHandoffLine item in ticket.Lines)
             {
                 string code = item.Sku ?? string.Empty;
@@ -188,9 +189,12 @@ public partial class SellViewModel
                     ? null
                     : await _products.GetByBarcodeAsync(code, false);
                 // An item with no SKU, or a SKU with no barcode match, becomes an inactive open
-                // item with a large stock figure and id 0. That id makes IsManual true below.
+                // item with a large stock figure, saved under the shared open-item product.
+                bool manual = product is null;
                 product ??= new Product
                 {
+                    Id = open.Id,
+                    CloudId = "__OPEN_ITEM__",
                     Name = string.IsNullOrWhiteSpace(item.Name) ? "Phone item" : item.Name,
                     Sku = string.IsNullOrWhiteSpace(item.Sku) ? "OPEN" : item.Sku,
                     Price = item.UnitPrice,
@@ -201,7 +205,7 @@ public partial class SellViewModel
                 var line = new CartLine
                 {
                     Product = product,
-                    IsManual = product.Id <= 0,
+                    IsManual = manual,
                     Quantity = item.Quantity,
                     UnitPrice = item.UnitPrice,
                 };
@@ -763,6 +767,7 @@ public partial class SellViewModel
                     CloudId = product.CloudId,
                     Price = line.UnitPrice,
                     Quantity = openItem ? 999_999m : product.Quantity,
+                    Cost = product.Cost, SyncId = product.SyncId, Brand = product.Brand, ProductType = product.ProductType, CategoryId = product.CategoryId,
                     Taxable = product.Taxable,
                     IsActive = product.IsActive,
                 }

@@ -555,7 +555,7 @@ public partial class SellViewModel
         // Exchange leftover is handed back together with the change.
         order.ChangeDue = Math.Max(0, cashGiven - cashTotal) + ExchangeLeftover;
         order.PaidAt = DateTime.Now;
-        order.PaymentMethod = payments.Count == 1 ? payments[0].Method : payments[0].Method;
+        order.PaymentMethod = payments.Count > 0 ? payments[0].Method : PayMethod;
         // Runs before any stock, sale or balance write, so stopping here leaves nothing half done.
         if (!await EnsureShelfForPayAsync())
             return;

@@ -99,6 +99,7 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
         // because FillPrinters reads those names to pick the selections.
         await RefreshPrintersOffUiAsync();
         _loading = false;
+        _loadedRow = System.Text.Json.JsonSerializer.Serialize(await _settings.GetAsync());
         NotifyReceiptVisuals();
         NotifyTransferChips();
         RefreshReceiptPreview();
@@ -196,6 +197,7 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
         var s = await _settings.GetAsync();
         ApplyForm(s);
         await PersistSettingsAsync(s);
+        _loadedRow = System.Text.Json.JsonSerializer.Serialize(await _settings.GetAsync());
         await SyncCategoryDescriptionsAsync();
         _loc.SetLanguage(Language);
         _kiosk.ApplyEnabled(KioskLockEnabled);

@@ -407,9 +407,13 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
     }
 
     /// <summary>
-    /// Returns a completed task without reloading. Coming back to this screen through IDeskRefresh
-    /// re-reads nothing, so the values shown are the ones loaded at construction plus any in-memory
-    /// edits.
+    /// Coming back to this screen keeps the values loaded plus any in-memory edits, unless the
+    /// stored row changed since the load (Setup guide, Cloud account, a copy from the main
+    /// register): then it reloads, so Save cannot write the stale form back over those changes.
     /// </summary>
-    public Task RefreshIfStaleAsync() => Task.CompletedTask;
+    public async Task RefreshIfStaleAsync()
+    {
+        if (!_loading && System.Text.Json.JsonSerializer.Serialize(await _settings.GetAsync()) != _loadedRow)
+            await LoadAsync();
+    }
 }

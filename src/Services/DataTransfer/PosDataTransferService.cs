@@ -136,9 +136,12 @@ public sealed class PosDataTransferService : IPosDataTransferService
 
         // The newest folder that holds a dalsaNo.db is chosen by the folder's last write time,
         // not the database file's time. It is then imported with replace on.
+        // RegisterBackupService writes its snapshots as dalsaNo-yyyyMMdd.NNN.db files straight into
+        // the folder, so those count as backups too.
         var folder = Directory.GetDirectories(root)
-            .Select(p => new DirectoryInfo(p))
+            .Select(p => (FileSystemInfo)new DirectoryInfo(p))
             .Where(d => File.Exists(Path.Combine(d.FullName, "dalsaNo.db")))
+            .Concat(new DirectoryInfo(root).GetFiles("dalsaNo-*.db"))
             .OrderByDescending(d => d.LastWriteTimeUtc)
             .FirstOrDefault();
         if (folder == null)

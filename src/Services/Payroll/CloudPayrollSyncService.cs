@@ -96,7 +96,8 @@ public sealed class CloudPayrollSyncService : ICloudPayrollSyncService
 
             var (from, to) = CloudPayrollPeriodModes.CurrentWindow(settings.CloudPayrollPeriodMode, settings.WeekStartsOn ?? "Sunday");
             var payload = await _labor.ExportAsync(from, to).ConfigureAwait(false);
-            var baseUrl = string.IsNullOrWhiteSpace(_apiOptions.BaseUrl) ? "https://api.cloudpos.example" : _apiOptions.BaseUrl.TrimEnd('/');
+            // The cloud client's base URL (the setting, else its default): the same server that gave the token.
+            var baseUrl = _auth.BaseUrl;
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(Math.Max(15, _apiOptions.RequestTimeoutSeconds)) };
             using var request = new HttpRequestMessage(HttpMethod.Put, baseUrl + "/api/payroll/" + Uri.EscapeDataString(storeId));
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);

@@ -105,6 +105,29 @@ public sealed class InventoryTests : IDisposable
     }
 
     [Fact]
+    public async Task Scan_KnownCodeOpensItsEditorOrCount_AndTheListPassAfterItKeepsTheProduct()
+    {
+        var p = await Get<IProductRepository>().AddAsync(new Product { Name = "Top Coat", Barcode = "4005550001112" });
+        var vm = await OpenScreenAsync();
+
+        vm.ScanCode = "4005550001112";
+        await vm.ScanBarcodeCommand.ExecuteAsync(null);
+        // The scan list waits 180 ms after the code box changes; an open editor must keep its product, or Save adds a copy.
+        await Task.Delay(600);
+        Assert.True(vm.IsEditing);
+        Assert.Equal(p.Id, vm.Selected?.Id);
+
+        // Count drawer: the scanned product stays picked for Apply count after the list pass.
+        var q = await Get<IProductRepository>().AddAsync(new Product { Name = "Base Coat", Barcode = "4005550003334", Quantity = 7m });
+        vm.CancelEditCommand.Execute(null);
+        vm.OpenCountCommand.Execute(null);
+        vm.ScanCode = "4005550003334";
+        await vm.ScanBarcodeCommand.ExecuteAsync(null);
+        await Task.Delay(600);
+        Assert.Equal((q.Id, 7m), (vm.Selected?.Id, vm.AdjustQty));
+    }
+
+    [Fact]
     public async Task ReceiveStock_AsApplyAdjustmentAsyncDoes_WritesTheMoveAndTheNewQuantity()
     {
         var products = Get<IProductRepository>();

@@ -1,7 +1,11 @@
+using dalsaNo.Configuration;
 using dalsaNo.Helpers;
 using dalsaNo.Models;
 using dalsaNo.Repositories;
 using dalsaNo.Services;
+using dalsaNo.Services.Interfaces;
+using dalsaNo.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace dalsaNo.Tests.People;
@@ -114,5 +118,52 @@ public class PeopleTests
         {
             File.Delete(file);
         }
+    }
+
+    [Fact]
+    public async Task ClockOutThenIn_ClosesAndReopensTodaysPunch()
+    {
+        using var db = new TestDb();
+        var services = new ServiceCollection();
+        AppServices.ConfigureServices(services, (new SalonCheckinApiOptions(), new AppUpdateOptions(), new MotionOptions()), db.Path);
+        using var provider = services.BuildServiceProvider();
+        var auth = provider.GetRequiredService<IAuthService>();
+        var clock = provider.GetRequiredService<ITimeClockService>();
+        await auth.ArriveByPasscodeAsync("1000", StaffLoginIntent.ScanTicket);
+        var id = auth.CurrentEmployee!.Id;
+
+        // Signing in clocked the owner in, so the kiosk clock reports it without a second punch.
+        Assert.Equal((true, "Already clocked in."), await clock.ClockInAsync(id));
+        Assert.Equal((true, "Clocked out."), await auth.ClockOutForPayrollAsync(id));
+        Assert.NotNull(auth.CurrentDailyStatus?.LogoutTime);
+        Assert.False((await auth.ClockOutForPayrollAsync(id)).Ok);
+
+        Assert.Equal((true, "Clocked in."), await clock.ClockInAsync(id));
+        var today = await provider.GetRequiredService<Repositories.Interfaces.IEmployeeRepository>().GetDailyStatusAsync(id, DateTime.Today);
+        Assert.Null(today!.LogoutTime);
+    }
+
+    [Fact]
+    public void WorkWeek_SavedAsTheEmployeeFormDoes_ReadsBackItsDaysOffAndTimes()
+    {
+        var open = new TimeSpan(9, 0, 0);
+        var close = new TimeSpan(19, 0, 0);
+        var week = TechnicianWorkSchedule.Parse(null, open, close);
+        Assert.Equal(7, week.Count);
+        Assert.All(week, d => Assert.Equal(("09:00", "19:00", true), (d.Open, d.Close, d.Working)));
+
+        // Typed times are stored in 24-hour form; Sunday off.
+        Assert.True(BusinessHoursSchedule.TryParseTime("10am", out var late));
+        Assert.True(BusinessHoursSchedule.TryParseTime("5:30 pm", out var early));
+        week[0].Working = false;
+        week[1].Open = BusinessHoursSchedule.Format(late);
+        week[1].Close = BusinessHoursSchedule.Format(early);
+
+        var back = TechnicianWorkSchedule.Parse(TechnicianWorkSchedule.ToJson(week), open, close);
+        Assert.False(back[0].Working);
+        Assert.Equal(("10:00", "17:30"), (back[1].Open, back[1].Close));
+        Assert.Equal("5:30 PM", BusinessHoursSchedule.FormatAmPm(early));
+        // Unreadable JSON falls back to the store's hours.
+        Assert.All(TechnicianWorkSchedule.Parse("{bad", open, close), d => Assert.Equal("19:00", d.Close));
     }
 }

@@ -14,20 +14,20 @@ namespace dalsaNo.Tests.Reports;
 
 public class ReportsTests
 {
-    private static ReportsViewModel NewReports(TestDb db)
+    private static ReportsViewModel NewReports(TestDb db, IAuthService? auth = null, IKioskPadService? pad = null)
     {
         var sales = new SaleRepository(db.Context, db.Gate);
         var employees = new EmployeeRepository(db.Context, db.Gate);
         var settings = new SalonSettingsRepository(db.Context, db.Gate);
         var confirm = Fake.Of<IKioskConfirmService>(("ConfirmAsync", _ => Task.FromResult(true)));
         var session = new CloudSessionStore();
-        var auth = Fake.Of<IAuthService>(("get_IsOwnerOrManager", _ => true), ("get_CanCloseDay", _ => true));
+        auth ??= Fake.Of<IAuthService>(("get_IsOwnerOrManager", _ => true), ("get_CanCloseDay", _ => true));
         return new ReportsViewModel(sales, new ProductRepository(db.Context, db.Gate), employees,
             new InventoryRepository(db.Context, db.Gate), settings, new ReportPrintService(),
             new ReceiptPrintService(settings, confirm), confirm, Fake.Of<IAppToastService>(), new SmsStoreWalletClient(), session,
             new BillingPortalLauncher(session, new CloudRegistrationApiClient(new HttpClient(), new SalonCheckinApiOptions()), settings),
             auth, new AuditService(db.Context, db.Gate), new PayrollLaborExportService(employees, sales, settings),
-            Fake.Of<IDayCloseService>(), Fake.Of<IKioskPadService>());
+            Fake.Of<IDayCloseService>(), pad ?? Fake.Of<IKioskPadService>());
     }
 
     [Fact]
@@ -52,6 +52,40 @@ public class ReportsTests
         var file = vm.ProductRows.Single(r => r.ProductId == day.File.Id);
         Assert.Equal((4m, 40m), (polish.QtySold, polish.Amount));
         Assert.Equal((4m, 20m), (file.QtySold, file.Amount));
+    }
+
+    [Fact]
+    public async Task A_cashier_after_the_owner_does_not_stay_on_the_profit_tab()
+    {
+        using var db = new TestDb();
+        var owner = true;
+        var vm = NewReports(db, Fake.Of<IAuthService>(("get_IsOwnerOrManager", _ => owner)));
+        await vm.RefreshCommand.ExecuteAsync(null);
+        vm.SetTabCommand.Execute("Profit");
+        Assert.True(vm.IsProfitTab);
+
+        owner = false; // the owner signs out, a cashier signs in
+        await vm.RefreshCommand.ExecuteAsync(null);
+
+        Assert.Equal("Employees", vm.ReportTab);
+    }
+
+    [Fact]
+    public async Task My_batch_counts_the_cashiers_own_cash_and_logs_the_gap()
+    {
+        using var db = new TestDb();
+        var day = await ReportDay.SeedAsync(db); // Ann took 25 in cash
+        day.Ann.AllowOwnBatch = true;
+        await new EmployeeRepository(db.Context, db.Gate).UpdateAsync(day.Ann);
+        var vm = NewReports(db, Fake.Of<IAuthService>(("get_CurrentEmployee", _ => day.Ann)),
+            Fake.Of<IKioskPadService>(("PromptAmountAsync", _ => Task.FromResult<decimal?>(20m))));
+
+        await vm.OwnBatchCommand.ExecuteAsync(null);
+
+        var log = (await new AuditService(db.Context, db.Gate).GetRecentAsync("OwnBatch")).Single();
+        Assert.Equal(day.Ann.Id, log.EmployeeId);
+        Assert.Contains("tickets 2", log.Details);
+        Assert.Contains($"short {5m:C}", log.Details);
     }
 
     [Fact]

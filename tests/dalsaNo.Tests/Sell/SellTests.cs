@@ -201,6 +201,20 @@ public class SellTests
         }
     }
 
+    [Fact]
+    public async Task GiftCard_SoldAtPay_IsIssued_ThenRedeemedUpToItsBalance()
+    {
+        using var db = new TestDb();
+        var gifts = new GiftCardService(db.Context, db.Gate);
+        var card = await gifts.IssueAsync(25m, null, null);          // PayTicketAsync: a GIFT line issues a card
+        Assert.StartsWith("GC", card.Code);
+
+        Assert.True((await gifts.RedeemAsync(card.Code.ToLowerInvariant(), 20m, null)).Ok);
+        var over = await gifts.RedeemAsync(card.Code, 10m, null);    // only 5 left
+        Assert.False(over.Ok);
+        Assert.Equal(5m, (await gifts.GetByCodeAsync(card.Code))!.Balance);
+    }
+
     // ── helpers ───────────────────────────────────────────────────────────
 
     private static async Task<(Product polish, Product file)> TwoProductsAsync(ProductRepository products) => (

@@ -85,6 +85,35 @@ public class SettingsTests
     }
 
     [Fact]
+    public async Task BackupNow_ThenRestoreLatest_BringsBackTheBackedUpRegister()
+    {
+        using var db = new TestDb();
+        await SeedSaleAsync(db);
+        var repo = new SalonSettingsRepository(db.Context, db.Gate);
+        var folder = Path.Combine(Path.GetTempPath(), $"dalsano-bk-{Guid.NewGuid():N}");
+        try
+        {
+            var s = await repo.GetAsync();
+            s.BackupFolder = folder;
+            await repo.UpdateAsync(s);
+            var (ok, message) = await new RegisterBackupService(db.Context, db.Gate, repo).BackupNowAsync();
+            Assert.True(ok, message);
+
+            db.Context.Products.Single(p => p.Sku == "GTC-1").Name = "Renamed after backup";
+            await db.Context.SaveChangesAsync();
+            var restored = await Transfer(db).RestoreLatestFolderAsync(folder);
+            Assert.True(restored.Ok, restored.Message);
+            using var fresh = db.Open();
+            Assert.Equal("Gel Top Coat", (await fresh.Products.SingleAsync(p => p.Sku == "GTC-1")).Name);
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public async Task MySqlTransfer_PullsBackIntoAnEmptyRegister()
     {
         // Runs against the MariaDB server .ci/run starts; skipped without one.
@@ -107,6 +136,14 @@ public class SettingsTests
         Assert.True(pulled.Ok, pulled.Message);
         Assert.True(await target.Context.Products.AnyAsync(p => p.Sku == "GTC-1"));
         Assert.True(await target.Context.Customers.AnyAsync(c => c.FullName == "Ana Ruiz"));
+
+        // Another POS's tables, mapped in the import dialog's view model and imported.
+        using var mapped = new TestDb();
+        var map = new dalsaNo.ViewModels.PosImportMapViewModel(Transfer(mapped), login, replaceOnImport: false);
+        await map.LoadAsync();
+        Assert.Contains(map.Maps, m => m.Include && m.Destination?.Key == PosLocalTables.Products);
+        await map.ImportCommand.ExecuteAsync(null);
+        Assert.True(await mapped.Context.Products.AnyAsync(p => p.Sku == "GTC-1"), map.StatusMessage);
     }
 
     [Fact]
@@ -153,6 +190,33 @@ public class SettingsTests
 
         Assert.False(await client.SyncWithAsync("127.0.0.1", port));
         Assert.False(await station.Context.Products.AnyAsync(p => p.Sku == "NS-1"));
+    }
+
+    [Fact]
+    public async Task LanSync_ASecondRegisterBeyondTheDeviceLimit_CannotOperate()
+    {
+        using var main = new TestDb();
+        using var station = new TestDb();
+        foreach (var db in new[] { main, station })
+        {
+            (await db.Context.SalonSettings.SingleAsync()).CloudSalonId = "store-a";
+            await db.Context.SaveChangesAsync();
+        }
+
+        int port = FreePort();
+        var access = new WorkspaceSubscriptionAccess();
+        using var server = new StationLanSyncService(main.Context, main.Gate, new SalonSettingsRepository(main.Context, main.Gate),
+            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
+        using var client = new StationLanSyncService(station.Context, station.Gate, new SalonSettingsRepository(station.Context, station.Gate),
+            new DeviceIdentityService(), access, FreePort());
+        server.Start();
+        Assert.True(client.CanOperate);
+
+        Assert.True(await client.SyncWithAsync("127.0.0.1", port));
+        Assert.Equal((2, 1), (client.DevicesUsed, client.DevicesAllowed));
+        Assert.False(client.CanOperate);
+        access.Apply(new SalonSubscriptionProfile { DevicesAllowed = 3 });
+        Assert.True(client.CanOperate);
     }
 
     [Fact]
