@@ -180,6 +180,13 @@ public class AuthService : IAuthService
             return;
         }
 
+        // Owner → Dashboard, else Home (IAuthService): the owner's tiles are not a cashier's screen.
+        if (!IsOwnerOrManager)
+        {
+            NavigateHome();
+            return;
+        }
+
         _navigation.NavigateTo<OwnerHomeViewModel>();
     }
 

@@ -439,6 +439,9 @@ public partial class CloudRegisterViewModel : ViewModelBase
                 if (_firstRun.IsOnboardingFinished)
                 {
                     _navigation.NavigateTo<SettingsViewModel>();
+                    // Settings is kept warm: it reloads the store id and cloud login just saved.
+                    if (_navigation.CurrentView is SettingsViewModel linkedSettings)
+                        await linkedSettings.RefreshIfStaleAsync().ConfigureAwait(true);
                     _main.RefreshChrome();
                 }
                 else
@@ -540,6 +543,8 @@ public partial class CloudRegisterViewModel : ViewModelBase
             return;
         }
         _navigation.NavigateTo<SettingsViewModel>();
+        if (_navigation.CurrentView is SettingsViewModel settings)
+            _ = settings.RefreshIfStaleAsync();
     }
 
     public void OnResumed()

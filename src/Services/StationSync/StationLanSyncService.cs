@@ -87,13 +87,14 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
     public string ThisDeviceId => string.IsNullOrWhiteSpace(_devices.Peek().DeviceId) ? _fallbackDeviceId : _devices.Peek().DeviceId;
     public int DevicesAllowed => Math.Max(1, _access.Profile.DevicesAllowed);
 
-    /// <summary>This register plus the other registers of this store heard in the last half minute.</summary>
+    /// <summary>
+    /// This register plus the other registers of this store heard in the last half minute; registers
+    /// not linked to a store count each other, since they sync with each other.
+    /// </summary>
     public int DevicesUsed
     {
         get
         {
-            if (string.IsNullOrWhiteSpace(_storeId))
-                return 1;
             lock (_lock)
                 return 1 + _peers.Values.Count(p => DateTime.UtcNow - p.SeenUtc < PeerLifetime
                     && string.Equals(p.StoreId, _storeId, StringComparison.OrdinalIgnoreCase));
@@ -229,7 +230,7 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
                 return false;
             var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
             var snapshot = JsonSerializer.Deserialize<StationSnapshot>(body, Json);
-            if (snapshot == null || !SameStore(_storeId, snapshot.StoreId))
+            if (snapshot == null || !SameRegisterStore(_storeId, snapshot.StoreId))
                 return false;
 
             Remember(new StationHello
@@ -257,9 +258,17 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
     public async Task NudgeAfterJoinAsync(IProgress<StationCopyProgress>? progress = null, CancellationToken cancellationToken = default)
     {
         progress?.Report(new StationCopyProgress(2, "Asking the desk PC to sync...", "Looking for the main register on this Wi-Fi."));
-        List<PeerState> peers;
-        lock (_lock)
-            peers = _peers.Values.Where(p => DateTime.UtcNow - p.SeenUtc < PeerLifetime).ToList();
+        // The store id was just linked: take it now and give the main register's beacon (every 5 s)
+        // time to be heard under it.
+        await HelloAsync().ConfigureAwait(false);
+        List<PeerState> peers = new();
+        for (var wait = 0; wait < 16 && peers.Count == 0; wait++)
+        {
+            if (wait > 0)
+                await Task.Delay(500, cancellationToken).ConfigureAwait(false);
+            lock (_lock)
+                peers = _peers.Values.Where(p => DateTime.UtcNow - p.SeenUtc < PeerLifetime && SameRegisterStore(_storeId, p.StoreId)).ToList();
+        }
         foreach (var peer in peers)
         {
             if (!await SyncWithAsync(peer.Host, peer.Port, progress, cancellationToken, takeNewerShelf: true).ConfigureAwait(false))
@@ -297,6 +306,14 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
         return false;
     }
 
+    /// <summary>
+    /// Registers sync only within one store: both linked to the same store id, or both not linked.
+    /// (A blank id never matches a linked one, so an unlinked PC cannot copy a store and check out
+    /// beside it outside the seat count.)
+    /// </summary>
+    private static bool SameRegisterStore(string? mine, string? theirs) =>
+        string.Equals((mine ?? string.Empty).Trim(), (theirs ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase);
+
     private static bool SameStore(string mine, string theirs) =>
         string.IsNullOrWhiteSpace(mine) || string.IsNullOrWhiteSpace(theirs)
         || string.Equals(mine.Trim(), theirs.Trim(), StringComparison.OrdinalIgnoreCase);
@@ -329,6 +346,9 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
             peer.Info.Ready = hello.Ready;
             peer.Info.ProductCount = hello.ProductCount;
         }
+        // Over the seat limit: the shell notice and the upgrade offer show this text.
+        if (!CanOperate)
+            StatusText = $"{DevicesUsed} registers are in use and this store allows {DevicesAllowed}.";
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
@@ -364,7 +384,7 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
             {
                 var packet = await udp.ReceiveAsync(token).ConfigureAwait(false);
                 var hello = JsonSerializer.Deserialize<StationHello>(packet.Buffer, Json);
-                if (hello != null && SameStore(_storeId, hello.StoreId))
+                if (hello != null && SameRegisterStore(_storeId, hello.StoreId))
                     Remember(hello, packet.RemoteEndPoint.Address.ToString());
             }
             catch (OperationCanceledException)
@@ -440,7 +460,7 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
             {
                 var asked = query.Split('&').Select(part => part.Split('=', 2))
                     .Where(kv => kv.Length == 2 && kv[0] == "store").Select(kv => Uri.UnescapeDataString(kv[1])).FirstOrDefault();
-                if (!SameStore(hello.StoreId, asked ?? string.Empty))
+                if (!SameRegisterStore(hello.StoreId, asked))
                     return (403, "{\"error\":\"another store\"}");
                 var snapshot = await _gate.RunBackgroundAsync(
                     () => StationSnapshotMapper.BuildAsync(_db, hello.StoreId, hello.DeviceId, hello.Name), token).ConfigureAwait(false);
@@ -450,7 +470,7 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
             case ("POST", "/station/nudge"):
             {
                 var caller = JsonSerializer.Deserialize<StationHello>(request.Body, Json);
-                if (caller == null || !SameStore(hello.StoreId, caller.StoreId))
+                if (caller == null || !SameRegisterStore(hello.StoreId, caller.StoreId))
                     return (403, "{\"error\":\"another store\"}");
                 Remember(caller, remote);
                 _ = Task.Run(() => SyncWithAsync(remote, caller.Port), CancellationToken.None);

@@ -128,6 +128,25 @@ public sealed class InventoryTests : IDisposable
     }
 
     [Fact]
+    public async Task PhoneShelfCount_ReachesTheOpenEditor()
+    {
+        var products = Get<IProductRepository>();
+        var p = await products.AddAsync(new Product { Name = "Nail Glue", Barcode = "4005550005556", Quantity = 2m });
+        var vm = await OpenScreenAsync();
+        vm.BeginEditCommand.Execute(p);
+
+        // What StationLanSyncService does with a phone's count, then its ShelfCountApplied as the page handles it.
+        var tracked = (await products.GetByIdAsync(p.Id))!;
+        await Get<IInventoryRepository>().AddAsync(StationShelf.Apply(tracked, new ShelfCountRequest { Reason = "Count", QuantityAfter = 9m }));
+        await products.UpdateAsync(tracked);
+        await vm.ApplyRemoteShelfCountAsync();
+
+        Assert.True(vm.IsEditing);
+        Assert.Equal((p.Id, 9m), (vm.Selected?.Id, vm.EditQty));
+        Assert.Equal(9m, vm.History.First(h => h.ProductId == p.Id).QuantityAfter);
+    }
+
+    [Fact]
     public async Task ReceiveStock_AsApplyAdjustmentAsyncDoes_WritesTheMoveAndTheNewQuantity()
     {
         var products = Get<IProductRepository>();

@@ -55,6 +55,24 @@ public class ReportsTests
     }
 
     [Fact]
+    public async Task A_cashiers_tickets_open_to_a_receipt_preview_with_its_lines()
+    {
+        using var db = new TestDb();
+        var day = await ReportDay.SeedAsync(db);
+        var vm = NewReports(db);
+        await vm.RefreshCommand.ExecuteAsync(null);
+        vm.SetEmployeeViewCommand.Execute("ByEmployee");
+
+        vm.OpenTicketsCommand.Execute(vm.EmployeeRows.Single(r => r.EmployeeId == day.Ann.Id));
+        Assert.Equal((2, 35m), (vm.TicketListCount, vm.TicketListTotal));
+        await vm.OpenTicketDetailCommand.ExecuteAsync(vm.PeriodTickets.Single(t => t.OrderNumber == "T-2"));
+
+        Assert.True(vm.IsTicketDetailOpen);
+        Assert.Equal(2, vm.ReceiptPreview!.Lines.Count(l => l.Name.StartsWith("Polish") || l.Name.StartsWith("File")));
+        Assert.Equal((15m, "Ann"), (vm.ReceiptPreview.Total, vm.ReceiptPreview.CashierName));
+    }
+
+    [Fact]
     public async Task A_cashier_after_the_owner_does_not_stay_on_the_profit_tab()
     {
         using var db = new TestDb();

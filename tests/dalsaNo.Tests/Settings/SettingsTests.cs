@@ -189,19 +189,19 @@ public class SettingsTests
         server.Start();
 
         Assert.False(await client.SyncWithAsync("127.0.0.1", port));
+        // Nor does a register that is linked to no store copy a linked one.
+        other.CloudSalonId = null;
+        await station.Context.SaveChangesAsync();
+        Assert.False(await client.SyncWithAsync("127.0.0.1", port));
         Assert.False(await station.Context.Products.AnyAsync(p => p.Sku == "NS-1"));
     }
 
     [Fact]
     public async Task LanSync_ASecondRegisterBeyondTheDeviceLimit_CannotOperate()
     {
+        // Neither register is linked to a store account: they still sync, so they still count as seats.
         using var main = new TestDb();
         using var station = new TestDb();
-        foreach (var db in new[] { main, station })
-        {
-            (await db.Context.SalonSettings.SingleAsync()).CloudSalonId = "store-a";
-            await db.Context.SaveChangesAsync();
-        }
 
         int port = FreePort();
         var access = new WorkspaceSubscriptionAccess();
@@ -215,6 +215,7 @@ public class SettingsTests
         Assert.True(await client.SyncWithAsync("127.0.0.1", port));
         Assert.Equal((2, 1), (client.DevicesUsed, client.DevicesAllowed));
         Assert.False(client.CanOperate);
+        Assert.Contains("allows 1", client.StatusText);
         access.Apply(new SalonSubscriptionProfile { DevicesAllowed = 3 });
         Assert.True(client.CanOperate);
     }
