@@ -120,7 +120,8 @@ public sealed class PcPowerService : IPcPowerService, IDisposable
                 return;
             _pendingAt = DateTime.Now.AddMinutes(_options.PostponeMinutes);
         }
-        ShowWarning();
+        // The warning comes back WarningMinutes before the postponed time (see Tick).
+        HideWarning();
     }
 
     public void SkipTonight()
@@ -185,7 +186,7 @@ public sealed class PcPowerService : IPcPowerService, IDisposable
                     _skippedDay = today;
                     fire = true;
                 }
-                else
+                else if (now >= pending.AddMinutes(-_options.WarningMinutes))
                 {
                     warn = true;
                 }

@@ -59,15 +59,18 @@ public class SettingsTests
             Assert.Contains("only Windows", note);
     }
 
-    [Fact]
-    public async Task ExportedRegister_ImportsIntoAnEmptyOne()
+    [Theory]
+    [InlineData(PosDataFormats.Package, ".dalsanobak")]
+    [InlineData(PosDataFormats.Json, ".json")]
+    [InlineData(PosDataFormats.Sqlite, ".db")]
+    public async Task ExportedRegister_ImportsIntoAnEmptyOne(string format, string extension)
     {
         using var source = new TestDb();
         await SeedSaleAsync(source);
-        var path = Path.Combine(Path.GetTempPath(), $"dalsano-{Guid.NewGuid():N}.dalsanobak");
+        var path = Path.Combine(Path.GetTempPath(), $"dalsano-{Guid.NewGuid():N}{extension}");
         try
         {
-            var exported = await Transfer(source).ExportAsync(PosDataFormats.Package, path);
+            var exported = await Transfer(source).ExportAsync(format, path);
             Assert.True(exported.Ok, exported.Message);
 
             using var target = new TestDb();
