@@ -124,6 +124,9 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
     public event EventHandler? Changed;
     public event EventHandler? ShelfCountApplied;
 
+    /// <summary>Where the beacon goes: the local network's broadcast address, or this machine (tests).</summary>
+    public IPAddress BeaconAddress { get; set; } = IPAddress.Broadcast;
+
     public void Start()
     {
         if (_cts != null)
@@ -354,7 +357,7 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
 
     private async Task BeaconLoopAsync(UdpClient udp, CancellationToken token)
     {
-        var target = new IPEndPoint(IPAddress.Broadcast, Port);
+        var target = new IPEndPoint(BeaconAddress, Port);
         while (!token.IsCancellationRequested)
         {
             try

@@ -162,6 +162,7 @@ public class SettingsTests
             new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
         using var client = new StationLanSyncService(station.Context, station.Gate, new SalonSettingsRepository(station.Context, station.Gate),
             new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), FreePort());
+        server.BeaconAddress = System.Net.IPAddress.Loopback;
         server.Start();
         Assert.True(server.IsListening);
 
@@ -189,6 +190,7 @@ public class SettingsTests
             new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
         using var client = new StationLanSyncService(station.Context, station.Gate, new SalonSettingsRepository(station.Context, station.Gate),
             new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), FreePort());
+        server.BeaconAddress = System.Net.IPAddress.Loopback;
         server.Start();
 
         Assert.False(await client.SyncWithAsync("127.0.0.1", port));
@@ -212,6 +214,7 @@ public class SettingsTests
             new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
         using var client = new StationLanSyncService(station.Context, station.Gate, new SalonSettingsRepository(station.Context, station.Gate),
             new DeviceIdentityService(), access, FreePort());
+        server.BeaconAddress = System.Net.IPAddress.Loopback;
         server.Start();
         Assert.True(client.CanOperate);
 
