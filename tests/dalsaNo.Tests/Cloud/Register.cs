@@ -25,8 +25,8 @@ public sealed class CloudCollection;
 /// <summary>
 /// One register pointed at the stand-in server: its own seeded database and its own local app data folder
 /// (XDG_DATA_HOME, which LocalApplicationData and PosPaths.Root follow on Linux), so the session token,
-/// device identity and sync cursor it writes never touch a real install. Services are registered as
-/// App.xaml.cs registers them.
+/// device identity and sync cursor it writes never touch a real install. Services are registered by
+/// App.xaml.cs's AppServices.
 /// </summary>
 public sealed class Register : IDisposable
 {
@@ -47,45 +47,12 @@ public sealed class Register : IDisposable
         Assert.StartsWith(Home, PosPaths.Root);
         Api = new SalonCheckinApiOptions { BaseUrl = baseUrl, SmsWalletBaseUrl = baseUrl };
 
+        // The program's own wiring, on this register's database; confirmations answer yes.
         var s = new ServiceCollection();
-        s.AddSingleton(Api);
+        AppServices.ConfigureServices(s, (Api, new AppUpdateOptions(), new MotionOptions()), Db.Path);
         s.AddSingleton(Db.Context);
         s.AddSingleton(Db.Gate);
-        s.AddSingleton<ISalonSettingsRepository, SalonSettingsRepository>();
-        s.AddSingleton<IProductRepository, ProductRepository>();
-        s.AddSingleton<ICatalogProductRepository, CatalogProductRepository>();
-        s.AddSingleton<ICategoryRepository, CategoryRepository>();
-        s.AddSingleton<IPromotionRepository, PromotionRepository>();
-        s.AddSingleton<ICustomerRepository, CustomerRepository>();
-        s.AddSingleton<ICampaignRepository, CampaignRepository>();
-        s.AddSingleton<IEmployeeRepository, EmployeeRepository>();
-        s.AddSingleton<ISaleRepository, SaleRepository>();
-        s.AddSingleton<IAuditService, AuditService>();
         s.AddSingleton<IKioskConfirmService, AnswerYes>();
-        s.AddSingleton<IReceiptSmsService, ReceiptSmsService>();
-        s.AddSingleton<IAppToastService, AppToastService>();
-        s.AddSingleton<ICustomerTransferService, CustomerTransferService>();
-        s.AddSingleton<ICustomerBackupClient, CustomerBackupClient>();
-        s.AddSingleton<SupplyStationHandoffService>();
-        s.AddSingleton<IPayrollLaborExportService, PayrollLaborExportService>();
-        s.AddSingleton<ICloudPayrollSyncService, CloudPayrollSyncService>();
-        s.AddSingleton<BillingPortalLauncher>();
-        s.AddSingleton<MarketingViewModel>();
-        s.AddSingleton<ISampleCatalogClient, SampleCatalogClient>();
-        s.AddSingleton<IProductCatalogIoService, ProductCatalogIoService>();
-        s.AddSingleton<IStationLanSyncService, StationLanSyncService>();
-        s.AddSingleton<IStationSetupCloudService, StationSetupCloudService>();
-        s.AddSingleton<IStorefrontSyncService, StorefrontSyncService>();
-        s.AddSingleton<StoreCloudSyncService>();
-        s.AddSingleton<ShelfPhotoAttemptStore>();
-        s.AddSingleton<CatalogWorkSession>();
-        s.AddSingleton(sp => new SubscriptionApiClient(new HttpClient(), sp.GetRequiredService<SalonCheckinApiOptions>()));
-        s.AddSingleton(sp => new CloudRegistrationApiClient(new HttpClient(), sp.GetRequiredService<SalonCheckinApiOptions>()));
-        s.AddSingleton(sp => new SmsStoreWalletClient(null, sp.GetRequiredService<SalonCheckinApiOptions>().SmsWalletBaseUrl));
-        s.AddSingleton<SubscriptionStateStore>();
-        s.AddSingleton(sp => new WorkspaceSubscriptionAccess(sp.GetRequiredService<SubscriptionStateStore>()));
-        s.AddSingleton<CloudSessionStore>();
-        s.AddSingleton<DeviceIdentityService>();
         _services = s.BuildServiceProvider();
     }
 
