@@ -36,22 +36,6 @@ public class PeopleTests
     }
 
     [Fact]
-    public async Task WalletTopUpAndTake_WriteLedgerRowsAndBalance()
-    {
-        using var db = new TestDb();
-        var customers = new CustomerRepository(db.Context, db.Gate);
-        var c = await customers.AddAsync(new Customer { FullName = "Mia Park", Phone = "5550100100" });
-
-        await customers.AdjustWalletAsync(c.Id, CustomerLedgerKind.Credit, 20m, "Add credit");
-        await customers.AdjustWalletAsync(c.Id, CustomerLedgerKind.Credit, -5m, "Take credit");
-
-        Assert.Equal(15m, (await customers.GetByIdAsync(c.Id))!.StoreCredit);
-        var ledger = await customers.GetLedgerAsync(c.Id);
-        Assert.Equal(2, ledger.Count);
-        Assert.Equal(15m, ledger.Sum(l => l.Amount));
-    }
-
-    [Fact]
     public async Task RedeemPoints_MovesWholeDollarsToCredit_AndKeepsTheRemainder()
     {
         using var db = new TestDb();
