@@ -43,6 +43,15 @@ public class InverseBoolConverter : IValueConverter
         => value is bool b && !b;
 }
 
+/// <summary>Shows a secret as one dot per character.</summary>
+public class MaskConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        => new string('•', (value as string)?.Length ?? 0);
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        => Binding.DoNothing;
+}
+
 public class AvatarPathConverter : IValueConverter
 {
     public object? Convert(object value, Type targetType, object parameter, CultureInfo culture)

@@ -183,7 +183,10 @@ public sealed class PcPowerService : IPcPowerService, IDisposable
                 if (now >= pending)
                 {
                     _pendingAt = null;
-                    _skippedDay = today;
+                    // Only tonight's own shutdown (at its time or postponed past it) marks the day;
+                    // a test fired before it leaves tonight's shutdown due.
+                    if (pending >= at)
+                        _skippedDay = today;
                     fire = true;
                 }
                 else if (now >= pending.AddMinutes(-_options.WarningMinutes))
@@ -243,12 +246,36 @@ public sealed class PcPowerService : IPcPowerService, IDisposable
             Run("schtasks.exe", $"/Delete /TN \"{task}\" /F");
             return string.Empty;
         }
-        var ok = Run("schtasks.exe",
-            $"/Create /TN \"{task}\" /TR \"cmd /c exit\" /SC DAILY /ST {BusinessHoursSchedule.Format(options.WakeTime)} /F");
+        // Only a task XML can set WakeToRun; schtasks reads it as UTF-16.
+        var file = Path.Combine(Path.GetTempPath(), "dalsaNo-wake.xml");
+        File.WriteAllText(file, WakeTaskXml(options.WakeTime), System.Text.Encoding.Unicode);
+        var ok = Run("schtasks.exe", $"/Create /XML \"{file}\" /TN \"{task}\" /F");
+        File.Delete(file);
         return ok
             ? $"Windows will wake this PC at {BusinessHoursSchedule.FormatAmPm(options.WakeTime)}."
             : "Windows did not accept the wake time.";
     }
+
+    /// <summary>The wake task: daily at the wake time, waking the PC to run.</summary>
+    internal static string WakeTaskXml(TimeSpan wakeTime) => $$"""
+        <?xml version="1.0" encoding="UTF-16"?>
+        <Task version="1.2" xmlns="http://schemas.microsoft.com/windows/2004/02/mit/task">
+          <Triggers>
+            <CalendarTrigger>
+              <StartBoundary>{{DateTime.Today.Add(wakeTime):s}}</StartBoundary>
+              <ScheduleByDay><DaysInterval>1</DaysInterval></ScheduleByDay>
+            </CalendarTrigger>
+          </Triggers>
+          <Settings>
+            <WakeToRun>true</WakeToRun>
+            <DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries>
+            <StopIfGoingOnBatteries>false</StopIfGoingOnBatteries>
+          </Settings>
+          <Actions>
+            <Exec><Command>cmd</Command><Arguments>/c exit</Arguments></Exec>
+          </Actions>
+        </Task>
+        """;
 
     private static void SetAutoStart(bool enabled)
     {

@@ -59,6 +59,16 @@ public class SettingsTests
             Assert.Contains("only Windows", note);
     }
 
+    [Fact]
+    public void WakeTask_WakesThePcToRun_DailyAtTheWakeTime()
+    {
+        var task = System.Xml.Linq.XDocument.Parse(PcPowerService.WakeTaskXml(new TimeSpan(8, 45, 0)));
+        System.Xml.Linq.XNamespace ns = "http://schemas.microsoft.com/windows/2004/02/mit/task";
+        Assert.Equal("true", task.Descendants(ns + "WakeToRun").Single().Value);
+        Assert.EndsWith("T08:45:00", task.Descendants(ns + "StartBoundary").Single().Value);
+        Assert.Equal("1", task.Descendants(ns + "DaysInterval").Single().Value);
+    }
+
     [Theory]
     [InlineData(PosDataFormats.Package, ".dalsanobak")]
     [InlineData(PosDataFormats.Json, ".json")]
