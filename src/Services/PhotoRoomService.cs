@@ -48,8 +48,7 @@ public sealed class PhotoRoomService : IPhotoRoomService
         // left in settings with the toggle off is never sent.
         if (!settings.PhotoRoomRemoveBackground || apiKey.Length == 0)
         {
-            // Without PhotoRoom the local foreground model cuts the photo, when it is installed.
-            return CutLocally(inputPath) ?? PhotoRoomResult.Fail("Add a PhotoRoom API key in Settings → Labels.");
+            return PhotoRoomResult.Fail("Add a PhotoRoom API key in Settings → Labels.");
         }
 
         try
@@ -182,29 +181,6 @@ public sealed class PhotoRoomService : IPhotoRoomService
         catch
         {
             // Best effort.
-        }
-    }
-
-    /// <summary>The product cropped on white by ProductForegroundModel, saved as "-cut.png"; null without the model.</summary>
-    private static PhotoRoomResult? CutLocally(string inputPath)
-    {
-        try
-        {
-            using var source = new System.Drawing.Bitmap(inputPath);
-            using var cut = ProductForegroundModel.Shared.TryIsolate(source);
-            if (cut is null)
-            {
-                return null;
-            }
-
-            var outputPath = Path.Combine(Path.GetDirectoryName(inputPath) ?? ProductImageFolder(),
-                Path.GetFileNameWithoutExtension(inputPath) + "-cut.png");
-            cut.Save(outputPath, System.Drawing.Imaging.ImageFormat.Png);
-            return PhotoRoomResult.Done(outputPath, "Background removed on this register.");
-        }
-        catch
-        {
-            return null;
         }
     }
 

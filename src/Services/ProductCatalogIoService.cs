@@ -95,11 +95,12 @@ public sealed class ProductCatalogIoService : IProductCatalogIoService
         text.AppendLine(string.Join(",", Columns));
         foreach (var p in rows)
         {
+            // The program's reader splits lines before quotes, so a line break in a cell is written as a space.
             text.AppendLine(string.Join(",", new object?[]
             {
                 p.Name, p.Sku, p.Barcode, p.Category?.Name, p.ProductType, p.Size, p.Color, p.Brand, p.SearchAlias,
                 p.UnitOfMeasure, p.Description, p.Price, p.CompareAtPrice, p.DiscountPercent, p.Cost, p.VendorName, p.ImageUrl,
-            }.Select(DayBatchBuilder.CsvCell)));
+            }.Select(v => DayBatchBuilder.CsvCell(v is string s ? s.ReplaceLineEndings(" ") : v))));
         }
 
         await File.WriteAllTextAsync(path, text.ToString(), Encoding.UTF8);

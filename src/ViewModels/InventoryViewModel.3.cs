@@ -251,7 +251,8 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
         if (!IsCountMode)
             AdjustQty = 1;
         await RefreshAsync();
-        Selected = Items.FirstOrDefault(p => p.Id == tracked.Id);
+        // The drawer keeps its product when the reloaded list does not hold it (no aisle or search).
+        Selected = Items.FirstOrDefault(p => p.Id == tracked.Id) ?? tracked;
         StatusMessage = IsCountMode
             ? $"Counted {tracked.Name} at {tracked.Quantity:0.##}."
             : $"{tracked.Name} is now {tracked.Quantity:0.##} on hand.";

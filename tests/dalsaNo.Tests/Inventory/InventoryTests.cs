@@ -5,6 +5,7 @@ using dalsaNo.Models;
 using dalsaNo.Repositories;
 using dalsaNo.Repositories.Interfaces;
 using dalsaNo.Services;
+using dalsaNo.Services.DataTransfer;
 using dalsaNo.Services.Interfaces;
 using dalsaNo.Services.StationSync;
 using dalsaNo.ViewModels;
@@ -147,24 +148,21 @@ public sealed class InventoryTests : IDisposable
     }
 
     [Fact]
-    public async Task ReceiveStock_AsApplyAdjustmentAsyncDoes_WritesTheMoveAndTheNewQuantity()
+    public async Task ReceiveDrawer_ScanThenSixTwice_AddsTwelveAndKeepsTheProduct()
     {
-        var products = Get<IProductRepository>();
-        var moves = Get<IInventoryRepository>();
-        var p = await products.AddAsync(new Product { Name = "Acetone 16 oz", Quantity = 3m });
+        var p = await Get<IProductRepository>().AddAsync(new Product { Name = "Acetone 16 oz", Barcode = "4005550007778", Quantity = 3m });
+        var vm = await OpenScreenAsync();
 
-        var tracked = (await products.GetByIdAsync(p.Id))!;
-        tracked.Quantity += 6m;
-        await products.UpdateAsync(tracked);
-        await moves.AddAsync(new InventoryAdjustment
-        {
-            ProductId = tracked.Id, ProductSyncId = tracked.SyncId, Reason = InventoryReason.Receive, QuantityDelta = 6m, QuantityAfter = tracked.Quantity,
-        });
+        vm.ScanCode = "4005550007778";
+        await vm.ScanBarcodeCommand.ExecuteAsync(null);
+        await vm.QuickReceiveCommand.ExecuteAsync("6");
+        await vm.QuickReceiveCommand.ExecuteAsync("6");
 
+        Assert.Equal(p.Id, vm.Selected?.Id);
         using var fresh = _db.Open();
-        Assert.Equal(9m, (await new ProductRepository(fresh, new()).GetByIdAsync(p.Id))!.Quantity);
-        var move = (await moves.GetRecentAsync()).First(m => m.ProductId == p.Id);
-        Assert.Equal((InventoryReason.Receive, 6m, 9m), (move.Reason, move.QuantityDelta, move.QuantityAfter));
+        Assert.Equal(15m, (await new ProductRepository(fresh, new()).GetByIdAsync(p.Id))!.Quantity);
+        var move = (await Get<IInventoryRepository>().GetRecentAsync()).First(m => m.ProductId == p.Id);
+        Assert.Equal((InventoryReason.Receive, 6m, 15m), (move.Reason, move.QuantityDelta, move.QuantityAfter));
     }
 
     [Fact]
@@ -230,6 +228,23 @@ public sealed class InventoryTests : IDisposable
         {
             File.Delete(path);
             File.Delete(store);
+        }
+    }
+
+    [Fact]
+    public async Task CatalogExport_TwoLineDescription_ReadsBackAsOneRowWithItsPrice()
+    {
+        await Get<IProductRepository>().AddAsync(new Product { Name = "Gel Base", Price = 12.5m, Description = "Soak-off base.\nCures in 30 s." });
+        var path = Path.Combine(Path.GetTempPath(), $"export-{Guid.NewGuid():N}.csv");
+        try
+        {
+            await Get<IProductCatalogIoService>().ExportToFileAsync(path);
+            var row = Assert.Single(PosDataTransferService.ParseCsvTable(await File.ReadAllTextAsync(path)));
+            Assert.Equal(("Gel Base", "12.5", "Soak-off base. Cures in 30 s."), (row["Name"], row["Price"], row["Description"]));
+        }
+        finally
+        {
+            File.Delete(path);
         }
     }
 
