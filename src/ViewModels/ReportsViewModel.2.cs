@@ -153,7 +153,8 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
             _agingReport = await _products.ReadAgingReportAsync(DateTime.Today.AddMonths(-6), 20);
             _agingLoaded = true;
         }
-        else if (ProductView == "AllSold" && !_shelfListLoaded)
+        // Most sold and All products rows take their stock from the catalog.
+        else if ((ProductView == "AllSold" || ProductView == "MostSold") && !_shelfListLoaded)
         {
             _catalog = await _products.ListReportShelfAsync();
             _shelfListLoaded = true;
@@ -280,10 +281,8 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
                 .ToList();
         }
 
-        var soldHits = hits
-            .Where(h => h.Order.PaidAt.GetValueOrDefault(h.Order.CreatedAt).Date >= FromDate.Date
-                && h.Order.PaidAt.GetValueOrDefault(h.Order.CreatedAt).Date <= ToDate.Date)
-            .ToList();
+        // Lifetime figures count the whole history, leaving out voided tickets as the period does.
+        var soldHits = hits.Where(h => h.Order.Status != OrderStatus.Voided).ToList();
         var lifetimeQty = soldHits.Sum(h => h.Lines.Sum(l => l.Quantity));
         var lifetimeAmount = soldHits.Sum(h => h.Lines.Sum(l => l.LineTotal));
         ProductAuditLifetime = $"{lifetimeQty:0.##} sold all-time  ·  {lifetimeAmount:C}";

@@ -209,8 +209,12 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
                 ReportTab = "Labor";
         }
 
-        // Forget identity-linked reads when the signed-in user changes.
-        _auth.AuthChanged += (_, _) => ForgetDeskSession();
+        // Forget identity-linked reads when the signed-in user changes, and open on the new person's tab.
+        _auth.AuthChanged += (_, _) =>
+        {
+            ForgetDeskSession();
+            ReportTab = ShowMyPay ? "Labor" : "Employees";
+        };
         // The first load is started without awaiting because a constructor cannot await;
         // exceptions from it are not observed here.
         _ = RefreshAsync();

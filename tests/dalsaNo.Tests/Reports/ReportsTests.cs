@@ -50,7 +50,7 @@ public class ReportsTests
 
         var polish = vm.ProductRows.Single(r => r.ProductId == day.Polish.Id);
         var file = vm.ProductRows.Single(r => r.ProductId == day.File.Id);
-        Assert.Equal((4m, 40m), (polish.QtySold, polish.Amount));
+        Assert.Equal((4m, 40m, 50m), (polish.QtySold, polish.Amount, polish.StockOnHand));
         Assert.Equal((4m, 20m), (file.QtySold, file.Amount));
     }
 
@@ -85,6 +85,25 @@ public class ReportsTests
         owner = false; // the owner signs out, a cashier signs in
         await vm.RefreshCommand.ExecuteAsync(null);
 
+        Assert.Equal("Employees", vm.ReportTab);
+    }
+
+    [Fact]
+    public void Each_person_who_signs_in_lands_on_their_own_tab()
+    {
+        using var db = new TestDb();
+        var technician = false;
+        EventHandler? changed = null;
+        var auth = Fake.Of<IAuthService>(("get_IsOwnerOrManager", _ => !technician), ("get_IsTechnician", _ => technician),
+            ("get_CurrentEmployee", _ => new Employee()), ("add_AuthChanged", a => changed = (EventHandler)a![0]!));
+        var vm = NewReports(db, auth);
+
+        technician = true; // the owner signs out, a technician signs in
+        changed!(auth, EventArgs.Empty);
+        Assert.Equal("Labor", vm.ReportTab);
+
+        technician = false; // and an owner after the technician
+        changed(auth, EventArgs.Empty);
         Assert.Equal("Employees", vm.ReportTab);
     }
 
@@ -141,6 +160,12 @@ public class ReportsTests
     {
         using var db = new TestDb();
         var day = await ReportDay.SeedAsync(db);
+        var tenDaysAgo = DateTime.Now.AddDays(-10);
+        await new SaleRepository(db.Context, db.Gate).AddAsync(new SaleOrder
+        {
+            OrderNumber = "T-0", Status = OrderStatus.Paid, CreatedAt = tenDaysAgo, PaidAt = tenDaysAgo, Total = 50m,
+            Lines = { new SaleLine { ProductId = day.Polish.Id, ProductName = "Polish", Quantity = 5m, UnitPrice = 10m, LineTotal = 50m } },
+        });
         var vm = NewReports(db);
         await vm.RefreshCommand.ExecuteAsync(null);
 
@@ -148,7 +173,9 @@ public class ReportsTests
 
         Assert.True(vm.IsProductAuditOpen);
         Assert.Equal(new[] { ("Ann", 30m), ("Bob", 10m) }, vm.ProductStaffRows.Select(r => (r.Name, r.Amount)));
-        Assert.Equal(new[] { "T-1", "T-2", "T-4" }, vm.ProductAuditTrail.Where(t => t.IsSale).Select(t => t.OrderNumber).Order());
+        Assert.StartsWith("4 sold", vm.ProductAuditSold);
+        Assert.Equal($"9 sold all-time  ·  {90m:C}", vm.ProductAuditLifetime);
+        Assert.Equal(new[] { "T-0", "T-1", "T-2", "T-4" }, vm.ProductAuditTrail.Where(t => t.IsSale).Select(t => t.OrderNumber).Order());
     }
 
     [Fact]
