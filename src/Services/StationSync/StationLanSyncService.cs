@@ -476,7 +476,9 @@ public sealed class StationLanSyncService : IStationLanSyncService, IDisposable
                 if (caller == null || !SameRegisterStore(hello.StoreId, caller.StoreId))
                     return (403, "{\"error\":\"another store\"}");
                 Remember(caller, remote);
-                _ = Task.Run(() => SyncWithAsync(remote, caller.Port), CancellationToken.None);
+                // With "Sync with the other registers" off in Settings, a nudge merges nothing.
+                if ((await _settings.GetAsync().ConfigureAwait(false)).StationLanSyncEnabled)
+                    _ = Task.Run(() => SyncWithAsync(remote, caller.Port), CancellationToken.None);
                 return (200, "{\"ok\":true}");
             }
 

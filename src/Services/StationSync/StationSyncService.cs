@@ -5,18 +5,21 @@ namespace dalsaNo.Services.StationSync;
 /// <summary>
 /// "Sync now" and the background sync: the registers on this Wi-Fi first, then the cloud copy of
 /// the store setup (the main register saves it, a joined register takes it when no main register
-/// is in reach).
+/// is in reach), then the store's own cloud sync pass, which runs only for a register linked to
+/// the cloud (a store id and a sign-in token).
 /// </summary>
 public sealed class StationSyncService : ISyncService
 {
     private readonly IStationLanSyncService _stations;
     private readonly IStationSetupCloudService _setupCloud;
+    private readonly IStoreCloudSyncService _storeCloud;
     private CancellationTokenSource? _cts;
 
-    public StationSyncService(IStationLanSyncService stations, IStationSetupCloudService setupCloud)
+    public StationSyncService(IStationLanSyncService stations, IStationSetupCloudService setupCloud, IStoreCloudSyncService storeCloud)
     {
         _stations = stations;
         _setupCloud = setupCloud;
+        _storeCloud = storeCloud;
     }
 
     public bool IsOnline { get; private set; }
@@ -33,6 +36,7 @@ public sealed class StationSyncService : ISyncService
             var peerVisible = _stations.Peers.Count > 0;
             await _setupCloud.PublishIfMainAsync(cancellationToken).ConfigureAwait(false);
             await _setupCloud.PullIfJoinedAsync(peerVisible, cancellationToken).ConfigureAwait(false);
+            await _storeCloud.SyncOnceAsync(cancellationToken).ConfigureAwait(false);
             IsOnline = peerVisible || _stations.IsListening;
             LastSyncUtc = DateTime.UtcNow;
             StatusMessage = _stations.StatusText;

@@ -156,8 +156,9 @@ public sealed class CloudTests : IClassFixture<StandInFixture>
         await b.SignInAsync(store);
 
         await a.Get<IProductRepository>().AddAsync(new Product { Name = "Top Coat", Sku = "TOP-1", Price = 7m, Quantity = 3 });
-        await a.Get<StoreCloudSyncService>().SyncOnceAsync();
-        await b.Get<StoreCloudSyncService>().SyncOnceAsync();
+        // "Sync now" on each register: the registers on the Wi-Fi (none here), then the store's cloud pass.
+        await a.Get<ISyncService>().SyncNowAsync();
+        await b.Get<ISyncService>().SyncNowAsync();
 
         var moved = (await b.Get<IProductRepository>().GetAllAsync()).Single(p => p.Sku == "TOP-1");
         Assert.Equal(("Top Coat", 7m, 3m), (moved.Name, moved.Price, moved.Quantity));

@@ -202,6 +202,41 @@ public class SettingsTests
     }
 
     [Fact]
+    public async Task LanSync_SwitchedOff_ANudgeFromAJoiningRegisterMergesNothing()
+    {
+        using var main = new TestDb();
+        using var station = new TestDb();
+        var settings = await main.Context.SalonSettings.SingleAsync();
+        settings.StationLanSyncEnabled = false;
+        await main.Context.SaveChangesAsync();
+        station.Context.Products.Add(new Product { Name = "Nudged Polish", Sku = "NUDGE-1", Price = 6m, Quantity = 2, IsActive = true });
+        await station.Context.SaveChangesAsync();
+
+        int port = FreePort();
+        using var server = new StationLanSyncService(main.Context, main.Gate, new SalonSettingsRepository(main.Context, main.Gate),
+            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
+        using var client = new StationLanSyncService(station.Context, station.Gate, new SalonSettingsRepository(station.Context, station.Gate),
+            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), FreePort());
+        server.BeaconAddress = client.BeaconAddress = System.Net.IPAddress.Loopback;
+        server.Start();
+        client.Start();
+        // The joining register copies the main one, then nudges it to pull back.
+        Assert.True(await client.SyncWithAsync("127.0.0.1", port));
+        await client.NudgeAfterJoinAsync();
+        await Task.Delay(1500);
+        using var check = main.Open();
+        Assert.False(await check.Products.AnyAsync(p => p.Sku == "NUDGE-1"));
+
+        // Switched back on, the same nudge merges.
+        settings.StationLanSyncEnabled = true;
+        await main.Context.SaveChangesAsync();
+        await client.NudgeAfterJoinAsync();
+        for (var wait = 0; wait < 50 && !await check.Products.AnyAsync(p => p.Sku == "NUDGE-1"); wait++)
+            await Task.Delay(100);
+        Assert.True(await check.Products.AnyAsync(p => p.Sku == "NUDGE-1"));
+    }
+
+    [Fact]
     public async Task LanSync_ASecondRegisterBeyondTheDeviceLimit_CannotOperate()
     {
         // Neither register is linked to a store account: they still sync, so they still count as seats.
