@@ -220,6 +220,8 @@ public class SettingsTests
         server.BeaconAddress = client.BeaconAddress = System.Net.IPAddress.Loopback;
         server.Start();
         client.Start();
+        // Each register's first beacon reads its settings at the desk, which a copy gives way to.
+        await Task.Delay(500);
         // The joining register copies the main one, then nudges it to pull back.
         Assert.True(await client.SyncWithAsync("127.0.0.1", port));
         await client.NudgeAfterJoinAsync();
