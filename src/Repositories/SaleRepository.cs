@@ -22,6 +22,7 @@ namespace dalsaNo.Repositories
             {
                 await _db.SaleOrders.AddAsync(order);
                 await _db.SaveChangesAsync();
+                Detach(order);
                 return order;
             });
 
@@ -39,6 +40,7 @@ namespace dalsaNo.Repositories
                 {
                     await _db.SaleOrders.AddAsync(order);
                     await _db.SaveChangesAsync();
+                    Detach(order);
                     return;
                 }
 
@@ -103,7 +105,16 @@ namespace dalsaNo.Repositories
                 }
 
                 await _db.SaveChangesAsync();
+                Detach(existing);
             });
+
+        // The saved order leaves the shared context, so what a screen sets on it afterwards
+        // (order.Customer, order.Employee) never reaches a later save.
+        private void Detach(SaleOrder order)
+        {
+            foreach (var entity in order.Lines.Cast<object>().Concat(order.Payments).Append(order).ToList())
+                _db.Entry(entity).State = EntityState.Detached;
+        }
 
         public Task<SaleOrder?> GetByIdAsync(int id) =>
             _gate.RunAsync(() =>

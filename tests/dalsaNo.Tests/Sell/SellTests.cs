@@ -4,11 +4,13 @@ using dalsaNo.Configuration;
 using dalsaNo.Helpers;
 using dalsaNo.Models;
 using dalsaNo.Repositories;
+using dalsaNo.Repositories.Interfaces;
 using dalsaNo.Services;
 using dalsaNo.Services.Interfaces;
 using dalsaNo.Services.Printing;
 using dalsaNo.ViewModels;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using StandInServer;
 using Xunit;
 
@@ -215,9 +217,33 @@ public class SellTests
         Assert.Equal(5m, (await gifts.GetByCodeAsync(card.Code))!.Balance);
     }
 
+    [Fact]
+    public async Task PaidSaleToASearchedCustomer_LeavesLaterSalesAndCustomerSavesWorking()
+    {
+        using var db = new TestDb();
+        var services = new ServiceCollection();
+        AppServices.ConfigureServices(services, (new SalonCheckinApiOptions(), new AppUpdateOptions(), new MotionOptions()), db.Path);
+        using var provider = services.BuildServiceProvider();
+        var (auth, customers, sales) = (provider.GetRequiredService<IAuthService>(), provider.GetRequiredService<ICustomerRepository>(), provider.GetRequiredService<ISaleRepository>());
+        await auth.ArriveByPasscodeAsync("1000", StaffLoginIntent.ScanTicket);
+        var (polish, _) = await TwoProductsAsync(provider.GetRequiredService<IProductRepository>());
+        var linh = await customers.AddAsync(new Customer { FullName = "Linh Tran", Phone = "5559876543" });
+
+        var order = Ticket(new[] { Line(polish, 1m) }, new SalePayment { Method = PaymentMethod.Cash, Amount = 10m });
+        order.CustomerId = linh.Id;
+        await sales.AddAsync(order);
+        order.Employee = auth.CurrentEmployee;                        // as PayTicketAsync does after the save
+        order.Customer = (await customers.SearchAsync("Linh")).First();
+
+        var next = await sales.AddAsync(Ticket(new[] { Line(polish, 1m) }, new SalePayment { Method = PaymentMethod.Cash, Amount = 10m }));
+        var mai = await customers.AddAsync(new Customer { FullName = "Mai Pham", Phone = "5551112222" });
+        Assert.True(next.Id > order.Id);
+        Assert.True(mai.Id > linh.Id);
+    }
+
     // ── helpers ───────────────────────────────────────────────────────────
 
-    private static async Task<(Product polish, Product file)> TwoProductsAsync(ProductRepository products) => (
+    private static async Task<(Product polish, Product file)> TwoProductsAsync(IProductRepository products) => (
         await products.AddAsync(new Product { Name = "Top coat", Sku = "TC-1", Barcode = "100001", Price = 10m, Quantity = 5m, IsActive = true, Taxable = true }),
         await products.AddAsync(new Product { Name = "Nail file", Sku = "NF-2", Barcode = "100002", Price = 4.5m, Quantity = 3m, IsActive = true, Taxable = true }));
 
