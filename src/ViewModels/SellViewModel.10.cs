@@ -80,11 +80,12 @@ namespace dalsaNo.ViewModels
                             IsActive = false
                         },
                     IsManual = !matched,
-                    Quantity = line.Quantity,
                     UnitPrice = line.UnitPrice,
                     PriceOverridden = true,
                     KeepTicketPrice = true,
                     CatalogDiscountLocked = true,
+                    // Set last: with the price fixed above, the quantity no longer reprices the line.
+                    Quantity = line.Quantity,
                     ReservedQty = line.StockAlreadyHeld && matched ? line.Quantity : 0m
                 };
                 Cart.Add(cartLine);

@@ -206,8 +206,8 @@ public partial class SellViewModel
                 {
                     Product = product,
                     IsManual = manual,
-                    Quantity = item.Quantity,
                     UnitPrice = item.UnitPrice,
+                    Quantity = item.Quantity,
                 };
                 Cart.Add(line);
             }

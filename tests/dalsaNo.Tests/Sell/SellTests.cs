@@ -8,6 +8,7 @@ using dalsaNo.Repositories.Interfaces;
 using dalsaNo.Services;
 using dalsaNo.Services.Interfaces;
 using dalsaNo.Services.Printing;
+using dalsaNo.Services.Storefront;
 using dalsaNo.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -239,6 +240,27 @@ public class SellTests
         var mai = await customers.AddAsync(new Customer { FullName = "Mai Pham", Phone = "5551112222" });
         Assert.True(next.Id > order.Id);
         Assert.True(mai.Id > linh.Id);
+    }
+
+    [Fact]
+    public async Task WebPickupLineOfTwoOnCatalogueSale_KeepsTheTicketPrice()
+    {
+        using var db = new TestDb();
+        var products = new ProductRepository(db.Context, db.Gate);
+        await products.AddAsync(new Product { Name = "Cuticle oil", Sku = "CO-1", Barcode = "CO-1", Price = 8m, CompareAtPrice = 10m, Quantity = 5m, IsActive = true });
+        var line = Assert.Single(WebPickupCart.Plan(new StorefrontPickupOrder { Lines = [new StorefrontPickupLine { Sku = "CO-1", Name = "Cuticle oil", Quantity = 2, UnitPrice = 8m }] }));
+
+        // As ChargeWebPickupOrderAsync rings a matched line.
+        var cartLine = new CartLine
+        {
+            Product = (await products.GetByBarcodeAsync(line.Sku, false))!,
+            UnitPrice = line.UnitPrice,
+            PriceOverridden = true,
+            KeepTicketPrice = true,
+            CatalogDiscountLocked = true,
+            Quantity = line.Quantity,
+        };
+        Assert.Equal(16m, cartLine.LineTotal);
     }
 
     // ── helpers ───────────────────────────────────────────────────────────
