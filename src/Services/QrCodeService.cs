@@ -9,7 +9,7 @@ namespace dalsaNo.Services;
 /// <summary>QR images and payloads for gift cards, check-in, staff login cards and contacts (ZXing.Net).</summary>
 public sealed class QrCodeService : IQrCodeService
 {
-    private const string GiftPrefix = "GIFT:";
+    private const string GiftPrefix = "GIFTCARD:";
     private const string CheckInPrefix = "CHECKIN:";
     private const string LoginPrefix = "LOGIN:";
 

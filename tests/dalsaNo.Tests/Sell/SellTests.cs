@@ -211,6 +211,7 @@ public class SellTests
         var gifts = new GiftCardService(db.Context, db.Gate);
         var card = await gifts.IssueAsync(25m, null, null);          // PayTicketAsync: a GIFT line issues a card
         Assert.StartsWith("GC", card.Code);
+        Assert.Equal("GIFTCARD:" + card.Code, new QrCodeService().CreateGiftCardPayload(card.Code));   // the prefix HandleScannedCodeAsync strips
 
         Assert.True((await gifts.RedeemAsync(card.Code.ToLowerInvariant(), 20m, null)).Ok);
         var over = await gifts.RedeemAsync(card.Code, 10m, null);    // only 5 left
