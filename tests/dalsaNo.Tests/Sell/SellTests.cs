@@ -4,11 +4,14 @@ using dalsaNo.Configuration;
 using dalsaNo.Helpers;
 using dalsaNo.Models;
 using dalsaNo.Repositories;
+using dalsaNo.Repositories.Interfaces;
 using dalsaNo.Services;
 using dalsaNo.Services.Interfaces;
 using dalsaNo.Services.Printing;
+using dalsaNo.Services.Storefront;
 using dalsaNo.ViewModels;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using StandInServer;
 using Xunit;
 
@@ -208,6 +211,7 @@ public class SellTests
         var gifts = new GiftCardService(db.Context, db.Gate);
         var card = await gifts.IssueAsync(25m, null, null);          // PayTicketAsync: a GIFT line issues a card
         Assert.StartsWith("GC", card.Code);
+        Assert.Equal("GIFTCARD:" + card.Code, new QrCodeService().CreateGiftCardPayload(card.Code));   // the prefix HandleScannedCodeAsync strips
 
         Assert.True((await gifts.RedeemAsync(card.Code.ToLowerInvariant(), 20m, null)).Ok);
         var over = await gifts.RedeemAsync(card.Code, 10m, null);    // only 5 left
@@ -215,9 +219,54 @@ public class SellTests
         Assert.Equal(5m, (await gifts.GetByCodeAsync(card.Code))!.Balance);
     }
 
+    [Fact]
+    public async Task PaidSaleToASearchedCustomer_LeavesLaterSalesAndCustomerSavesWorking()
+    {
+        using var db = new TestDb();
+        var services = new ServiceCollection();
+        AppServices.ConfigureServices(services, (new SalonCheckinApiOptions(), new AppUpdateOptions(), new MotionOptions()), db.Path);
+        using var provider = services.BuildServiceProvider();
+        var (auth, customers, sales) = (provider.GetRequiredService<IAuthService>(), provider.GetRequiredService<ICustomerRepository>(), provider.GetRequiredService<ISaleRepository>());
+        await auth.ArriveByPasscodeAsync("1000", StaffLoginIntent.ScanTicket);
+        var (polish, _) = await TwoProductsAsync(provider.GetRequiredService<IProductRepository>());
+        var linh = await customers.AddAsync(new Customer { FullName = "Linh Tran", Phone = "5559876543" });
+
+        var order = Ticket(new[] { Line(polish, 1m) }, new SalePayment { Method = PaymentMethod.Cash, Amount = 10m });
+        order.CustomerId = linh.Id;
+        await sales.AddAsync(order);
+        order.Employee = auth.CurrentEmployee;                        // as PayTicketAsync does after the save
+        order.Customer = (await customers.SearchAsync("Linh")).First();
+
+        var next = await sales.AddAsync(Ticket(new[] { Line(polish, 1m) }, new SalePayment { Method = PaymentMethod.Cash, Amount = 10m }));
+        var mai = await customers.AddAsync(new Customer { FullName = "Mai Pham", Phone = "5551112222" });
+        Assert.True(next.Id > order.Id);
+        Assert.True(mai.Id > linh.Id);
+    }
+
+    [Fact]
+    public async Task WebPickupLineOfTwoOnCatalogueSale_KeepsTheTicketPrice()
+    {
+        using var db = new TestDb();
+        var products = new ProductRepository(db.Context, db.Gate);
+        await products.AddAsync(new Product { Name = "Cuticle oil", Sku = "CO-1", Barcode = "CO-1", Price = 8m, CompareAtPrice = 10m, Quantity = 5m, IsActive = true });
+        var line = Assert.Single(WebPickupCart.Plan(new StorefrontPickupOrder { Lines = [new StorefrontPickupLine { Sku = "CO-1", Name = "Cuticle oil", Quantity = 2, UnitPrice = 8m }] }));
+
+        // As ChargeWebPickupOrderAsync rings a matched line.
+        var cartLine = new CartLine
+        {
+            Product = (await products.GetByBarcodeAsync(line.Sku, false))!,
+            UnitPrice = line.UnitPrice,
+            PriceOverridden = true,
+            KeepTicketPrice = true,
+            CatalogDiscountLocked = true,
+            Quantity = line.Quantity,
+        };
+        Assert.Equal(16m, cartLine.LineTotal);
+    }
+
     // ── helpers ───────────────────────────────────────────────────────────
 
-    private static async Task<(Product polish, Product file)> TwoProductsAsync(ProductRepository products) => (
+    private static async Task<(Product polish, Product file)> TwoProductsAsync(IProductRepository products) => (
         await products.AddAsync(new Product { Name = "Top coat", Sku = "TC-1", Barcode = "100001", Price = 10m, Quantity = 5m, IsActive = true, Taxable = true }),
         await products.AddAsync(new Product { Name = "Nail file", Sku = "NF-2", Barcode = "100002", Price = 4.5m, Quantity = 3m, IsActive = true, Taxable = true }));
 
