@@ -1,6 +1,7 @@
 using dalsaNo.Helpers;
 using dalsaNo.Models;
 using dalsaNo.Repositories.Interfaces;
+using dalsaNo.Services.StationSync;
 using Microsoft.EntityFrameworkCore;
 
 namespace dalsaNo.Repositories;
@@ -199,11 +200,26 @@ public class EmployeeRepository : Repository<Employee>, IEmployeeRepository
                 }
             }
 
-            // The staff row is removed with its day statuses; tickets, adjustments and audit rows
-            // keep their history with no employee attached (their keys are set to null).
+            // Xóa mềm: không xoá dòng Employee để lịch sử đơn hàng vẫn đủ cho báo cáo.
+            // Dọn trạng thái ca, rồi khoá đăng nhập.
             await Context.EmployeeDailyStatuses
                 .Where(s => s.EmployeeId == emp.Id)
                 .ExecuteDeleteAsync();
-            await Context.Employees.Where(e => e.Id == emp.Id).ExecuteDeleteAsync();
+            // Overwriting the hash with a value built from the Id and the current ticks means the
+            // old passcode never matches this row again. It also keeps the value distinct from
+            // other removed staff.
+            // The tracked row is changed (not a bulk update), so lists read from this context see it.
+            emp.IsActive = false;
+            emp.PasscodeHash = $"REMOVED_{emp.Id}_{DateTime.UtcNow.Ticks}";
+            // The SyncId joins the removed list that the register copy carries, so the other
+            // registers drop this person too and no copy brings them back.
+            var settings = await Context.SalonSettings.FirstOrDefaultAsync();
+            if (settings != null)
+            {
+                var removed = StationEmployeeRemoval.Parse(settings.RemovedEmployeeSyncIdsJson);
+                removed.Add(emp.SyncId);
+                settings.RemovedEmployeeSyncIdsJson = StationEmployeeRemoval.Format(removed);
+            }
+            await Context.SaveChangesAsync();
         });
 }

@@ -515,8 +515,9 @@ namespace dalsaNo.Services.StationSync
                 .Where(e => !string.IsNullOrWhiteSpace(e.SyncId) && removedEmployees.Contains(e.SyncId)).ToList())
             {
                 // Each removal goes through the database before the roster merge. The in-memory
-                // list is trimmed to match, so the merge below cannot adopt a removed person.
-                await RemoveEmployeeRowAsync(db, emp.Id).ConfigureAwait(false);
+                // list is trimmed to match, so the merge below cannot adopt a removed person. A row
+                // already switched off (deleted on this register) stays, so its tickets keep it.
+                if (emp.IsActive) await RemoveEmployeeRowAsync(db, emp.Id).ConfigureAwait(false);
                 employees.Remove(emp);
             }
 

@@ -128,6 +128,27 @@ public class PeopleTests
     }
 
     [Fact]
+    public async Task DeleteEmployee_KeepsTheirSale_LocksTheirPasscode_AndListsThemAsRemoved()
+    {
+        using var db = new TestDb();
+        var services = new ServiceCollection();
+        AppServices.ConfigureServices(services, (new SalonCheckinApiOptions(), new AppUpdateOptions(), new MotionOptions()), db.Path);
+        using var provider = services.BuildServiceProvider();
+        var employees = provider.GetRequiredService<Repositories.Interfaces.IEmployeeRepository>();
+        var mai = await employees.AddAsync(new Employee { FullName = "Mai", Role = EmployeeRole.Technician, PasscodeHash = PasscodeHelper.Hash("2468") });
+        db.Context.SaleOrders.Add(new SaleOrder { OrderNumber = "T-0001", EmployeeId = mai.Id, Status = OrderStatus.Paid, Total = 5m, PaidAt = DateTime.Now });
+        await db.Context.SaveChangesAsync();
+
+        await employees.DeleteStaffAsync(mai.Id);
+
+        using var check = db.Open();
+        Assert.Equal(mai.Id, check.SaleOrders.Single(o => o.OrderNumber == "T-0001").EmployeeId);
+        Assert.False(check.Employees.Single(e => e.Id == mai.Id).IsActive);
+        Assert.False((await provider.GetRequiredService<IAuthService>().ArriveByPasscodeAsync("2468", StaffLoginIntent.ScanTicket)).Ok);
+        Assert.Contains(mai.SyncId, Services.StationSync.StationEmployeeRemoval.Parse(check.SalonSettings.Single().RemovedEmployeeSyncIdsJson));
+    }
+
+    [Fact]
     public void WorkWeek_SavedAsTheEmployeeFormDoes_ReadsBackItsDaysOffAndTimes()
     {
         var open = new TimeSpan(9, 0, 0);
