@@ -80,6 +80,26 @@ public partial class LoginViewModel : ViewModelBase
         }
     }
 
+    /// <summary>Face sign-in: the camera looks for an enrolled face; a match arrives with the chosen intent.</summary>
+    [RelayCommand]
+    private async Task SignInWithFaceAsync()
+    {
+        if (IsBusy) return;
+        IsBusy = true;
+        try
+        {
+            // Taken when asked for, so the camera service is only built once someone uses it.
+            var face = _services.GetRequiredService<IFaceRecognitionService>();
+            var match = await face.IdentifyAsync();
+            if (match is null) StatusMessage = face.StatusMessage;
+            else Finish(await _auth.ArriveWithFaceAsync(match.EmployeeId, LoginIntent));
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
     /// <summary>Clock out from the login screen: the passcode says who; nobody is signed in.</summary>
     [RelayCommand]
     private async Task ClockOutAsync()
