@@ -26,6 +26,9 @@ public partial class LoginViewModel : ViewModelBase
 
     public bool HasMatches => Matches.Count > 0;
 
+    /// <summary>Set while Matches lists the people sharing a passcode for a clock-out: tapping one clocks them out.</summary>
+    private bool _clockingOut;
+
     /// <summary>What the screen shows of the passcode: one dot per digit.</summary>
     public string PasscodeDots => new('•', Passcode.Length);
 
@@ -69,6 +72,11 @@ public partial class LoginViewModel : ViewModelBase
     private async Task PickMatchAsync(Employee? employee)
     {
         if (employee is null || IsBusy) return;
+        if (_clockingOut)
+        {
+            await ClockOutPersonAsync(employee.Id);
+            return;
+        }
         IsBusy = true;
         try
         {
@@ -105,15 +113,28 @@ public partial class LoginViewModel : ViewModelBase
     private async Task ClockOutAsync()
     {
         var who = await _auth.ResolveByPasscodeAsync(Passcode);
+        Matches.Clear();
         if (!who.Ok || who.Employee is null)
         {
             StatusMessage = who.Message;
+            // A shared passcode lists its people, as sign-in does; the one tapped is clocked out.
+            foreach (var employee in who.Ambiguous ?? Array.Empty<Employee>()) Matches.Add(employee);
+            _clockingOut = HasMatches;
+            OnPropertyChanged(nameof(HasMatches));
             return;
         }
 
-        var (_, message) = await _auth.ClockOutForPayrollAsync(who.Employee.Id);
+        await ClockOutPersonAsync(who.Employee.Id);
+    }
+
+    private async Task ClockOutPersonAsync(int employeeId)
+    {
+        var (_, message) = await _auth.ClockOutForPayrollAsync(employeeId);
         StatusMessage = message;
         Passcode = string.Empty;
+        Matches.Clear();
+        _clockingOut = false;
+        OnPropertyChanged(nameof(HasMatches));
     }
 
     /// <summary>The page is going away: nothing typed stays behind.</summary>
@@ -121,6 +142,7 @@ public partial class LoginViewModel : ViewModelBase
     {
         Passcode = string.Empty;
         Matches.Clear();
+        _clockingOut = false;
         OnPropertyChanged(nameof(HasMatches));
         LoginIntent = StaffLoginIntent.Auto;
         StatusMessage = string.Empty;
@@ -130,6 +152,7 @@ public partial class LoginViewModel : ViewModelBase
     {
         StatusMessage = result.Message;
         Matches.Clear();
+        _clockingOut = false;
         if (!result.Ok)
         {
             foreach (var employee in result.Ambiguous ?? Array.Empty<Employee>()) Matches.Add(employee);

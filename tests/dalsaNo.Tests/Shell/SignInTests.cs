@@ -66,6 +66,29 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
+    public async Task LoginScreen_ClockOutWithASharedPasscode_ListsThePeopleAndClocksOutThePickedOne()
+    {
+        var employees = _services.GetRequiredService<IEmployeeRepository>();
+        var mai = await employees.AddAsync(new Employee
+        {
+            FullName = "Mai", Role = EmployeeRole.Technician, PasscodeHash = SeedData.HashPasscode("1000")
+        });
+        await _services.GetRequiredService<ITimeClockService>().ClockInAsync(mai.Id);
+        var login = ActivatorUtilities.CreateInstance<LoginViewModel>(_services);
+        foreach (var digit in "1000") login.AddDigitCommand.Execute(digit.ToString());
+
+        await login.ClockOutCommand.ExecuteAsync(null);
+        Assert.Equal(2, login.Matches.Count);
+
+        await login.PickMatchCommand.ExecuteAsync(login.Matches.Single(e => e.Id == mai.Id));
+
+        Assert.Equal("Clocked out.", login.StatusMessage);
+        Assert.Empty(login.Matches);
+        Assert.False(_services.GetRequiredService<IAuthService>().IsAuthenticated);
+        Assert.NotNull((await employees.GetDailyStatusAsync(mai.Id, DateTime.Today))?.LogoutTime);
+    }
+
+    [Fact]
     public async Task SignOut_NavigatesToLoginAndEndsTheSession()
     {
         var auth = _services.GetRequiredService<IAuthService>();
