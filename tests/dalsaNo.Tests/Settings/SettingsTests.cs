@@ -242,6 +242,20 @@ public class SettingsTests
         Assert.True(await db.Context.Products.CountAsync() > before);
     }
 
+    [Fact]
+    public void LanguageChosenInSettings_AnswersInThatLanguage()
+    {
+        var loc = new LanguageService();
+        // As SettingsViewModel.SaveAsync does with the chosen code.
+        loc.SetLanguage("vi");
+        Assert.Equal("Đã xóa Mai.", loc.T("EmployeeDeleted", "Mai"));
+        loc.SetLanguage("es");
+        Assert.Equal("Lunes", loc.T("DayMonday"));
+        loc.SetLanguage("en");
+        Assert.Equal("Monday", loc.T("DayMonday"));
+        Assert.Equal("NoSuchKey", loc.T("NoSuchKey"));
+    }
+
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
