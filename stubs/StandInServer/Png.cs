@@ -1,8 +1,7 @@
 // Stand-in for the PhotoRoom segment server (POST /v1/segment). No real service is reproduced:
-// instead of a segmentation model it clears the plain background that touches the picture's edge,
-// using a tiny PNG reader/writer built on System.IO.Compression (zlib) because the SDK has no image
-// library. It reads 8-bit, non-interlaced PNGs (grey, grey+alpha, RGB, RGBA, palette) and writes
-// 8-bit RGBA PNGs.
+// instead of a segmentation model it clears the plain background that touches the picture's edge.
+// The picture (JPEG, PNG and the other formats StbImageSharp reads) is decoded by StbImageSharp;
+// the answer is written here as an 8-bit RGBA PNG with System.IO.Compression (zlib).
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
@@ -15,123 +14,6 @@ public static class Png
 {
     private static readonly byte[] Signature = [137, 80, 78, 71, 13, 10, 26, 10];
     private static readonly uint[] CrcTable = BuildCrcTable();
-
-    public static bool IsPng(ReadOnlySpan<byte> data) =>
-        data.Length > Signature.Length && data[..Signature.Length].SequenceEqual(Signature);
-
-    public static RgbaImage Decode(byte[] data)
-    {
-        if (!IsPng(data))
-            throw new InvalidDataException("Not a PNG file.");
-
-        int pos = Signature.Length, width = 0, height = 0, depth = 0, colorType = -1, interlace = 0;
-        byte[]? palette = null, transparency = null;
-        using var idat = new MemoryStream();
-        while (pos + 12 <= data.Length)
-        {
-            var length = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(pos));
-            if (length < 0 || pos + 12L + length > data.Length)
-                throw new InvalidDataException("Truncated PNG chunk.");
-            var type = Encoding.ASCII.GetString(data, pos + 4, 4);
-            var body = data.AsSpan(pos + 8, length);
-            switch (type)
-            {
-                case "IHDR":
-                    width = BinaryPrimitives.ReadInt32BigEndian(body);
-                    height = BinaryPrimitives.ReadInt32BigEndian(body[4..]);
-                    depth = body[8];
-                    colorType = body[9];
-                    interlace = body[12];
-                    break;
-                case "PLTE": palette = body.ToArray(); break;
-                case "tRNS": transparency = body.ToArray(); break;
-                case "IDAT": idat.Write(body); break;
-            }
-            pos += 12 + length;
-            if (type == "IEND")
-                break;
-        }
-
-        if (depth != 8 || interlace != 0)
-            throw new NotSupportedException("The stand-in reads 8-bit, non-interlaced PNGs only.");
-        var channels = colorType switch
-        {
-            0 => 1,
-            2 => 3,
-            3 => 1,
-            4 => 2,
-            6 => 4,
-            _ => throw new InvalidDataException("Unknown PNG colour type."),
-        };
-        if (width <= 0 || height <= 0 || (long)width * height > 40_000_000)
-            throw new InvalidDataException("Unsupported PNG size.");
-        if (colorType == 3 && palette is null)
-            throw new InvalidDataException("Palette PNG without PLTE.");
-
-        var stride = width * channels;
-        var raw = new byte[(stride + 1) * height];
-        idat.Position = 0;
-        using (var z = new ZLibStream(idat, CompressionMode.Decompress))
-            z.ReadExactly(raw);
-
-        var rgba = new byte[width * height * 4];
-        var cur = new byte[stride];
-        var prev = new byte[stride];
-        for (var y = 0; y < height; y++)
-        {
-            var filter = raw[y * (stride + 1)];
-            var line = raw.AsSpan(y * (stride + 1) + 1, stride);
-            for (var i = 0; i < stride; i++)
-            {
-                int a = i >= channels ? cur[i - channels] : 0, b = prev[i], c = i >= channels ? prev[i - channels] : 0;
-                cur[i] = (byte)(line[i] + filter switch
-                {
-                    0 => 0,
-                    1 => a,
-                    2 => b,
-                    3 => (a + b) >> 1,
-                    4 => Paeth(a, b, c),
-                    _ => throw new InvalidDataException("Unknown PNG filter."),
-                });
-            }
-
-            for (var x = 0; x < width; x++)
-            {
-                var o = (y * width + x) * 4;
-                var s = x * channels;
-                switch (colorType)
-                {
-                    case 0:
-                        rgba[o] = rgba[o + 1] = rgba[o + 2] = cur[s];
-                        rgba[o + 3] = transparency is { Length: >= 2 } && transparency[1] == cur[s] ? (byte)0 : (byte)255;
-                        break;
-                    case 2:
-                        rgba[o] = cur[s]; rgba[o + 1] = cur[s + 1]; rgba[o + 2] = cur[s + 2];
-                        rgba[o + 3] = transparency is { Length: >= 6 } && transparency[1] == cur[s]
-                                      && transparency[3] == cur[s + 1] && transparency[5] == cur[s + 2] ? (byte)0 : (byte)255;
-                        break;
-                    case 3:
-                        var index = cur[s];
-                        if (index * 3 + 2 >= palette!.Length)
-                            throw new InvalidDataException("Palette index out of range.");
-                        rgba[o] = palette[index * 3]; rgba[o + 1] = palette[index * 3 + 1]; rgba[o + 2] = palette[index * 3 + 2];
-                        rgba[o + 3] = transparency is not null && index < transparency.Length ? transparency[index] : (byte)255;
-                        break;
-                    case 4:
-                        rgba[o] = rgba[o + 1] = rgba[o + 2] = cur[s];
-                        rgba[o + 3] = cur[s + 1];
-                        break;
-                    default:
-                        cur.AsSpan(s, 4).CopyTo(rgba.AsSpan(o, 4));
-                        break;
-                }
-            }
-
-            (prev, cur) = (cur, prev);
-        }
-
-        return new RgbaImage(width, height, rgba);
-    }
 
     public static byte[] Encode(RgbaImage image)
     {
@@ -203,12 +85,6 @@ public static class Png
         }
 
         return cleared;
-    }
-
-    private static int Paeth(int a, int b, int c)
-    {
-        int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-        return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
     }
 
     private static void WriteChunk(Stream s, string type, byte[] body)

@@ -11,6 +11,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using StbImageSharp;
 
 namespace StandInServer;
 
@@ -529,8 +530,7 @@ public static class StandIn
             }
         });
 
-        // CloudPayrollSyncService PUTs the labor package (JSON) here; the last one is kept per store
-        // and a GET hands it back.
+        // CloudPayrollSyncService PUTs the labor package (JSON) here; the last one is kept per store.
         async Task<IResult> PutPayroll(HttpContext ctx, StandInState s, string storeId)
         {
             if (Who(ctx, s) is not { } who)
@@ -547,17 +547,6 @@ public static class StandIn
             return Ok(new JsonObject { ["ok"] = true, ["storeId"] = storeId, ["bytes"] = blob.Bytes.Length, ["savedUtc"] = blob.SavedUtc });
         }
         app.MapMethods("/api/payroll/{storeId}", ["PUT", "POST"], PutPayroll);
-        app.MapGet("/api/payroll/{storeId}", (HttpContext ctx, StandInState s, string storeId) =>
-        {
-            if (Who(ctx, s) is not { } who)
-                return Unauthorized();
-            if (!SameStore(who, storeId))
-                return OtherStore();
-            lock (s.Gate)
-                return s.PayrollBlobs.TryGetValue(storeId, out var blob)
-                    ? Results.Bytes(blob.Bytes, blob.ContentType)
-                    : Error(404, "Nothing pushed for this store yet.");
-        });
     }
 
     /// <summary>Last writer wins on the row's time stamp; a row identical to the stored one changes
@@ -743,24 +732,6 @@ public static class StandIn
                 return Ok(answer);
             }
         });
-
-        // The public page a publish answers with: the saved front page and catalog, as JSON.
-        app.MapGet("/store/{slug}", (StandInState s, string slug) =>
-        {
-            lock (s.Gate)
-            {
-                var (storeId, front) = s.Storefronts.FirstOrDefault(kv =>
-                    string.Equals(Str(kv.Value.Page ?? [], "slug") ?? kv.Key, slug, StringComparison.OrdinalIgnoreCase));
-                return front?.Page is null
-                    ? Error(404, "No storefront with that address.")
-                    : Ok(new JsonObject
-                    {
-                        ["storeId"] = storeId,
-                        ["page"] = front.Page.DeepClone(),
-                        ["items"] = new JsonArray(front.Items.Values.Select(i => i.DeepClone()).ToArray()),
-                    });
-            }
-        });
     }
 
     private static JsonObject OrderJson(StorefrontOrder o) => new()
@@ -937,13 +908,14 @@ public static class StandIn
             });
         });
 
-        // Manufacturer catalog books (ManufacturerCatalogClient): one CSV per store and one public
-        // CSV, each replaced by the next multipart publish (file field "file").
-        async Task<IResult> PublishBook(HttpContext ctx, StandInState s, string? storeId)
+        // Manufacturer catalog books (ManufacturerCatalogClient): one CSV per store, replaced by the
+        // next multipart publish (file field "file"). Nothing the program runs publishes the public
+        // book, so it is never there.
+        async Task<IResult> PublishBook(HttpContext ctx, StandInState s, string storeId)
         {
             if (Who(ctx, s) is not { } who)
                 return Unauthorized();
-            if (storeId is not null && !SameStore(who, storeId))
+            if (!SameStore(who, storeId))
                 return OtherStore();
             if (!ctx.Request.HasFormContentType)
                 return Error(400, "Send the catalog as multipart/form-data.");
@@ -954,25 +926,13 @@ public static class StandIn
             await file.CopyToAsync(buffer);
             var blob = new StoredBlob(buffer.ToArray(), "text/csv", file.FileName, DateTime.UtcNow);
             lock (s.Gate)
-            {
-                if (storeId is null)
-                    s.PublicCatalogBook = blob;
-                else
-                    s.CatalogBooks[storeId] = blob;
-            }
-            s.Log($"catalog book {storeId ?? "public"} published ({blob.Bytes.Length} bytes)");
+                s.CatalogBooks[storeId] = blob;
+            s.Log($"catalog book {storeId} published ({blob.Bytes.Length} bytes)");
             return Ok(new JsonObject { ["ok"] = true, ["storeId"] = storeId, ["bytes"] = blob.Bytes.Length, ["savedUtc"] = blob.SavedUtc });
         }
-        app.MapPost("/api/catalog/books/public", (HttpContext ctx, StandInState s) => PublishBook(ctx, s, null));
         app.MapPost("/api/catalog/books/{storeId}", (HttpContext ctx, StandInState s, string storeId) => PublishBook(ctx, s, storeId));
 
-        app.MapGet("/api/catalog/books/public", (StandInState s) =>
-        {
-            lock (s.Gate)
-                return s.PublicCatalogBook is { } blob
-                    ? Results.File(blob.Bytes, blob.ContentType, blob.FileName)
-                    : Error(404, "No public catalog is published yet.");
-        });
+        app.MapGet("/api/catalog/books/public", () => Error(404, "No public catalog is published yet."));
 
         app.MapGet("/api/catalog/books/{storeId}", (HttpContext ctx, StandInState s, string storeId) =>
         {
@@ -1002,8 +962,8 @@ public static class StandIn
             });
         });
 
-        // PhotoRoom segment: the picture comes back as PNG with its edge-connected plain
-        // background made transparent.
+        // PhotoRoom segment: the picture (a JPEG snap or a PNG) comes back as PNG with its
+        // edge-connected plain background made transparent.
         app.MapPost("/v1/segment", async (HttpContext ctx) =>
         {
             if (string.IsNullOrWhiteSpace(ctx.Request.Headers["x-api-key"]))
@@ -1016,35 +976,26 @@ public static class StandIn
                 return Results.Json(new JsonObject { ["error"] = "image_file is required." }, statusCode: 400);
             using var buffer = new MemoryStream();
             await file.CopyToAsync(buffer);
-            var bytes = buffer.ToArray();
-            if (!Png.IsPng(bytes))
-                return Results.Json(new JsonObject { ["error"] = "The stand-in reads PNG images only; send a PNG." }, statusCode: 400);
             try
             {
-                var image = Png.Decode(bytes);
+                var decoded = ImageResult.FromMemory(buffer.ToArray(), ColorComponents.RedGreenBlueAlpha);
+                var image = new RgbaImage(decoded.Width, decoded.Height, decoded.Data);
                 var cleared = Png.RemoveEdgeBackground(image);
                 ctx.Response.Headers["X-Stand-In-Cleared-Pixels"] = cleared.ToString(CultureInfo.InvariantCulture);
                 return Results.File(Png.Encode(image), "image/png");
             }
-            catch (Exception e) when (e is InvalidDataException or NotSupportedException or EndOfStreamException)
+            catch (InvalidOperationException e)
             {
                 return Results.Json(new JsonObject { ["error"] = e.Message }, statusCode: 400);
             }
         });
 
-        // Sideload update manifest (AppUpdateOptions.SideloadUpdateManifestUrl path): always the app's
-        // own version, so there is never an update.
+        // Sideload update manifest (AppUpdateOptions.SideloadUpdateManifestUrl path), as AppUpdateCheckService
+        // reads it: the version set by --StandIn:AppVersion and the link to its download.
         app.MapGet("/downloads/pos-update.json", (HttpContext ctx, StandInState s) => Ok(new JsonObject
         {
             ["version"] = s.AppVersion,
-            ["latestVersion"] = s.AppVersion,
-            ["minimumVersion"] = s.AppVersion,
-            ["updateAvailable"] = false,
-            ["mandatory"] = false,
-            ["packageUrl"] = null,
-            ["downloadPageUrl"] = $"{ctx.Request.Scheme}://{ctx.Request.Host}/downloads/",
-            ["releaseNotes"] = "",
-            ["publishedUtc"] = DateTime.UtcNow.Date,
+            ["url"] = $"{ctx.Request.Scheme}://{ctx.Request.Host}/downloads/",
         }));
     }
 
@@ -1151,22 +1102,6 @@ public static class StandIn
             }
         });
 
-        app.MapPost("/v1/payment_intents/{id}/cancel", (HttpContext ctx, StandInState s, string id) =>
-        {
-            if (!HasStripeKey(ctx))
-                return StripeError(401, "You did not provide an API key.");
-            lock (s.Gate)
-            {
-                if (!s.PaymentIntents.TryGetValue(id, out var pi))
-                    return NoSuch("payment_intent", id);
-                if (Str(pi, "status") == "succeeded")
-                    return StripeError(400, "This PaymentIntent has already succeeded.", "payment_intent_unexpected_state");
-                pi["status"] = "canceled";
-                pi["amount_capturable"] = 0;
-                return Stripe(s, pi);
-            }
-        });
-
         app.MapPost("/v1/terminal/readers/{id}/process_payment_intent", async (HttpContext ctx, StandInState s, string id) =>
         {
             if (!HasStripeKey(ctx))
@@ -1194,7 +1129,7 @@ public static class StandIn
         });
 
         // Looking at the reader counts as the customer tapping the card, so a client that only polls
-        // sees the action succeed; the test helper below does the same explicitly.
+        // sees the action succeed.
         app.MapGet("/v1/terminal/readers/{id}", (HttpContext ctx, StandInState s, string id) =>
         {
             if (!HasStripeKey(ctx))
@@ -1202,20 +1137,6 @@ public static class StandIn
             lock (s.Gate)
             {
                 var reader = Reader(s, id);
-                CompleteReaderAction(s, reader);
-                return Stripe(s, reader);
-            }
-        });
-
-        app.MapPost("/v1/test_helpers/terminal/readers/{id}/present_payment_method", (HttpContext ctx, StandInState s, string id) =>
-        {
-            if (!HasStripeKey(ctx))
-                return StripeError(401, "You did not provide an API key.");
-            lock (s.Gate)
-            {
-                var reader = Reader(s, id);
-                if (reader["action"] is not JsonObject action || Str(action, "status") != "in_progress")
-                    return StripeError(400, "This reader has no action in progress.", "terminal_reader_action_unexpected");
                 CompleteReaderAction(s, reader);
                 return Stripe(s, reader);
             }

@@ -11,6 +11,7 @@ using dalsaNo.Services.Storefront;
 using dalsaNo.Services.Subscription;
 using dalsaNo.ViewModels;
 using StandInServer;
+using StbImageSharp;
 using Xunit;
 
 namespace dalsaNo.Tests.Cloud;
@@ -275,5 +276,30 @@ public sealed class CloudTests : IClassFixture<StandInFixture>
         lock (state.Gate)
             Assert.Equal(["+15550100101", "+15550100102"], state.SentMessages.Where(m => m.StoreId == store).Select(m => m.To).Order());
         Assert.Equal(2, (await reg.Get<ICampaignRepository>().GetAllAsync()).Single().SentCount);
+    }
+
+    [Fact]
+    public async Task InventorySnap_AJpegPhoto_ComesBackCutOutAsPng()
+    {
+        using var reg = new Register(_server.Url);
+        reg.Api.PhotoRoomSegmentUrl = _server.Url + "/v1/segment";
+        var settings = reg.Get<ISalonSettingsRepository>();
+        var s = await settings.GetAsync();
+        s.PhotoRoomApiKey = "test-key";
+        await settings.UpdateAsync(s);
+
+        // As SnapProductPhotoAsync: the camera saves a .jpg (here a dark square on white) in the product folder.
+        var pixels = new byte[40 * 30 * 3];
+        for (var y = 0; y < 30; y++)
+            for (var x = 0; x < 40; x++)
+                pixels.AsSpan((y * 40 + x) * 3, 3).Fill(x is >= 10 and < 30 && y is >= 8 and < 22 ? (byte)40 : (byte)255);
+        var snap = PhotoRoomService.NewImagePath("Gel Top", ".jpg");
+        await using (var file = File.Create(snap))
+            new StbImageWriteSharp.ImageWriter().WriteJpg(pixels, 40, 30, StbImageWriteSharp.ColorComponents.RedGreenBlue, file, 90);
+
+        var result = await reg.Get<IPhotoRoomService>().RemoveBackgroundAsync(snap);
+        Assert.True(result.Ok, result.Message);
+        var cut = ImageResult.FromMemory(File.ReadAllBytes(result.Path!), ColorComponents.RedGreenBlueAlpha);
+        Assert.Equal((0, 255), (cut.Data[3], cut.Data[(15 * 40 + 20) * 4 + 3]));
     }
 }
