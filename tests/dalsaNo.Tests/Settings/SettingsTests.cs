@@ -168,10 +168,8 @@ public class SettingsTests
         await main.Context.SaveChangesAsync();
 
         int port = FreePort();
-        using var server = new StationLanSyncService(main.Context, main.Gate, new SalonSettingsRepository(main.Context, main.Gate),
-            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
-        using var client = new StationLanSyncService(station.Context, station.Gate, new SalonSettingsRepository(station.Context, station.Gate),
-            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), FreePort());
+        using var server = Register(main, port);
+        using var client = Register(station, FreePort());
         server.BeaconAddress = System.Net.IPAddress.Loopback;
         server.Start();
         Assert.True(server.IsListening);
@@ -196,10 +194,8 @@ public class SettingsTests
         await main.Context.SaveChangesAsync();
 
         int port = FreePort();
-        using var server = new StationLanSyncService(main.Context, main.Gate, new SalonSettingsRepository(main.Context, main.Gate),
-            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
-        using var client = new StationLanSyncService(station.Context, station.Gate, new SalonSettingsRepository(station.Context, station.Gate),
-            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), FreePort());
+        using var server = Register(main, port);
+        using var client = Register(station, FreePort());
         server.BeaconAddress = System.Net.IPAddress.Loopback;
         server.Start();
 
@@ -223,10 +219,8 @@ public class SettingsTests
         await station.Context.SaveChangesAsync();
 
         int port = FreePort();
-        using var server = new StationLanSyncService(main.Context, main.Gate, new SalonSettingsRepository(main.Context, main.Gate),
-            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
-        using var client = new StationLanSyncService(station.Context, station.Gate, new SalonSettingsRepository(station.Context, station.Gate),
-            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), FreePort());
+        using var server = Register(main, port);
+        using var client = Register(station, FreePort());
         server.BeaconAddress = client.BeaconAddress = System.Net.IPAddress.Loopback;
         server.Start();
         client.Start();
@@ -257,8 +251,7 @@ public class SettingsTests
 
         int port = FreePort();
         var access = new WorkspaceSubscriptionAccess();
-        using var server = new StationLanSyncService(main.Context, main.Gate, new SalonSettingsRepository(main.Context, main.Gate),
-            new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
+        using var server = Register(main, port);
         using var client = new StationLanSyncService(station.Context, station.Gate, new SalonSettingsRepository(station.Context, station.Gate),
             new DeviceIdentityService(), access, FreePort());
         server.BeaconAddress = System.Net.IPAddress.Loopback;
@@ -302,6 +295,9 @@ public class SettingsTests
         Assert.Equal("Monday", loc.T("DayMonday"));
         Assert.Equal("NoSuchKey", loc.T("NoSuchKey"));
     }
+
+    private static StationLanSyncService Register(TestDb db, int port) =>
+        new(db.Context, db.Gate, new SalonSettingsRepository(db.Context, db.Gate), new DeviceIdentityService(), new WorkspaceSubscriptionAccess(), port);
 
     private static int FreePort()
     {
