@@ -102,10 +102,13 @@ public partial class CartLine : ObservableObject
             return;
         }
 
-        // Unlocks and reloads the per-unit discount so a line coming off wholesale or a break
-        // regains its catalog discount.
-        CatalogDiscountLocked = false;
-        CatalogOffEach = Product.CatalogOffEach;
+        // A line with no per-unit discount (new, or coming off wholesale or a break) unlocks and
+        // loads the catalog's; a keyed line discount stays locked and a resumed line keeps its own.
+        if (CatalogOffEach == 0m)
+        {
+            CatalogDiscountLocked = false;
+            CatalogOffEach = Product.CatalogOffEach;
+        }
         UnitPrice = Product.CatalogListPrice;
         ApplyCatalogDiscount();
     }

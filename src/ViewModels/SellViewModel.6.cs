@@ -207,6 +207,10 @@ public partial class SellViewModel
                     Product = product,
                     IsManual = manual,
                     UnitPrice = item.UnitPrice,
+                    PriceOverridden = true,
+                    KeepTicketPrice = true,
+                    CatalogDiscountLocked = true,
+                    // Set last: with the price fixed above, the quantity no longer reprices the line.
                     Quantity = item.Quantity,
                 };
                 Cart.Add(line);
@@ -753,11 +757,15 @@ public partial class SellViewModel
             // A line whose product no longer exists is rebuilt from the saved line, and the
             // open-item test also treats the OPEN SKU as manual.
             Product? product = await _products.GetByIdAsync(line.ProductId);
-            bool openItem = product is null
+            // A gift card line (Sku GIFT on the open-item product) comes back as a gift line.
+            bool gift = string.Equals(line.Sku, "GIFT", StringComparison.OrdinalIgnoreCase);
+            bool openItem = !gift && (product is null
                 || string.Equals(product.CloudId, "__OPEN_ITEM__", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(line.Sku, "OPEN", StringComparison.OrdinalIgnoreCase);
+                || string.Equals(line.Sku, "OPEN", StringComparison.OrdinalIgnoreCase));
 
-            Product display = product is not null
+            Product display = gift
+                ? new Product { Id = line.ProductId, Name = line.ProductName, Sku = "GIFT", CloudId = "__OPEN_ITEM__", Price = line.UnitPrice, Quantity = 999_999m, Taxable = false }
+                : product is not null
                 ? new Product
                 {
                     Id = product.Id,

@@ -187,9 +187,9 @@ public partial class SellViewModel : dalsaNo.ViewModels.Base.ViewModelBase
     public decimal DiscountTotal =>
         Math.Min(Subtotal, Math.Max(decimal.Zero, TicketDiscount + LineDiscountTotal + _redeemedMoney));
 
-    /// <summary>What the till taxes — subtotal less every discount, and less gift (gifts never pay tax).</summary>
+    /// <summary>What the till taxes — subtotal less every discount, and less gift and not-taxable lines (gifts never pay tax).</summary>
     public decimal Taxable =>
-        Math.Max(0m, Subtotal - DiscountTotal - Cart.Where(l => l.IsGift).Sum(l => l.LineTotal));
+        Math.Max(0m, Subtotal - DiscountTotal - Cart.Where(l => l.IsGift || !l.Product.Taxable).Sum(l => l.LineTotal));
 
     public bool CanTogglePriceBook => WholesaleCheckout.CanApply(SelectedCustomer);
     /// <summary>
@@ -238,7 +238,7 @@ public partial class SellViewModel : dalsaNo.ViewModels.Base.ViewModelBase
     public decimal TaxTotal => IsWholesaleSale || !ChargeTax
         ? 0m
         : Math.Round(Taxable * (TaxRate / 100m), 2);
-    public decimal Total => Taxable + TaxTotal;
+    public decimal Total => Subtotal - DiscountTotal + TaxTotal;
 
     public decimal ExchangeCredit => _exchangeCredit;
     /// <summary>What the till still takes after an exchange credit.</summary>

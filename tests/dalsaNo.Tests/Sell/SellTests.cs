@@ -264,6 +264,34 @@ public class SellTests
         Assert.Equal(16m, cartLine.LineTotal);
     }
 
+    [Fact]
+    public void QuantityChange_KeepsPhonePriceAndKeyedDiscount_ResumedLineFollowsItsOwnDiscount()
+    {
+        // As the phone ticket rings a line: register price 10, phone price 9.50, two of them.
+        var phone = new CartLine { Product = new Product { Name = "Top coat", Price = 10m }, UnitPrice = 9.5m, PriceOverridden = true, KeepTicketPrice = true, CatalogDiscountLocked = true, Quantity = 2m };
+        Assert.Equal(19m, phone.LineTotal);
+
+        // Price 8 against a compare-at 10: 2 off each. Item $5 off at one, as ApplyDiscountAsync sets it, then +.
+        var oil = new Product { Name = "Cuticle oil", Price = 8m, CompareAtPrice = 10m };
+        var keyed = Line(oil, 1m);
+        keyed.CatalogDiscountLocked = true;
+        keyed.LineDiscount = 5m;
+        keyed.Quantity += 1m;
+        Assert.Equal(15m, keyed.LineTotal);
+
+        // As LoadCartFromOrderAsync rebuilds a held line of one (no compare-at, its saved 2 off), then +.
+        var resumed = new CartLine { Product = new Product { Name = "Cuticle oil", Price = 10m }, Quantity = 1m, UnitPrice = 10m, LineDiscount = 2m, CatalogOffEach = 2m };
+        resumed.Quantity += 1m;
+        Assert.Equal(16m, resumed.LineTotal);
+
+        // A fresh line of two, and the same line coming off wholesale, keep the catalogue discount.
+        var fresh = Line(oil, 2m);
+        Assert.Equal(16m, fresh.LineTotal);
+        fresh.Reprice(true);
+        fresh.Reprice(false);
+        Assert.Equal(16m, fresh.LineTotal);
+    }
+
     // ── helpers ───────────────────────────────────────────────────────────
 
     private static async Task<(Product polish, Product file)> TwoProductsAsync(IProductRepository products) => (
