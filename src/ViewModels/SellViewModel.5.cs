@@ -627,7 +627,10 @@ public partial class SellViewModel : ViewModelBase
         // Customer lookup is suppressed while the customer fields are blanked so clearing them
         // does not start a search.
         _suppressCustomerLookup = true;
+        // Dropping the customer writes its pricing note; what Pay or Hold said stays on show.
+        var said = StatusMessage;
         SelectedCustomer = null;
+        StatusMessage = said;
         CustomerSearch = string.Empty;
         NewCustomerPhone = string.Empty;
         CustomerMatches = new ObservableCollection<Customer>();
@@ -822,10 +825,8 @@ public partial class SellViewModel : ViewModelBase
     {
         _promoManual = manual;
         _appliedPromoId = promo.Id;
-        if (!string.IsNullOrWhiteSpace(promo.Code))
-        {
-            PromoCode = promo.Code;
-        }
+        // The offer's own code, or none, so an earlier offer's code isn't saved with this one.
+        PromoCode = promo.Code ?? string.Empty;
 
         AppliedPromoName = !string.IsNullOrWhiteSpace(promo.Name) ? promo.Name : promo.Code ?? "Offer";
         IReadOnlyList<PromoLine> lines = CartOfferLines();

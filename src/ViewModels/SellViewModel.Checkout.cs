@@ -487,6 +487,8 @@ public partial class SellViewModel
         }
         if (!dalsaNo.Services.Subscription.SubscriptionUiGate.EnsureMutation("Checkout"))
             return;
+        // The saved reader settings decide, also for a recalled ticket whose pay panel never opened.
+        _rails = PaymentRailsConfig.Parse((await _settings.GetAsync()).PaymentRailsJson);
 
         // With a card reader paired, the first tap opens the pay panel and waits for the reader.
         if (IsCardPay && string.IsNullOrWhiteSpace(_cardNote))
