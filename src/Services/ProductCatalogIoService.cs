@@ -110,7 +110,8 @@ public sealed class ProductCatalogIoService : IProductCatalogIoService
 
     /// <summary>
     /// The local cache first; with no local hit the sample catalogue is asked (by barcode for a
-    /// code, else by name) and its rows are cached, so they can be added like any cache row.
+    /// code, by name otherwise or when the code finds nothing) and its rows are cached and returned
+    /// as cache rows, so they can be added like any cache row.
     /// </summary>
     public async Task<IReadOnlyList<CatalogProduct>> SearchCacheAsync(string query, int take = 40)
     {
@@ -122,12 +123,14 @@ public sealed class ProductCatalogIoService : IProductCatalogIoService
         var remote = CatalogBarcode.IsLookup(text)
             ? await _sample.FindByBarcodeAsync(text)
             : await _sample.FindByNameAsync(text);
+        if (remote.Count == 0 && CatalogBarcode.IsLookup(text))
+            remote = await _sample.FindByNameAsync(text);
         if (remote.Count == 0)
             return local;
 
         await _cache.ReplaceAllAsync(remote);
-        var cached = await _cache.SearchAsync(text, take);
-        return cached.Count > 0 ? cached : remote;
+        var keys = remote.Select(r => r.MatchKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        return (await _cache.ListAllAsync()).Where(c => keys.Contains(c.MatchKey)).ToList();
     }
 
     public async Task<Product?> AddCacheItemToStoreAsync(int catalogId)

@@ -1181,7 +1181,8 @@ public sealed class PosDataTransferService : IPosDataTransferService
                                         h.Equals("FullName", StringComparison.OrdinalIgnoreCase) ||
                                         h.Equals("SalonName", StringComparison.OrdinalIgnoreCase) ||
                                         h.Equals("OrderNumber", StringComparison.OrdinalIgnoreCase) ||
-                                        h.Equals("ProductName", StringComparison.OrdinalIgnoreCase));
+                                        h.Equals("ProductName", StringComparison.OrdinalIgnoreCase) ||
+                                        h.Equals("Title", StringComparison.OrdinalIgnoreCase));
         var start = hasHeader ? 1 : 0;
         if (!hasHeader)
         {

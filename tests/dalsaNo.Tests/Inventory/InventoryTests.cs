@@ -10,6 +10,7 @@ using dalsaNo.Services.Interfaces;
 using dalsaNo.Services.StationSync;
 using dalsaNo.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using StandInServer;
 using Xunit;
 
 namespace dalsaNo.Tests.Inventory;
@@ -241,6 +242,46 @@ public sealed class InventoryTests : IDisposable
             await Get<IProductCatalogIoService>().ExportToFileAsync(path);
             var row = Assert.Single(PosDataTransferService.ParseCsvTable(await File.ReadAllTextAsync(path)));
             Assert.Equal(("Gel Base", "12.5", "Soak-off base. Cures in 30 s."), (row["Name"], row["Price"], row["Description"]));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task SampleSearch_MultiWordName_ReturnsTheCachedRows_AndAddPutsOneOnTheShelf()
+    {
+        var standIn = await StandIn.StartAsync();
+        try
+        {
+            // The container's catalogue service, asking the stand-in sample catalogue.
+            var io = new ProductCatalogIoService(Get<ICatalogProductRepository>(), Get<IProductRepository>(), Get<ICategoryRepository>(),
+                new SampleCatalogClient(new SalonCheckinApiOptions { BaseUrl = standIn.BaseUrl() }), Get<ShelfPhotoAttemptStore>(), Get<CatalogWorkSession>());
+            var hits = await io.SearchCacheAsync("acrylic powder");
+            Assert.Equal(2, hits.Count);
+            var added = await io.AddCacheItemToStoreAsync(hits.Single(h => h.Name.StartsWith("Acrylic Liquid")).Id);
+            Assert.Equal(("Acrylic Liquid Monomer 8 oz", "084511200104"), (added?.Name, added?.Barcode));
+        }
+        finally
+        {
+            await standIn.StopAsync();
+            await standIn.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task CatalogImport_FileHeadedTitleUpcRetail_ReadsItsRow()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"catalog-{Guid.NewGuid():N}.csv");
+        await File.WriteAllTextAsync(path, "Title,UPC,Retail\nGel Red 15 ml,084511200036,9.50\n");
+        try
+        {
+            var io = Get<IProductCatalogIoService>();
+            var result = await io.ImportFromFileAsync(path);
+            Assert.Equal((1, 1, 0), (result.Total, result.Cached, result.Skipped));
+            var hit = Assert.Single(await io.SearchCacheAsync("gel red"));
+            Assert.Equal(("084511200036", 9.50m), (hit.Barcode, hit.Price));
         }
         finally
         {
