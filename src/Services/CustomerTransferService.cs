@@ -66,8 +66,9 @@ public sealed class CustomerTransferService : ICustomerTransferService
         {
             var sb = new StringBuilder();
             sb.AppendLine(string.Join(",", Headers));
+            // ParseCsv splits lines before quotes, so a line break in a cell is written as a space.
             foreach (var row in rows)
-                sb.AppendLine(string.Join(",", Headers.Select(h => Csv(Field(row, h, SalesFor(salesBySync, row))))));
+                sb.AppendLine(string.Join(",", Headers.Select(h => Csv(Field(row, h, SalesFor(salesBySync, row)).ReplaceLineEndings(" ")))));
             await File.WriteAllTextAsync(path, sb.ToString(), Encoding.UTF8).ConfigureAwait(false);
         }
 

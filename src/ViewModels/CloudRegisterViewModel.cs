@@ -228,6 +228,8 @@ public partial class CloudRegisterViewModel : ViewModelBase
         if (value)
             IncludeSampleData = false;
         ApplyTitles();
+        OnPropertyChanged(nameof(PageTitle));
+        OnPropertyChanged(nameof(PageSubtitle));
         RefreshChecklist();
         OnPropertyChanged(nameof(CanFinishCreate));
         OnPropertyChanged(nameof(CanFinishLink));

@@ -71,7 +71,7 @@ public partial class EmployeeProfileViewModel : ViewModelBase
     {
         if (_auth.CurrentEmployee is not { } employee) return;
         var (_, message) = await _auth.ClockOutForPayrollAsync(employee.Id);
-        StatusMessage = message;
         await RefreshAsync();
+        StatusMessage = message;
     }
 }

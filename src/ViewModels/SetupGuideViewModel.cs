@@ -313,6 +313,7 @@ public partial class SetupGuideViewModel : ViewModelBase
             _firstRun.SetIncludeSampleDataPreferred(IncludeSampleData);
             _firstRun.MarkProfileDone();
             ProfileDone = true;
+            CurrentStep = 1;
 
             // Sample data is installed only when it is wanted and not already present, so saving
             // twice never installs it twice.
@@ -326,8 +327,6 @@ public partial class SetupGuideViewModel : ViewModelBase
             {
                 StatusMessage = "Store profile saved.";
             }
-
-            CurrentStep = 1;
         }
         finally
         {

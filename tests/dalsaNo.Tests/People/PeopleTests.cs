@@ -83,7 +83,7 @@ public class PeopleTests
             using (var source = new TestDb())
             {
                 var customers = new CustomerRepository(source.Context, source.Gate);
-                await customers.AddAsync(new Customer { FullName = "Ava, Stone", Phone = "5550100200", StoreCredit = 12.5m, Tier = CustomerTier.Vip });
+                await customers.AddAsync(new Customer { FullName = "Ava, Stone", Phone = "5550100200", StoreCredit = 12.5m, Tier = CustomerTier.Vip, Notes = "Likes pink\r\nAllergic to acetone" });
                 await customers.AddAsync(new Customer { FullName = "Ben \"B\" Cole", Email = "ben@example.com", LoyaltyPoints = 40m });
                 await new CustomerTransferService(customers).ExportFileAsync(file);
             }
@@ -96,6 +96,8 @@ public class PeopleTests
             var ava = Assert.Single(all, c => c.FullName == "Ava, Stone");
             Assert.Equal(12.5m, ava.StoreCredit);
             Assert.Equal(CustomerTier.Vip, ava.Tier);
+            // The two-line note comes back on one line, not cut into a second customer.
+            Assert.Equal("Likes pink Allergic to acetone", ava.Notes);
             Assert.Equal(40m, Assert.Single(all, c => c.FullName == "Ben \"B\" Cole").LoyaltyPoints);
         }
         finally
@@ -105,7 +107,7 @@ public class PeopleTests
     }
 
     [Fact]
-    public async Task ClockOutThenIn_ClosesAndReopensTodaysPunch()
+    public async Task ClockOutOnTheProfileThenIn_ShowsTheClockMessage_ClosesAndReopensTodaysPunch()
     {
         using var db = new TestDb();
         var services = new ServiceCollection();
@@ -118,9 +120,13 @@ public class PeopleTests
 
         // Signing in clocked the owner in, so the kiosk clock reports it without a second punch.
         Assert.Equal((true, "Already clocked in."), await clock.ClockInAsync(id));
-        Assert.Equal((true, "Clocked out."), await auth.ClockOutForPayrollAsync(id));
+        // Profile → Clock out keeps the clock's own message on show.
+        var profile = provider.GetRequiredService<EmployeeProfileViewModel>();
+        await profile.ClockOutCommand.ExecuteAsync(null);
+        Assert.Equal("Clocked out.", profile.StatusMessage);
         Assert.NotNull(auth.CurrentDailyStatus?.LogoutTime);
-        Assert.False((await auth.ClockOutForPayrollAsync(id)).Ok);
+        await profile.ClockOutCommand.ExecuteAsync(null);
+        Assert.Equal("Not clocked in.", profile.StatusMessage);
 
         Assert.Equal((true, "Clocked in."), await clock.ClockInAsync(id));
         var today = await provider.GetRequiredService<Repositories.Interfaces.IEmployeeRepository>().GetDailyStatusAsync(id, DateTime.Today);
