@@ -13,17 +13,22 @@ public sealed class ManagerOverrideService : IManagerOverrideService
     private readonly IAuthService _auth;
     private readonly IKioskPadService _pad;
     private readonly IEmployeeRepository _employees;
+    private readonly ISalonSettingsRepository _settings;
 
-    public ManagerOverrideService(IAuthService auth, IKioskPadService pad, IEmployeeRepository employees)
+    public ManagerOverrideService(IAuthService auth, IKioskPadService pad, IEmployeeRepository employees, ISalonSettingsRepository settings)
     {
         _auth = auth;
         _pad = pad;
         _employees = employees;
+        _settings = settings;
     }
 
-    /// <summary>An owner or manager signed in passes; anyone else is asked for a manager PIN.</summary>
-    public Task<bool> TryAsync(string reason, CancellationToken cancellationToken = default) =>
-        _auth.IsOwnerOrManager ? Task.FromResult(true) : PromptAsync(reason, cancellationToken);
+    /// <summary>
+    /// An owner or manager signed in passes; so does anyone when Settings turns "Manager PIN for
+    /// overrides" off. Anyone else is asked for a manager PIN.
+    /// </summary>
+    public async Task<bool> TryAsync(string reason, CancellationToken cancellationToken = default) =>
+        _auth.IsOwnerOrManager || !(await _settings.GetAsync()).ManagerPinRequired || await PromptAsync(reason, cancellationToken);
 
     /// <summary>Only an owner or manager signed in and on shift (clocked in, not out) passes silently.</summary>
     public Task<bool> TryForcedAsync(string reason, CancellationToken cancellationToken = default)

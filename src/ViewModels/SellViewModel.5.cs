@@ -308,10 +308,10 @@ public partial class SellViewModel : ViewModelBase
             return;
         }
 
-        line.IsSelected = true;
         // The first tap sets 1, later taps add 1, never past RemainingQty. Example: remaining 3,
-        // qty 3, another tap stays 3.
+        // qty 3, another tap stays 3. The qty is set before the tick, so the tick keeps it.
         line.ReturnQty = Math.Min(line.RemainingQty, line.ReturnQty <= 0 ? 1 : line.ReturnQty + 1);
+        line.IsSelected = true;
     }
 
     [RelayCommand]

@@ -61,7 +61,7 @@ public class SellTests
         var staff = new EmployeeRepository(db.Context, db.Gate);
         await staff.AddAsync(new Employee { FullName = "Cashier", Role = EmployeeRole.Receptionist, PasscodeHash = PasscodeHelper.Hash("2222") });
         var pad = new Pad();
-        var manager = new ManagerOverrideService(Stub.Of<IAuthService>(), pad, staff);
+        var manager = new ManagerOverrideService(Stub.Of<IAuthService>(), pad, staff, new SalonSettingsRepository(db.Context, db.Gate));
 
         // 25 off a 100 ticket against a 10% cap.
         var percent = DiscountCap.PercentOf(25m, 100m);
@@ -73,6 +73,29 @@ public class SellTests
         Assert.False(await manager.TryForcedAsync("cap"));          // a cashier's PIN
         pad.Pin = "1000";
         Assert.True(await manager.TryForcedAsync("cap"));           // the seeded owner
+    }
+
+    [Fact]
+    public async Task ManagerPinSettingOff_OpensTheSoftGateButNotTheMoneyGate()
+    {
+        using var db = new TestDb();
+        var services = new ServiceCollection();
+        AppServices.ConfigureServices(services, (new SalonCheckinApiOptions(), new AppUpdateOptions(), new MotionOptions()), db.Path);
+        var pad = new Pad();
+        services.AddSingleton<IKioskPadService>(pad);
+        using var provider = services.BuildServiceProvider();
+        var (manager, settings) = (provider.GetRequiredService<IManagerOverrideService>(), provider.GetRequiredService<ISalonSettingsRepository>());
+
+        Assert.False(await manager.TryAsync("void"));                // on by default: the pad asks, no PIN typed
+        Assert.Equal(1, pad.Prompts);
+
+        var saved = await settings.GetAsync();
+        saved.ManagerPinRequired = false;                             // as Settings saves the unticked box
+        await settings.UpdateAsync(saved);
+        Assert.True(await manager.TryAsync("void"));
+        Assert.Equal(1, pad.Prompts);
+        Assert.False(await manager.TryForcedAsync("cap"));            // the money gate still asks
+        Assert.Equal(2, pad.Prompts);
     }
 
     [Fact]
@@ -329,7 +352,8 @@ public class SellTests
     private sealed class Pad : IKioskPadService
     {
         public string? Pin { get; set; }
-        public Task<string?> PromptPinAsync(string title, string message, CancellationToken cancellationToken = default) => Task.FromResult(Pin);
+        public int Prompts { get; private set; }
+        public Task<string?> PromptPinAsync(string title, string message, CancellationToken cancellationToken = default) { Prompts++; return Task.FromResult(Pin); }
         public Task<decimal?> PromptAmountAsync(string title, string message, decimal? suggested = null, CancellationToken cancellationToken = default) => Task.FromResult(suggested);
         public Task<int?> PromptCountAsync(string title, string message, int suggested, CancellationToken cancellationToken = default) => Task.FromResult<int?>(suggested);
     }
