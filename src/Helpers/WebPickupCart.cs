@@ -112,8 +112,8 @@ public static class WebPickupPickList
         lines.Add(mode);
         lines.Add(string.Empty);
 
-        // Lines is used without a null check here, unlike Plan.
-        var rows = order.Lines.Where(line => line.Quantity > 0).ToList();
+        // A missing Lines collection is treated as empty, as in Plan.
+        var rows = (order.Lines ?? Array.Empty<StorefrontPickupLine>()).Where(line => line.Quantity > 0).ToList();
         if (rows.Count == 0)
         {
             lines.Add("No items");
