@@ -274,7 +274,15 @@ VALUES (
             }
             // All updates and inserts are saved in one SaveChanges call at the end, so an error
             // leaves nothing from this import written.
-            await _db.SaveChangesAsync();
+            try
+            {
+                await _db.SaveChangesAsync();
+            }
+            catch
+            {
+                DetachCatalog();
+                throw;
+            }
             return (updated, added);
         });
 
