@@ -244,5 +244,5 @@ public class PurchaseOrderRepository : Repository<PurchaseOrder>, IPurchaseOrder
     }
 
     private static string NextNumber() =>
-        $"PO-{DateTime.Now:yyMMdd}-{Random.Shared.Next(100, 999)}";
+        $"PO-{DateTime.Now:yyMMdd}-{Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant()}";
 }
