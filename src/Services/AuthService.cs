@@ -198,8 +198,7 @@ public class AuthService : IAuthService
             if (employee == null || !employee.IsActive)
                 return;
 
-            await CompleteLoginAsync(employee, "Passcode");
-            return;
+            await CompleteLoginAsync(employee, "Passcode", navigateHome: false);
         }
 
         OpenDashboard();
