@@ -59,7 +59,15 @@ public sealed class CustomerDisplayService : ICustomerDisplayService, IDisposabl
 
     public int ScreenCount => DisplayScreens.All().Count;
 
-    public bool IsShowing => _window is { IsVisible: true };
+    public bool IsShowing
+    {
+        get
+        {
+            var showing = false;
+            RunOnUi(() => showing = _window is { IsVisible: true });
+            return showing;
+        }
+    }
 
     public async Task ApplySettingsAsync()
     {
