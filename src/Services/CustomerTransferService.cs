@@ -176,9 +176,9 @@ public sealed class CustomerTransferService : ICustomerTransferService
 
     private static List<CustomerFileRow> ParseCsv(string text)
     {
-        // Lines are split before quotes are read, so a quoted cell holding a line break is cut
-        // into two rows; blank lines are skipped.
-        var lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        // Lines are split outside quotes only, so a quoted cell holding a line break stays in one
+        // row; blank lines are skipped.
+        var lines = SplitRecords(text.Replace("\r\n", "\n").Replace('\r', '\n'));
         if (lines.Length == 0) return [];
         var headers = SplitCsv(lines[0]);
         var map = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -210,6 +210,25 @@ public sealed class CustomerTransferService : ICustomerTransferService
             });
         }
         return rows;
+    }
+
+    private static string[] SplitRecords(string text)
+    {
+        var records = new List<string>();
+        var record = new StringBuilder();
+        var quoted = false;
+        foreach (var ch in text)
+        {
+            if (ch == '"') quoted = !quoted;
+            if (ch == '\n' && !quoted)
+            {
+                if (record.Length > 0) records.Add(record.ToString());
+                record.Clear();
+            }
+            else record.Append(ch);
+        }
+        if (record.Length > 0) records.Add(record.ToString());
+        return records.ToArray();
     }
 
     private static string Field(Customer row, string header, IReadOnlyList<CustomerHistorySale> sales) => header switch

@@ -99,6 +99,11 @@ public class PeopleTests
             // The two-line note comes back on one line, not cut into a second customer.
             Assert.Equal("Likes pink Allergic to acetone", ava.Notes);
             Assert.Equal(40m, Assert.Single(all, c => c.FullName == "Ben \"B\" Cole").LoyaltyPoints);
+
+            // A spreadsheet keeps a line break inside a quoted cell; that customer still reads as one row.
+            await File.WriteAllTextAsync(file, "FullName,Address,Phone\r\nCara Diaz,\"12 Elm St\r\nApt 4\",5550100300\r\n");
+            await new CustomerTransferService(repo).ImportFileAsync(file);
+            Assert.Equal("5550100300", Assert.Single(await repo.ListAllAsync(), c => c.FullName == "Cara Diaz").Phone);
         }
         finally
         {
