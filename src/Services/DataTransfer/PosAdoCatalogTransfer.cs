@@ -96,7 +96,7 @@ internal static class PosAdoCatalogTransfer
     /// </summary>
     private static decimal DecText(string text)
     {
-        if (!decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
+        if (!decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value)
             && !decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
             return 0;
 
