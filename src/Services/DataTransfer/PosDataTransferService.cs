@@ -673,6 +673,7 @@ public sealed class PosDataTransferService : IPosDataTransferService
         // order without tripping SQLite's constraints. The matching ON runs only after the last
         // save succeeds, so if a save throws, checks stay off on this connection.
         await _db.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys=OFF;", cancellationToken).ConfigureAwait(false);
+        await using var transaction = await _db.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
 
         _db.SaleLines.RemoveRange(_db.SaleLines);
         _db.SaleOrders.RemoveRange(_db.SaleOrders);
@@ -688,7 +689,7 @@ public sealed class PosDataTransferService : IPosDataTransferService
         _db.Customers.RemoveRange(_db.Customers);
         _db.Employees.RemoveRange(_db.Employees);
         _db.SalonSettings.RemoveRange(_db.SalonSettings);
-        // The first save commits every delete before any insert. Incoming rows keep their original
+        // The first save writes every delete before any insert. Incoming rows keep their original
         // Id values, so adding them while the old rows are still present would collide on primary
         // keys.
         await SalonSqlite.RetryAsync(() => _db.SaveChangesAsync(cancellationToken), cancellationToken).ConfigureAwait(false);
@@ -719,6 +720,7 @@ public sealed class PosDataTransferService : IPosDataTransferService
         _db.CustomerLedgers.AddRange(package.Ledgers);
         await SalonSqlite.RetryAsync(() => _db.SaveChangesAsync(cancellationToken), cancellationToken).ConfigureAwait(false);
 
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         await _db.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys=ON;", cancellationToken).ConfigureAwait(false);
         // Tracked entities are cleared so later reads through this shared context come from the
         // database, not from instances that came out of the package.
@@ -731,6 +733,7 @@ public sealed class PosDataTransferService : IPosDataTransferService
         // this merge loaded itself.
         _db.ChangeTracker.Clear();
 
+        var sourceCategoryIds = package.Categories.Select(c => (Category: c, SourceId: c.Id)).ToList();
         await UpsertAsync(_db.ProductCategories, package.Categories,
             (a, b) => Same(a.SyncId, b.SyncId) || Same(a.Name, b.Name), cancellationToken).ConfigureAwait(false);
         // Categories are saved first so new ones get database Ids. AssignProductCategoryIds needs
@@ -738,6 +741,20 @@ public sealed class PosDataTransferService : IPosDataTransferService
         await SalonSqlite.RetryAsync(() => _db.SaveChangesAsync(cancellationToken), cancellationToken).ConfigureAwait(false);
         // Categories are upserted and saved before this call so ProductCategories.Local holds them
         // with real Ids to map product categories onto.
+        var categoryIdMap = new Dictionary<int, int>();
+        foreach (var (category, sourceId) in sourceCategoryIds)
+        {
+            categoryIdMap[sourceId] = category.Id;
+        }
+
+        foreach (var product in package.Products)
+        {
+            if (product.CategoryId is int sourceCategoryId && categoryIdMap.TryGetValue(sourceCategoryId, out var localCategoryId))
+            {
+                product.CategoryId = localCategoryId;
+            }
+        }
+
         AssignProductCategoryIds(package);
 
         // A staff match needs the same SyncId, or the same name and the same phone. Same() treats

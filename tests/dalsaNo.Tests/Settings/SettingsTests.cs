@@ -90,6 +90,20 @@ public class SettingsTests
             Assert.True(await target.Context.Customers.AnyAsync(c => c.FullName == "Ana Ruiz"));
             Assert.True(await target.Context.SaleOrders.AnyAsync(o => o.OrderNumber == "T-0001"));
             Assert.Equal(await source.Context.Products.CountAsync(), await target.Context.Products.CountAsync());
+
+            // Merged again after each register adds its own shelf: the product keeps its shelf,
+            // which the target numbers differently.
+            var tips = new ProductCategory { Name = "Press-on Tips" };
+            source.Context.Add(tips);
+            await source.Context.SaveChangesAsync();
+            source.Context.Products.Single(p => p.Sku == "GTC-1").CategoryId = tips.Id;
+            await source.Context.SaveChangesAsync();
+            target.Context.Add(new ProductCategory { Name = "Nail Art" });
+            await target.Context.SaveChangesAsync();
+            Assert.True((await Transfer(source).ExportAsync(format, path)).Ok);
+            Assert.True((await Transfer(target).ImportAsync(path, replace: false)).Ok);
+            var merged = await target.Context.Products.AsNoTracking().Include(p => p.Category).SingleAsync(p => p.Sku == "GTC-1");
+            Assert.Equal("Press-on Tips", merged.Category?.Name);
         }
         finally
         {
