@@ -445,7 +445,7 @@ internal static class PosSqlServerTransfer
                     Email NVARCHAR(160) NULL,
                     Notes NVARCHAR(MAX) NULL,
                     StoreCredit DECIMAL(18,2) NOT NULL,
-                    HouseBalance DECIMAL(18,2) NOT NULL,
+                    HouseBalance DECIMAL(18,2) NOT NULL CONSTRAINT DF_PosCustomers_House DEFAULT 0,
                     LoyaltyPoints DECIMAL(18,2) NOT NULL,
                     SyncId NVARCHAR(64) NULL
                 );
