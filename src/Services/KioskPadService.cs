@@ -34,10 +34,12 @@ public sealed class KioskPadService : IKioskPadService
             return null;
         }
 
-        // Current culture is tried first, then invariant, so "12.50" parses even where the comma
-        // is the decimal separator.
-        if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out var amount)
-            || decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
+        // Current culture without group separators is tried first, then invariant, then current
+        // culture with group separators, so "12.50" parses even where the comma is the decimal
+        // separator.
+        if (decimal.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var amount)
+            || decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
+            || decimal.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out amount))
         {
             // A negative entry becomes 0 rather than being rejected, and the value is rounded to
             // cents.
