@@ -71,6 +71,10 @@ public sealed class DeviceIdentityService
     public void SaveStationRole(string storeId, bool isMain, string? mainDeviceId, string? mainName)
     {
         var state = LoadOrCreate(storeId);
+        if (state.Unreadable)
+        {
+            return;
+        }
         state.ThisStationIsMain = isMain;
         state.MainDeviceId = string.IsNullOrWhiteSpace(mainDeviceId) ? null : mainDeviceId.Trim();
         // A main station never records a main name, since it is the main itself.
@@ -81,6 +85,10 @@ public sealed class DeviceIdentityService
     public void MarkJoinedStation(string storeId)
     {
         var state = LoadOrCreate(storeId);
+        if (state.Unreadable)
+        {
+            return;
+        }
         state.JoinedStation = true;
         // Joining always marks this station as not main, overriding any earlier role.
         state.ThisStationIsMain = false;
