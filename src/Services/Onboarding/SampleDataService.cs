@@ -332,7 +332,26 @@ public sealed class SampleDataService
                 .ToList();
             _db.Employees.RemoveRange(employees);
 
-            // Products, categories and employees are deleted together in a single save.
+            // Demo customers carry the "Demo · " name prefix; demo promotions and the campaign are
+            // matched by the exact name and code pairs that install writes.
+            var customers = await _db.Customers
+                .Where(c => c.FullName.StartsWith(EmployeeNamePrefix))
+                .ToListAsync(cancellationToken);
+            _db.Customers.RemoveRange(customers);
+
+            var promotions = await _db.Promotions
+                .Where(p => (p.Code == "WELCOME10" && p.Name == "Welcome 10%")
+                    || (p.Code == "SAVE5" && p.Name == "Spend $40 save $5")
+                    || (p.Code == "B2G1" && p.Name == "Buy 2 get 1"))
+                .ToListAsync(cancellationToken);
+            _db.Promotions.RemoveRange(promotions);
+
+            var campaigns = await _db.Campaigns
+                .Where(c => c.Name == "Spring restock SMS" && c.PromoCode == "WELCOME10")
+                .ToListAsync(cancellationToken);
+            _db.Campaigns.RemoveRange(campaigns);
+
+            // All demo rows are deleted together in a single save.
             await _db.SaveChangesAsync(cancellationToken);
             return new SampleDataRemoveResult { Success = true, Message = "Sample data removed." };
         }, cancellationToken);

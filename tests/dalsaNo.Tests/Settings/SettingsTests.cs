@@ -294,6 +294,11 @@ public class SettingsTests
 
         Assert.True(await sample.HasSampleDataAsync());
         Assert.True(await db.Context.Products.CountAsync() > before);
+
+        // Removed, then installed again: the demo offers are not left behind to be added twice.
+        Assert.True((await sample.RemoveAsync()).Success);
+        await sample.InstallAsync();
+        Assert.Equal(1, await db.Context.Promotions.CountAsync(p => p.Code == "WELCOME10"));
     }
 
     [Fact]
