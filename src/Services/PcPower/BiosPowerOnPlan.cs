@@ -198,15 +198,17 @@ internal static class BiosPowerOnSetup
 
         if (!elevated)
         {
-            // Both streams are read to the end before waiting, so a full pipe cannot stall the
+            // Both streams are read at the same time while waiting, so a full pipe cannot stall the
             // script; only the last non-empty stdout line is kept.
-            var output = process.StandardOutput.ReadToEnd();
-            process.StandardError.ReadToEnd();
+            var outputTask = process.StandardOutput.ReadToEndAsync();
+            var errorTask = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(45000))
             {
                 try { process.Kill(true); } catch { }
                 throw new TimeoutException("BIOS setup took too long.");
             }
+            var output = outputTask.Result;
+            _ = errorTask.Result;
             return (output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? string.Empty).Trim();
         }
 
