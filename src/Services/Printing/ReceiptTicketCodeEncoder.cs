@@ -118,7 +118,8 @@ internal static class ReceiptTicketCodeEncoder
             0x1D, 0x77, 0x02, // width multiplier
             0x1D, 0x48, 0x02, // HRI below
             0x1D, 0x6B, 0x49, // Code 128 (GS k m) m=I
-            (byte)data.Length
+            (byte)(data.Length + 2),
+            0x7B, 0x42 // code set B
         };
         cmd.AddRange(data);
         cmd.Add(0x0A);
