@@ -96,13 +96,14 @@ namespace dalsaNo.Services
             {
                 int baseI = cell * stride;
                 double w = CellWeight[cell];
-                cSim += w * Intersection(a, b, baseI, ColorCell);
+                cSim += w * Intersection(a, b, baseI, ColorCell) / 3.0;
                 oSim += w * Intersection(a, b, baseI + ColorCell, OriBins);
                 wSum += w;
             }
             if (wSum <= 0) return 0;
             // Colour counts for 68% and edges 32%; each block's intersection lies in [0,1] because
-            // its bins are normalised, so the weighted mean does too.
+            // its bins are normalised (the colour block's three groups are averaged), so the
+            // weighted mean does too.
             return Math.Clamp((0.68 * cSim + 0.32 * oSim) / wSum, 0, 1);
         }
 
