@@ -260,12 +260,11 @@ public sealed class StoreCloudSyncService : IStoreCloudSyncService, dalsaNo.Serv
         {
             if (string.IsNullOrWhiteSpace(row.Name))
                 continue;
-            // Matches by SyncId, then code, then name, in one pass; the first local promotion
-            // meeting any of them is taken.
-            var promo = localPromos.FirstOrDefault(p =>
-                (!string.IsNullOrWhiteSpace(row.SyncId) && string.Equals(p.SyncId, row.SyncId, StringComparison.OrdinalIgnoreCase)) ||
-                (!string.IsNullOrWhiteSpace(row.Code) && string.Equals(p.Code, row.Code, StringComparison.OrdinalIgnoreCase)) ||
-                string.Equals(p.Name, row.Name, StringComparison.OrdinalIgnoreCase));
+            // Matches by SyncId, then code, then name; each is tried over all local promotions
+            // before the next one.
+            var promo = (string.IsNullOrWhiteSpace(row.SyncId) ? null : localPromos.FirstOrDefault(p => string.Equals(p.SyncId, row.SyncId, StringComparison.OrdinalIgnoreCase)))
+                ?? (string.IsNullOrWhiteSpace(row.Code) ? null : localPromos.FirstOrDefault(p => string.Equals(p.Code, row.Code, StringComparison.OrdinalIgnoreCase)))
+                ?? localPromos.FirstOrDefault(p => string.Equals(p.Name, row.Name, StringComparison.OrdinalIgnoreCase));
             var cloudUpdatedAt = row.UpdatedAtUtc == default ? DateTime.UtcNow : row.UpdatedAtUtc;
             if (promo == null)
             {
@@ -329,7 +328,7 @@ public sealed class StoreCloudSyncService : IStoreCloudSyncService, dalsaNo.Serv
                 continue;
             _db.InventoryAdjustments.Add(new InventoryAdjustment
             {
-                ProductId = product.Id,
+                Product = product,
                 ProductSyncId = product.SyncId,
                 Reason = Enum.TryParse<InventoryReason>(row.Reason, true, out var reason) ? reason : InventoryReason.Adjustment,
                 QuantityDelta = row.QuantityDelta,

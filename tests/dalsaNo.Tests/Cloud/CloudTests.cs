@@ -156,7 +156,12 @@ public sealed class CloudTests : IClassFixture<StandInFixture>
         await a.SignInAsync(store);
         await b.SignInAsync(store);
 
-        await a.Get<IProductRepository>().AddAsync(new Product { Name = "Top Coat", Sku = "TOP-1", Price = 7m, Quantity = 3 });
+        var added = await a.Get<IProductRepository>().AddAsync(new Product { Name = "Top Coat", Sku = "TOP-1", Price = 7m, Quantity = 3 });
+        // Its opening stock move rides in the same snapshot as the product B does not have yet.
+        await a.Get<IInventoryRepository>().AddAsync(new InventoryAdjustment
+        {
+            ProductId = added.Id, ProductSyncId = added.SyncId, Reason = InventoryReason.Receive, QuantityDelta = 3, QuantityAfter = 3
+        });
         // "Sync now" on each register: the registers on the Wi-Fi (none here), then the store's cloud pass.
         await a.Get<ISyncService>().SyncNowAsync();
         await b.Get<ISyncService>().SyncNowAsync();
