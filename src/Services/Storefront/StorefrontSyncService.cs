@@ -313,7 +313,9 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
                     // Cleared before publishing, so a change reported during the publish queues
                     // another one rather than being lost.
                     _publishQueued = false;
-                    await PublishInternalAsync(manual: false, cancellationToken).ConfigureAwait(false);
+                    var (published, _) = await PublishInternalAsync(manual: false, cancellationToken).ConfigureAwait(false);
+                    // A failed publish is queued again, so the stock change goes out on a later pass.
+                    if (!published) _publishQueued = true;
                 }
 
                 if (DateTime.UtcNow >= _nextFrontPageCheckUtc)
@@ -354,9 +356,21 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
         if (!string.IsNullOrWhiteSpace(storeId) && !string.IsNullOrWhiteSpace(token))
         {
             // Only orders the server has not flagged as applied take stock off the till. Each one
-            // is then reported back as applied, so it is not taken off again on the next pass.
+            // is reported back as applied before its stock is taken off, so it is not taken off
+            // again on the next pass.
             foreach (var order in orders.Where(o => !o.InventoryApplied))
             {
+                // If the server does not accept it, the order is left for the next pass and no
+                // stock is taken.
+                try
+                {
+                    await MarkAppliedAsync(storeId, token, order.OrderNumber, cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception) when (!cancellationToken.IsCancellationRequested)
+                {
+                    continue;
+                }
+
                 foreach (var line in order.Lines)
                 {
                     var sku = (line.Sku ?? string.Empty).Trim();
@@ -373,7 +387,6 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
                     applied = true;
                 }
 
-                await MarkAppliedAsync(storeId, token, order.OrderNumber, cancellationToken).ConfigureAwait(false);
                 // Set locally as well, so this pass's list already reads as applied.
                 order.InventoryApplied = true;
             }
@@ -395,13 +408,24 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
             return;
 
         // restore=true asks for orders whose stock should go back on the shelf. Each one is
-        // answered with "restored" after its lines are added back.
+        // answered with "restored" before its lines are added back.
         var restores = await FetchOrdersAsync(storeId, token, "restore=true", cancellationToken).ConfigureAwait(false);
         if (restores.Count == 0) return;
 
         var restored = false;
         foreach (var order in restores)
         {
+            // Sent whether or not any line matched a product. If the server does not accept it,
+            // the order is left for the next pass and nothing is added back.
+            try
+            {
+                await PostEmptyAsync(storeId, token, order.OrderNumber, "restored", cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception) when (!cancellationToken.IsCancellationRequested)
+            {
+                continue;
+            }
+
             foreach (var line in order.Lines)
             {
                 var sku = (line.Sku ?? string.Empty).Trim();
@@ -412,8 +436,6 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
                 restored = true;
             }
 
-            // Sent whether or not any line matched a product.
-            await PostEmptyAsync(storeId, token, order.OrderNumber, "restored", cancellationToken).ConfigureAwait(false);
         }
 
         if (restored)
@@ -430,7 +452,7 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         request.Content = new StringContent("{}", Encoding.UTF8, "application/json");
         using var response = await http.SendAsync(request, cancellationToken).ConfigureAwait(false);
-        _ = response;
+        response.EnsureSuccessStatusCode();
     }
 
     private async Task RefreshWaitingOrdersAsync(CancellationToken cancellationToken)
@@ -465,7 +487,7 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         request.Content = new StringContent("{}", Encoding.UTF8, "application/json");
         using var response = await http.SendAsync(request, cancellationToken).ConfigureAwait(false);
-        _ = response;
+        response.EnsureSuccessStatusCode();
     }
 
     private async Task<(bool Ok, string Message)> PublishInternalAsync(bool manual, CancellationToken cancellationToken)
