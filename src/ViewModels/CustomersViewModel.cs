@@ -391,7 +391,7 @@ public partial class CustomersViewModel : Base.ViewModelBase, Base.IDeskRefresh
         EditEmail = person.Email ?? string.Empty;
         EditAddress = person.Address ?? string.Empty;
         EditNotes = person.Notes ?? string.Empty;
-        EditBirthdayText = person.Birthday?.ToString("MM/dd/yyyy") ?? string.Empty;
+        EditBirthdayText = person.Birthday?.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture) ?? string.Empty;
         // Any tier other than VIP or Wholesale shows as "Regular".
         EditTier = person.Tier switch
         {
@@ -403,7 +403,7 @@ public partial class CustomersViewModel : Base.ViewModelBase, Base.IDeskRefresh
         // When the stored photo path no longer points to a file, it is dropped from the editor.
         // Saving then clears it on the record.
         EditTaxExemptImagePath = File.Exists(person.TaxExemptImagePath) ? person.TaxExemptImagePath : null;
-        EditTaxExemptExpiresText = person.TaxExemptExpiresAt?.ToString("MM/dd/yyyy") ?? string.Empty;
+        EditTaxExemptExpiresText = person.TaxExemptExpiresAt?.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture) ?? string.Empty;
         // A blank stored preference shows as SMS, the same default used for a new customer.
         EditContact = string.IsNullOrWhiteSpace(person.PreferredContact) ? "SMS" : person.PreferredContact;
         EditOptIn = person.MarketingOptIn;
@@ -1270,9 +1270,9 @@ public partial class CustomersViewModel : Base.ViewModelBase, Base.IDeskRefresh
 
     private static bool TryParseDate(string text, out DateTime date)
     {
-        // The register's culture is tried first. MM/dd/yyyy is the fallback, so dates written as
-        // the editor shows them still parse on a machine that uses another order.
-        return DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out date)
-               || DateTime.TryParseExact(text, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
+        // MM/dd/yyyy is tried first, so dates written as the editor shows them parse correctly on
+        // a machine that uses another order. The register's culture is the fallback.
+        return DateTime.TryParseExact(text, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
+               || DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out date);
     }
 }
