@@ -1041,6 +1041,23 @@ public partial class EmployeeViewModel : ViewModelBase, IDeskRefresh
             return;
         }
 
+        // Switching off follows the same rules as delete: not your own account, not the last active owner.
+        if (tracked.IsActive)
+        {
+            if (_auth.CurrentEmployee?.Id == tracked.Id)
+            {
+                StatusMessage = _loc.T("EmployeeDeleteSelf");
+                return;
+            }
+
+            if (tracked.Role == EmployeeRole.Owner
+                && !EmployeesList.Any(e => e.IsActive && e.Role == EmployeeRole.Owner && e.Id != tracked.Id))
+            {
+                StatusMessage = _loc.T("EmployeeDeleteLastOwner");
+                return;
+            }
+        }
+
         // The reloaded copy is changed and saved, not the row from the screen list.
         tracked.IsActive = !tracked.IsActive;
         tracked.UpdatedAt = DateTime.UtcNow;
