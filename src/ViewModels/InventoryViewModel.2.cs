@@ -16,6 +16,8 @@ namespace dalsaNo.ViewModels;
 
 public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
 {
+    // The file the last download was imported from, while the quiet shelf offer runs.
+    private string? _freshCatalogPath;
     /// <summary>
     /// Store list: pick a shelf parent (aisle), then a child (shelf) below.
     /// </summary>
@@ -538,7 +540,9 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
                 if (result.Errors.Count == 0)
                 {
                     // Offered, never started on its own.
-                    await OfferEmptyShelfLoadAsync(false).ConfigureAwait(true);
+                    _freshCatalogPath = tempDownload;
+                    try { await OfferEmptyShelfLoadAsync(false).ConfigureAwait(true); }
+                    finally { _freshCatalogPath = null; }
                 }
             }
             finally
@@ -665,8 +669,10 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
             await ShowCatalogWaitAsync("Loading the catalog onto this empty shelf.").ConfigureAwait(true);
             var settings = await _settings.GetAsync().ConfigureAwait(true);
             var progress = new Progress<CatalogWorkProgress>(ApplyCatalogProgress);
-            (bool ok, string message, string? cachedPath) =
-                await _manufacturer.DownloadAsync(
+            string? fresh = _freshCatalogPath;
+            (bool ok, string message, string? cachedPath) = fresh is not null
+                ? (true, string.Empty, fresh)
+                : await _manufacturer.DownloadAsync(
                         settings.CloudSalonId,
                         settings.SalonName,
                         _catalogWork.Token,
