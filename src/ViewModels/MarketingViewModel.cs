@@ -262,7 +262,7 @@ public sealed partial class MarketingViewModel : ViewModelBase, IDeskRefresh
         EditAudienceKey = string.IsNullOrWhiteSpace(campaign.AudienceKey) ? "optin" : campaign.AudienceKey;
         EditMessage = campaign.Message ?? string.Empty;
         EditPromoCode = campaign.PromoCode ?? string.Empty;
-        EditScheduleText = campaign.ScheduledAt?.ToString("MM/dd/yyyy h:mm tt") ?? string.Empty;
+        EditScheduleText = campaign.ScheduledAt?.ToString("MM/dd/yyyy h:mm tt", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
         EditActive = campaign.IsActive;
         IsEditing = true;
         NotifyEditor();
@@ -755,5 +755,6 @@ public sealed partial class MarketingViewModel : ViewModelBase, IDeskRefresh
     }
 
     private static bool TryParseWhen(string text, out DateTime when) =>
-        DateTime.TryParse(text, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out when);
+        DateTime.TryParseExact(text.Trim(), new[] { "MM/dd/yyyy h:mm tt", "M/d/yyyy h:mm tt" }, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out when)
+        || DateTime.TryParse(text, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out when);
 }
