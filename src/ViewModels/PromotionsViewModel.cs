@@ -25,6 +25,8 @@ public partial class PromotionsViewModel : ViewModelBase, IDeskRefresh
     private readonly IAppToastService _toast;
     private List<Promotion> _all = [];
     private int _editId;
+    private int? _editScopeCategoryId;
+    private string? _editScopeCategoryName;
     private DateTime _deskStamp;
 
     [ObservableProperty]
@@ -132,8 +134,8 @@ public partial class PromotionsViewModel : ViewModelBase, IDeskRefresh
         var today = DateTime.Today;
         // Defaults mirror BeginAdd so a brand-new view model and a fresh "New" editor start
         // identical: today through one month later, e.g. 03/15 to 04/15.
-        _editStartText = today.ToString("MM/dd/yyyy");
-        _editEndText = today.AddMonths(1).ToString("MM/dd/yyyy");
+        _editStartText = today.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+        _editEndText = today.AddMonths(1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
         // Fire-and-forget initial load; the constructor cannot await, so any exception from the
         // repositories is not observed here.
         _ = RefreshAsync();
@@ -251,13 +253,15 @@ public partial class PromotionsViewModel : ViewModelBase, IDeskRefresh
         EditGetQty = 1;
         EditUsageLimit = 0;
         var today = DateTime.Today;
-        EditStartText = today.ToString("MM/dd/yyyy");
-        EditEndText = today.AddMonths(1).ToString("MM/dd/yyyy");
+        EditStartText = today.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+        EditEndText = today.AddMonths(1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
         EditAutoApply = false;
         EditStackable = false;
         EditActive = true;
         EditScope = "All";
         EditBrand = string.Empty;
+        _editScopeCategoryId = null;
+        _editScopeCategoryName = null;
         EditScopeCategory = null;
         IsEditing = true;
         NotifyEditor();
@@ -290,12 +294,14 @@ public partial class PromotionsViewModel : ViewModelBase, IDeskRefresh
         EditBuyQty = promo.BuyQty <= 0 ? 1 : promo.BuyQty;
         EditGetQty = promo.GetQty <= 0 ? 1 : promo.GetQty;
         EditUsageLimit = promo.UsageLimit;
-        EditStartText = promo.StartDate.ToString("MM/dd/yyyy");
-        EditEndText = promo.EndDate.ToString("MM/dd/yyyy");
+        EditStartText = promo.StartDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+        EditEndText = promo.EndDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
         EditAutoApply = promo.AutoApply;
         EditStackable = promo.Stackable;
         EditActive = promo.IsActive;
         EditBrand = promo.ScopeBrand ?? string.Empty;
+        _editScopeCategoryId = promo.ScopeCategoryId;
+        _editScopeCategoryName = promo.ScopeCategoryName;
         // The category is taken from ScopeCategories by id; if it is no longer active it is not in
         // that list and the selection comes back null.
         EditScopeCategory = promo.ScopeCategoryId is int scopeId
@@ -507,8 +513,10 @@ public partial class PromotionsViewModel : ViewModelBase, IDeskRefresh
             ScopeBrand = EditScope == "Brand"
                 ? (string.IsNullOrWhiteSpace(EditBrand) ? null : EditBrand.Trim())
                 : null,
-            ScopeCategoryId = EditScope == "Category" && EditScopeCategory is { Id: > 0 } sc ? sc.Id : null,
-            ScopeCategoryName = EditScope == "Category" ? EditScopeCategory?.Name : null,
+            ScopeCategoryId = EditScope == "Category"
+                ? (EditScopeCategory is { Id: > 0 } sc ? sc.Id : _editScopeCategoryId)
+                : null,
+            ScopeCategoryName = EditScope == "Category" ? (EditScopeCategory?.Name ?? _editScopeCategoryName) : null,
         };
     }
 
@@ -526,11 +534,11 @@ public partial class PromotionsViewModel : ViewModelBase, IDeskRefresh
 
     private static bool TryParseDate(string text, out DateTime date)
     {
-        // Current culture is tried first; the fixed MM/dd/yyyy form is the fallback, so on a
-        // day-first culture 09/10/2026 reads as 9 October.
-        if (DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out date)) return true;
-        return DateTime.TryParseExact(text ?? string.Empty, "MM/dd/yyyy", CultureInfo.InvariantCulture,
-            DateTimeStyles.None, out date);
+        // The fixed MM/dd/yyyy form the editor writes is tried first; current culture is the
+        // fallback, so 09/10/2026 reads as 10 September on any culture.
+        if (DateTime.TryParseExact(text ?? string.Empty, "MM/dd/yyyy", CultureInfo.InvariantCulture,
+            DateTimeStyles.None, out date)) return true;
+        return DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out date);
     }
 
     partial void OnSearchTextChanged(string value) => ApplyFilter();
