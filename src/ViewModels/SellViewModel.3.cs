@@ -48,6 +48,8 @@ public partial class SellViewModel : ViewModelBase
                 false,
                 true,
                 true);
+            if (loadEpoch != _catalogLookupEpoch)
+                return;
             Catalog = new ObservableCollection<Product>(list);
             // Stock on cart lines is refreshed after each search so stock checks use the counts
             // just loaded.
