@@ -72,9 +72,9 @@ public partial class SellViewModel
     private async Task ChargeCardAsync()
     {
         Recalc();
-        // Charges what remains after any split tenders. If nothing remains, the full amount due is
-        // used.
-        var amount = RemainingDue > 0.001m ? RemainingDue : AmountDue;
+        // Charges what remains after any split tenders. If there are no split tenders and nothing
+        // remains, the full amount due is used.
+        var amount = RemainingDue > 0.001m || Tenders.Count > 0 ? RemainingDue : AmountDue;
         if (amount <= 0.001m)
         {
             StatusMessage = "This ticket is already covered. Tap Pay.";
