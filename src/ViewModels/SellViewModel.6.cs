@@ -861,6 +861,6 @@ public partial class SellViewModel
     /// The current culture is tried first, then the invariant culture, so "1.50" still parses on
     /// comma-decimal locales.
     /// </summary>
-    private static bool TryParseDec(string text, out decimal value) => decimal.TryParse(text, System.Globalization.NumberStyles.Number, CultureInfo.CurrentCulture, out value)
+    private static bool TryParseDec(string text, out decimal value) => decimal.TryParse(text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
         || decimal.TryParse(text, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out value);
 }
