@@ -618,6 +618,7 @@ public partial class SellViewModel
             }
             catch (Exception ex)
             {
+                CrashLogService.Write(ex, "Supply order hand-off");
                 StatusMessage = ex.Message;
             }
         }
