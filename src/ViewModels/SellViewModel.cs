@@ -47,7 +47,7 @@ public partial class SellViewModel : dalsaNo.ViewModels.Base.ViewModelBase
     public bool HasMorePayMethods => MorePayMethods.Count > 0;
     public bool IsMorePaySelected => MorePayMethods.Contains(PayMethod);
     public bool ShowMorePayPanel => ShowMorePay && HasMorePayMethods;
-    public bool ShowSplitPayPanel => HasTenders;
+    public bool ShowSplitPayPanel => ShowSplitPay || HasTenders;
 
     /// <summary>
     /// "Less" takes priority while the panel is open. When it is closed, a chosen extra method is
