@@ -144,7 +144,9 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
         var kind = ReferenceEquals(shelf, OffersShelf) ? "offers" : "arrivals";
         var picked = FrontPageWeekPick.PickProducts(inventory, shelf.MaxPicks, kind, week, DateTime.Today);
         // Lookups ignore case, matching how keys are compared elsewhere in this class.
-        var byKey = inventory.ToDictionary(row => row.Key, StringComparer.OrdinalIgnoreCase);
+        var byKey = inventory
+            .GroupBy(row => row.Key, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
         shelf.ReplacePicks(picked.Select(key =>
         {
             // If a picked key is not in the inventory, row stays null and the choice falls back to
