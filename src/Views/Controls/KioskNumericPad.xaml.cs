@@ -248,7 +248,7 @@ namespace dalsaNo.Views.Controls
             if (value.EndsWith(separator, StringComparison.Ordinal) || value is "." or ",")
                 value += "0";
 
-            if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out var parsed)
+            if (decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var parsed)
                 || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out parsed))
             {
                 // Keeps at most two decimals, rounding the rest and dropping trailing zeros:
