@@ -446,7 +446,7 @@ public partial class RegisterTouchKeyboard : UserControl
         {
             trimmed += "0";
         }
-        if (decimal.TryParse(trimmed, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out decimal value)
+        if (decimal.TryParse(trimmed, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out decimal value)
             || decimal.TryParse(trimmed, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value))
         {
             return value.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
