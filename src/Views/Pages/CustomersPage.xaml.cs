@@ -23,6 +23,18 @@ public partial class CustomersPage : UserControl
         AddHandler(GotKeyboardFocusEvent, new KeyboardFocusChangedEventHandler(OnAnyGotFocus), handledEventsToo: true);
         FloatingKeyboardBinder.Attach(this, TouchKeyboard, KeyboardToggle);
         DataContextChanged += OnDataContextChanged;
+        Loaded += OnLoaded;
+    }
+
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (_vm == null)
+            return;
+        _vm.PropertyChanged -= OnVmPropertyChanged;
+        _vm.PropertyChanged += OnVmPropertyChanged;
+        AnimateEdit(_vm.IsEditing, instant: true);
+        AnimateSearch(_vm.IsSearchOpen, instant: true);
+        AnimateReceipt(_vm.IsTicketOpen, instant: true);
     }
 
     /// <summary>
