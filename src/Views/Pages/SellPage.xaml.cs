@@ -64,6 +64,16 @@ public partial class SellPage : UserControl
             sa.ShelfCountApplied -= OnShelfSaved;
             sa.ShelfCountApplied += OnShelfSaved;
         }
+        SetupKeyboardPreference.Changed -= OnKeyboardPreferenceChanged;
+        SetupKeyboardPreference.Changed += OnKeyboardPreferenceChanged;
+
+        if (_sell != null)
+        {
+            // Removing before adding keeps one subscription when Loaded runs more than once.
+            _sell.PropertyChanged -= OnSellPropertyChanged;
+            _sell.PropertyChanged += OnSellPropertyChanged;
+            _cartHadItems = _sell.HasCart;
+        }
 
         if (DataContext is not SellViewModel vm) return;
         AnimateManualDrawer(vm.IsManualPanelOpen, instant: false);
