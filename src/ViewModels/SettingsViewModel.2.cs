@@ -76,7 +76,7 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
         ReceiptLogoPath = s.ReceiptLogoPath ?? string.Empty;
         ShowDateTimeOnReceipt = s.ShowDateTimeOnReceipt;
         ShowCashierOnReceipt = s.ShowCashierOnReceipt;
-        HolidayDateText = DateTime.Today.AddDays(1).ToString("MM/dd/yyyy");
+        HolidayDateText = DateTime.Today.AddDays(1).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
         HolidayNameText = "Closed";
 
         LoadHours(s);
@@ -600,9 +600,10 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
     [RelayCommand]
     private void AddHoliday()
     {
-        // Parsing uses the current culture. An existing holiday on the same calendar day is
-        // renamed instead of duplicated.
-        if (!DateTime.TryParse(HolidayDateText, out var date))
+        // The MM/dd/yyyy form the box is filled with is tried first, then the current culture. An
+        // existing holiday on the same calendar day is renamed instead of duplicated.
+        if (!DateTime.TryParseExact(HolidayDateText, "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date)
+            && !DateTime.TryParse(HolidayDateText, out date))
         {
             StatusMessage = "Use a date like 12/25/2026.";
             return;
