@@ -19,7 +19,14 @@ public partial class SetupGuidePage : System.Windows.Controls.UserControl
         InitializeComponent();
         // handledEventsToo lets this see focus changes that child controls already handled.
         AddHandler(UIElement.GotKeyboardFocusEvent, new KeyboardFocusChangedEventHandler(OnAnyGotFocus), handledEventsToo: true);
-        Loaded += (_, _) => ApplyKeyboardToggle();
+        Loaded += (_, _) =>
+        {
+            // Unloaded drops the preference handler, so it is added again here; removing first
+            // keeps the first load from adding it twice.
+            SetupKeyboardPreference.Changed -= OnKeyboardPreferenceChanged;
+            SetupKeyboardPreference.Changed += OnKeyboardPreferenceChanged;
+            ApplyKeyboardToggle();
+        };
         SetupKeyboardPreference.Changed += OnKeyboardPreferenceChanged;
         // Unsubscribing on Unload keeps the shared preference event from holding this page alive.
         Unloaded += (_, _) => SetupKeyboardPreference.Changed -= OnKeyboardPreferenceChanged;
