@@ -18,6 +18,13 @@ public partial class CloudRegisterPage : UserControl
         // The handler is removed on Unloaded because the static event would otherwise keep this
         // page alive.
         Unloaded += (_, _) => SetupKeyboardPreference.Changed -= OnKeyboardPreferenceChanged;
+        // Added again when the page is shown again; removing first keeps the first load from
+        // adding it twice.
+        Loaded += (_, _) =>
+        {
+            SetupKeyboardPreference.Changed -= OnKeyboardPreferenceChanged;
+            SetupKeyboardPreference.Changed += OnKeyboardPreferenceChanged;
+        };
     }
 
     private bool UsePad => DataContext is CloudRegisterViewModel vm && vm.UseOnScreenKeyboard;
