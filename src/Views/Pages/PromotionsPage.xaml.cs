@@ -26,7 +26,18 @@ public partial class PromotionsPage : UserControl
         FloatingKeyboardBinder.Attach(this, TouchKeyboard, KeyboardToggle);
         FloatingKeyboardBinder.Attach(EditOverlay, EditKeyboard, KeyboardToggle);
         DataContextChanged += OnDataContextChanged;
-        Loaded += (_, _) => BindWindow();
+        Loaded += (_, _) =>
+        {
+            BindWindow();
+            if (_vm is not null)
+            {
+                // Unloaded unhooks the view model, so it is hooked again here; removing first
+                // keeps the first load from subscribing twice.
+                _vm.PropertyChanged -= OnVmPropertyChanged;
+                _vm.PropertyChanged += OnVmPropertyChanged;
+                AnimateEdit(_vm.IsEditing, instant: true);
+            }
+        };
     }
 
     /// <summary>
@@ -51,6 +62,7 @@ public partial class PromotionsPage : UserControl
         HidePads();
         AnimateEdit(open: false, instant: true);
         if (_hostWindow is not null) _hostWindow.SizeChanged -= OnHostSizeChanged;
+        _hostWindow = null;
     }
 
     private void OnEditGotFocus(object? sender, KeyboardFocusChangedEventArgs e)
