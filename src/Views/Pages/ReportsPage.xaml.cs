@@ -28,6 +28,17 @@ namespace dalsaNo.Views.Pages
             FloatingKeyboardBinder.Attach(this, TouchKeyboard, KeyboardToggle);
 
             DataContextChanged += OnDataContextChanged;
+            // Unloaded unhooks the view model, so it is hooked again when the page is shown
+            // again; removing first keeps the first load from subscribing twice.
+            Loaded += (_, _) =>
+            {
+                if (_vm == null) return;
+                _vm.PropertyChanged -= OnVmPropertyChanged;
+                _vm.PropertyChanged += OnVmPropertyChanged;
+                AnimateTickets(_vm.IsTicketsOpen, instant: true);
+                AnimateReceipt(_vm.IsTicketDetailOpen, instant: true);
+                AnimateProductAudit(_vm.IsProductAuditOpen, instant: true);
+            };
         }
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
