@@ -104,6 +104,17 @@ namespace dalsaNo.Views.Pages
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
+            // Unloaded unhooks these, so they are hooked again here; removing first keeps the
+            // first load from subscribing twice.
+            SetupKeyboardPreference.Changed -= OnKeyboardPreferenceChanged;
+            SetupKeyboardPreference.Changed += OnKeyboardPreferenceChanged;
+            if (_vm != null)
+            {
+                _vm.PropertyChanged -= OnVmPropertyChanged;
+                _vm.PropertyChanged += OnVmPropertyChanged;
+                AnimateEditDrawer(_vm.IsEditing, true);
+                AnimateScanDrawer(_vm.IsScanPanelOpen, true);
+            }
             if (DataContext is InventoryViewModel vm)
             {
                 vm.Enter();
