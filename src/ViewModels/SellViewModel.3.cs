@@ -296,7 +296,7 @@ public partial class SellViewModel : ViewModelBase
         SelectedLine = line;
         // The current culture is tried first, then the invariant culture, so both "1,5" and "1.5"
         // can parse where the local format differs.
-        if (!decimal.TryParse(line.QuantityInput, NumberStyles.Number, CultureInfo.CurrentCulture, out var qty) &&
+        if (!decimal.TryParse(line.QuantityInput, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var qty) &&
             !decimal.TryParse(line.QuantityInput, NumberStyles.Number, CultureInfo.InvariantCulture, out qty))
         {
             line.QuantityInput = CartLine.FormatQty(line.Quantity);
@@ -346,7 +346,7 @@ public partial class SellViewModel : ViewModelBase
         // The manager PIN is asked before the price is parsed, so a bad entry is reported only
         // after approval.
         if (!await _manager.TryAsync("Manager PIN to change the line price.")) return;
-        if (!decimal.TryParse(EditPriceText, NumberStyles.Number, CultureInfo.CurrentCulture, out var usd) &&
+        if (!decimal.TryParse(EditPriceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var usd) &&
             !decimal.TryParse(EditPriceText, NumberStyles.Number, CultureInfo.InvariantCulture, out usd))
         {
             StatusMessage = "Enter a valid price.";
