@@ -338,7 +338,7 @@ public sealed class CustomerTransferService : ICustomerTransferService
     /// current culture is a fallback, and anything else becomes 0.
     /// </summary>
     private static decimal ParseDec(string? text)
-        => decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
+        => decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value)
            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
             ? value : 0m;
     /// <summary>
