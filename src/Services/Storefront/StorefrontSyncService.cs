@@ -138,6 +138,7 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
             // default, and a null result becomes an empty list.
             if (el.TryGetProperty("lines", out var lines) && lines.ValueKind == JsonValueKind.Array)
                 row.Lines = JsonSerializer.Deserialize<List<StorefrontPickupLine>>(lines.GetRawText(), JsonRead) ?? new();
+            row.Lines ??= Array.Empty<StorefrontPickupLine>();
 
             list.Add(row);
         }
