@@ -74,7 +74,7 @@ public class RepositoryTests
     }
 
     [Fact]
-    // Also the customers screen's wallet add / take (issue 8): the same repository call.
+    // Also the customers screen's wallet add / take: the same repository call.
     public async Task WalletAdjustmentsWriteLedgerRowsAndFloorTheBalance()
     {
         using var db = new TestDb();
