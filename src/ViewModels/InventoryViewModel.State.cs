@@ -12,8 +12,8 @@ namespace dalsaNo.ViewModels;
 
 /// <summary>
 /// The injected services, the screen's state and the values derived from it, which the other
-/// pieces read. The editor and purchase-order properties come from the older piece .4, the
-/// browse, scan and camera properties from .5; the rest was lost.
+/// pieces read. The editor and purchase-order properties come from the older piece .OlderEditor, the
+/// browse, scan and camera properties from .OlderBrowse; the rest was lost.
 /// </summary>
 public partial class InventoryViewModel
 {
@@ -57,7 +57,7 @@ public partial class InventoryViewModel
     [ObservableProperty]
     private ProductCategory? _filterCategory;
 
-    // ── Editor and purchase orders (from .4) ──
+    // ── Editor and purchase orders (from .OlderEditor) ──
     [ObservableProperty]
     private bool _isGeneratingCopy;
 
@@ -109,7 +109,7 @@ public partial class InventoryViewModel
     [ObservableProperty]
     private bool _isEditing;
 
-    // ── Browse, scan, camera and photo (from .5) ──
+    // ── Browse, scan, camera and photo (from .OlderBrowse) ──
     [ObservableProperty]
     private bool _isCategoryEditorOpen;
 

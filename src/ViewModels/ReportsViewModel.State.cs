@@ -4,7 +4,7 @@ using dalsaNo.ViewModels.Base;
 namespace dalsaNo.ViewModels;
 
 /// <summary>
-/// Change handlers moved here from ReportsViewModel.8.cs (whose fields repeat .cs and stay out of
+/// Change handlers moved here from ReportsViewModel.OlderPanels.cs (whose fields repeat .cs and stay out of
 /// the build), plus the handlers that refresh the Has* and IsPnL* flags of the lists and views.
 /// </summary>
 public partial class ReportsViewModel

@@ -13,7 +13,7 @@ using dalsaNo.ViewModels.Base;
 namespace dalsaNo.ViewModels;
 
 /// <summary>
-/// The sell screen's services, its ticket state, the fields only the older field bags (.7, .8)
+/// The sell screen's services, its ticket state, the fields only the older field bags (.OlderTicket, .OlderPanels)
 /// held, and the members the other pieces call.
 /// </summary>
 public partial class SellViewModel : ViewModelBase
@@ -94,7 +94,7 @@ public partial class SellViewModel : ViewModelBase
     private DateTime _sellRefreshedUtc;
     private bool _reopenPickupAfterLogin;
 
-    // ── fields kept only in the older field bags (.7, .8) ───────────────────
+    // ── fields kept only in the older field bags (.OlderTicket, .OlderPanels) ───────────────────
     [ObservableProperty]
     private decimal _taxRate;
 

@@ -7,12 +7,12 @@ using dalsaNo.ViewModels.Base;
 namespace dalsaNo.ViewModels;
 
 /// <summary>
-/// Members moved here from the pieces that stay out of the build (.5, .6, .7, .cs.cs, .8): each is
+/// Members moved here from the pieces that stay out of the build (.OlderReceipt, .OlderLabels, .OlderStorefront, .OlderSync, .OtherProgram): each is
 /// declared only there, so this piece holds the one copy that builds.
 /// </summary>
 public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
 {
-    // From .5.
+    // From .OlderReceipt.
     [ObservableProperty] private PrinterChoice? selectedInvoicePrinter;
     [ObservableProperty] private bool printStoreCopy = false; // In thêm 1 bản lưu (dành cho A5)
     [ObservableProperty] private bool showSkuOnReceipt = true;
@@ -26,7 +26,7 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
     [ObservableProperty] private bool scheduledShutdownEnabled = false;
     [ObservableProperty] private bool scheduledWakeEnabled = false;
 
-    // From .6.
+    // From .OlderLabels.
     /// <summary>
     /// Null means there is no preview image, so anything bound to this must handle null.
     /// </summary>
@@ -42,7 +42,7 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
     [ObservableProperty]
     private bool _importReplace;
 
-    // From .7.
+    // From .OlderStorefront.
     [ObservableProperty]
     private bool _storefrontEnabled;
 
@@ -52,7 +52,7 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
     [ObservableProperty]
     private bool _storefrontOfferDelivery;
 
-    // From .cs.cs.
+    // From .OlderSync.
     // Customer-facing display toggle. When ON, Desk register pushes cart state to
     // CustomerDisplayWindow (fullscreen secondary monitor) via CustomerDisplayBridge.
     [ObservableProperty]
@@ -81,7 +81,7 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
     [ObservableProperty]
     private PrinterChoice? _selectedLabelPrinter;
 
-    // From .8.
+    // From .OtherProgram.
     [ObservableProperty] private decimal taxRate;
     [ObservableProperty] private LanguageChoice? selectedLanguage;
     [ObservableProperty] private PrinterChoice? selectedPrinter;

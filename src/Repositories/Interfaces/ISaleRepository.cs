@@ -3,24 +3,58 @@ using dalsaNo.Models;
 namespace dalsaNo.Repositories.Interfaces;
 
 /// <summary>
-/// Data access for sale orders. Range queries take a UTC window, while the desk snapshot takes
-/// local calendar dates.
+/// Sale-ticket queries. The take arguments cap how many rows each list returns.
 /// </summary>
 public interface ISaleRepository
 {
-	Task<SaleOrder> CheckoutAsync(SaleDraft draft, string adminApprover, CancellationToken ct = default);
-	Task<SaleOrder?> GetByIdAsync(int id, CancellationToken ct = default);
-	Task<SaleOrder?> GetByNumberAsync(string number, CancellationToken ct = default);
-	/// <summary>
-	/// Returns at most take orders within the UTC window, 50 unless the caller passes another
-	/// count.
-	/// </summary>
-	Task<IReadOnlyList<SaleOrder>> RecentAsync(DateTime fromUtc, DateTime toUtc, int take = 50, CancellationToken ct = default);
-	Task<IReadOnlyDictionary<int, (int lineCount, IReadOnlyList<string> names)>> LineSummaryDeskAsync(IEnumerable<int> orderIds, CancellationToken ct = default);
-	Task<DeskSnapshot> LoadDeskAsync(DateTime today, DateTime weekStart, CancellationToken ct = default);
-	/// <summary>
-	/// A null employeeId leaves the sum unfiltered by employee.
-	/// </summary>
-	Task<decimal> RevenueSumAsync(DateTime fromUtc, DateTime toUtc, int? employeeId = null, CancellationToken ct = default);
-	Task VoidAsync(int id, string reason, string adminApprover, CancellationToken ct = default);
+    Task<SaleOrder> AddAsync(SaleOrder order);
+    Task UpdateAsync(SaleOrder order);
+    Task<SaleOrder?> GetByIdAsync(int id);
+    /// <summary>
+    /// Default cap is 50 tickets.
+    /// </summary>
+    Task<IReadOnlyList<SaleOrder>> GetRecentAsync(int take = 50);
+    /// <summary>
+    /// Held tickets are parked sales. Default cap is 40.
+    /// </summary>
+    Task<IReadOnlyList<SaleOrder>> GetHeldAsync(int take = 40);
+    /// <summary>
+    /// Passing exceptOrderId leaves that order out of the sum, so an order being edited is not
+    /// counted against its own stock.
+    /// </summary>
+    Task<decimal> SumOpenQuantityAsync(int productId, int? exceptOrderId = null);
+    Task<IReadOnlyList<SaleOrder>> GetRangeAsync(DateTime from, DateTime to);
+    /// <summary>
+    /// A separate range read for reports, kept apart from GetRangeAsync.
+    /// </summary>
+    Task<IReadOnlyList<SaleOrder>> GetReportRangeAsync(DateTime from, DateTime to);
+    /// <summary>
+    /// today and weekStart are passed in by the caller, so the repository does not read the clock
+    /// for the desk view.
+    /// </summary>
+    Task<DeskSnapshot> LoadDeskAsync(DateTime today, DateTime weekStart);
+    /// <summary>
+    /// productName is optional. The default cap is 400 tickets.
+    /// </summary>
+    Task<IReadOnlyList<SaleOrder>> GetProductHistoryAsync(int productId, int take = 400, string? productName = null);
+    Task<IReadOnlyList<SaleOrder>> GetForCustomerAsync(int customerId, int take = 80);
+    /// <summary>
+    /// Returns null when no ticket has this number.
+    /// </summary>
+    Task<SaleOrder?> GetByNumberAsync(string orderNumber);
+    /// <summary>Most recent tax-charged PAID ticket that hasn't been corrected — the anchor an opt-in tax fix uses.</summary>
+    Task<SaleOrder?> GetLastPaidAsync();
+    /// <summary>
+    /// Free-text ticket lookup, capped at 24 by default.
+    /// </summary>
+    Task<IReadOnlyList<SaleOrder>> LookupTicketsAsync(string query, int take = 24);
+    /// <summary>
+    /// toExclusive is not part of the window. For a single day, pass from = that midnight and
+    /// toExclusive = the next midnight.
+    /// </summary>
+    Task<IReadOnlyList<SaleOrder>> SearchReceiptsAsync(
+        DateTime from,
+        DateTime toExclusive,
+        string query,
+        int take = 80);
 }
