@@ -84,9 +84,9 @@ public sealed class BlobCounter
     {
         if (!FilterBlobs)
             return true;
-        var narrow = blob.Rectangle.Width < MinWidth;
-        var shortish = blob.Rectangle.Height < MinHeight;
-        return CoupledSizeFiltering ? !(narrow && shortish) : !(narrow || shortish);
+        var tooNarrow = blob.Rectangle.Width < MinWidth;
+        var tooShort = blob.Rectangle.Height < MinHeight;
+        return CoupledSizeFiltering ? !(tooNarrow && tooShort) : !(tooNarrow || tooShort);
     }
 
     /// <summary>Two-pass labelling with union-find over the already visited 8-neighbours.</summary>

@@ -342,8 +342,8 @@ public partial class KioskNameKeyboard : UserControl
     void UpdateModifierVisuals()
     {
         // Shift is shown as active only while Caps Lock is off.
-        PaintModifier(ShiftKey as Button, _shiftOnce && !_capsLock);
-        PaintModifier(CapsKey as Button, _capsLock);
+        PaintModifier(ShiftKey, _shiftOnce && !_capsLock);
+        PaintModifier(CapsKey, _capsLock);
         RefreshLetterLabels();
     }
 

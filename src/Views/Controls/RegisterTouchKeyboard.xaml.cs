@@ -571,17 +571,17 @@ public partial class RegisterTouchKeyboard : UserControl
         double maxHeight = Math.Max(MinHeight, bounds.ActualHeight - reserveY);
         if (Width > maxWidth) Width = maxWidth;
         if (Height > maxHeight) Height = maxHeight;
-        if (_numberMode && _numberMargin is { } bank)
+        if (_numberMode && _numberMargin is { } numberPlace)
         {
             Margin = new Thickness(
-                Math.Clamp(bank.Left, 0, Math.Max(0, bounds.ActualWidth - Width)),
-                Math.Clamp(bank.Top, 0, Math.Max(0, bounds.ActualHeight - Height)), 0, 0);
+                Math.Clamp(numberPlace.Left, 0, Math.Max(0, bounds.ActualWidth - Width)),
+                Math.Clamp(numberPlace.Top, 0, Math.Max(0, bounds.ActualHeight - Height)), 0, 0);
         }
-        else if (!_numberMode && _letterMargin is { } wide)
+        else if (!_numberMode && _letterMargin is { } letterPlace)
         {
             Margin = new Thickness(
-                Math.Clamp(wide.Left, 0, Math.Max(0, bounds.ActualWidth - Width)),
-                Math.Clamp(wide.Top, 0, Math.Max(0, bounds.ActualHeight - Height)), 0, 0);
+                Math.Clamp(letterPlace.Left, 0, Math.Max(0, bounds.ActualWidth - Width)),
+                Math.Clamp(letterPlace.Top, 0, Math.Max(0, bounds.ActualHeight - Height)), 0, 0);
         }
         else
         {

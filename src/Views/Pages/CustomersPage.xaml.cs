@@ -147,26 +147,25 @@ public partial class CustomersPage : UserControl
         var dur = instant ? TimeSpan.FromMilliseconds(1) : TimeSpan.FromMilliseconds(280);
         var to = open ? 0 : closedX;
 
-        var easeOut = new QuadraticEase { EasingMode = open ? EasingMode.EaseOut : EasingMode.EaseIn };
+        var ease = new QuadraticEase { EasingMode = open ? EasingMode.EaseOut : EasingMode.EaseIn };
         // The overlay is shown before the slide starts, so the opening animation can be seen.
         if (open)
             overlay.Visibility = Visibility.Visible;
 
-        var slide = new DoubleAnimation(to, dur) { EasingFunction = easeOut, FillBehavior = FillBehavior.HoldEnd };
+        var slide = new DoubleAnimation(to, dur) { EasingFunction = ease, FillBehavior = FillBehavior.HoldEnd };
         if (!open)
         {
-            var captured = overlay;
             slide.Completed += (_, _) =>
             {
                 // The overlay is collapsed only if the drawer was not reopened while the closing
                 // slide was running.
                 if (!isOpen())
-                    captured.Visibility = Visibility.Collapsed;
+                    overlay.Visibility = Visibility.Collapsed;
             };
         }
         transform.BeginAnimation(TranslateTransform.XProperty, slide);
 
-        var fade = new DoubleAnimation(open ? 1 : 0, dur) { EasingFunction = easeOut, FillBehavior = FillBehavior.HoldEnd };
+        var fade = new DoubleAnimation(open ? 1 : 0, dur) { EasingFunction = ease, FillBehavior = FillBehavior.HoldEnd };
         scrim.BeginAnimation(UIElement.OpacityProperty, fade);
     }
 }

@@ -26,7 +26,7 @@ public partial class EmployeePage : UserControl
     {
         // Boxes tagged "time" use the number pad. They are made read-only while the on-screen
         // preference is on, so no system keyboard or typed input interferes.
-        if (e.NewFocus is TextBox { Tag: string f } tb && f == "time")
+        if (e.NewFocus is TextBox { Tag: string tag } tb && tag == "time")
         {
             TouchKeyboard.HidePad();
             tb.IsReadOnly = SetupKeyboardPreference.IsEnabled;

@@ -219,7 +219,7 @@ namespace dalsaNo.Views.Pages
             if (e.Key == Key.Enter)
             {
                 FocusScan();
-                ((ICommand)vm.ScanBarcodeCommand).Execute(null);
+                vm.ScanBarcodeCommand.Execute(null);
                 e.Handled = true;
                 return;
             }
@@ -398,7 +398,7 @@ namespace dalsaNo.Views.Pages
         {
             if (e.Key == Key.Enter && DataContext is InventoryViewModel vm)
             {
-                ((ICommand)vm.ScanBarcodeCommand).Execute(null);
+                vm.ScanBarcodeCommand.Execute(null);
                 e.Handled = true;
             }
         }
@@ -413,7 +413,7 @@ namespace dalsaNo.Views.Pages
         {
             if (DataContext is InventoryViewModel vm)
             {
-                ((ICommand)vm.CancelEditCommand).Execute(null);
+                vm.CancelEditCommand.Execute(null);
             }
         }
 
@@ -421,7 +421,7 @@ namespace dalsaNo.Views.Pages
         {
             if (DataContext is InventoryViewModel vm)
             {
-                ((ICommand)vm.CloseScanCommand).Execute(null);
+                vm.CloseScanCommand.Execute(null);
             }
         }
 

@@ -162,11 +162,10 @@ namespace dalsaNo.Views.Pages
             var slide = new DoubleAnimation(open ? 0 : closedX, dur) { EasingFunction = ease, FillBehavior = FillBehavior.HoldEnd };
             if (!open)
             {
-                var captured = overlay;
                 // A close can finish after a reopen has begun. Reading the live flag through
                 // isOpen, rather than the captured value, keeps a reopened drawer from being
                 // collapsed under the user.
-                slide.Completed += (_, _) => { if (!isOpen()) captured.Visibility = Visibility.Collapsed; };
+                slide.Completed += (_, _) => { if (!isOpen()) overlay.Visibility = Visibility.Collapsed; };
             }
             transform.BeginAnimation(TranslateTransform.XProperty, slide);
             scrim.BeginAnimation(UIElement.OpacityProperty,

@@ -58,11 +58,11 @@ public partial class SellPage : UserControl
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        if (App.StationLan is { } sa)
+        if (App.StationLan is { } stationLan)
         {
             // Removing before adding keeps one subscription when Loaded runs more than once.
-            sa.ShelfCountApplied -= OnShelfSaved;
-            sa.ShelfCountApplied += OnShelfSaved;
+            stationLan.ShelfCountApplied -= OnShelfSaved;
+            stationLan.ShelfCountApplied += OnShelfSaved;
         }
         SetupKeyboardPreference.Changed -= OnKeyboardPreferenceChanged;
         SetupKeyboardPreference.Changed += OnKeyboardPreferenceChanged;
@@ -104,7 +104,7 @@ public partial class SellPage : UserControl
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
-        if (App.StationLan is { } sx) sx.ShelfCountApplied -= OnShelfSaved;
+        if (App.StationLan is { } stationLan) stationLan.ShelfCountApplied -= OnShelfSaved;
         if (_sell != null) _sell.PropertyChanged -= OnSellPropertyChanged;
         // Leave runs before the drawers are forced closed, so the view model sees the page exit
         // first.
@@ -244,7 +244,7 @@ public partial class SellPage : UserControl
         {
             FocusBarcode();
             // The scan runs at once, while the focus move above is only queued.
-            if (DataContext is SellViewModel v) v.ScanBarcodeCommand.Execute(null);
+            vm.ScanBarcodeCommand.Execute(null);
             e.Handled = true;
             return;
         }
@@ -253,11 +253,10 @@ public partial class SellPage : UserControl
         // keep working.
         var ch = ScannerKeyText(e.Key);
         if (ch is null) return;
-        if (DataContext is not SellViewModel vm2) return;
 
         // Each scanner character is appended in the view model, so the code builds up even though
         // BarcodeBox never had focus.
-        vm2.BarcodeText += ch;
+        vm.BarcodeText += ch;
         FocusBarcode();
         e.Handled = true;
     }
@@ -389,13 +388,12 @@ public partial class SellPage : UserControl
         var slide = new DoubleAnimation(open ? 0 : closedX, duration) { EasingFunction = ease, FillBehavior = FillBehavior.HoldEnd };
         if (!open)
         {
-            var captured = overlay;
             slide.Completed += (_, _) =>
             {
                 // A ref parameter cannot be captured in a lambda, so the current flag is read
                 // through isOpen when the slide ends. If the drawer was reopened during the close
                 // slide, the overlay stays visible.
-                if (!isOpen()) captured.Visibility = Visibility.Collapsed;
+                if (!isOpen()) overlay.Visibility = Visibility.Collapsed;
             };
         }
 
