@@ -92,8 +92,7 @@ public partial class CartLine : ObservableObject
 
         // A null result means no quantity break applies at this quantity, so the catalog path
         // runs.
-        var picked = QuantityPrice.BreakUnit(Product, Quantity);
-        if (picked is { } hit)
+        if (QuantityPrice.BreakUnit(Product, Quantity) is { } hit)
         {
             CatalogDiscountLocked = true;
             CatalogOffEach = 0m;

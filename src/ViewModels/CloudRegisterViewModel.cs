@@ -392,11 +392,10 @@ public partial class CloudRegisterViewModel : ViewModelBase
                     .ConfigureAwait(true);
                 if (!otpOk)
                 {
-                    var otpMessage = otpStatus != 0
+                    StatusMessage = otpStatus != 0
                         ? CloudRegistrationApiClient.ReadJsonString(otpBody, "error", "message")
                           ?? "Invalid or expired code. Request a new SMS code."
                         : "No internet. Check your connection and try again.";
-                    StatusMessage = otpMessage;
                     return;
                 }
 
@@ -939,7 +938,7 @@ public partial class CloudRegisterViewModel : ViewModelBase
             var wallet = await _sms.GetWalletAsync(token).ConfigureAwait(true);
             if (wallet is null)
                 return;
-            var welcome = wallet.WelcomeFreeCredits > 0 ? wallet.WelcomeFreeCredits : 200;
+            var welcome = wallet.WelcomeFreeCredits > 0 ? wallet.WelcomeFreeCredits : SmsStoreWalletClient.WelcomeFreeCredits;
             var msg = wallet.CreditsRemaining <= 0
                 ? " Buy SMS credit at store-portal.example."
                 : $" {wallet.CreditsRemaining:N0} SMS credits ready (new accounts get {welcome:N0} free).";

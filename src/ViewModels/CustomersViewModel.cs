@@ -623,25 +623,25 @@ public partial class CustomersViewModel : Base.ViewModelBase, Base.IDeskRefresh
                 {
                     StatusMessage = "Saving customers for this store...";
                     var gathered = await _transfer.ExportFileAsync(path).ConfigureAwait(true);
-                    (bool ok, string up) = await _backup.UploadAsync(storeId, storeName, token, path).ConfigureAwait(true);
+                    (bool ok, string uploadMessage) = await _backup.UploadAsync(storeId, storeName, token, path).ConfigureAwait(true);
                     // On success the export summary is shown with the store name and ID. Otherwise
                     // the upload message is shown.
-                    StatusMessage = ok ? gathered + " Saved in the cloud for " + storeName + " (" + storeId + ")." : up;
+                    StatusMessage = ok ? gathered + " Saved in the cloud for " + storeName + " (" + storeId + ")." : uploadMessage;
                 }
                 finally { try { File.Delete(path); } catch { } }
             }
             else
             {
                 StatusMessage = "Bringing back this store's customers...";
-                (bool ok, string msg, string back) = await _backup.DownloadAsync(storeId, storeName, token).ConfigureAwait(true);
+                (bool ok, string msg, string downloadedPath) = await _backup.DownloadAsync(storeId, storeName, token).ConfigureAwait(true);
                 // A failed download or a blank file path stops here before anything is imported.
-                if (!ok || string.IsNullOrWhiteSpace(back)) { StatusMessage = msg; _toast.Show(msg); return; }
+                if (!ok || string.IsNullOrWhiteSpace(downloadedPath)) { StatusMessage = msg; _toast.Show(msg); return; }
                 try
                 {
-                    var got = await _transfer.ImportFileAsync(back).ConfigureAwait(true);
-                    StatusMessage = got; await RefreshAsync();
+                    var importMessage = await _transfer.ImportFileAsync(downloadedPath).ConfigureAwait(true);
+                    StatusMessage = importMessage; await RefreshAsync();
                 }
-                finally { try { File.Delete(back); } catch { } }
+                finally { try { File.Delete(downloadedPath); } catch { } }
             }
             // Runs for both directions with whatever status the branch left.
             _toast.Show(StatusMessage);

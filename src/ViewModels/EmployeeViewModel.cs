@@ -489,21 +489,21 @@ public partial class EmployeeViewModel : ViewModelBase, IDeskRefresh
         // of staff management. Promote a replacement owner first.
         if (target.Role == EmployeeRole.Owner)
         {
-            var other = EmployeesList.Any(e =>
+            var hasOtherActiveOwner = EmployeesList.Any(e =>
                 e.IsActive && e.Role == EmployeeRole.Owner && e.Id != target.Id);
-            if (!other)
+            if (!hasOtherActiveOwner)
             {
                 StatusMessage = _loc.T("EmployeeDeleteLastOwner");
                 return;
             }
         }
 
-        var ok = MessageBox.Show(
+        var confirm = MessageBox.Show(
             _loc.T("EmployeeDeleteConfirm", target.FullName),
             _loc.T("EmployeeDelete"),
             MessageBoxButton.YesNo,
             MessageBoxImage.Warning);
-        if (ok != MessageBoxResult.Yes)
+        if (confirm != MessageBoxResult.Yes)
         {
             return;
         }
@@ -587,13 +587,13 @@ public partial class EmployeeViewModel : ViewModelBase, IDeskRefresh
             if (digits.Length > 0)
             {
                 var allEmployees = await _employees.GetAllAsync();
-                var phoneTaken = allEmployees.FirstOrDefault(e =>
+                var phoneOwner = allEmployees.FirstOrDefault(e =>
                     e.Id != (SelectedEmployee?.Id ?? 0)
                     && !string.IsNullOrWhiteSpace(e.Phone)
                     && new string(e.Phone.Where(char.IsDigit).ToArray()) == digits);
-                if (phoneTaken != null)
+                if (phoneOwner != null)
                 {
-                    StatusMessage = "Phone is already used by " + phoneTaken.FullName + ". Each cashier needs a unique number for payroll.";
+                    StatusMessage = "Phone is already used by " + phoneOwner.FullName + ". Each cashier needs a unique number for payroll.";
                     return;
                 }
             }

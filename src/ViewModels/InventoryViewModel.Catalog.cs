@@ -471,7 +471,7 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
             else
             {
                 // Step one: only the download and its percent.
-                var speed = new Progress<int>(percent =>
+                var downloadProgress = new Progress<int>(percent =>
                 {
                     CatalogBusyPercent = percent;
                     CatalogBusyCountText = "The file is downloading. The product count starts when it is saved into the cache.";
@@ -483,8 +483,8 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
                 (bool ok, string message, string? cachedPath) =
                     choice == KioskConfirmResult.No
                         ? await _manufacturer.DownloadAsync(
-                            settings.CloudSalonId, settings.SalonName, _catalogWork.Token, speed)
-                        : await _manufacturer.DownloadPublicAsync(_catalogWork.Token, speed);
+                            settings.CloudSalonId, settings.SalonName, _catalogWork.Token, downloadProgress)
+                        : await _manufacturer.DownloadPublicAsync(_catalogWork.Token, downloadProgress);
                 // A stop or quit during the download returns before the file is kept, so no resume
                 // entry is written for a partial download.
                 if (_catalogWork.QuitConfirmed || _catalogWork.StopRequested)

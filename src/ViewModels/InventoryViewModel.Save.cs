@@ -97,11 +97,11 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
             var changes = ProductAudit.Diff(before, after);
             if (changes.Count > 0)
             {
-                var qty = changes.FirstOrDefault(d => d.Field == "Qty");
+                var qtyChange = changes.FirstOrDefault(d => d.Field == "Qty");
                 // ProductAudit.Diff returns value-type entries, so FirstOrDefault yields a default
                 // entry whose Field is not "Qty" when quantity is unchanged; the check is on Field
                 // rather than null.
-                if (qty.Field == "Qty")
+                if (qtyChange.Field == "Qty")
                 {
                     // The delta is taken from the stored snapshot and the saved result, not the
                     // typed value, so the adjustment reflects what was persisted. Example: 12
@@ -114,8 +114,8 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
                         Reason = InventoryReason.Adjustment, QuantityDelta = delta, QuantityAfter = after.Quantity,
                         Note = "Product editor",
                     });
-                    await LogCatalogAsync("StockAdjusted", $"{after.Name} qty {qty.Before} → {qty.After}",
-                        after, "Qty", qty.Before, qty.After);
+                    await LogCatalogAsync("StockAdjusted", $"{after.Name} qty {qtyChange.Before} → {qtyChange.After}",
+                        after, "Qty", qtyChange.Before, qtyChange.After);
                 }
                 // The summary lists every changed field, while the before and after values come
                 // from the first change only.

@@ -144,13 +144,13 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
         try
         {
             await _catalogIo.ExportToFileAsync(path);
-            // Item1 reports whether publishing worked, and Item2 carries the message shown when it
-            // did not. The audit entry is written either way.
-            var shared = await _manufacturer.PublishAsync(storeId, storeName, path);
+            // The message is shown when publishing did not work. The audit entry is written either
+            // way.
+            var (published, message) = await _manufacturer.PublishAsync(storeId, storeName, path);
             await LogCatalogAsync("CatalogExported", $"{storeName} · {storeId}");
-            StatusMessage = shared.Item1
+            StatusMessage = published
                 ? $"Exported to the API for {storeName} ({storeId})."
-                : shared.Item2;
+                : message;
             _toast.Show(StatusMessage);
         }
         finally

@@ -48,17 +48,17 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
             ApplyPeriodDates();
         }
 
-        var range = FromDate.Date;
+        var rangeStart = FromDate.Date;
         // The end bound is exclusive, so one day is added to include every ticket on ToDate.
         var rangeEnd = ToDate.Date.AddDays(1);
-        _orders = await _sales.GetReportRangeAsync(range, rangeEnd);
+        _orders = await _sales.GetReportRangeAsync(rangeStart, rangeEnd);
 
         // The prior period has the same number of days and ends where this one starts. For
         // example, From Jan 10 to Jan 16 gives days = 7, so the prior range runs from Jan 3 up to,
         // but not including, Jan 10.
         var days = Math.Max(1, (ToDate.Date - FromDate.Date).Days + 1);
         var priorFrom = FromDate.Date.AddDays(-days);
-        _priorOrders = await _sales.GetReportRangeAsync(priorFrom, range);
+        _priorOrders = await _sales.GetReportRangeAsync(priorFrom, rangeStart);
 
         var inventory = await _products.ReadShelfValueAsync();
         InventoryValue = inventory.Value;

@@ -366,7 +366,7 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
 
         EmployeeRows = new ObservableCollection<EmployeeReportRow>(rows);
         // With no rows the axis still gets one "None" label, so the chart keeps a category.
-        var labels = rows.Select(r => Trim(r.Name)).DefaultIfEmpty("None").ToArray();
+        var labels = rows.Select(r => ShortLabel(r.Name)).DefaultIfEmpty("None").ToArray();
         EmployeeX = new[]
         {
             new Axis

@@ -189,14 +189,14 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
         var scoped = row.EmployeeId.HasValue
             ? _orders.Where(o => o.EmployeeId.GetValueOrDefault() == row.EmployeeId!.Value)
             : _orders;
-        var staff = scoped.OrderByDescending(o => o.PaidAt ?? o.CreatedAt).ToList();
+        var tickets = scoped.OrderByDescending(o => o.PaidAt ?? o.CreatedAt).ToList();
         PeriodTickets = new ObservableCollection<EmployeeTicketRow>(
-            staff.Select(EmployeeTicketRow.From));
-        TicketListCount = staff.Count;
-        TicketListTotal = staff.Sum(o => o.Total);
-        StatusMessage = staff.Count == 0
+            tickets.Select(EmployeeTicketRow.From));
+        TicketListCount = tickets.Count;
+        TicketListTotal = tickets.Sum(o => o.Total);
+        StatusMessage = tickets.Count == 0
             ? $"No tickets for {row.Name} in {PeriodLabel}."
-            : $"{staff.Count} ticket{(staff.Count == 1 ? "" : "s")} · {TicketListTotal:C} · {PeriodLabel}";
+            : $"{tickets.Count} ticket{(tickets.Count == 1 ? "" : "s")} · {TicketListTotal:C} · {PeriodLabel}";
     }
 
     [RelayCommand]
@@ -346,13 +346,13 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
         full.Customer ??= row.Order.Customer;
         // Prefer the trail row's own product id, and use the audited product only when the row
         // carries none.
-        var audit = row.ProductId > 0 ? row.ProductId : _auditProductId;
+        var productId = row.ProductId > 0 ? row.ProductId : _auditProductId;
         // The reloaded ticket may no longer hold a matching line. In that case no preview opens.
-        if (TicketReceiptPreview.MatchingLines(full, audit, _auditMatchName, _auditSku).Count == 0)
+        if (TicketReceiptPreview.MatchingLines(full, productId, _auditMatchName, _auditSku).Count == 0)
             return;
 
         SelectedTicket = full;
-        ReceiptPreview = TicketReceiptPreview.From(full, _salon, audit, _auditMatchName, _auditSku);
+        ReceiptPreview = TicketReceiptPreview.From(full, _salon, productId, _auditMatchName, _auditSku);
         ReprintStatus = string.Empty;
         IsTicketDetailOpen = true;
     }

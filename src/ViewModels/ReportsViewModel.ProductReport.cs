@@ -19,7 +19,7 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
         return _orders
             .SelectMany(order => order.Lines.Select(line => (Order: order, Line: line)))
             .Where(x => x.Line.Quantity != 0m)
-            .GroupBy(x => SoldGroupKey(x.Item2), StringComparer.OrdinalIgnoreCase)
+            .GroupBy(x => SoldGroupKey(x.Line), StringComparer.OrdinalIgnoreCase)
             .Select(ToSoldGroup)
             .Where(g => g.Qty > 0m)
             .ToList();
@@ -207,13 +207,13 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
     /// Open-item rows never take catalog stock, SKU or barcode, even when productId finds a
     /// product. They always use the name as entered, marked as manual.
     /// </summary>
-    private ProductReportRow ToProductRow(int productId, Product? product, SoldGroup? move, string fallbackName, bool namedManual)
+    private ProductReportRow ToProductRow(int productId, Product? product, SoldGroup? sold, string fallbackName, bool namedManual)
     {
-        var qty = move?.Qty ?? 0m;
-        var sales = move?.Sales ?? 0m;
+        var qty = sold?.Qty ?? 0m;
+        var sales = sold?.Sales ?? 0m;
         // A row with no sales shows "Not sold in this range" rather than a seller.
-        var soldBy = qty > 0m ? move?.SoldBy ?? "Unassigned" : "Not sold in this range";
-        var soldName = move?.Name;
+        var soldBy = qty > 0m ? sold?.SoldBy ?? "Unassigned" : "Not sold in this range";
+        var soldName = sold?.Name;
         var enteredName = (string.IsNullOrWhiteSpace(soldName) ? fallbackName : soldName) ?? "Item";
 
         var name = product is null || namedManual ? enteredName : product.Name;
@@ -233,7 +233,7 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
             QtySold = qty,
             StockOnHand = product is not null && !namedManual ? product.Quantity : 0m,
             SoldBy = soldBy,
-            Sku = namedManual ? string.Empty : product?.Sku ?? move?.Sku ?? string.Empty,
+            Sku = namedManual ? string.Empty : product?.Sku ?? sold?.Sku ?? string.Empty,
             Barcode = namedManual ? string.Empty : product?.Barcode ?? string.Empty,
             NamedManual = namedManual,
             Detail = namedManual ? summary + "  ·  entered as open item" : $"{summary}  ·  {stock:0.##} in stock",
@@ -261,7 +261,7 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
             rows = AllProductRows(groups);
             // Unsold rows are dropped from the chart but stay in the table.
             var charted = rows.Where(r => r.QtySold > 0m).Take(12).ToList();
-            labels = charted.Select(r => Trim(r.Name)).ToArray();
+            labels = charted.Select(r => ShortLabel(r.Name)).ToArray();
             values = charted.Select(r => r.Quantity).ToArray();
             seriesName = "Qty sold";
             color = Teal;
@@ -272,7 +272,7 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
             // The table keeps up to 30 best sellers, while the chart shows only the first 12.
             rows = SoldProductRows(groups, 30);
             var charted = rows.Take(12).ToList();
-            labels = charted.Select(r => Trim(r.Name)).ToArray();
+            labels = charted.Select(r => ShortLabel(r.Name)).ToArray();
             values = charted.Select(r => r.Quantity).ToArray();
             seriesName = "Qty sold";
             color = Teal;
@@ -313,7 +313,7 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
                     };
                 })
                 .ToList();
-            labels = rows.Select(r => Trim(r.Name)).ToArray();
+            labels = rows.Select(r => ShortLabel(r.Name)).ToArray();
             values = rows.Select(r => r.Quantity).ToArray();
             seriesName = "Days idle";
             color = Coral;
@@ -342,7 +342,7 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
                     };
                 })
                 .ToList();
-            labels = rows.Select(r => Trim(r.Name)).ToArray();
+            labels = rows.Select(r => ShortLabel(r.Name)).ToArray();
             values = rows.Select(r => r.Quantity).ToArray();
             seriesName = "On hand";
             color = Coral;

@@ -129,8 +129,8 @@ public partial class ReportsViewModel : Base.ViewModelBase, Base.IDeskRefresh
         if (line.UnitCost > 0)
             return Math.Round(line.UnitCost * line.Quantity, 2);
 
-        if (_shelfCost.TryGetValue(line.ProductId, out var q) && q > 0)
-            return Math.Round(q * line.Quantity, 2);
+        if (_shelfCost.TryGetValue(line.ProductId, out var shelfUnitCost) && shelfUnitCost > 0)
+            return Math.Round(shelfUnitCost * line.Quantity, 2);
 
         var product = _catalog.FirstOrDefault(p => p.Id == line.ProductId);
         return product is null ? 0m : Math.Round(product.Cost * line.Quantity, 2);
@@ -147,7 +147,7 @@ public partial class ReportsViewModel : Base.ViewModelBase, Base.IDeskRefresh
     /// Names longer than 16 characters are cut to 15 plus an ellipsis, so the output is never more
     /// than 16 characters.
     /// </summary>
-    private static string Trim(string name) =>
+    private static string ShortLabel(string name) =>
         name.Length > 16 ? name[..15] + "…" : name;
 
     private static PieSeries<decimal> Pie(string name, decimal value, SKColor color) =>

@@ -19,23 +19,23 @@ public partial class ReportsViewModel : ViewModelBase, IDeskRefresh
 	/// </summary>
 	private ProfitReportRow ProfitDay(DateTime d)
 	{
-		List<SaleOrder> list = _orders.Where((SaleOrder o) => o.CreatedAt.Date == d).ToList();
-		List<SaleLine> list2 = list.SelectMany((SaleOrder o) => o.Lines).ToList();
-		decimal num = list2.Sum((SaleLine l) => l.LineTotal);
-		decimal num2 = list2.Sum(LineCost);
+		List<SaleOrder> dayOrders = _orders.Where((SaleOrder o) => o.CreatedAt.Date == d).ToList();
+		List<SaleLine> lines = dayOrders.SelectMany((SaleOrder o) => o.Lines).ToList();
+		decimal sales = lines.Sum((SaleLine l) => l.LineTotal);
+		decimal cost = lines.Sum(LineCost);
 		// Profit goes negative when cost exceeds sales, which sets IsLoss; e.g. sales 100, cost
 		// 120 gives -20.
-		decimal num3 = num - num2;
+		decimal profit = sales - cost;
 		return new ProfitReportRow
 		{
 			Name = d.ToString("ddd MMM d"),
-			Detail = $"{list.Count} tickets · cost {num2:C} · {Pct(num3, num)}% margin",
-			Sales = num,
-			Cost = num2,
-			Profit = num3,
-			MarginPercent = Pct(num3, num),
-			ValueText = num3.ToString("C"),
-			IsLoss = (num3 < 0m)
+			Detail = $"{dayOrders.Count} tickets · cost {cost:C} · {Pct(profit, sales)}% margin",
+			Sales = sales,
+			Cost = cost,
+			Profit = profit,
+			MarginPercent = Pct(profit, sales),
+			ValueText = profit.ToString("C"),
+			IsLoss = (profit < 0m)
 		};
 	}
 }

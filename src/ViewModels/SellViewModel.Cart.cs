@@ -181,7 +181,7 @@ public partial class SellViewModel : ViewModelBase
     private async Task AddProduct(Product product) => await TryAddProductAsync(product);
 
     /// <summary>Refreshes the product's stock; returns the room left for this line and the quantity held in other open carts.</summary>
-    private async Task<(decimal shelf, decimal elsewhere)> MeasureShelfAsync(Product product, decimal reservedOnLine)
+    private async Task<(decimal room, decimal elsewhere)> MeasureShelfAsync(Product product, decimal reservedOnLine)
     {
         // The refresh writes into the caller's Product, so the cart line shows the new count too.
         var fresh = await _products.GetByIdAsync(product.Id);
@@ -346,13 +346,13 @@ public partial class SellViewModel : ViewModelBase
         // The manager PIN is asked before the price is parsed, so a bad entry is reported only
         // after approval.
         if (!await _manager.TryAsync("Manager PIN to change the line price.")) return;
-        if (!decimal.TryParse(EditPriceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var usd) &&
-            !decimal.TryParse(EditPriceText, NumberStyles.Number, CultureInfo.InvariantCulture, out usd))
+        if (!decimal.TryParse(EditPriceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var price) &&
+            !decimal.TryParse(EditPriceText, NumberStyles.Number, CultureInfo.InvariantCulture, out price))
         {
             StatusMessage = "Enter a valid price.";
             return;
         }
-        if (usd < 0m)
+        if (price < 0m)
         {
             StatusMessage = "Price cannot be negative.";
             return;
@@ -361,7 +361,7 @@ public partial class SellViewModel : ViewModelBase
         // unit price is what is charged.
         SelectedLine.PriceOverridden = true;
         SelectedLine.CatalogDiscountLocked = true;
-        SelectedLine.UnitPrice = Math.Round(usd, 2);
+        SelectedLine.UnitPrice = Math.Round(price, 2);
         SelectedLine.LineDiscount = 0m;
         IsLineEditorOpen = false;
         Recalc();

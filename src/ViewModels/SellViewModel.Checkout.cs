@@ -278,12 +278,12 @@ public partial class SellViewModel
         {
             // Lines with no wholesale price stay at retail after Reprice, and the cashier is told
             // how many.
-            var untrackedCount = Cart.Count(l => !l.IsManual && !l.IsGift
+            var noWholesalePriceCount = Cart.Count(l => !l.IsManual && !l.IsGift
                                                  && l.Product.WholesalePrice <= 0);
-            var untracked = untrackedCount <= 0
+            var retailNote = noWholesalePriceCount <= 0
                 ? string.Empty
-                : $" {untrackedCount} item{(untrackedCount == 1 ? "" : "s")} stayed at retail (no wholesale price).";
-            StatusMessage = $"Ticket switched to wholesale · tax off · due {AmountDue:C}.{untracked}{owe}";
+                : $" {noWholesalePriceCount} item{(noWholesalePriceCount == 1 ? "" : "s")} stayed at retail (no wholesale price).";
+            StatusMessage = $"Ticket switched to wholesale · tax off · due {AmountDue:C}.{retailNote}{owe}";
             return;
         }
 

@@ -271,9 +271,9 @@ public partial class SellViewModel
         }
 
         // Customer pass QR attaches the customer
-        if (CustomerPass.TryParse(payload, out string passKey, out string giftCode))
+        if (CustomerPass.TryParse(payload, out string phone, out string name))
         {
-            await AttachCustomerPassAsync(passKey, giftCode);
+            await AttachCustomerPassAsync(phone, name);
             return;
         }
 
@@ -618,13 +618,13 @@ public partial class SellViewModel
         // Quick-sale ids no longer held are pruned. Resume happens only when exactly one remains,
         // so the choice is never ambiguous.
         _quickSaleIds.RemoveWhere(id => HeldTickets.All(t => t.Id != id));
-        List<SaleOrder> haveSale = HeldTickets.Where(t => _quickSaleIds.Contains(t.Id)).ToList();
-        if (haveSale.Count != 1)
+        List<SaleOrder> quickSales = HeldTickets.Where(t => _quickSaleIds.Contains(t.Id)).ToList();
+        if (quickSales.Count != 1)
         {
             return;
         }
 
-        SaleOrder ticket = haveSale[0];
+        SaleOrder ticket = quickSales[0];
         // The existing status, such as a payment note, is captured before ApplyHeldTicketAsync can
         // overwrite it.
         string? paidNote = StatusMessage;

@@ -384,19 +384,19 @@ public partial class SellViewModel : ViewModelBase
             return;
         }
 
-        bool promote = false;
+        bool addStoreCredit = false;
         // Store credit is offered only for a receipt tied to a customer (CustomerId above zero)
-        // and a positive preview; otherwise promote stays false.
+        // and a positive preview; otherwise addStoreCredit stays false.
         if (order.CustomerId is > 0 && creditPreview > 0)
         {
-            promote = await _confirm.ConfirmAsync(
+            addStoreCredit = await _confirm.ConfirmAsync(
                 "Store credit?",
                 $"Add {creditPreview:C} store credit to this customer account? Use No if you already handed cash back.",
                 "Add credit", "No credit");
         }
 
         (bool ok, string message, _) = await _returns.ReturnAsync(
-            order, promote, exchange: false, picks, CurrentReturnReason());
+            order, addStoreCredit, exchange: false, picks, CurrentReturnReason());
         if (!ok)
         {
             StatusMessage = message;

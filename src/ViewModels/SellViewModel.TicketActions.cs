@@ -516,8 +516,7 @@ public partial class SellViewModel
 
     private async Task ApplyHeldTicketAsync(SaleOrder ticket)
     {
-        var order = await _sales.GetByIdAsync(ticket.Id);
-        var full = order ?? ticket;
+        var full = await _sales.GetByIdAsync(ticket.Id) ?? ticket;
         await LoadCartFromOrderAsync(full);
         _heldOrderId = full.Id;
         _heldOrderNumber = full.OrderNumber;

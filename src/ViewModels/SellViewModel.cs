@@ -14,8 +14,8 @@ public partial class SellViewModel : dalsaNo.ViewModels.Base.ViewModelBase
     public static SellViewModel? FindOpenSale(object? view) => view switch
     {
         SellViewModel s => s,
-        OwnerHomeViewModel o when o.Workspace is SellViewModel s1 => s1,
-        CashierHomeViewModel c when c.Workspace is SellViewModel s2 => s2,
+        OwnerHomeViewModel o when o.Workspace is SellViewModel s => s,
+        CashierHomeViewModel c when c.Workspace is SellViewModel s => s,
         _ => null
     };
 

@@ -168,10 +168,10 @@ public partial class SettingsViewModel
 					: $"{barcodes} barcodes on one label";
 			var qty = ReadLabelQuantity();
 			// Sheets times labels per sheet, e.g. 10 sheets with 3 columns prints 30 labels.
-			var budget = qty * cols;
+			var printTotal = qty * cols;
 			LabelQuantityHint = cols > 1
-				? $"{cols} labels on each sheet. {qty} sheets prints {budget} labels. 240 on hand is {ProductLabelLayout.SheetsForQuantity(240, cols)} sheets."
-				: $"{qty} sheets prints {budget} labels.";
+				? $"{cols} labels on each sheet. {qty} sheets prints {printTotal} labels. 240 on hand is {ProductLabelLayout.SheetsForQuantity(240, cols)} sheets."
+				: $"{qty} sheets prints {printTotal} labels.";
 			var sheetLine = $"{widthIn:0.##} × {heightIn:0.##} in sheet";
 			var hint = $"{ProductLabelTypes.Display(options.Type)} · {ProductLabelSizes.Display(options.Size)} · {perFace} · {sheetLine}";
 			LabelPreviewHint = string.IsNullOrWhiteSpace(options.PrinterName) ? $"{hint} · pick a printer to print" : $"{hint} · {options.PrinterName}";

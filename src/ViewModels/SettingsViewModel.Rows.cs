@@ -72,8 +72,8 @@ namespace dalsaNo.ViewModels
             {
                 // A saved key with no matching active category still produces a choice, so the
                 // saved selection stays visible and is not dropped.
-                var svc = roots.FirstOrDefault(row => string.Equals(row.Name, key, StringComparison.OrdinalIgnoreCase));
-                items.Add(svc is not null ? CategoryPick(svc) : new StorefrontPickChoice { Key = key, Title = key, Detail = "Saved category" });
+                var category = roots.FirstOrDefault(row => string.Equals(row.Name, key, StringComparison.OrdinalIgnoreCase));
+                items.Add(category is not null ? CategoryPick(category) : new StorefrontPickChoice { Key = key, Title = key, Detail = "Saved category" });
             }
             return items;
         }

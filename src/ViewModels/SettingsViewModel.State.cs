@@ -54,7 +54,7 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
 
     // From .OlderSync.
     // Customer-facing display toggle. When ON, Desk register pushes cart state to
-    // CustomerDisplayWindow (fullscreen secondary monitor) via CustomerDisplayBridge.
+    // CustomerDisplayWindow (fullscreen secondary monitor) via CustomerDisplayService.
     [ObservableProperty]
     private bool _customerDisplayEnabled;
 
@@ -76,7 +76,7 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
     [ObservableProperty]
     private bool _autoShiftCloseEnabled;
 
-    // S340 — typed wrapper autobound to the printer combobox. Drives LabelPrinterName
+    // Typed wrapper autobound to the printer combobox. Drives LabelPrinterName
     // through OnSelectedLabelPrinterChanged.
     [ObservableProperty]
     private PrinterChoice? _selectedLabelPrinter;
@@ -236,22 +236,22 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
         // copies and the hint is skipped.
         if (_loading) return;
         LabelCopies = ReadLabelQuantity();
-        var labelWidth = 1;
+        var columns = 1;
         try
         {
             var options = CaptureLabelOptions();
             options.Normalize();
-            labelWidth = Math.Max(1, options.Columns);
+            columns = Math.Max(1, options.Columns);
         }
         catch
         {
-            labelWidth = 1;
+            columns = 1;
         }
 
         var sheets = ReadLabelQuantity();
-        var printTotal = sheets * labelWidth;
-        LabelQuantityHint = labelWidth > 1
-            ? $"{labelWidth} labels on each sheet. {sheets} sheets prints {printTotal} labels. 240 on hand is {ProductLabelLayout.SheetsForQuantity(240, labelWidth)} sheets."
+        var printTotal = sheets * columns;
+        LabelQuantityHint = columns > 1
+            ? $"{columns} labels on each sheet. {sheets} sheets prints {printTotal} labels. 240 on hand is {ProductLabelLayout.SheetsForQuantity(240, columns)} sheets."
             : $"{sheets} sheets prints {printTotal} labels.";
     }
 

@@ -133,10 +133,10 @@ public partial class SettingsViewModel : ViewModelBase, IDeskRefresh
             shelf.PickedWeek = week;
             // The status shows the start of the next week as a short date, meaning the next
             // automatic mix.
-            var nextCategories = FrontPageWeekPick.NextWeekStart(DateTime.Today, WeekStartsOn).ToString("MMM d");
+            var nextMix = FrontPageWeekPick.NextWeekStart(DateTime.Today, WeekStartsOn).ToString("MMM d");
             shelf.Status = categories.Count == 0
                 ? "No in-stock categories to pick."
-                : $"{categories.Count} categories for this week. Next mix {nextCategories}.";
+                : $"{categories.Count} categories for this week. Next mix {nextMix}.";
             return;
         }
 
