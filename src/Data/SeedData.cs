@@ -612,25 +612,25 @@ public static class SeedData
                 dirty = true;
         }
 
-        foreach (var w in await db.Promotions.ToListAsync())
+        foreach (var row in await db.Promotions.ToListAsync())
         {
-            if (string.IsNullOrWhiteSpace(w.SyncId))
+            if (string.IsNullOrWhiteSpace(row.SyncId))
             {
-                w.SyncId = Guid.NewGuid().ToString("N");
-                if (w.UpdatedAt == default)
-                    w.UpdatedAt = DateTime.UtcNow;
+                row.SyncId = Guid.NewGuid().ToString("N");
+                if (row.UpdatedAt == default)
+                    row.UpdatedAt = DateTime.UtcNow;
                 dirty = true;
             }
         }
 
-        foreach (var p in await db.Campaigns.ToListAsync())
+        foreach (var row in await db.Campaigns.ToListAsync())
         {
-            if (string.IsNullOrWhiteSpace(p.SyncId))
+            if (string.IsNullOrWhiteSpace(row.SyncId))
             {
-                p.SyncId = Guid.NewGuid().ToString("N");
+                row.SyncId = Guid.NewGuid().ToString("N");
                 // Campaigns, like customers, take CreatedAt as their first UpdatedAt.
-                if (p.UpdatedAt == default)
-                    p.UpdatedAt = p.CreatedAt;
+                if (row.UpdatedAt == default)
+                    row.UpdatedAt = row.CreatedAt;
                 dirty = true;
             }
         }

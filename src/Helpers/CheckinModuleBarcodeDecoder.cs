@@ -74,8 +74,8 @@ internal static class CheckinModuleBarcodeDecoder
     private static IEnumerable<Bitmap> EnumerateAttempts(Bitmap source)
     {
         yield return (Bitmap)source.Clone();
-        var bottom = Crop(source, .08, .18, .84, .64);
-        if (bottom != null) yield return bottom;
+        var middleBand = Crop(source, .08, .18, .84, .64);
+        if (middleBand != null) yield return middleBand;
         var centerLine = Crop(source, .02, .32, .96, .36);
         if (centerLine != null) yield return centerLine;
         if (source.Width > 900)

@@ -154,7 +154,7 @@ public class Customer
         : "No tickets yet";
 
     /// <summary>How birthdays read everywhere else — never the raw "2024-05-10 00:00".</summary>
-    public string BirthdayLabel => Birthday is { } baseline ? baseline.ToString("MMM d") : "No birthday";
+    public string BirthdayLabel => Birthday is { } birthday ? birthday.ToString("MMM d") : "No birthday";
 
     /// <summary>True when a resale / tax-exempt certificate number is on file.</summary>
     public bool HasTaxCertificate => WholesaleCheckout.HasCertificate(this);
@@ -180,12 +180,12 @@ public class Customer
     {
         get
         {
-            if (Birthday is not { } baseline) return false;
+            if (Birthday is not { } birthday) return false;
             // Uses this year's occurrence of the month/day; the birth year itself is ignored.
             var year = DateTime.Today.Year;
             // Feb 29 doesn't exist most years — falls back to Feb 28.
-            var day = Math.Min(baseline.Day, DateTime.DaysInMonth(year, baseline.Month));
-            var target = new DateTime(year, baseline.Month, day);
+            var day = Math.Min(birthday.Day, DateTime.DaysInMonth(year, birthday.Month));
+            var target = new DateTime(year, birthday.Month, day);
             var daysUntil = (target.Date - DateTime.Today).Days;
             // A birthday already passed this year wraps to next year, e.g. Jan 5 seen on Dec 20
             // gives -349 + 365 = 16 days, so it counts as soon.

@@ -204,7 +204,6 @@ public class CustomerRepository : Repository<Customer>, ICustomerRepository
     {
         return RunAsync(async () =>
         {
-            var sets = Context.SaleOrders.AsNoTracking();
             var customers = await DbSet.AsNoTracking()
                 .Select(c => new { c.Id, c.SyncId, c.Phone, c.Email })
                 .ToListAsync();
@@ -213,7 +212,7 @@ public class CustomerRepository : Repository<Customer>, ICustomerRepository
             // Void and refunded orders are excluded, and only the newest 50,000 orders are
             // exported. Orders whose customer id is not found in the loaded customers are dropped
             // in the loop.
-            var orders = await sets
+            var orders = await Context.SaleOrders.AsNoTracking()
                 .Include(o => o.Lines)
                 .Where(o => o.CustomerId != null &&
                             o.Status != OrderStatus.Voided &&

@@ -69,7 +69,7 @@ public class PurchaseOrderRepository : Repository<PurchaseOrder>, IPurchaseOrder
             // cleaned name.
             foreach (var group in products.GroupBy(p => CleanVendor(p.VendorName)))
             {
-                var db = new PurchaseOrder
+                var order = new PurchaseOrder
                 {
                     OrderNumber = NextNumber(),
                     VendorName = group.Key,
@@ -83,7 +83,7 @@ public class PurchaseOrderRepository : Repository<PurchaseOrder>, IPurchaseOrder
                     // Order the reorder quantity kept on each product, falling back to the
                     // low-stock line when none is set.
                     var qty = p.ReorderQty > 0 ? p.ReorderQty : Math.Max(1M, p.LowStockThreshold <= 0 ? 1M : p.LowStockThreshold);
-                    db.Lines.Add(new PurchaseOrderLine
+                    order.Lines.Add(new PurchaseOrderLine
                     {
                         ProductId = p.Id,
                         ProductName = LineName(p),
@@ -95,9 +95,9 @@ public class PurchaseOrderRepository : Repository<PurchaseOrder>, IPurchaseOrder
 
                 // Each group comes from at least one product, so this skip guards an empty group
                 // only.
-                if (db.Lines.Count == 0) continue;
-                await DbSet.AddAsync(db);
-                created.Add(db);
+                if (order.Lines.Count == 0) continue;
+                await DbSet.AddAsync(order);
+                created.Add(order);
             }
 
             // Nothing is saved when no product is low, and an empty list is returned.

@@ -93,9 +93,8 @@ public sealed class CustomerTransferService : ICustomerTransferService
         var imported = new List<CustomerHistorySale>();
         foreach (var pair in pairs)
         {
-            foreach (var itemSale in pair.Row.Sales ?? [])
+            foreach (var sale in pair.Row.Sales ?? [])
             {
-                var sale = itemSale;
                 sale.Phone ??= pair.Row.Phone;
                 sale.Email ??= pair.Row.Email;
                 // A sale that already names a customer keeps that link; only sales without one are

@@ -89,9 +89,9 @@ public sealed class DayCloseService : IDayCloseService
         foreach (PaymentMethod method in Enum.GetValues<PaymentMethod>().OrderBy(m => (int)m))
         {
             var amount = tickets.Sum(o => SalePayMix.Amount(o, method));
-            // A method with no sales is skipped, except the one whose value is 0 and Card, which
-            // always print even at zero.
-            if (amount <= 0 && (int)method != 0 && method != PaymentMethod.Card) continue;
+            // A method with no sales is skipped, except Cash and Card, which always print even at
+            // zero.
+            if (amount <= 0 && method != PaymentMethod.Cash && method != PaymentMethod.Card) continue;
             // Card is starred to point at the footnote that these methods are only recorded on
             // tickets.
             var nameOut = method == PaymentMethod.Card ? "Card*" : CheckoutPayments.Name(method);

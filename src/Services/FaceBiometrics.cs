@@ -166,14 +166,14 @@ internal static class FaceBiometrics
     public static float[] GenericFaceDescriptor()
     {
         var desc = new float[DescriptorLength];
-        const float uniform59 = 1.0f / 59;
-        const float uniformGray = 1.0f / 8;
+        const float uniformLbp = 1.0f / LbpBins;
+        const float uniformGray = 1.0f / GrayBins;
         const int cells = Grid * Grid;
         int offset = 0;
         for (int block = 0; block < 2; block++)
         {
             for (int i = 0; i < cells * LbpBins; i++)
-                desc[offset + i] = uniform59;
+                desc[offset + i] = uniformLbp;
             offset += cells * LbpBins;
         }
         for (int i = 0; i < cells * GrayBins; i++)

@@ -351,11 +351,10 @@ public sealed class ProductImageSearchService : IProductImageSearchService
 
     private static string CacheFolder()
     {
-        var folder = Path.Combine(
+        return Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "dalsaNo",
             "ProductFingerprints");
-        return folder;
     }
 
     private static string CachePath(int productId, string imagePath)
@@ -407,7 +406,7 @@ public sealed class ProductImageSearchService : IProductImageSearchService
                 return null;
 
             // Only bytes 0 and 4 of the magic are compared; bytes 1 to 3 are not checked.
-            if (bytes[0] != 80
+            if (bytes[0] != ProductImageBiometrics.CacheMagic[0]
                 || bytes[4] != ProductImageBiometrics.CacheMagic[4])
                 return null;
             // The stamp is the image's last-write ticks, so replacing the photo file invalidates

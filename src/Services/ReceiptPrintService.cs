@@ -5,8 +5,7 @@ using dalsaNo.Models;
 using dalsaNo.Repositories.Interfaces;
 using dalsaNo.Services.Interfaces;
 using dalsaNo.Services.Printing;
-using PdfDocument = System.Drawing.Printing.PrintDocument;
-using PdfPrintPageEventArgs = System.Drawing.Printing.PrintPageEventArgs;
+using System.Drawing.Printing;
 
 namespace dalsaNo.Services;
 
@@ -142,7 +141,7 @@ public sealed class ReceiptPrintService : IReceiptPrintService
                 }
             }
 
-            using var pd = new PdfDocument();
+            using var pd = new PrintDocument();
             var error = WindowsPrinterJob.Bind(pd, printer);
             if (error != null)
                 return error;
@@ -211,7 +210,7 @@ public sealed class ReceiptPrintService : IReceiptPrintService
             }
         }
 
-        using var pd = new PdfDocument();
+        using var pd = new PrintDocument();
         var error = WindowsPrinterJob.Bind(pd, printer);
         if (error != null)
             return error;
@@ -258,7 +257,7 @@ public sealed class ReceiptPrintService : IReceiptPrintService
             _banner = banner;
         }
 
-        public void OnPrintPage(object sender, PdfPrintPageEventArgs e)
+        public void OnPrintPage(object sender, PrintPageEventArgs e)
         {
             var g = e.Graphics;
             if (g is null)
@@ -613,7 +612,7 @@ public sealed class ReceiptPrintService : IReceiptPrintService
             _settings = settings;
         }
 
-        public void OnPrintPage(object sender, PdfPrintPageEventArgs e)
+        public void OnPrintPage(object sender, PrintPageEventArgs e)
         {
             var g = e.Graphics;
             if (g is null)

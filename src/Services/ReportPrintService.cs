@@ -1,8 +1,7 @@
 using dalsaNo.Helpers;
 using dalsaNo.Models;
 using dalsaNo.Services.Interfaces;
-using PdfDocument = System.Drawing.Printing.PrintDocument;
-using PdfPrintPageEventArgs = System.Drawing.Printing.PrintPageEventArgs;
+using System.Drawing.Printing;
 
 namespace dalsaNo.Services;
 
@@ -13,7 +12,7 @@ public sealed class ReportPrintService : IReportPrintService
     {
         try
         {
-            using var pd = new PdfDocument();
+            using var pd = new PrintDocument();
             // No name: the receipt printer saved in Settings, else the Windows default the new
             // document already points at.
             var printer = string.IsNullOrWhiteSpace(printerName)
@@ -24,7 +23,7 @@ public sealed class ReportPrintService : IReportPrintService
                 return error;
             pd.DocumentName = documentName;
             var next = 0;
-            void OnPage(object sender, PdfPrintPageEventArgs e)
+            void OnPage(object sender, PrintPageEventArgs e)
             {
                 var g = e.Graphics!;
                 var box = WindowsPrinterJob.ContentBox(e);

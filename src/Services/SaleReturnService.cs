@@ -120,25 +120,25 @@ public sealed class SaleReturnService : ISaleReturnService
                 if (catalog is { } tracked && StockInventory.Tracks(tracked))
                 {
                     await _products.AdjustQuantityAsync(tracked.Id, qty).ConfigureAwait(false);
-                    var after = await _products.GetByIdAsync(tracked.Id).ConfigureAwait(false);
-                    // The quantity read after the increment is the "after" value; if the re-read
+                    var reloaded = await _products.GetByIdAsync(tracked.Id).ConfigureAwait(false);
+                    // The quantity read after the increment is quantityAfter; if the re-read
                     // fails, it is rebuilt as the old stock plus qty.
-                    var before = after?.Quantity ?? tracked.Quantity + qty;
+                    var quantityAfter = reloaded?.Quantity ?? tracked.Quantity + qty;
 
                     await _adjustments.AddAsync(new InventoryAdjustment
                     {
-                        ProductId = after?.Id ?? tracked.Id,
-                        ProductSyncId = after?.SyncId ?? tracked.SyncId,
+                        ProductId = reloaded?.Id ?? tracked.Id,
+                        ProductSyncId = reloaded?.SyncId ?? tracked.SyncId,
                         EmployeeId = _auth.CurrentEmployee?.Id,
                         Reason = stockReason,
                         QuantityDelta = qty,
-                        QuantityAfter = before,
+                        QuantityAfter = quantityAfter,
                         Note = string.IsNullOrWhiteSpace(why)
                             ? $"{moveLabel} {sale.OrderNumber}"
                             : $"{moveLabel} {sale.OrderNumber} · {why}"
                     }).ConfigureAwait(false);
 
-                    audits.Add((after ?? tracked, before - qty, before));
+                    audits.Add((reloaded ?? tracked, quantityAfter - qty, quantityAfter));
                     skuCount++;
                     unitsBack += qty;
                 }
@@ -238,7 +238,7 @@ public sealed class SaleReturnService : ISaleReturnService
     private static SaleOrder BuildReturnPrint(SaleOrder source, IReadOnlyList<SaleLine> returned, decimal credit,
                                               string label, string? why)
     {
-        var clone = new SaleOrder
+        return new SaleOrder
         {
             Id = source.Id,
             OrderNumber = source.OrderNumber,
@@ -255,7 +255,6 @@ public sealed class SaleReturnService : ISaleReturnService
             Notes = string.IsNullOrWhiteSpace(why) ? $"{label} from {source.OrderNumber}" : $"Reason: {why}",
             Lines = returned.ToList(),
         };
-        return clone;
     }
 
     /// <summary>

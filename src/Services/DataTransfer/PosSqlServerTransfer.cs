@@ -468,12 +468,12 @@ internal static class PosSqlServerTransfer
             await ensure.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        await using (var ensure = conn.CreateCommand())
+        await using (var wipe = conn.CreateCommand())
         {
             // The sales are deleted before the customers, and both tables are emptied every time,
             // so a write replaces the whole customer set rather than merging into it.
-            ensure.CommandText = "DELETE FROM dbo.PosCustomerSales;\nDELETE FROM dbo.PosCustomers;";
-            await ensure.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+            wipe.CommandText = "DELETE FROM dbo.PosCustomerSales;\nDELETE FROM dbo.PosCustomers;";
+            await wipe.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
 
         // Ids are renumbered from 1 in input order, so the stored Id never matches the caller's

@@ -107,7 +107,7 @@ public sealed class SampleDataService
             await CategoryTaxonomyService.EnsureAsync(_db, cancellationToken).ConfigureAwait(false);
             var nail = await FindShelfAsync("nail-polish-gel-colors", cancellationToken).ConfigureAwait(false);
             var tools = await FindShelfAsync("tools-implements", cancellationToken).ConfigureAwait(false);
-            var pedicure = await FindShelfAsync("nail-care-cuticle", cancellationToken).ConfigureAwait(false);
+            var cuticleCare = await FindShelfAsync("nail-care-cuticle", cancellationToken).ConfigureAwait(false);
             // If there is no e-file shelf, the bit set falls back to the general tools shelf.
             var efiles = await FindShelfAsync("tools-efiles", cancellationToken).ConfigureAwait(false);
             // If there is no treatments shelf, the hand cream falls back to the cuticle-care
@@ -177,7 +177,7 @@ public sealed class SampleDataService
                     Name = "Cuticle Oil — Citrus",
                     Sku = "CARE-OIL-01",
                     Barcode = "3000001",
-                    CategoryId = pedicure?.Id,
+                    CategoryId = cuticleCare?.Id,
                     Price = 8.50m,
                     Cost = 3.20m,
                     Quantity = 40m,
@@ -191,7 +191,7 @@ public sealed class SampleDataService
                     Name = "Hand Cream Travel",
                     Sku = "CARE-CRM-01",
                     Barcode = "3000002",
-                    CategoryId = treatment?.Id ?? pedicure?.Id,
+                    CategoryId = treatment?.Id ?? cuticleCare?.Id,
                     Price = 6.00m,
                     Cost = 2.10m,
                     Quantity = 36m,

@@ -18,14 +18,14 @@ public sealed class PayrollLaborExportService : IPayrollLaborExportService
     public async Task<SalonPayrollExportPayload> ExportAsync(DateTime periodStart, DateTime periodEnd)
     {
         // The upload reuses the print sheet, so uploaded totals always match the printed ones.
-        var b = await BuildPrintBoardAsync(periodStart, periodEnd).ConfigureAwait(false);
+        var board = await BuildPrintBoardAsync(periodStart, periodEnd).ConfigureAwait(false);
         return new SalonPayrollExportPayload
         {
-            PeriodStart = DateOnly.FromDateTime(b.From),
-            PeriodEnd = DateOnly.FromDateTime(b.To),
+            PeriodStart = DateOnly.FromDateTime(board.From),
+            PeriodEnd = DateOnly.FromDateTime(board.To),
             SalonTimeZoneId = TimeZoneInfo.Local.Id,
             ExportedUtc = DateTimeOffset.UtcNow,
-            Technicians = b.Staff.Select(row => new SalonPayrollTechLinePayload
+            Technicians = board.Staff.Select(row => new SalonPayrollTechLinePayload
             {
                 NailTechId = row.EmployeeId, Name = row.Name,
                 Phone = string.IsNullOrWhiteSpace(row.Phone) ? null : row.Phone,
@@ -49,13 +49,13 @@ public sealed class PayrollLaborExportService : IPayrollLaborExportService
     public async Task<LaborPrintBoard> BuildPrintBoardAsync(DateTime periodStart, DateTime periodEnd, string? storeName = null)
     {
         var from = periodStart.Date;
-        var toD = periodEnd.Date;
+        var to = periodEnd.Date;
         // The query end is exclusive: adding one day makes the whole last calendar day of the
         // period count, so a one-day period runs from midnight to the next midnight.
-        var endEx = toD.AddDays(1);
-        var st = await _settings.GetAsync().ConfigureAwait(false);
-        var storeClose = st.CloseTime;
-        var defaultWeekStart = st.WeekStartsOn;
+        var endEx = to.AddDays(1);
+        var settings = await _settings.GetAsync().ConfigureAwait(false);
+        var storeClose = settings.CloseTime;
+        var defaultWeekStart = settings.WeekStartsOn;
         // One clock reading is used for every open shift, so all still-clocked-in rows on the
         // sheet are measured against the same instant.
         var now = DateTime.Now;
@@ -107,7 +107,7 @@ public sealed class PayrollLaborExportService : IPayrollLaborExportService
 
         return new LaborPrintBoard
         {
-            From = from, To = toD,
+            From = from, To = to,
             StoreName = string.IsNullOrWhiteSpace(storeName) ? "iRalbelor POS" : storeName.Trim(),
             TotalHours = staff.Sum(r => r.Hours), TotalSales = staff.Sum(r => r.Sales), TotalCommission = staff.Sum(r => r.Commission),
             PeopleCount = staff.Count, Staff = staff,

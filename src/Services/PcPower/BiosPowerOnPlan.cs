@@ -137,9 +137,9 @@ internal static class BiosPowerOnSetup
 
     private static bool AskOwner(bool enabled, string clock)
     {
-        var verb = Speak(clock);
+        var spokenTime = Speak(clock);
         var message = enabled
-            ? $"Allow administrator access so this PC can power on at {verb}?"
+            ? $"Allow administrator access so this PC can power on at {spokenTime}?"
             : "Allow administrator access to turn off the BIOS power-on time?";
         var app = Application.Current;
         var dispatcher = app?.Dispatcher;

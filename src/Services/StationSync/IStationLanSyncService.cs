@@ -4,8 +4,8 @@ namespace dalsaNo.Services.StationSync;
 /// UDP LAN pull: "who is ahead" - catalog by LatestProductUpdate, sales by
 /// LatestOrderCreated (max wins), staff by LatestEmployeeUpdated. Carries
 /// the DEVICE LICENSE box (limit 2): the count rides the existing beacon
-/// and a PC beyond the limit shows the unlicensed screen - BT22 confirmed
-/// no-phone-home is the right privacy line for this box (count + hostname only).
+/// and a PC beyond the limit shows the unlicensed screen - no phone-home is
+/// the privacy line for this box (count + hostname only).
 /// </summary>
 public interface IStationLanSyncService
 {

@@ -2,7 +2,7 @@ namespace dalsaNo.Services.StationSync;
 
 /// <summary>
 /// This PC's work label - main worksheet vs helper flat - enforced, not a
-/// sticker. The SalonPOS beacon carries nothing about the shot, so BT24's
+/// sticker. The SalonPOS beacon carries nothing about the shot, so the
 /// no-phone-home rule holds (no cloud probe at the window).
 /// </summary>
 public interface IStationRoleService

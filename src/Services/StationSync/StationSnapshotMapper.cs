@@ -335,10 +335,10 @@ namespace dalsaNo.Services.StationSync
             var quantityFromCopy = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var seenProducts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            var productIndex2 = 0;
+            var productNumber = 0;
             foreach (var dto in snap.Products)
             {
-                ReportCopy(progress, "Copying products", ++productIndex2, snap.Products.Count, dto.Name, from: 10, to: 48);
+                ReportCopy(progress, "Copying products", ++productNumber, snap.Products.Count, dto.Name, from: 10, to: 48);
                 var syncKey = EnsureId(dto.SyncId);
                 seenProducts.Add(syncKey);
 
@@ -937,12 +937,12 @@ namespace dalsaNo.Services.StationSync
         /// </summary>
         private static async Task RemoveEmployeeRowAsync(SalonDbContext db, int employeeId)
         {
-            var punchesReferenced = await db.Database.ExecuteSqlRawAsync(
+            var punchesDeleted = await db.Database.ExecuteSqlRawAsync(
                 "DELETE FROM \"EmployeeDailyStatuses\" WHERE \"EmployeeId\" = {0}",
                 employeeId).ConfigureAwait(false);
             // The raw delete bypasses the change tracker. Tracked rows are cleared so no stale copy
             // is written back.
-            if (punchesReferenced > 0)
+            if (punchesDeleted > 0)
                 db.ChangeTracker.Clear();
 
             // Any tracked instance of this employee is detached, so the fresh load below is the

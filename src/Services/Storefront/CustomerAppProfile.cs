@@ -285,15 +285,15 @@ public static class CustomerAppProfile
 			// Banners past the first 24 are skipped, but a banner with a missing or unusable image
 			// is still listed without one.
 			if (rows.Count >= 24 || string.IsNullOrWhiteSpace(banner.Category)) continue;
-			var bytes = !string.IsNullOrWhiteSpace(banner.Path) && File.Exists(banner.Path)
+			var imageBase64 = !string.IsNullOrWhiteSpace(banner.Path) && File.Exists(banner.Path)
 				? JpegBase64(banner.Path)
 				: null;
 			rows.Add(new StorefrontCategoryBannerRow
 			{
 				Category = banner.Category,
 				Description = Clip(banner.Description, 160),
-				ImageBase64 = bytes,
-				ContentType = bytes == null ? null : "image/jpeg",
+				ImageBase64 = imageBase64,
+				ContentType = imageBase64 == null ? null : "image/jpeg",
 			});
 		}
 		return rows;

@@ -131,9 +131,9 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
             if (row is null || string.IsNullOrWhiteSpace(row.OrderNumber)) continue;
             // inventoryApplied is read only when it is a real JSON boolean. Any other value leaves
             // the deserialized default in place.
-            if (el.TryGetProperty("inventoryApplied", out var iap) &&
-                (iap.ValueKind is JsonValueKind.True or JsonValueKind.False))
-                row.InventoryApplied = iap.GetBoolean();
+            if (el.TryGetProperty("inventoryApplied", out var inventoryApplied) &&
+                (inventoryApplied.ValueKind is JsonValueKind.True or JsonValueKind.False))
+                row.InventoryApplied = inventoryApplied.GetBoolean();
             // Lines are read separately from the raw element. A missing or null array leaves the
             // default, and a null result becomes an empty list.
             if (el.TryGetProperty("lines", out var lines) && lines.ValueKind == JsonValueKind.Array)
@@ -1184,7 +1184,7 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
     {
         // Categories are ranked by how many stocked products they hold, with names trimmed and
         // case ignored.
-        var counts = stocked
+        var categoryGroups = stocked
             .Where(p => !string.IsNullOrWhiteSpace(p.Category?.Name))
             .GroupBy(p => p.Category!.Name.Trim(), StringComparer.OrdinalIgnoreCase)
             .OrderByDescending(g => g.Count())
@@ -1193,7 +1193,7 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
         var chosen = new List<IGrouping<string, Product>>();
         foreach (var name in merch.TrendingCategories)
         {
-            var group = counts.FirstOrDefault(row => string.Equals(row.Key, name, StringComparison.OrdinalIgnoreCase));
+            var group = categoryGroups.FirstOrDefault(row => string.Equals(row.Key, name, StringComparison.OrdinalIgnoreCase));
             if (group is not null && !chosen.Any(row => string.Equals(row.Key, group.Key, StringComparison.OrdinalIgnoreCase)))
             {
                 chosen.Add(group);
@@ -1203,7 +1203,7 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
             }
         }
         if (merch.TrendingAuto)
-            foreach (var group in counts)
+            foreach (var group in categoryGroups)
             {
                 if (chosen.Count == 3) break;
                 if (!chosen.Any(row => string.Equals(row.Key, group.Key, StringComparison.OrdinalIgnoreCase)))
