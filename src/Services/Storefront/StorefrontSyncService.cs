@@ -436,7 +436,6 @@ public sealed class StorefrontSyncService : IStorefrontSyncService, IDisposable
                 await _products.AdjustQuantityAsync(product.Id, line.Quantity).ConfigureAwait(false);
                 restored = true;
             }
-
         }
 
         if (restored)
