@@ -353,7 +353,7 @@ public class AuthService : IAuthService
     }
 
     /// <summary>
-    /// Resolves a staff ID card scan: login payload (token or id), phone/name card, or a raw login token.
+    /// Resolves a staff ID card scan: login payload (id and token), phone/name card, or a raw login token.
     /// </summary>
     private async Task<(Employee? Employee, string Message)> ResolveEmployeeFromStaffQrAsync(string? qrPayload)
     {
@@ -364,8 +364,10 @@ public class AuthService : IAuthService
             if (byToken != null)
                 return (byToken, string.Empty);
 
+            // The id on the code only names whose card it is; the card's token must still be that
+            // active employee's own.
             var byId = await _employees.GetByIdAsync(parsed.EmployeeId.GetValueOrDefault());
-            if (byId != null)
+            if (byId is { IsActive: true } && !string.IsNullOrWhiteSpace(byId.LoginQrToken) && byId.LoginQrToken == parsed.Token)
                 return (byId, string.Empty);
         }
 

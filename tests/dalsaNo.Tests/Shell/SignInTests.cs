@@ -38,6 +38,12 @@ public sealed class SignInTests : IDisposable
         Assert.Equal("Incorrect passcode.", wrong.Message);
         Assert.False(auth.IsAuthenticated);
 
+        // A login code with the owner's id but not the owner's card token is no key.
+        var owner = (await _services.GetRequiredService<IEmployeeRepository>().GetActiveAsync()).Single(e => e.Role == EmployeeRole.Owner);
+        var forged = await auth.ArriveWithQrAsync(_services.GetRequiredService<IQrCodeService>().CreateLoginPayload(owner.Id, "guess"), StaffLoginIntent.ScanTicket);
+        Assert.False(forged.Ok);
+        Assert.False(auth.IsAuthenticated);
+
         // A sale intent signs in without leaving the login screen (the shell then opens the sale).
         var right = await auth.ArriveByPasscodeAsync("1000", StaffLoginIntent.ScanTicket);
         Assert.True(right.Ok);
