@@ -455,6 +455,9 @@ namespace dalsaNo.Services.StationSync
 
             var existingAdj = (await db.InventoryAdjustments.Select(a => a.SyncId).ToListAsync().ConfigureAwait(false))
                 .Where(id => !string.IsNullOrWhiteSpace(id)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            // Products whose stock this snapshot already moved: their later movements in it are
+            // newer still, though the stamp below is now.
+            var movedHere = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var dto in snap.Adjustments.OrderBy(a => a.CreatedAt))
             {
@@ -464,10 +467,11 @@ namespace dalsaNo.Services.StationSync
                 // A delta moves stock only when both hold. The product's quantity was not taken
                 // from this snapshot, because that figure already includes the movement. The
                 // movement is also newer than the product's last change, or the product was never
-                // stamped. Otherwise the row is still logged, so the same SyncId is not looked at
-                // twice.
-                if (!quantityFromCopy.Contains(dto.ProductSyncId) && (product.UpdatedAt == default || dto.CreatedAt > product.UpdatedAt))
+                // stamped, or an earlier movement of this snapshot already moved it. Otherwise the
+                // row is still logged, so the same SyncId is not looked at twice.
+                if (!quantityFromCopy.Contains(dto.ProductSyncId) && (product.UpdatedAt == default || dto.CreatedAt > product.UpdatedAt || movedHere.Contains(dto.ProductSyncId)))
                 {
+                    movedHere.Add(dto.ProductSyncId);
                     product.Quantity += dto.QuantityDelta;
                     // The quantity is already counted here, so the stamp moves to now. Any older
                     // adjustment in a later snapshot then fails the CreatedAt check below and is

@@ -178,7 +178,7 @@ public class SettingsTests
     {
         using var main = new TestDb();
         using var station = new TestDb();
-        main.Context.Products.Add(new Product { Name = "LAN Cuticle Oil", Sku = "LAN-1", Price = 4.50m, Quantity = 3, IsActive = true });
+        main.Context.Products.Add(new Product { Name = "LAN Cuticle Oil", Sku = "LAN-1", Price = 4.50m, Quantity = 3, IsActive = true, UpdatedAt = DateTime.UtcNow.AddHours(-1) });
         await main.Context.SaveChangesAsync();
 
         int port = FreePort();
@@ -191,6 +191,21 @@ public class SettingsTests
         Assert.True(await client.SyncWithAsync("127.0.0.1", port));
         Assert.True(await station.Context.Products.AnyAsync(p => p.Sku == "LAN-1" && p.Name == "LAN Cuticle Oil"));
         Assert.Single(client.Peers);
+
+        // The station edits its copy, then the main register sells two, one after the other: both moves land.
+        var copy = await station.Context.Products.SingleAsync(p => p.Sku == "LAN-1");
+        copy.UpdatedAt = DateTime.UtcNow.AddMinutes(-30);
+        await station.Context.SaveChangesAsync();
+        var sold = await main.Context.Products.SingleAsync(p => p.Sku == "LAN-1");
+        for (var minute = -10; minute <= -9; minute++)
+            main.Context.InventoryAdjustments.Add(new InventoryAdjustment
+            {
+                ProductId = sold.Id, ProductSyncId = sold.SyncId, Reason = InventoryReason.Sale, QuantityDelta = -1, CreatedAt = DateTime.UtcNow.AddMinutes(minute)
+            });
+        await main.Context.SaveChangesAsync();
+        Assert.True(await client.SyncWithAsync("127.0.0.1", port));
+        using var check = station.Open();
+        Assert.Equal(1m, (await check.Products.SingleAsync(p => p.Sku == "LAN-1")).Quantity);
     }
 
     [Fact]
