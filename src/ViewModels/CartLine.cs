@@ -143,6 +143,8 @@ public partial class CartLine : ObservableObject
             return;
         }
         Reprice(WholesaleBook);
+        // Reprice raises the totals only when the price or discount moves; the quantity moved.
+        NotifyLine();
     }
     /// <summary>
     /// Discount follows quantity: 0.50 off each at qty 3 gives 1.50. Skipped when locked or when

@@ -313,6 +313,13 @@ public class SellTests
         fresh.Reprice(true);
         fresh.Reprice(false);
         Assert.Equal(16m, fresh.LineTotal);
+
+        // A plain catalogue line, same price and no discount: the cart row still hears its total move.
+        var plain = Line(new Product { Name = "Nail file", Price = 4m }, 1m);
+        var heard = new List<string?>();
+        plain.PropertyChanged += (_, e) => heard.Add(e.PropertyName);
+        plain.Quantity = 3m;
+        Assert.Contains(nameof(CartLine.LineTotal), heard);
     }
 
     // ── helpers ───────────────────────────────────────────────────────────
