@@ -327,7 +327,10 @@ public sealed class ProductImageSearchService : IProductImageSearchService
         }
 
         _gallery = gallery;
-        _galleryBuiltAt = DateTime.UtcNow;
+        // A build cut short by its search, on the last page or before the first, is partial and
+        // stays unstamped, so the next call builds it again.
+        if (!cancellationToken.IsCancellationRequested)
+            _galleryBuiltAt = DateTime.UtcNow;
         return gallery;
     }
 
