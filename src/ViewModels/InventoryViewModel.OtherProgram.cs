@@ -390,14 +390,8 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
         Current.OpenProgressScreen();
         try
         {
-            // All products are deleted before the transport check. If the check fails below, the
-            // method returns with the products already gone and the settings already changed.
-            await _products.DeleteAllAsync();
-            Current.UpdateProgressScreen(_isEnglish ? "Enabling empty shelf mode..." : "Đang bật chế độ rảnh trống...");
-            // These settings are written before the download, so they stay changed even if the
-            // download later fails.
-            await dalsaNo.Desktop.Core.AppSettings.SetBoolAsync(AppSettingKeys.ShelfStockDefault, false);
-            await dalsaNo.Desktop.Core.AppSettings.SetStringAsync(AppSettingKeys.ShowUnpricedSale, "0");
+            // The transport is checked before anything is deleted, so a failed check leaves the
+            // products and the settings as they were.
             var cmms = Current.Services.GetRequiredService<dalsaNo.Desktop.Services.CmmsService>();
             var (transportOk, transportError) = await cmms.CheckTransportAccessAsync();
             if (!transportOk)
@@ -407,6 +401,12 @@ public partial class InventoryViewModel : ViewModelBase, IDeskRefresh
                     transportError ?? (_isEnglish ? "Unknown transport error" : "Lỗi HTTPS không xác định"));
                 return;
             }
+            await _products.DeleteAllAsync();
+            Current.UpdateProgressScreen(_isEnglish ? "Enabling empty shelf mode..." : "Đang bật chế độ rảnh trống...");
+            // These settings are written before the download, so they stay changed even if the
+            // download later fails.
+            await dalsaNo.Desktop.Core.AppSettings.SetBoolAsync(AppSettingKeys.ShelfStockDefault, false);
+            await dalsaNo.Desktop.Core.AppSettings.SetStringAsync(AppSettingKeys.ShowUnpricedSale, "0");
             // The download runs through Task.Run, and its progress callback is marshalled back
             // through the dispatcher queue.
             await Task.Run(() => cmms.DownloadFullDatabaseAsync(apiKey, msg =>
