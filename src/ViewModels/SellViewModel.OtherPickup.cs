@@ -332,6 +332,10 @@ public partial class SellViewModel : ViewModelBase
         {
             return;
         }
+        if (!await TryAddProductAsync(product))
+        {
+            return;
+        }
         ShowToast(Localize(CatalogAddedToastKey(product), CatalogAddedToastFallback(product)));
         // Focus goes back to the SKU box in bulk mode so the next scan can follow directly.
         ReadySkuInput(bulkMode: true);
